@@ -1,0 +1,60 @@
+using UnityEngine;
+
+/// <summary>
+/// Adds a percentage of the original damage to the active unit's first few strikes.
+/// </summary>
+public class StrikingCharmSS : SpecialSkillBase
+{
+    public AttributeEnum AttributeType;
+	public int BaseCriticalHits = 1;
+	public float BaseDamageIncrease = 25f;
+	public float DamageGainPerLvl = 1f;
+	public int BlessingIncreaseHitCount = 3;
+	public int MaxHitCount = 3;
+	
+	private int _totalCriticalHits;
+	
+	public override string GetDescription(int skillLvl)
+	{
+		return "Active unit's first " + BaseCriticalHits + " strikes will deal " + (BaseDamageIncrease + DamageGainPerLvl * (skillLvl - 1)).ToString("#0.#%") + " damage. No. of strikes increase with every " + BlessingIncreaseHitCount + " " + AttributeType.ToString().ToUpper() + " blessings. (Max " + MaxHitCount + ")";
+	}
+	
+	public override void Activate()
+	{
+	    base.Activate();
+	    
+	    if (this._unitEntity != SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit)
+		{
+    	    this._auraEffect.TransferToUnitTween(SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit);
+        }
+		// The division here is always 1 while BlessingIncreaseHitCount is non-zero, so the strike
+		// count is BaseCriticalHits + 1, capped by MaxHitCount; a zero count throws.
+		_totalCriticalHits = BaseCriticalHits + Mathf.Min(BlessingIncreaseHitCount / BlessingIncreaseHitCount, MaxHitCount);
+		this._unitEntity.BeforeDamageTarget += HandleBeforeDamageTarget;
+	}
+	
+	public override void Deactivate()
+	{
+		this._unitEntity.BeforeDamageTarget -= HandleBeforeDamageTarget;
+		base.Deactivate();
+	}
+
+	private void HandleBeforeDamageTarget(DamageObject dmgObj)
+	{
+		if (_totalCriticalHits > 0)
+		{
+	        _totalCriticalHits--;
+            
+	        // The bonus scales OriginalDmg only, so earlier AdditionalDmg is not compounded; 0.25
+	        // on 100 damage adds 25.
+	        dmgObj.AdditionalDmg += Utility.FloatToInt(dmgObj.OriginalDmg * (BaseDamageIncrease + DamageGainPerLvl * (_skillLvl - 1)));
+	        SolvaraMonoSingleton<UIToastController>.Instance.CreateTextToast(dmgObj.WorldPos, "STRIKING CHARM", SolvaraColor.ElementColor1[(int)_unitEntity.AssignedUnitData.Elem], SolvaraColor.ElementColor2[(int)_unitEntity.AssignedUnitData.Elem], 0.5f);
+		}
+		else
+		{
+		    // The handler stays hooked after the last strike and removes itself on the next damage
+		    // event.
+		    this.Deactivate();
+		}
+	}
+}

@@ -1,0 +1,4 @@
+public class UnitsSelectionGridScrollItemRow : SolvaraMonoBehaviour
+{
+    public UnitSelectionGridUnitIcon[] UnitIcons;
+}
