@@ -85,9 +85,9 @@ public class AfterlifePS : PassiveSkillBase
                 }
 
                 SolvaraMonoSingleton<CoreGameManager>.Instance.InstantiateCreepUnits(toInstantiate, 
-                                                                             fromTeam: false, 
-                                                                             doNotSavePermanently: true, 
-                                                                             forceAttackTarget: "AFTERLIFE");
+                                                                             false, 
+                                                                             true, 
+                                                                             "AFTERLIFE");
             };
         }
     }

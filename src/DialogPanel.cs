@@ -78,10 +78,10 @@ public class DialogPanel : StackablePanel<DialogPanel>
 	/// <summary>
 	/// Update the Dialog Box panel appearance
 	/// </summary>
-	public void UpdatePanel(string title, string dialogBoxText, string okBtnText, 
-			string cancelBtnText = null, bool autoAnimateOut = true, bool colorBtns = false)
+	public void UpdatePanel(string title, string dialogBoxText, string okBtnText = null, 
+			string cancelBtnText = null, bool closePanelAfterClick = true, bool colorBtns = false)
     {
-		_autoAnimateOut = autoAnimateOut;
+		_autoAnimateOut = closePanelAfterClick;
 
 		// Measured before any layout because title, body, button and background positions all come
 		// from this height.

@@ -30,7 +30,7 @@ public class EnergyManipulationSS : SpecialSkillBase
 			{
 				for (int j = 0; j < unitsFromTeam[i].StatusControl.Statuses.Count; j++)
 				{
-					if (unitsFromTeam[i].StatusControl.Statuses[j] != null && unitsFromTeam[i].StatusControl.Statuses[j].Name != null && unitsFromTeam[i].StatusControl.Statuses[j].BuffType == BuffTypeEnum.Positive)
+					if (unitsFromTeam[i].StatusControl.Statuses[j] != null && unitsFromTeam[i].StatusControl.Statuses[j].Name != null && unitsFromTeam[i].StatusControl.Statuses[j].BuffType == StatusData.BuffTypeEnum.Positive)
 					{
 						// Only named positive statuses are extended. Entries with a null name are
 						// skipped.

@@ -147,7 +147,7 @@ public class ExplodingProjectileFS : FriendshipSkillBase
 		explosion.DelayBetwHits = this.ExplosionDelayBetweenHits;
 		explosion.ActivateOthersFS = this.ExplosionActivateOtherFS;
 		// Blast radius adds the caster's own radius to Radius; ExplosionRadius is not used here.
-		explosion.Init(this._unitEntity, this.Radius + this._unitEntity.Radius, null);
+		explosion.Init(this._unitEntity, this.Radius + this._unitEntity.Radius);
 		this._curEntities.Add(explosion);
 		// Recycles the projectile only if it is still live, so an object already back in the pool
 		// is not released twice.

@@ -328,7 +328,7 @@ public class PreLoadSceneManager : SolvaraMonoBehaviour
         // Only story-mode saves are ever offered for resume; any other mode's save is discarded
         // and the local data rewritten before the resume check runs.
         if (SolvaraMonoSingleton<PersistentDataController>.Instance.SaveGame != null &&
-            SolvaraMonoSingleton<PersistentDataController>.Instance.SaveGame.Setup.GameMode != CoreGameMode.StoryMode)
+            SolvaraMonoSingleton<PersistentDataController>.Instance.SaveGame.Setup.GameMode != GameModeEnum.Adventure)
         {
             SolvaraMonoSingleton<PersistentDataController>.Instance.SaveGame = null;
             SolvaraMonoSingleton<PersistentDataController>.Instance.SaveLocalData();

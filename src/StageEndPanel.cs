@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
 using Ixos;
-using SolvaraGoKit;
 
 public class StageEndPanel : StackablePanel<StageEndPanel>
 {

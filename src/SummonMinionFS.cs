@@ -180,9 +180,9 @@ public class SummonMinionFS : FriendshipSkillBase
             }
 
             SolvaraMonoSingleton<CoreGameManager>.Instance.InstantiateCreepUnits(creepUnits, 
-                                                                         fromTeam: false, 
-                                                                         doNotSavePermanently: true, 
-                                                                         forceAttackTarget: "SUMMON MINION");
+                                                                         false, 
+                                                                         true, 
+                                                                         "SUMMON MINION");
         }
 
         // Waits one fixed step before clearing IsActive, so callers see the skill busy for at

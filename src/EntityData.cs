@@ -1,0 +1,7 @@
+/// <summary>
+/// The opposing entity named in DamageEventArgs; no caller reads any member of it yet.
+/// </summary>
+[System.Serializable]
+public class EntityData
+{
+}

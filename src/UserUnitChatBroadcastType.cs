@@ -1,0 +1,8 @@
+/// <summary>
+/// Why a unit is shown off in chat.
+/// </summary>
+public enum UserUnitChatBroadcastType
+{
+    Summon,
+    Evolve
+}

@@ -1,0 +1,89 @@
+// The host's scene table: stands in for the game's Unity scenes, which are not written. Each scene lists the game
+// scripts at its root (one object each, named after the class), and the few field values that the scenes would
+// have held where a blank placeholder is not enough (counts the code indexes by, template classes, layer masks,
+// prefab parts). Types are named, and resolved by reflection on the game, so entries whose class is not built yet
+// are skipped.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.StandIn;
+
+namespace Player
+{
+	public static class SceneTable
+	{
+		/// <summary>Build order: PreloadScene is index 0.</summary>
+		public static readonly (string Scene, string[] Roots)[] Scenes =
+		{
+			("PreloadScene", new[] { "PreLoadSceneManager" }),
+			("MainMenuScene", new[] { "MainMenuManager", "MainMenuTopBar", "MainMenuBtmBar", "HomePanel", "AdventureMap", "TutorialPanel" }),
+			("CoreGameScene", new[] { "CoreGameManager", "CoreGameTutorialManager", "CoreGameMissionsController", "CoreGameNetworkController",
+				"CoreGameBtmPanel", "UIToastController", "UIUnitHighlightController" }),
+		};
+
+		/// <summary>A class named in a field value (resolved when the table is registered).</summary>
+		public sealed class Named { public readonly string Name; public Named(string name) { Name = name; } }
+		static Named T(string name) { return new Named(name); }
+
+		/// <summary>(class, field or path of fields, value) as Engine.SetField takes them.</summary>
+		public static readonly (string Owner, string Field, object Value)[] Fields =
+		{
+			// A team shows four slots; a unit grid row is five wide.
+			("TeamPanelScrollItem", "UnitIcons", 4),
+			("UnitsSelectionGridScrollItemRow", "UnitIcons", 5),
+			// Rows of the recycling lists are of the class their panel casts them to.
+			("MailPanel", "_quickScroll.ScrollItemTemplate", T("MailListScrollItem")),
+			("UnitsSelectionGrid", "_unitsQuickScroll.ScrollItemTemplate", T("UnitsSelectionGridScrollItemRow")),
+			("HomePanel", "_quickScrollArea.ScrollItemTemplate", T("HomePanelGameModeScrollItem")),
+			// The home and summon carousels scroll by index / 100 over 101 rows.
+			("HomePanel", "_quickScrollArea._contentLength", 101),
+			("SummonPanel", "_quickScrollArea._contentLength", 101),
+			// Battle units: the cast collider is a sphere, the movement part sits on the unit and points back to it,
+			// and sweeps see every layer.
+			("UserUnit", "_colliderCast", typeof(SphereCollider)),
+			("UnitEntity", "_mvtControl", Engine.OnOwner),
+			("MovementController", "_parent", Engine.FromAncestor),
+			("MovementController", "_raycastLayer", -5),
+			("CoreGameAIController", "_coreGameEntityLayer", -5),
+		};
+
+		/// <summary>Parts that an object carrying the script always has, as its prefab would.</summary>
+		public static readonly (string Owner, string[] Components)[] Components =
+		{
+			("UserUnit", new[] { "SphereCollider", "Rigidbody" }),
+			("CreepUnit", new[] { "Rigidbody" }),
+		};
+
+		static Assembly GameAssembly { get { return typeof(SolvaraMonoBehaviour).Assembly; } }
+
+		/// <summary>A class of the game, the plug-ins or the engine by name, or null when it is not built.</summary>
+		public static Type Resolve(string name)
+		{
+			return GameAssembly.GetType(name) ?? typeof(tk2dUIItem).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name);
+		}
+
+		/// <summary>Registers the scenes and field values with the engine; returns the classes not found.</summary>
+		public static List<string> Register()
+		{
+			var missing = new List<string>();
+			Func<string, Type> find = n => { Type t = Resolve(n); if (t == null && !missing.Contains(n)) missing.Add(n); return t; };
+			foreach (var s in Scenes)
+				Engine.RegisterScene(s.Scene, s.Roots.Select(find).Where(t => t != null).ToArray());
+			foreach (var f in Fields)
+			{
+				Type owner = find(f.Owner);
+				object v = f.Value is Named ? find(((Named)f.Value).Name) : f.Value;
+				if (owner != null && v != null) Engine.SetField(owner, f.Field, v);
+			}
+			foreach (var c in Components)
+			{
+				Type owner = find(c.Owner);
+				Type[] parts = c.Components.Select(find).Where(t => t != null).ToArray();
+				if (owner != null) Engine.SetComponents(owner, parts);
+			}
+			return missing;
+		}
+	}
+}

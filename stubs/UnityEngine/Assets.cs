@@ -1,0 +1,202 @@
+// Stands in for Unity's art and media objects (Renderer, Material, Texture, Sprite, AudioClip, AudioSource,
+// ParticleSystem, Animation, TrailRenderer, Camera): blanks that keep the values set on them; nothing is drawn or
+// played. Particle systems play for duration + startLifetime of simulated time (1 s each unless set).
+using System;
+using System.Collections.Generic;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+	public class Renderer : Component
+	{
+		Material _material;
+		public bool enabled { get; set; } = true;
+		public Material material { get { return _material ?? (_material = new Material { name = name }); } set { _material = value; } }
+		public Material sharedMaterial { get { return material; } set { material = value; } }
+		public int sortingOrder { get; set; }
+		public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
+	}
+	public class MeshRenderer : Renderer { }
+
+	public class TrailRenderer : Renderer
+	{
+		public float time { get; set; } = 5f;
+		public float startWidth { get; set; } = 1f;
+		public float endWidth { get; set; } = 1f;
+	}
+
+	public class Shader : Object
+	{
+		public static Shader Find(string name) { return new Shader { name = name }; }
+	}
+
+	public class Material : Object
+	{
+		public Texture mainTexture { get; set; }
+		public Color color { get; set; } = Color.white;
+		public Shader shader { get; set; }
+		public Material() { }
+		public Material(Material source) { mainTexture = source.mainTexture; color = source.color; shader = source.shader; name = source.name; }
+	}
+
+	public class Texture : Object
+	{
+		public virtual int width { get; set; }
+		public virtual int height { get; set; }
+	}
+
+	public class Texture2D : Texture
+	{
+		public Texture2D() { }
+		public Texture2D(int width, int height) { this.width = width; this.height = height; }
+		/// <summary>Reads the size from PNG or JPEG bytes; the pixels themselves are not kept.</summary>
+		public bool LoadImage(byte[] data)
+		{
+			if (data == null || data.Length < 24) return false;
+			if (data[0] == 0x89 && data[1] == 'P')
+			{
+				width = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
+				height = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
+				return true;
+			}
+			for (int i = 2; i + 8 < data.Length; i++)
+				if (data[i] == 0xFF && (data[i + 1] == 0xC0 || data[i + 1] == 0xC2))
+				{
+					height = (data[i + 5] << 8) | data[i + 6];
+					width = (data[i + 7] << 8) | data[i + 8];
+					return true;
+				}
+			return false;
+		}
+		public void Apply() { }
+	}
+
+	public class Sprite : Object { }
+
+	public class AudioClip : Object
+	{
+		public float length { get; set; } = 1f;
+	}
+
+	public class AudioSource : Behaviour
+	{
+		public AudioClip clip { get; set; }
+		public float volume { get; set; } = 1f;
+		public bool loop { get; set; }
+		public bool isPlaying { get; private set; }
+		public void Play() { isPlaying = clip != null; }
+		public void Stop() { isPlaying = false; }
+		public void PlayOneShot(AudioClip c) { }
+	}
+
+	public class ParticleSystem : Component
+	{
+		float _playedAt = -1f;
+		bool _stopped = true;
+		public float duration { get; set; } = 1f;
+		public float startLifetime { get; set; } = 1f;
+		public float startSize { get; set; } = 1f;
+		public float startSpeed { get; set; } = 1f;
+		public Color startColor { get; set; } = Color.white;
+		public bool loop { get; set; }
+		public bool playOnAwake { get; set; }
+		public int particleCount { get; private set; }
+		public bool isPlaying
+		{
+			get { return !_stopped && gameObject.activeInHierarchy && (loop || Time.time - _playedAt < duration + startLifetime); }
+		}
+		public bool isStopped { get { return !isPlaying; } }
+		public void Play() { Play(true); }
+		public void Play(bool withChildren)
+		{
+			_playedAt = Time.time; _stopped = false;
+			if (withChildren) foreach (ParticleSystem p in Children()) p.Play(false);
+		}
+		public void Stop() { Stop(true); }
+		public void Stop(bool withChildren)
+		{
+			_stopped = true;
+			if (withChildren) foreach (ParticleSystem p in Children()) p.Stop(false);
+		}
+		public void Clear() { Clear(true); }
+		public void Clear(bool withChildren) { particleCount = 0; }
+		public void Emit(int count) { particleCount += count; }
+		IEnumerable<ParticleSystem> Children()
+		{
+			foreach (ParticleSystem p in GetComponentsInChildren<ParticleSystem>(true)) if (p != this) yield return p;
+		}
+	}
+
+	public class AnimationState
+	{
+		public string name { get; internal set; }
+		public float length { get; set; } = 1f;
+		public float time { get; set; }
+		public float speed { get; set; } = 1f;
+		public bool enabled { get; set; }
+	}
+
+	public class Animation : Behaviour
+	{
+		readonly Dictionary<string, AnimationState> _states = new Dictionary<string, AnimationState>();
+		string _playing;
+		float _playedAt;
+		public AnimationState this[string name]
+		{
+			get
+			{
+				AnimationState s;
+				if (!_states.TryGetValue(name, out s)) _states[name] = s = new AnimationState { name = name };
+				return s;
+			}
+		}
+		public AnimationClip clip { get; set; }
+		public bool isPlaying { get { return _playing != null && Time.time - _playedAt < this[_playing].length; } }
+		public bool Play() { return Play(clip != null ? clip.name : "Default"); }
+		public bool Play(string name) { _playing = name; _playedAt = Time.time - this[name].time; return true; }
+		public void Stop() { _playing = null; }
+	}
+
+	public class AnimationClip : Object
+	{
+		public float length { get; set; } = 1f;
+	}
+
+	public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+
+	/// <summary>The main camera maps screen (0,0) bottom-left to world (-320,-568), one pixel to one world unit.</summary>
+	public class Camera : Behaviour
+	{
+		static Camera _main;
+		public static Camera main
+		{
+			get
+			{
+				if (_main == null)
+				{
+					_main = Engine.Find(typeof(Camera), true) as Camera;
+					if (_main == null) _main = new GameObject("Main Camera").AddComponent<Camera>();
+				}
+				return _main;
+			}
+		}
+		public float orthographicSize { get; set; } = Screen.height / 2f;
+		public bool orthographic { get; set; } = true;
+		public float depth { get; set; }
+		public int cullingMask { get; set; } = -1;
+		public Color backgroundColor { get; set; }
+		public CameraClearFlags clearFlags { get; set; }
+		public Rect pixelRect { get { return new Rect(0, 0, Screen.width, Screen.height); } }
+		public float pixelWidth { get { return Screen.width; } }
+		public float pixelHeight { get { return Screen.height; } }
+		public Vector3 ScreenToWorldPoint(Vector3 p)
+		{
+			return new Vector3(p.x - Screen.width / 2f, p.y - Screen.height / 2f, p.z);
+		}
+		public Vector3 WorldToScreenPoint(Vector3 p)
+		{
+			return new Vector3(p.x + Screen.width / 2f, p.y + Screen.height / 2f, p.z);
+		}
+		public Vector3 ScreenToViewportPoint(Vector3 p) { return new Vector3(p.x / Screen.width, p.y / Screen.height, p.z); }
+	}
+}
