@@ -73,7 +73,7 @@ public class ArenaPanel : NonStackablePanel<ArenaPanel>
   int _selectedFrameId; 
   int _nonSelectedFrameId;
 
-  public override void AnimateIn(float offset)
+  public override void AnimateIn(float offset = 0f)
   {
     if (!_isInitialised)
     {

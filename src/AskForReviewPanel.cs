@@ -21,7 +21,7 @@ public class AskForReviewPanel : StackablePanel<AskForReviewPanel> {
 	/// Handlers are attached on the first show only, so repeated shows do not add duplicate click
 	/// handlers.
 	/// </summary>
-	public override void AnimateIn(float offset) {
+	public override void AnimateIn(float offset = 0) {
 		base.AnimateIn(offset);
 
 		if(!_isInitialised) {

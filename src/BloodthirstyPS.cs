@@ -1,4 +1,3 @@
-using Solvara;
 using UnityEngine;
 
 public class BloodthirstyPS : PassiveSkillBase {

@@ -1,4 +1,3 @@
-using Solvara;
 
 /// <summary>
 /// Adds a damage-reduction status to itself once at Init, with a duration of -1.

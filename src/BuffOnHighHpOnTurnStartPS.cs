@@ -1,5 +1,4 @@
 using System;
-using Solvara;
 
 /// <summary>
 /// At turn start, if the HP ratio is above the threshold, gives a one-turn buff of the first type

@@ -748,7 +748,7 @@ public class CoOpPanel : NonStackablePanel<CoOpPanel>
 		}
 	}
 
-	public override void AnimateOut(bool setInactiveAfterAnimateOut)
+	public override void AnimateOut(bool setInactiveAfterAnimateOut = true)
 	{
 		Disconnect();
 		base.AnimateOut(setInactiveAfterAnimateOut);

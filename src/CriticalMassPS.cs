@@ -1,4 +1,3 @@
-using Solvara;
 
 /// <summary>
 /// After a strike, may fire this user unit's support skill again.

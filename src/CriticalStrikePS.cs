@@ -1,4 +1,3 @@
-using Solvara;
 
 /// <summary>
 /// Adds the chance once to the critical chance parameter at Init.

@@ -1,4 +1,3 @@
-using Solvara;
 
 /// <summary>
 /// On collision, may deal an extra full strike to the same enemy.

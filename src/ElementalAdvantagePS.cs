@@ -1,4 +1,3 @@
-using Solvara;
 
 /// <summary>
 /// Cuts damage taken from units that are weak to this unit's element.

@@ -1,4 +1,3 @@
-using Solvara;
 
 /// <summary>
 /// Has a description only. Its effect when used as fusion material is not handled here.

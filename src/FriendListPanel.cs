@@ -135,15 +135,8 @@ public class FriendListPanel : NonStackablePanel<FriendListPanel>
 		{
 			return;
 		}
-		SolvaraMonoSingleton<UserDataService>.Instance.RespondFriendRequest(friend, accept, (success) =>
-		{
-			if (!success)
-			{
-				SolvaraMonoSingletonPanel<DialogPanel>.Instance.AnimateIn(0f);
-				SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("Friend Request", "The request could not be answered. Please try again.", "Ok", null, true, false);
-			}
-			RefreshList();
-		});
+		// The service reports a failure itself; the list shows what the user's data holds now.
+		SolvaraMonoSingleton<UserDataService>.Instance.RespondFriendRequest(friend, accept, (success) => RefreshList());
 	}
 
 	private void HandleBackBtnOnClick()

@@ -17,7 +17,7 @@ public class LoadSpinnerDialogPanel : StackablePanel<LoadSpinnerDialogPanel>
 
     public string DisplayText { get; set; }
 
-    public override void AnimateIn(float offset)
+    public override void AnimateIn(float offset = 0)
     {
         if (_isShowing) { return; }
         _isShowing = true;
@@ -205,7 +205,7 @@ public class LoadSpinnerDialogPanel : StackablePanel<LoadSpinnerDialogPanel>
         }
     }
 
-    public override void AnimateOut(bool setInactive)
+    public override void AnimateOut(bool setInactive = false)
     {
         if (!_isShowing) { return; }
         _isShowing = false;

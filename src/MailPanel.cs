@@ -22,7 +22,7 @@ public class MailPanel : NonStackablePanel<MailPanel>
 
 	private bool _isInitialised;
 
-	public override void AnimateIn(float offset)
+	public override void AnimateIn(float offset = 0f)
 	{
 		base.AnimateIn(offset);
 

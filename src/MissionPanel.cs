@@ -53,7 +53,7 @@ public class MissionPanel : NonStackablePanel<MissionPanel>
 	public MissionListDisplay MissionListType { get { return _curMissionListType; } }
 	public tk2dUIQuickScrollableArea QuickScrollableArea { get { return _quickScroll; } }
 
-	public override void AnimateIn(float offset)
+	public override void AnimateIn(float offset = 0f)
 	{
 		base.AnimateIn(offset);
 

@@ -80,7 +80,7 @@ public class PanelRewardCollection : StackablePanel<PanelRewardCollection> {
 		OkBtn.OnClick += HandleOkBtnButtonPressedEvent;
 	}
 	
-	public override void AnimateIn(float offset) {
+	public override void AnimateIn(float offset = 0) {
 		base.AnimateIn(offset);
 		tk2dUIAudioManager.Instance.Play(_sfx);
 		

@@ -161,7 +161,6 @@ public class PreBattlePanel : NonStackablePanel<PreBattlePanel>
 		setup.ChapterId = returnData.ChapterId;
 		setup.StageId = returnData.StageData.Id;
 		setup.Difficulty = SolvaraMonoSingletonPanel<AdventurePanel>.Instance.SelectedDifficulty;
-		setup.ReviveCount = 0;
 
 		// The friend's leader unit fights in the fifth slot; a friend not on the friend list is a
 		// stranger, whom the stage end offers to add.

@@ -32,7 +32,7 @@ public class SceneTransitionTipsOverlay : StackablePanel<SceneTransitionTipsOver
 	private TweenFlow _faderTween;
 	private GameObject _instantiatedGO;
 	
-	public override void AnimateIn(float offset) {
+	public override void AnimateIn(float offset = 0) {
 		if(_isShowing) {
 			return;
 		}
@@ -96,7 +96,7 @@ public class SceneTransitionTipsOverlay : StackablePanel<SceneTransitionTipsOver
 		}
 	}
 
-	public override void AnimateOut(bool setInactive) {
+	public override void AnimateOut(bool setInactive = false) {
 		if(!_isShowing) {
 			return;
 		}

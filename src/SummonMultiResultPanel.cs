@@ -10,7 +10,7 @@ public class SummonMultiResultPanel : StackablePanel<SummonMultiResultPanel>
 
     public UserUnitData[] SummonedUnits { get; set; }
 
-    public override void AnimateIn(float offset)
+    public override void AnimateIn(float offset = 0)
     {
         base.AnimateIn(offset);
         

@@ -92,7 +92,6 @@ namespace GameServer
 						if (s != null) Remove(s);
 						s = sessions[id] = new Session { Id = id, Name = (string)op["name"] ?? "", Version = (string)op["version"] ?? "" };
 						s.Props = Pairs(op["props"]);
-						s.Queue.Add(Ev("connected"));
 						s.Queue.Add(Ev("joinedLobby"));
 					}
 					else if (s == null) break;

@@ -70,7 +70,7 @@ namespace Player
 				switch (w[0].ToLowerInvariant())
 				{
 					case "tap": result = w.Length > 1 ? Tap(w[1]) : "usage: tap NAME"; break;
-					case "type": result = w.Length > 1 ? Type(w[1], w.Length > 2 ? line.Trim().Substring(line.Trim().IndexOf(w[1], 5) + w[1].Length).Trim() : "") : "usage: type NAME TEXT"; break;
+					case "type": result = w.Length > 1 ? TypeText(w[1], w.Length > 2 ? line.Trim().Substring(line.Trim().IndexOf(w[1], 5) + w[1].Length).Trim() : "") : "usage: type NAME TEXT"; break;
 					case "drag":
 						if (w.Length < 5) return "usage: drag X1 Y1 X2 Y2";
 						result = Drag(F(w[1]), F(w[2]), F(w[3]), F(w[4]));
@@ -137,7 +137,7 @@ namespace Player
 			return "tapped " + Engine.PathOf(item.gameObject);
 		}
 
-		string Type(string name, string text)
+		string TypeText(string name, string text)
 		{
 			tk2dUITextInput input = Front(Shown<tk2dUITextInput>(name));
 			if (input != null)

@@ -4,7 +4,7 @@
 // poll, to {GAME_SERVER_URL}/photon/sync on a background task:
 //   request  {"session": "<id>", "ops": [{"op": "connect"|"name"|"create"|"join"|"joinRandom"|"leave"|"setProps"|
 //             "setRoom"|"rpc"|"disconnect", ...}]}
-//   reply    {"events": [{"ev": "connected"|"joinedLobby"|"joined"|"left"|"failed"|"playerJoined"|"playerLeft"|
+//   reply    {"events": [{"ev": "joinedLobby"|"joined"|"left"|"failed"|"playerJoined"|"playerLeft"|
 //             "master"|"props"|"rpc"|"disconnected", ...}]}
 // Events are applied in order, and their Photon callbacks are sent to SendMonoMessageTargets (every MonoBehaviour
 // when it is null). Values cross as typed JSON (see Enc/Dec) so ints, floats, strings, bools, Vector2/3, arrays and
@@ -151,8 +151,6 @@ internal static class PhotonClient
 	{
 		switch ((string)ev["ev"])
 		{
-			case "connected":
-				break;
 			case "joinedLobby":
 				state = PeerState.JoinedLobby;
 				Callback("OnJoinedLobby");
@@ -161,7 +159,6 @@ internal static class PhotonClient
 			{
 				var r = (JObject)ev["room"];
 				room = new Room { name = (string)r["name"], isOpen = (bool)r["open"], isVisible = (bool)r["visible"] };
-				room.props.Clear();
 				foreach (var kv in DecTable(r["props"])) room.props[kv.Key] = kv.Value;
 				localPlayer.ID = (int)ev["actor"];
 				masterId = (int)ev["master"];
