@@ -163,7 +163,8 @@ namespace GameServer
 			string body;
 			using (var reader = new StreamReader(request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
 			var form = HttpUtility.ParseQueryString(body);
-			foreach (string key in form.AllKeys.Where(k => k != null)) call.Form[key] = form[key];
+			// A field sent twice (dataLanguage sends "iv" twice) counts once, with its last value, as PHP reads it.
+			foreach (string key in form.AllKeys.Where(k => k != null)) call.Form[key] = form.GetValues(key).Last();
 			call.Form.TryGetValue("iv", out call.Iv);
 			string data, user;
 			if (call.Iv != null && call.Form.TryGetValue("data", out data))

@@ -2,7 +2,8 @@
 // this one answers unpaid. The game configures its product list with Initialise; initiatePurchase answers in the
 // next frame (inside a frame) with onPurchaseCancelled, as no payment can be taken here (onPurchaseFailed for an
 // unknown product or before Initialise). Only a test's own call to the internal, test-only
-// Unibiller.TestApproveNextPurchase() makes the next purchase raise onPurchaseComplete.
+// Unibiller.TestApproveNextPurchase() makes the next purchase raise onPurchaseComplete. RedeemReceipt is the store's
+// receipt check the server stand-in makes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,6 +32,7 @@ public static class Unibiller
 	static PurchasableItem[] items = new PurchasableItem[0];
 	static bool approveNext;
 	static int receipts;
+	static readonly Dictionary<string, string> issued = new Dictionary<string, string>();
 
 	// (item, receipt) once paid; (item, error) when it failed.
 	public static event Action<PurchasableItem, string> onPurchaseComplete;
@@ -52,12 +54,21 @@ public static class Unibiller
 		approveNext = false;
 		string error = !Initialised ? "Billing is not initialised" : item == null || !items.Contains(item) ? "Unknown product" : null;
 		string receipt = error == null && paid ? "test-receipt-" + (++receipts) : null;
+		if (receipt != null) lock (issued) issued[receipt] = item.Id;
 		BillingDriver.Later(() =>
 		{
 			if (error != null) { if (onPurchaseFailed != null) onPurchaseFailed(item, error); }
 			else if (receipt != null) { if (onPurchaseComplete != null) onPurchaseComplete(item, receipt); }
 			else if (onPurchaseCancelled != null) onPurchaseCancelled(item);
 		});
+	}
+
+	// The store's check of a receipt, for the game's server stand-in: true once for a receipt this billing issued for
+	// that product.
+	internal static bool RedeemReceipt(string receipt, string productId)
+	{
+		string id;
+		lock (issued) return receipt != null && issued.TryGetValue(receipt, out id) && id == productId && issued.Remove(receipt);
 	}
 
 	// Test-only: the next purchase succeeds. Nothing but a test's own call sets it (no setting, date or variable).
