@@ -29,7 +29,18 @@ public static class GameGlobals
 		public const ConnectionTypeEnum Dev = ConnectionTypeEnum.Dev;
 	}
 
-	public const RegionEnum Region = RegionEnum.Global;
+	/// <summary>
+	/// The region the game is released in: the setting GAME_REGION (Global, MiddleEast or F2P),
+	/// Global when it is not set.
+	/// </summary>
+	public static RegionEnum Region
+	{
+		get
+		{
+			RegionEnum region;
+			return Enum.TryParse(Environment.GetEnvironmentVariable("GAME_REGION"), true, out region) ? region : RegionEnum.Global;
+		}
+	}
 	public const ConnectionTypeEnum ConnectionType = ConnectionTypeEnum.Live;
 	public const bool ActivateAnalytics = true;
 

@@ -206,7 +206,7 @@ public class LoginPanel : NonStackablePanel<LoginPanel> {
 
 		// The + means an empty name already fails here, so the empty-name branch below is not
 		// reached.
-		string strRegex = @"^[a-zA-Z0-9.\-\_]+$";		
+		string strRegex = @"^[a-zA-Z0-9.\-_]+$";		
 
 		if (!System.Text.RegularExpressions.Regex.IsMatch (NameInput.Text, strRegex)) {
 

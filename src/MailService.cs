@@ -64,6 +64,8 @@ public class MailService : SolvaraMonoSingleton<MailService>
 			if (reply != null)
 			{
 				SetMail(reply.Mail);
+				// The mailbox changed: the lists and counters that show it redraw.
+				if (OnMailboxChangeComplete != null) { OnMailboxChangeComplete(true, null); }
 			}
 			if (OnMailAcceptComplete != null) { OnMailAcceptComplete(reply != null, reply == null ? null : reply.Rewards); }
 		}, true);

@@ -38,7 +38,7 @@ public class MovementController : SolvaraMonoBehaviour
         {
             var hits = Physics.SphereCastAll (_parent.transform.position, _parent.Radius, direction, dinstance, _raycastLayer);
 
-            if(hits != null)
+            if(hits != null && hits.Length > 0)
             {
                 for(int i = 0; i < hits.Length; ++i)
                 {

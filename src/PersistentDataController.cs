@@ -148,6 +148,7 @@ public class PersistentDataController : SolvaraMonoSingleton<PersistentDataContr
     public void ClearUserData()
     {
         Debug.Log("Clearing User Data");
+        PlayerPrefs.DeleteKey("MongoId");
         _data.User.MongoId = null;
         _data.SaveGame = null;
         _data.UserPref = new UserPreference();

@@ -195,7 +195,8 @@ namespace GameServer
 				LifetimeMissions = Data<List<MissionData>>(account, "LifetimeMissions"),
 			};
 			user.Currencies.LastStamRegen = user.Currencies.LastArenaTicketsRefresh = Now;
-			user.CalendarRecords.CalendarRewards = new[] { new CalendarData { Id = "0-0", CalendarReward = Data<CalendarRewardData[]>(account, "CalendarRewards") } };
+			DateTime month = DateTime.UtcNow;
+			user.CalendarRecords.CalendarRewards = new[] { new CalendarData { Id = month.Year + "-" + month.Month, Year = month.Year, Month = month.Month, CalendarReward = Data<CalendarRewardData[]>(account, "CalendarRewards") } };
 			var a = new Account { User = user, RestoreCode = "R" + random.Next().ToString("X8") + random.Next().ToString("X8"), Rating = (int)arena["StartRating"] };
 			foreach (MailData mail in Data<List<MailData>>(account, "Mail")) SendMail(a, mail);
 			UserUnitData leader = AddUnit(a, starter, AttributeTypeEnum.Balance);

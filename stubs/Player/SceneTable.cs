@@ -18,7 +18,7 @@ namespace Player
 		public static readonly (string Scene, string[] Roots)[] Scenes =
 		{
 			("PreloadScene", new[] { "PreLoadSceneManager" }),
-			("MainMenuScene", new[] { "MainMenuManager", "MainMenuTopBar", "MainMenuBtmBar", "HomePanel", "AdventureMap", "TutorialPanel" }),
+			("MainMenuScene", new[] { "MainMenuManager", "MainMenuTopBar", "MainMenuBtmBar", "HomePanel", "AdventureMap", "TutorialPanel", "ChatPanel" }),
 			("CoreGameScene", new[] { "CoreGameManager", "CoreGameTutorialManager", "CoreGameMissionsController", "CoreGameNetworkController",
 				"CoreGameBtmPanel", "UIToastController", "UIUnitHighlightController" }),
 		};
@@ -33,10 +33,44 @@ namespace Player
 			// A team shows four slots; a unit grid row is five wide.
 			("TeamPanelScrollItem", "UnitIcons", 4),
 			("UnitsSelectionGridScrollItemRow", "UnitIcons", 5),
+			// The starter picker offers three units.
+			("InitialUnitSelectionPanel", "_unitSelectionBtns", 3),
+			// The language chooser offers English and Arabic.
+			("LanguagePanel", "LanguageBtnGrp.toggleBtns", 2),
 			// Rows of the recycling lists are of the class their panel casts them to.
 			("MailPanel", "_quickScroll.ScrollItemTemplate", T("MailListScrollItem")),
 			("UnitsSelectionGrid", "_unitsQuickScroll.ScrollItemTemplate", T("UnitsSelectionGridScrollItemRow")),
 			("HomePanel", "_quickScrollArea.ScrollItemTemplate", T("HomePanelGameModeScrollItem")),
+			// The map holds a node for each chapter of world 1 (stubs/GameServer/data/worlds.json) and an event node
+			// listing the event world's chapters.
+			("AdventureMap", "_worldsChapterBtn", 1),
+			("AdventureMap", "_worldsChapterBtn.WorldId", 1),
+			("AdventureMap", "_worldsChapterBtn.ChapterBtns", 2),
+			("AdventureMap", "_worldsChapterBtn.ChapterBtns.ChapterId", new[] { 1, 2 }),
+			("AdventureMapEventBtn", "MinChapterIdsToList", 1),
+			("AdventureMapEventBtn", "MaxChapterIdsToList", 999),
+			// The top bar's sale list holds its first row, the template of the others.
+			("MainMenuTopBar", "_instantiatedScrollItems", 1),
+			("AdventurePanel", "_chapterQuickScroll.ScrollItemTemplate", T("AdventurePanelChapterScrollItem")),
+			("AdventurePanel", "_stageQuickScroll.ScrollItemTemplate", T("AdventurePanelStageScrollItem")),
+			("FriendListPanel", "_quickScroll.ScrollItemTemplate", T("FriendListPanelScrollItem")),
+			("MissionPanel", "_quickScroll.ScrollItemTemplate", T("MissionPanelScrollItem")),
+			("ChatPanel", "_quickScroll.ScrollItemTemplate", T("ChatPanelScrollItem")),
+			// The chat's full frame and its player pop-up are closed until opened.
+			("ChatPanel", "_fullDisplayGO", Engine.Hidden),
+			("ChatPanel", "_userDetailGO", Engine.Hidden),
+			// Co-op room and arena lists; an arena row shows a team of four, and a ranked player's detail four units.
+			("CoOpPanel", "_joinedRoomQuickScroll.ScrollItemTemplate", T("CoOpPanelJoinedRoomPlayerScrollItem")),
+			("BattlersTab", "_arenaOpponentsScrollableArea.ScrollItemTemplate", T("ArenaPanelBattlerScrollItem")),
+			("RankingsTab", "_arenaRankingScrollableArea.ScrollItemTemplate", T("ArenaPanelRankingScrollItem")),
+			("WeeklyRewardsTab", "_arenaRewardsScrollableArea.ScrollItemTemplate", T("ArenaPanelRewardScrollItem")),
+			("ArenaHallOfFamePanel", "_quickScroll.ScrollItemTemplate", T("ArenaHallOfFamePanelScrollItem")),
+			("ArenaPanelBattlerScrollItem", "UnitIcons", 4),
+			("ArenaHallOfFamePanelScrollItem", "UnitIcons", 4),
+			("ArenaRankedUserDetailPanel", "_displayedUnits", 4),
+			("ArenaPanelRewardScrollItem", "RewardsGO", 3),
+			("ArenaPanelRewardScrollItem", "RewardsIcon", 3),
+			("ArenaPanelRewardScrollItem", "RewardsTextMesh", 3),
 			// The home and summon carousels scroll by index / 100 over 101 rows.
 			("HomePanel", "_quickScrollArea._contentLength", 101),
 			("SummonPanel", "_quickScrollArea._contentLength", 101),
@@ -47,6 +81,12 @@ namespace Player
 			("MovementController", "_parent", Engine.FromAncestor),
 			("MovementController", "_raycastLayer", -5),
 			("CoreGameAIController", "_coreGameEntityLayer", -5),
+			// The battle's banners are each of their own title-animation class.
+			("UITurnTitleController", "_startGameAnimation", T("UIStartGameTitleAnimation")),
+			("UITurnTitleController", "_playerTurnAnimation", T("UIPlayerTurnTitleAnimation")),
+			("UITurnTitleController", "_enemyTurnAnimation", T("UIEnemyTurnTitleAnimation")),
+			("UITurnTitleController", "_bossWarningAnimation", T("UIBossWarningTitleAnimation")),
+			("UITurnTitleController", "_gameWonAnimation", T("UIStageClearTitleAnimation")),
 		};
 
 		/// <summary>Parts that an object carrying the script always has, as its prefab would.</summary>

@@ -1,0 +1,138 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using GameServer;
+using Player;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+	// Jobs 13-18: start a story stage, aim and shoot, special skills, support (friendship) skills, passive skills and
+	// statuses, driven as a user does through the Player; then rules of the battle, through the game's own classes.
+	[Collection("Engine")]
+	public class BattleTests : IDisposable
+	{
+		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+		readonly Server _server;
+		Host _host;
+		int _staminaBeforeStart;
+
+		public BattleTests()
+		{
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
+			_server = Server.Start();
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
+			Engine.Quiet = true;
+			Engine.Reset();
+		}
+
+		public void Dispose()
+		{
+			if (_host != null) _host.Dispose();
+			Engine.Reset();
+			_server.Stop();
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
+			foreach (string d in new[] { _dir, _dir + "-helper" })
+				if (Directory.Exists(d)) Directory.Delete(d, true);
+		}
+
+		static CoreGameManager Battle { get { return CoreGameManager.Instance; } }
+
+		/// <summary>
+		/// Signs up (after another player, the helper, when asked), opens stage 1-1-1 from the adventure panel, picks the
+		/// helper (or no one), starts with team 1 and taps through the loading screen; returns once the first turn is
+		/// the player's.
+		/// </summary>
+		Host StartStage(string name, int starter = 0, string helper = null)
+		{
+			if (helper != null)
+			{
+				Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir + "-helper");
+				StartupTests.SignedUpHost(helper).Dispose();
+				Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
+			}
+			_host = StartupTests.SignedUpHost(name, starter);
+			WorldData world = PersistentDataController.Instance.Worlds.First(w => w.Id == 1);
+			AdventurePanel.Instance.SelectedWorld = world;
+			AdventurePanel.Instance.SelectedChapter = world.Chapters.First(c => c.Id == 1);
+			AdventurePanel.Instance.AnimateIn();
+			Engine.RunFor(0.5f);
+			Tap("AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn");
+			StartupTests.RunUntil(() => _host.Screen().Contains("button _noFriendBtn"));
+			Tap(helper == null ? "FriendListPanel/_noFriendBtn" : "FriendListPanel/_quickScroll/ScrollItemTemplate[0]/MainBtn");
+			_staminaBeforeStart = Account(name).User.Currencies.Stamina;
+			Tap("PreBattlePanel/_startBtn");
+			// The loading screen asks for a tap once the battle is loaded, after at least 3 s.
+			StartupTests.RunUntil(() => _host.Screen().Contains("button _continueBtn"));
+			_host.Execute("wait 4");
+			Tap("SceneTransitionTipsOverlay/_continueBtn");
+			StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && PlayersTurn(), 60);
+			return _host;
+		}
+
+		Server.Account Account(string name) { return _server.accounts.Values.First(a => a.User.Name == name); }
+
+		void Tap(string name)
+		{
+			string r = _host.Execute("tap " + name);
+			Assert.StartsWith("tapped", r);
+		}
+
+		static bool PlayersTurn()
+		{
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			return Battle.CurActiveTeamIdx == 1 && unit != null && !unit.HasMadeMoveYet && CoreGameInputController.Instance.EnableUserInput;
+		}
+
+		/// <summary>
+		/// Presses on the active unit's disc and pulls back by the given length, away from the world point, then
+		/// releases: the Player's drag, in screen pixels (world + (320, 568)).
+		/// </summary>
+		void Shoot(Vector2 target, float pull = 300f)
+		{
+			Vector2 at = Battle.CurActivePlayerUnit.transform.position;
+			Vector2 from = at + new Vector2(Screen.width / 2f, Screen.height / 2f);
+			Vector2 to = from - (target - at).normalized * pull;
+			Assert.Equal("dragged", _host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y)));
+		}
+
+		static CreepUnit[] Creeps { get { return Battle.CreepUnits.Where(c => c).ToArray(); } }
+
+		[Fact]
+		public void StartingAStoryStageBuildsTheTeamAndTheFirstWave()
+		{
+			Host host = StartStage("Tester");
+			string screen = host.Screen();
+			Assert.StartsWith("== CoreGameScene", screen);
+			Assert.Contains("HPValueTextMesh: \"400 / 400\"", screen);
+			Assert.Equal("1-1-1", CoreGameManager.Setup.StageId);
+			Assert.Equal(GameModeEnum.Adventure, CoreGameManager.Setup.GameMode);
+			Assert.Equal(1, Battle.Team1PlayerUnits.Count(u => u != null));
+			Assert.Equal(2, Creeps.Length);
+			// The server started the game: the stage's 3 stamina are spent.
+			Assert.Equal(_staminaBeforeStart - 3, Account("Tester").User.Currencies.Stamina);
+		}
+	
+		[Fact]
+		public void PullingBackAndReleasingTheActiveDiscStrikesTheCreepItFliesInto()
+		{
+			// Tidefin (water, 80 ATK) against fire imps: each strike deals 80 + 50% = 120.
+			StartStage("Tester", 1);
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			Assert.Contains("SSCooldownTM: \"5\"", _host.Screen());
+			Shoot(Creeps.OrderBy(c => c.transform.position.x).Last().transform.position);
+			Assert.True(unit.HasMadeMoveYet);
+			StartupTests.RunUntil(() => PlayersTurn());
+			int dealt = UIToastController.Instance.PlayerLastTurnDmg;
+			Assert.True(dealt > 0 && dealt % 120 == 0, "damage " + dealt);
+			Assert.Equal(dealt, PersistentDataController.Instance.User.Records.ClientUpdated.OneTurnMostDamage);
+			Assert.Equal(1, Battle.TurnNumber);
+			// A turn that dealt damage brings the special skill a turn closer.
+			Assert.Contains("SSCooldownTM: \"4\"", _host.Screen());
+		}
+	}
+}

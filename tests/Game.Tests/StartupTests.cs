@@ -1,0 +1,480 @@
+using System;
+using System.IO;
+using System.Linq;
+using GameServer;
+using Player;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+	// Jobs 1-8: boot and sync, sign-up, restore, linking, log out / delete, localisation, asset download (persistence:
+	// PersistenceTests). Each test has its own data folder and its own server, so restarts meet the same accounts.
+	[Collection("Engine")]
+	public class StartupTests : IDisposable
+	{
+		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+		readonly Server _server;
+		Host _host;
+
+		public StartupTests()
+		{
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
+			Environment.SetEnvironmentVariable("FACEBOOK_USER", null);
+			_server = Server.Start();
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
+			Engine.Quiet = true;
+			Engine.Reset();
+		}
+
+		public void Dispose()
+		{
+			if (_host != null) _host.Dispose();
+			Engine.Reset();
+			Prime31.FacebookSignIn.Logout();
+			_server.Stop();
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
+			Environment.SetEnvironmentVariable("FACEBOOK_USER", null);
+			Environment.SetEnvironmentVariable("GAME_REGION", null);
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
+			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+		}
+
+		#region Shared helpers (other areas may call these)
+
+		/// <summary>
+		/// A Host at MainMenuScene with a new guest account, signed up through the starter and login panels as a user
+		/// does. The save in GAME_DATA_DIR is first marked as having played the demo battle (the demo is another job).
+		/// The server is the one named by GAME_SERVER_URL, or one the Host starts.
+		/// </summary>
+		public static Host SignedUpHost(string name = "Tester", int starter = 0)
+		{
+			MarkDemoPlayed();
+			Host host = new Host().Start();
+			RunUntil(() => Shown(host, "_unitSelectionBtns[" + starter + "]"), 60);
+			host.Execute("tap _unitSelectionBtns[" + starter + "]");
+			host.Execute("tap InitialUnitSelectionPanel/_okBtn");
+			host.Execute("type LoginPanel/NameInput " + name);
+			host.Execute("tap LoginPanel/GuestLoginBtn");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled, 60);
+			return host;
+		}
+
+		/// <summary>Writes a save in GAME_DATA_DIR in which the demo battle was played (a first run then offers sign-up).</summary>
+		public static void MarkDemoPlayed()
+		{
+			Engine.Reset();
+			PersistentDataController pdc = PersistentDataController.Instance;
+			Engine.RunFor(0.1f);
+			pdc.UserPref.WentThroughDemoGame = true;
+			pdc.SaveLocalData();
+			Engine.Reset();
+		}
+
+		/// <summary>Runs frames until the condition holds (fails after the given simulated seconds).</summary>
+		public static void RunUntil(Func<bool> condition, float seconds = 30)
+		{
+			for (float t = 0; !condition(); t += 0.1f)
+			{
+				Assert.True(t < seconds, "timed out waiting");
+				Engine.RunFor(0.1f);
+			}
+		}
+
+		static bool Shown(Host host, string button)
+		{
+			return host.Screen().Contains("button " + button);
+		}
+
+		#endregion
+
+		static PersistentDataController Pdc { get { return PersistentDataController.Instance; } }
+
+		Server.Account ServerAccount(string name)
+		{
+			return _server.accounts.Values.FirstOrDefault(a => a.User.Name == name);
+		}
+
+		/// <summary>A restart of the app on this device: the engine's world goes, the save and the server stay.</summary>
+		Host Restart(float seconds = 1f)
+		{
+			if (_host != null) _host.Dispose();
+			Engine.Reset();
+			_host = new Host().Start(seconds);
+			return _host;
+		}
+
+		/// <summary>Another device: no save and no prefs here (the sign-in services' own books stay).</summary>
+		void NewDevice()
+		{
+			if (_host != null) _host.Dispose();
+			_host = null;
+			Engine.Reset();
+			Prime31.FacebookSignIn.Logout();
+			File.Delete(Path.Combine(_dir, "gameData.dat"));
+			File.Delete(Path.Combine(_dir, "PlayerPrefs.json"));
+		}
+
+		/// <summary>Taps the button once it is shown and takes input.</summary>
+		void Tap(string button)
+		{
+			RunUntil(() => _host.Execute("tap " + button).StartsWith("tapped"));
+		}
+
+		// Job 1: the first start waits for the network, loads the language pack, the unit data and the skill bundles,
+		// then offers to start (or restore).
+		[Fact]
+		public void FirstStartWaitsForTheNetworkThenLoadsTheGameDataAndOffersToStart()
+		{
+			Engine.NetworkReachable = false;
+			_host = new Host().Start(2f);
+			Assert.Contains("DialogBoxText: \"No network access detected\"", _host.Screen());
+			Assert.False(UnitDataService.Instance.IsInitialised);
+
+			Engine.NetworkReachable = true;
+			RunUntil(() => Shown(_host, "StartGameBtn"));
+			Assert.DoesNotContain("No network access detected", _host.Screen());
+			Assert.True(UnitDataService.Instance.IsInitialised);
+			Assert.True(DynamicAssetsManager.Instance.IsSkillsLoadingComplete);
+			Assert.Equal(Language.English, Pdc.LanguagePack.CurrentLanguage);
+			Assert.Contains("button FBRestoreBtn", _host.Screen());
+		}
+
+		// Job 1: a start with an account syncs the clock and the account with the server and opens the main menu.
+		[Fact]
+		public void StartWithAnAccountSyncsWithTheServerAndOpensTheMainMenu()
+		{
+			_host = SignedUpHost("Syncer");
+			ServerAccount("Syncer").User.Currencies.Coins = 1234;
+
+			Restart();
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene");
+			Assert.True(GeneralService.Instance.IsServerClockLoaded);
+			Assert.Equal(1234, Pdc.User.Currencies.Coins);
+			Assert.Contains("CoinsTextMesh: \"1,234\"", _host.Screen());
+		}
+
+		// Job 2.
+		[Fact]
+		public void GuestSignUpCreatesTheAccountOnTheServerAndKeepsItsId()
+		{
+			_host = SignedUpHost("Tester1", 1);
+
+			Server.Account account = ServerAccount("Tester1");
+			Assert.NotNull(account);
+			Assert.Equal(account.User.MongoId, Pdc.User.MongoId);
+			Assert.Equal(5, account.User.LeaderUnit.UnitNum);
+			Assert.Equal(account.User.MongoId, SolvaraAES.Instance.Decrypt(PlayerPrefs.GetString("MongoId")));
+			Assert.Contains("NameTextMesh: \"Tester1\"", _host.Screen());
+		}
+
+		// Job 2: signing up with Facebook binds the new account to the Facebook user.
+		[Fact]
+		public void FacebookSignUpBindsTheNewAccountToTheFacebookUser()
+		{
+			Environment.SetEnvironmentVariable("FACEBOOK_USER", "fb100:Fiona");
+			MarkDemoPlayed();
+			_host = new Host().Start();
+			Tap("InitialUnitSelectionPanel/_okBtn");
+			_host.Execute("type LoginPanel/NameInput Fiona1");
+			Tap("LoginPanel/FacebookLoginBtn");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene");
+
+			Assert.Equal("fb100", ServerAccount("Fiona1").User.FacebookId);
+			Assert.Equal("fb100", Pdc.User.FacebookId);
+		}
+
+		// Job 2: a name that breaks the rules is refused before any sign-up, and the default name comes back.
+		[Fact]
+		public void AShortNameIsRefusedAndNothingIsSignedUp()
+		{
+			MarkDemoPlayed();
+			_host = new Host().Start();
+			Tap("InitialUnitSelectionPanel/_okBtn");
+			_host.Execute("type LoginPanel/NameInput abc");
+			Tap("LoginPanel/GuestLoginBtn");
+
+			string screen = _host.Screen();
+			Assert.Contains("DialogBoxText: \"Your username should have 4 to 16 characters.\"", screen);
+			Assert.Contains("field NameInput: \"user", screen);
+			Assert.Empty(_server.accounts);
+		}
+
+		// Job 2: signing up through GoPlay registers the GoPlay user, logs in and binds the new account to it.
+		[Fact]
+		public void GoPlaySignUpRegistersAndBindsTheNewAccount()
+		{
+			MarkDemoPlayed();
+			_host = new Host().Start();
+			Tap("InitialUnitSelectionPanel/_okBtn");
+			_host.Execute("type LoginPanel/NameInput Gary1");
+			Tap("LoginPanel/GoPlayLoginBtn");
+			_host.Execute("type GoPlayLoginPanel/GoPlayUsernameInput gary");
+			_host.Execute("type GoPlayLoginPanel/PasswordInput secret");
+			Tap("GoPlayLoginPanel/GoPlayRegisterBtn");
+			_host.Execute("type GoPlayLoginPanel/EmailInput gary@example.com");
+			Tap("GoPlayLoginPanel/GoPlayRegisterBtn");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene");
+
+			int goPlayId = GoPlaySDK.Singleton<GoPlaySDK.GoPlaySdk>.Instance.UserSession.CurrentUser.Id;
+			Assert.NotEqual(0, goPlayId);
+			Assert.Equal(goPlayId, ServerAccount("Gary1").User.GoPlayId);
+		}
+
+		// Job 3: on another device, the Facebook restore of the first start brings back the account bound to it.
+		[Fact]
+		public void FacebookRestoreOnAnotherDeviceBringsBackTheBoundAccount()
+		{
+			_host = SignedUpHost("Rita1");
+			ServerAccount("Rita1").User.FacebookId = "fb7";
+			NewDevice();
+
+			Environment.SetEnvironmentVariable("FACEBOOK_USER", "fb7:Rita");
+			_host = new Host().Start();
+			RunUntil(() => Shown(_host, "StartGameBtn"));
+			Tap("FBRestoreBtn");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene");
+
+			Assert.Equal(ServerAccount("Rita1").User.MongoId, Pdc.User.MongoId);
+			Assert.Contains("NameTextMesh: \"Rita1\"", _host.Screen());
+		}
+
+		// Job 3: GoPlay restore of the first start.
+		[Fact]
+		public void GoPlayRestoreOnAnotherDeviceBringsBackTheBoundAccount()
+		{
+			_host = SignedUpHost("Gina1");
+			GoPlaySDK.GoPlaySdk sdk = GoPlaySDK.Singleton<GoPlaySDK.GoPlaySdk>.Instance;
+			sdk.Register("gina", "pw", "gina@example.com", null, GoPlaySDK.Gender.Other, null);
+			sdk.Login("gina", "pw");
+			RunUntil(() => sdk.UserSession.HasLoggedIn);
+			ServerAccount("Gina1").User.GoPlayId = sdk.UserSession.CurrentUser.Id;
+			NewDevice();
+
+			_host = new Host().Start();
+			RunUntil(() => Shown(_host, "StartGameBtn"));
+			Tap("GoPlayRestoreBtn");
+			_host.Execute("type GoPlayLoginPanel/GoPlayUsernameInput gina");
+			_host.Execute("type GoPlayLoginPanel/PasswordInput pw");
+			Tap("GoPlayLoginPanel/GoPlayLoginBtn");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene");
+
+			Assert.Equal(ServerAccount("Gina1").User.MongoId, Pdc.User.MongoId);
+		}
+
+		// Job 3: a restore code entered in Settings switches to that account once the game restarts.
+		[Fact]
+		public void ARestoreCodeEnteredInSettingsSwitchesToThatAccount()
+		{
+			_host = SignedUpHost("Owner1");
+			string code = ServerAccount("Owner1").RestoreCode;
+			NewDevice();
+			_host = SignedUpHost("Other1");
+
+			Tap("SettingsBtn");
+			Tap("SettingsPanel/_restoreAcctBtn");
+			_host.Execute("type PromoCodePanel/_input " + code);
+			Tap("PromoCodePanel/_submitBtn");
+			RunUntil(() => _host.Screen().Contains("Title: \"RESTORE\""));
+			Tap("DialogPanel/OkBtn");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
+
+			Assert.Equal(ServerAccount("Owner1").User.MongoId, Pdc.User.MongoId);
+			Assert.Equal("Owner1", Pdc.User.Name);
+		}
+
+		// Job 4: linking Facebook from Settings binds the account; a second link is refused by the game itself.
+		[Fact]
+		public void LinkingFacebookFromSettingsBindsTheAccountOnce()
+		{
+			_host = SignedUpHost("Linker1");
+			Environment.SetEnvironmentVariable("FACEBOOK_USER", "fb9:Lin");
+			Tap("SettingsBtn");
+			Tap("SettingsPanel/_facebookLoginBtn");
+			RunUntil(() => _host.Screen().Contains("Facebook login success!"));
+			Assert.Equal("fb9", ServerAccount("Linker1").User.FacebookId);
+			Assert.Equal("fb9", Pdc.User.FacebookId);
+
+			Tap("DialogPanel/OkBtn");
+			Tap("SettingsPanel/_facebookLoginBtn");
+			Assert.Contains("Game account is already binded to a Facebook Account.", _host.Screen());
+		}
+
+		// Job 4: linking GoPlay from Settings (register, log in, link); a second link is refused.
+		[Fact]
+		public void LinkingGoPlayFromSettingsBindsTheAccountOnce()
+		{
+			_host = SignedUpHost("Linker2");
+			Tap("SettingsBtn");
+			Tap("SettingsPanel/_goPlayLoginBtn");
+			_host.Execute("type GoPlayLoginPanel/GoPlayUsernameInput linker");
+			_host.Execute("type GoPlayLoginPanel/PasswordInput pw2");
+			Tap("GoPlayLoginPanel/GoPlayRegisterBtn");
+			Tap("GoPlayLoginPanel/GoPlayRegisterBtn");
+			RunUntil(() => _host.Screen().Contains("Your account is succesfully linked to a GoPlay Account!"));
+			Assert.NotEqual(0, ServerAccount("Linker2").User.GoPlayId);
+			Assert.Equal(ServerAccount("Linker2").User.GoPlayId, Pdc.User.GoPlayId);
+
+			Tap("DialogPanel/OkBtn");
+			Tap("SettingsBtn");
+			Tap("SettingsPanel/_goPlayLoginBtn");
+			Assert.Contains("Game account is already binded to a Go Play Account.", _host.Screen());
+		}
+
+		// Job 5: log out (its action sits on the dialog's Cancel button) forgets the account here and restarts.
+		[Fact]
+		public void LogOutForgetsTheAccountAndRestartsAtTheFirstStart()
+		{
+			_host = SignedUpHost("Leaver1");
+			Tap("SettingsBtn");
+			Tap("SettingsPanel/_logOutBtn");
+			Tap("DialogPanel/CancelBtn");
+			RunUntil(() => Shown(_host, "StartGameBtn"));
+
+			Assert.Equal("PreloadScene", Application.loadedLevelName);
+			Assert.Null(Pdc.User.MongoId);
+			Assert.False(PlayerPrefs.HasKey("MongoId"));
+			Assert.NotNull(ServerAccount("Leaver1"));
+		}
+
+		// Job 5: delete asks the server to remove the account, then forgets it here and restarts.
+		[Fact]
+		public void DeleteRemovesTheAccountFromTheServerAndRestarts()
+		{
+			_host = SignedUpHost("Wiper1");
+			Tap("SettingsBtn");
+			Tap("SettingsPanel/_wipeBtn");
+			Tap("DialogPanel/CancelBtn");
+			RunUntil(() => Shown(_host, "StartGameBtn"));
+
+			Assert.Null(ServerAccount("Wiper1"));
+			Assert.Null(Pdc.User.MongoId);
+		}
+
+		// Job 7: in the Middle East release the first start asks for the language; Arabic downloads its pack.
+		[Fact]
+		public void ChoosingArabicAtTheFirstStartLoadsTheArabicPack()
+		{
+			Environment.SetEnvironmentVariable("GAME_REGION", "MiddleEast");
+			_host = new Host().Start();
+			Tap("LanguageBtnGrp/toggleBtns[1]");
+			Tap("LanguagePanel/ConfirmBtn");
+			RunUntil(() => Shown(_host, "StartGameBtn"));
+
+			Assert.Equal(Language.Arabic, Pdc.User.PreferredLanguage);
+			Assert.Equal(Language.Arabic, Pdc.LanguagePack.CurrentLanguage);
+			Assert.Equal("\u062d\u0627\u0631\u0633 \u0627\u0644\u0628\u0648\u0627\u0628\u0629 \u064a\u0646\u062a\u0638\u0631.", Pdc.LanguagePack.Translate("The warden of the gate awaits."));
+		}
+
+		// Job 8: the skill bundles are downloaded at start and their skills load from them.
+		[Fact]
+		public void TheSkillBundlesAreDownloadedAndTheirSkillsLoad()
+		{
+			_host = SignedUpHost("Assets1");
+
+			Assert.True(DynamicAssetsManager.Instance.IsLoadingComplete);
+			SpecialSkillBase ss = (SpecialSkillBase)DynamicAssetsManager.Instance.LoadSkill(SkillType.ss, "HealingWaveSS");
+			Assert.Equal(5, ss.Cooldown);
+			Assert.NotNull(DynamicAssetsManager.Instance.LoadSkill(SkillType.fs, "HealFS"));
+			Assert.NotNull(DynamicAssetsManager.Instance.LoadSkill(SkillType.ps, "QuickRecoveryPS"));
+		}
+
+		/// <summary>A first start outside the Global release: the language is chosen, then a guest signs up.</summary>
+		void SignUpChoosingLanguage(int language, string name)
+		{
+			MarkDemoPlayed();
+			_host = new Host().Start();
+			Tap("LanguageBtnGrp/toggleBtns[" + language + "]");
+			Tap("LanguagePanel/ConfirmBtn");
+			Tap("InitialUnitSelectionPanel/_okBtn");
+			_host.Execute("type LoginPanel/NameInput " + name);
+			Tap("LoginPanel/GuestLoginBtn");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
+		}
+
+		// Job 7: switching to Arabic in Settings downloads the Arabic pack and restarts the game in Arabic.
+		[Fact]
+		public void ChoosingArabicInSettingsRestartsTheGameInArabic()
+		{
+			Environment.SetEnvironmentVariable("GAME_REGION", "MiddleEast");
+			SignUpChoosingLanguage(0, "Amira1");
+			Assert.Equal(Language.English, Pdc.User.PreferredLanguage);
+
+			Tap("SettingsBtn");
+			Tap("SettingsPanel/_languageBtn");
+			Tap("LanguageBtnGrp/toggleBtns[1]");
+			Tap("LanguagePanel/ConfirmBtn");
+			RunUntil(() => Application.loadedLevelName == "PreloadScene");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
+
+			Assert.Equal(Language.Arabic, Pdc.User.PreferredLanguage);
+			Assert.Equal(Language.Arabic, Pdc.LanguagePack.CurrentLanguage);
+		}
+
+		// Job 7: the F2P release has English only.
+		[Fact]
+		public void TheLanguageCannotBeChangedInTheF2PRelease()
+		{
+			Environment.SetEnvironmentVariable("GAME_REGION", "F2P");
+			SignUpChoosingLanguage(0, "Fred1");
+			Tap("SettingsBtn");
+			Tap("SettingsPanel/_languageBtn");
+
+			Assert.Contains("Only English is available in the region you have downloaded Battle Spheres.", _host.Screen());
+			Assert.DoesNotContain("[LanguagePanel", _host.Screen());
+		}
+
+		// Job 3: a MongoId lost from the save is taken back from its encrypted copy in the prefs.
+		[Fact]
+		public void AnIdLostFromTheSaveIsRecoveredFromItsEncryptedCopy()
+		{
+			_host = SignedUpHost("Keeper1");
+			string id = Pdc.User.MongoId;
+			_host.Dispose();
+			_host = null;
+			Engine.Reset();
+			File.Delete(Path.Combine(_dir, "gameData.dat"));
+
+			_host = new Host().Start();
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
+			Assert.Equal(id, Pdc.User.MongoId);
+			Assert.Equal("Keeper1", Pdc.User.Name);
+		}
+
+		// Job 2: a name the server refuses is shown in a dialog; the typed name stays and no account is made.
+		[Fact]
+		public void ATakenNameIsRefusedWithTheServersMessage()
+		{
+			_host = SignedUpHost("Taken1");
+			NewDevice();
+			MarkDemoPlayed();
+			_host = new Host().Start();
+			Tap("InitialUnitSelectionPanel/_okBtn");
+			_host.Execute("type LoginPanel/NameInput Taken1");
+			Tap("LoginPanel/GuestLoginBtn");
+			RunUntil(() => _host.Screen().Contains("The name Taken1 is taken."));
+
+			Assert.Contains("field NameInput: \"Taken1\"", _host.Screen());
+			Assert.Null(Pdc.User.MongoId);
+			Assert.Single(_server.accounts);
+		}
+
+		// Job 4: a Facebook user bound to another player can't be linked; the server's reason is shown.
+		[Fact]
+		public void LinkingAFacebookUserOfAnotherPlayerIsRefused()
+		{
+			_host = SignedUpHost("First1");
+			ServerAccount("First1").User.FacebookId = "fb5";
+			NewDevice();
+			_host = SignedUpHost("Second1");
+			Environment.SetEnvironmentVariable("FACEBOOK_USER", "fb5:Fay");
+			Tap("SettingsBtn");
+			Tap("SettingsPanel/_facebookLoginBtn");
+			RunUntil(() => _host.Screen().Contains("This Facebook account is linked to another player."));
+
+			Assert.Null(Pdc.User.FacebookId);
+			Assert.Null(ServerAccount("Second1").User.FacebookId);
+		}
+	}
+}
