@@ -30,6 +30,8 @@ namespace Player
 		/// <summary>(class, field or path of fields, value) as Engine.SetField takes them.</summary>
 		public static readonly (string Owner, string Field, object Value)[] Fields =
 		{
+			// The battle's bottom panel shows the four team slots and the friend's fifth.
+			("CoreGameBtmPanel", "UnitIcons", 5),
 			// A team shows four slots; a unit grid row is five wide.
 			("TeamPanelScrollItem", "UnitIcons", 4),
 			("UnitsSelectionGridScrollItemRow", "UnitIcons", 5),
@@ -56,6 +58,7 @@ namespace Player
 			("FriendListPanel", "_quickScroll.ScrollItemTemplate", T("FriendListPanelScrollItem")),
 			("MissionPanel", "_quickScroll.ScrollItemTemplate", T("MissionPanelScrollItem")),
 			("ChatPanel", "_quickScroll.ScrollItemTemplate", T("ChatPanelScrollItem")),
+			("InviteFriendsPanel", "_quickScrollArea.ScrollItemTemplate", T("InviteFriendsPanelScrollItem")),
 			// The chat's full frame and its player pop-up are closed until opened.
 			("ChatPanel", "_fullDisplayGO", Engine.Hidden),
 			("ChatPanel", "_userDetailGO", Engine.Hidden),
@@ -87,6 +90,10 @@ namespace Player
 			("UITurnTitleController", "_enemyTurnAnimation", T("UIEnemyTurnTitleAnimation")),
 			("UITurnTitleController", "_bossWarningAnimation", T("UIBossWarningTitleAnimation")),
 			("UITurnTitleController", "_gameWonAnimation", T("UIStageClearTitleAnimation")),
+			// Projectiles hit through their own sphere trigger; the sniper's grow as they fly (creeps' attacks).
+			("ProjectileEntity", "SphereCol", Engine.OnOwner),
+			("ProjectileEntity", "SphereCol.<isTrigger>k__BackingField", true),
+			("SnipeShotFS", "ProjectilePrefab", T("GrowingProjectileEntity")),
 		};
 
 		/// <summary>Parts that an object carrying the script always has, as its prefab would.</summary>
@@ -94,6 +101,7 @@ namespace Player
 		{
 			("UserUnit", new[] { "SphereCollider", "Rigidbody" }),
 			("CreepUnit", new[] { "Rigidbody" }),
+			("ProjectileEntity", new[] { "Rigidbody" }),
 		};
 
 		static Assembly GameAssembly { get { return typeof(SolvaraMonoBehaviour).Assembly; } }

@@ -25,7 +25,7 @@ namespace Game.Tests
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
 			_server = Server.Start();
 			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
-			Engine.Quiet = true;
+			Engine.Quiet = Environment.GetEnvironmentVariable("BATTLE_LOUD") == null;
 			Engine.Reset();
 		}
 
@@ -63,9 +63,11 @@ namespace Game.Tests
 			Engine.RunFor(0.5f);
 			Tap("AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn");
 			StartupTests.RunUntil(() => _host.Screen().Contains("button _noFriendBtn"));
+			File.WriteAllText("/tmp/b1-dbg0.txt", _host.Screen());
 			Tap(helper == null ? "FriendListPanel/_noFriendBtn" : "FriendListPanel/_quickScroll/ScrollItemTemplate[0]/MainBtn");
 			_staminaBeforeStart = Account(name).User.Currencies.Stamina;
 			Tap("PreBattlePanel/_startBtn");
+			File.WriteAllText("/tmp/b1-dbg1.txt", _host.Screen());
 			// The loading screen asks for a tap once the battle is loaded, after at least 3 s.
 			StartupTests.RunUntil(() => _host.Screen().Contains("button _continueBtn"));
 			_host.Execute("wait 4");
@@ -133,6 +135,49 @@ namespace Game.Tests
 			Assert.Equal(1, Battle.TurnNumber);
 			// A turn that dealt damage brings the special skill a turn closer.
 			Assert.Contains("SSCooldownTM: \"4\"", _host.Screen());
+		}
+	
+		[Fact]
+		public void ActivatingAReadySpecialSkillBoostsTheActiveUnitAndRestartsItsCooldown()
+		{
+			// Emberpup's BoostSS: +20% ATK for 2 turns, cooldown 4.
+			StartStage("Tester");
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			Assert.Equal(80, unit.TotalAtk);
+			unit.SpecialSkillTurnsBeforeUsable = 0; // as after four turns that dealt damage
+			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
+			string dialog = _host.Screen();
+			File.WriteAllText("/tmp/b1-dbg.txt", dialog);
+			Assert.Contains("Active unit's ATK is increased by 20% for 2 turns.", dialog);
+			Tap("DialogPanel/OkBtn");
+			_host.Execute("wait 3");
+			File.WriteAllText("/tmp/b1-dbg2.txt", _host.Screen());
+			AttackBoostStatus boost = unit.StatusControl.Find<AttackBoostStatus>("BoostSS");
+			Assert.NotNull(boost);
+			Assert.Equal(96, unit.TotalAtk);
+			Assert.Equal(4, unit.SpecialSkillTurnsBeforeUsable);
+			Assert.Contains("SSCooldownTM: \"4\"", _host.Screen());
+			Assert.Equal(1, PersistentDataController.Instance.User.Records.ClientUpdated.ActiveSkillActivations);
+			Assert.True(PlayersTurn());
+		}
+	
+		[Fact]
+		public void TouchingATeamMateFiresItsSupportSkillAtTheEnemies()
+		{
+			// The helper's Emberpup joins in the fifth slot; its SlashFS cuts the nearest imp for 50% of its 80 ATK.
+			StartStage("Tester", 1, "Helper");
+			Assert.Equal("Helper", CoreGameManager.Setup.FriendBrought.Name);
+			UserUnit friend = Battle.Team1PlayerUnits[4];
+			Assert.NotNull(friend);
+			Assert.Equal(800, Battle.Team1MaxHP);
+			string dbg = Battle.CurActivePlayerUnit.transform.position + " friend " + friend.transform.position + " fs " + friend.FSSkill + " trig " + friend.collider.isTrigger + " " + Battle.CurActivePlayerUnit.collider.isTrigger + "\n";
+			Shoot(friend.transform.position);
+			dbg += Battle.CurActivePlayerUnit.transform.position + " friend " + friend.transform.position + " act " + friend.IsFriendshipSkillActivated + "\n";
+			File.WriteAllText("/tmp/b1-dbg.txt", dbg);
+			StartupTests.RunUntil(() => PlayersTurn());
+			File.WriteAllText("/tmp/b1-dbg2.txt", _host.Screen() + "\n" + string.Join(";", Battle.CreepUnits.Select(c => c ? c.transform.position + " " + c.CurHp : "null")));
+			Assert.Equal(1, PersistentDataController.Instance.User.Records.ClientUpdated.OneStageMostFriendsActivated);
+			Assert.True(UIToastController.Instance.PlayerLastTurnDmg > 0);
 		}
 	}
 }

@@ -17,11 +17,14 @@ namespace Game.Tests
 	{
 		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
 		readonly ITestOutputHelper _out;
+		readonly GameServer.Server _server;
 		Host _host;
 
 		public MultiplayerTests(ITestOutputHelper output)
 		{
 			_out = output;
+			_server = GameServer.Server.Start();
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
 			Engine.Quiet = true;
 			Engine.Reset();
@@ -31,6 +34,8 @@ namespace Game.Tests
 		{
 			if (_host != null) _host.Dispose();
 			Engine.Reset();
+			_server.Stop();
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
 			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
 		}
@@ -65,6 +70,44 @@ namespace Game.Tests
 			SignUp(name);
 			Do("key F10");
 			Do("tap HomeBtn");
+		}
+
+		// A player of level 10 (the arena opens at 6) past the story's first stages (and so its guided tutorial) at the
+		// world map: the server's books are raised after sign-up and pulled on the next start.
+		void ToMapAtLevel10(string name)
+		{
+			SignUp(name);
+			_host.Dispose();
+			UserProgress progress = _server.accounts.Values.Single(a => a.User.Name == name).User.Progression;
+			progress.Exp = 1000;
+			foreach (string stage in new[] { "1-1-1", "1-1-2", "1-1-3", "1-2-1" }) progress.StagesCleared[stage] = 1;
+			_host = new Host().Start(5f);
+			Do("key F10");
+			Do("tap HomeBtn");
+		}
+
+		[Fact]
+		public void Explore()
+		{
+			var err = new StringWriter();
+			Console.SetError(err);
+			Engine.Quiet = false;
+			try { Explore2(); } finally { _out.WriteLine(string.Join("\n", err.ToString().Split('\n').Where(l => true).SkipWhile(l => !l.Contains("arenaStartGame")).Take(60).Select(l => l.Length > 300 ? l.Substring(0, 300) : l))); }
+		}
+
+		void Explore2()
+		{
+			ToMapAtLevel10("Hosty");
+			Do("screen");
+			Do("tap _arenaBtn");
+			Do("wait 3");
+			Do("tap BattleBtn");
+			Do("screen");
+			Do("tap PreBattlePanel/_startBtn");
+			Do("wait 5");
+			Do("screen");
+			Do("tap MenuBtn");
+			Do("screen");
 		}
 
 		// The RPC a peer got by that name, with its arguments.

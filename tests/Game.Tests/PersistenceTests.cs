@@ -49,5 +49,17 @@ namespace Game.Tests
 			Assert.Equal("Tester", pdc.User.Name);
 			Assert.Equal("abc123", pdc.User.MongoId);
 		}
+
+		[Fact]
+		public void ADamagedSaveIsDroppedAndTheGameStartsFromFreshData()
+		{
+			Directory.CreateDirectory(_dir);
+			File.WriteAllText(Path.Combine(_dir, "gameData.dat"), "not a save");
+
+			PersistentDataController pdc = Boot();
+			Assert.Null(pdc.User.MongoId);
+			Assert.Empty(pdc.Units);
+			Assert.False(pdc.UserPref.WentThroughDemoGame);
+		}
 	}
 }

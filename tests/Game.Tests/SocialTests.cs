@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Player;
@@ -226,9 +227,185 @@ namespace Game.Tests
 			Assert.True(Engine.QuitRequested);
 		}
 
+		// Job 45, invite: Facebook friends picked on the invite panel get the app request and the inviter the invite reward.
+		[Fact]
+		public void InvitingAFacebookFriendSendsTheRequestAndPaysTheInviteReward()
+		{
+			Environment.SetEnvironmentVariable("FACEBOOK_USER", "1000000000001:Tester");
+			Environment.SetEnvironmentVariable("FACEBOOK_FRIENDS", "1000000000002:Alice,1000000000003:Bob");
+			try
+			{
+				SignedUp("Tester");
+				int coins = User.Currencies.Coins;
+				Do("tap FriendsBtn");
+				Do("tap SocialPanel/_facebookInviteBtn");
+				Assert.Contains("ScrollItemTemplate[0]/NameTextMesh: \"Alice\"", _host.Screen());
+				Do("tap ScrollItemTemplate[0]/ToggleBtn");
+				Do("tap InviteFriendsPanel/_inviteBtn");
+
+				string screen = _host.Screen();
+				Assert.Contains("\"You have sucessfully invited 1 new friend!\"", screen);
+				Assert.Contains("ScrollItemTemplate[0]/InfoTextMesh: \"Invite again in 30 days\"", screen);
+				Assert.Equal(new[] { "1000000000002" }, Prime31.FacebookSignIn.SentRequests.Last());
+				Assert.Equal("1000000000001", User.FacebookId);
+				Assert.Equal(coins + 100, User.Currencies.Coins);
+			}
+			finally
+			{
+				Prime31.FacebookSignIn.Logout();
+				Environment.SetEnvironmentVariable("FACEBOOK_USER", null);
+				Environment.SetEnvironmentVariable("FACEBOOK_FRIENDS", null);
+			}
+		}
+
+		// Job 45, share: with no Twitter app taking over within a second, the tweet with the player's code opens in the browser.
+		[Fact]
+		public void SharingOnTwitterFallsBackToTheWebIntentWithThePlayersCode()
+		{
+			SignedUp("Tester");
+			string code = User.GeneratePromoCode();
+			Do("tap FriendsBtn");
+			Do("tap SocialPanel/_twitterInviteBtn");
+			Do("wait 1");
+
+			Assert.Equal(2, Engine.OpenedUrls.Count);
+			Assert.StartsWith("twitter://post?message=", Engine.OpenedUrls[0]);
+			Assert.StartsWith("https://twitter.com/intent/tweet?text=", Engine.OpenedUrls[1]);
+			Assert.Contains(Uri.EscapeDataString("Enter my ID (" + code + ")"), Engine.OpenedUrls[1]);
+		}
+
+		// Job 45: a referral code whose check digits don't match is refused on the device, before any server call.
+		[Fact]
+		public void AMistypedReferralCodeIsRefusedOnTheDevice()
+		{
+			string code = SignedUpElsewhere("Friend");
+			SignedUp("Tester");
+			Do("tap FriendsBtn");
+			Do("tap SocialPanel/_promoCodeBtn");
+			Do("type PromoCodePanel/_input " + code.Substring(0, code.Length - 1) + (code.EndsWith("0") ? "1" : "0"));
+			Do("tap PromoCodePanel/_submitBtn");
+
+			Assert.Contains("DialogBoxText: \"Not a valid Id.\"", _host.Screen());
+			Assert.False(User.UsedPromoCode);
+			Assert.Equal(0, _server.accounts.Values.Single(a => a.User.Name == "Friend").User.ReferralCount);
+		}
+
+		// Job 44: a request to a name no player has is refused by the server, and the refusal is shown.
+		[Fact]
+		public void AFriendRequestToAnUnknownNameShowsTheServersRefusal()
+		{
+			SignedUp("Tester");
+			Do("tap FriendsBtn");
+			Do("tap SocialPanel/_addFriendBtn");
+			Do("type AddFriendsPanel/_nameInput Nobody");
+			Do("tap AddFriendsPanel/_addBtn");
+
+			string screen = _host.Screen();
+			Assert.Contains("Title: \"Friends\"", screen);
+			Assert.Contains("DialogBoxText: \"There is no player named Nobody\"", screen);
+			Assert.Empty(User.Friends.PendingOtherApproval);
+		}
+
+		// Job 46: only channels 1 to MaxChatChannel can be joined; a joined channel is remembered.
+		[Fact]
+		public void OnlyChannelsUpToTheMaximumCanBeJoined()
+		{
+			SignedUp("Tester");
+			Do("tap ChatPanel/_openChatBtn");
+			int before = ChatService.Instance.Channel;
+			Do("type ChatPanel/_channelField 11");
+			Assert.Equal("Only channels 1 to 10 is allowed.", ChatService.Instance.Messages.Last().Msg);
+			Assert.Equal(before, ChatService.Instance.Channel);
+
+			int next = before == 3 ? 4 : 3;
+			Do("type ChatPanel/_channelField " + next);
+			Do("wait 1");
+			Assert.Equal(next, ChatService.Instance.Channel);
+			Assert.Equal(next, PersistentDataController.Instance.UserPref.LastChatChannel);
+			Assert.Contains("_channelFieldPlaceholderText: \"Channel " + next + "\"", _host.Screen());
+		}
+
+		// Job 46: a sixth channel message within five seconds is not sent; the chat shows a notice instead.
+		[Fact]
+		public void ASixthMessageWithinFiveSecondsIsHeldBackAsSpam()
+		{
+			SignedUp("Tester");
+			Do("tap ChatPanel/_openChatBtn");
+			for (int i = 1; i <= 6; i++)
+			{
+				_host.Execute("type ChatPanel/_messageField message " + i);
+			}
+			Do("wait 1");
+
+			var msgs = ChatService.Instance.Messages;
+			Assert.Contains(msgs, m => m.Msg == "message 5" && m.Sender == "Tester");
+			Assert.DoesNotContain(msgs, m => m.Msg == "message 6");
+			Assert.Contains(msgs, m => m.Msg == "Please do not spam the chat." && m.Type == ChatService.ChatMessageTypeEnum.System);
+		}
+
+		/// <summary>Opens stage 1-1-1 from the adventure panel with no helper and plays it (aiming each shot at the nearest
+		/// creep) until the stage-end panel offers its OK button.</summary>
+		void PlayStageUntilItEnds()
+		{
+			WorldData world = PersistentDataController.Instance.Worlds.First(w => w.Id == 1);
+			AdventurePanel.Instance.SelectedWorld = world;
+			AdventurePanel.Instance.SelectedChapter = world.Chapters.First(c => c.Id == 1);
+			AdventurePanel.Instance.AnimateIn();
+			Do("wait 0.5");
+			Do("tap AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn");
+			RunUntil(() => _host.Screen().Contains("button _noFriendBtn"));
+			Do("tap FriendListPanel/_noFriendBtn");
+			Do("tap PreBattlePanel/_startBtn");
+			RunUntil(() => _host.Screen().Contains("button _continueBtn"));
+			Do("wait 4");
+			Do("tap SceneTransitionTipsOverlay/_continueBtn");
+			RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference, 60);
+			for (float t = 0; !(StageEndPanel.Reference && StageEndPanel.Instance.IsShowing); t += 0.2f)
+			{
+				Assert.True(t < 600, "the stage did not end");
+				CoreGameManager battle = CoreGameManager.Instance;
+				UserUnit unit = battle.CurActivePlayerUnit;
+				CreepUnit target = battle.CreepUnits.Where(c => c).OrderBy(c => unit ? (c.transform.position - unit.transform.position).sqrMagnitude : 0).FirstOrDefault();
+				if (battle.CurActiveTeamIdx == 1 && unit != null && !unit.HasMadeMoveYet && CoreGameInputController.Instance.EnableUserInput && target)
+				{
+					Vector2 at = unit.transform.position;
+					Vector2 from = at + new Vector2(Screen.width / 2f, Screen.height / 2f);
+					Vector2 to = from - ((Vector2)target.transform.position - at).normalized * 300f;
+					_host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y));
+				}
+				Engine.RunFor(0.2f);
+			}
+			RunUntil(() => _host.Screen().Contains("StageEndPanel") && StageEndPanel.Instance.IsShowing && _host.Execute("tap StageEndPanel/_okBtn").StartsWith("tapped"), 120);
+		}
+
+		// Job 48: a player above level 8 who won a stage is asked for a review; OK opens the store page and ends the prompts.
+		[Fact]
+		public void AfterAWonStageAPlayerAboveLevel8IsAskedForAReview()
+		{
+			SignedUp("Tester");
+			_host.Dispose();
+			// Level 10 in the server's books (900 exp reach it), pulled on the next start.
+			_server.accounts.Values.Single(a => a.User.Name == "Tester").User.Progression.Exp = 1000;
+			AtMainMenu("Tester");
+			PlayStageUntilItEnds();
+			Assert.True(CoreGameManager.Instance.Team1CurHP > 0);
+
+			Assert.True(AskForReviewPanel.Instance.IsShowing);
+			Do("tap AskForReviewPanel/_okBtn");
+			Assert.Contains(GameGlobals.APP_STORE_URL, Engine.OpenedUrls);
+			Assert.Equal(int.MaxValue, PersistentDataController.Instance.UserPref.AskForReviewHibernateTimestamp);
+			// Then the game is left as after any won stage.
+			RunUntil(() => _host.Screen().Contains("button _continueBtn"), 60);
+			// The loading screen takes a tap after at least 3 s.
+			Do("wait 4");
+			Do("tap SceneTransitionTipsOverlay/_continueBtn");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene", 60);
+		}
+
 		[Fact]
 		public void Explore()
 		{
+			if (Environment.GetEnvironmentVariable("SOCIAL_SAVE") != null) { Environment.SetEnvironmentVariable("GAME_DATA_DIR", Environment.GetEnvironmentVariable("SOCIAL_SAVE")); StartupTests.MarkDemoPlayed(); return; }
 			Host host = SignedUp("Tester");
 			_out.WriteLine(host.Screen());
 			foreach (string cmd in (Environment.GetEnvironmentVariable("SOCIAL_CMDS") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))

@@ -97,12 +97,10 @@ namespace Game.Tests
 		}
 
 		/// <summary>A restart of the app on this device: the engine's world goes, the save and the server stay.</summary>
-		Host Restart(float seconds = 1f)
+		void Restart()
 		{
-			if (_host != null) _host.Dispose();
-			Engine.Reset();
-			_host = new Host().Start(seconds);
-			return _host;
+			_host.Dispose();
+			_host = new Host().Start();
 		}
 
 		/// <summary>Another device: no save and no prefs here (the sign-in services' own books stay).</summary>

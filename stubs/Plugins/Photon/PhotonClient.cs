@@ -256,6 +256,18 @@ internal static class PhotonClient
 		outbox.Clear();
 	}
 
+	// The driver goes only with the whole game (the engine's reset): the relay sees this player leave, and the next
+	// game starts from a new client.
+	internal static void Shutdown()
+	{
+		LeaveOnExit();
+		Reset();
+		inflight = null;
+		inbox.Clear();
+		driver = null;
+		PhotonNetwork.SendMonoMessageTargets = null;
+	}
+
 	static void LeaveOnExit()
 	{
 		if (session == null) return;
@@ -437,5 +449,10 @@ internal class PhotonDriver : MonoBehaviour
 	void Update()
 	{
 		PhotonClient.Pump();
+	}
+
+	void OnDestroy()
+	{
+		PhotonClient.Shutdown();
 	}
 }
