@@ -527,11 +527,11 @@ public class CoreGameTutorialPanel2 : StackablePanel<CoreGameTutorialPanel2>
             yield return null;
         }
 
-        SolvaraMonoSingleton<CoreGameInputController>.Instance.EnableUserInput = false;
-
         // The booster demo runs only while the first wave is still on; otherwise the deposit
         // tutorial is skipped.
         if(SolvaraMonoSingleton<CoreGameManager>.Instance.WaveNumber != 0) yield break;
+
+        SolvaraMonoSingleton<CoreGameInputController>.Instance.EnableUserInput = false;
         SolvaraMonoSingleton<CoreGameManager>.Instance.CreateDeposit("heal", new Vector3(50, 675));
 
         yield return new WaitForSeconds(1f);

@@ -86,12 +86,13 @@ public static class GameGlobals
 	/// </summary>
 	public const int ArenaStaminaGainInterval = 1800;
 
-	// Gem prices.
-	public const int StaminaRefillCost = 5;
+	// Gem prices: the shop dialogs tell 10 gems for a stamina refill and for 5 box slots; a premium summon is the
+	// 50 gems that the summon tutorial waits for.
+	public const int StaminaRefillCost = 10;
 	public const int ArenaStaminaRefillCost = 5;
-	public const int BoxExpandCost = 5;
+	public const int BoxExpandCost = 10;
 	public const int UnlockChapterGem = 10;
-	public const int GemGachaCost = 5;
+	public const int GemGachaCost = 50;
 	// Orb price.
 	public const int OrbGachaCost = 200;
 

@@ -517,17 +517,7 @@ public class UserDataService : SolvaraMonoSingleton<UserDataService>
 	public void CompleteGame(CoreGameSetup setup, CoreGameEarnings earnings)
 	{
 		int now = SolvaraMonoSingleton<GeneralService>.Instance.TryGetServerTime;
-		int lvl = User.Progression.CalculateCurLvl();
-		User.Progression.Exp += earnings.PlayerExpEarned;
-		int newLvl = User.Progression.CalculateCurLvl();
-		if (newLvl > lvl)
-		{
-			User.Currencies.Stamina = Mathf.Max(User.Currencies.Stamina, UserCurrencies.GetMaxStaminaAtLvl(newLvl));
-		}
 		string clearKey = StageDataUtility.StageClearKey(setup.StageId, setup.Difficulty);
-		User.Progression.StagesCleared[clearKey] = now;
-		Save();
-
 		int[] captured = new int[earnings.CapturedUnits == null ? 0 : earnings.CapturedUnits.Count];
 		for (int i = 0; i < captured.Length; i++)
 		{
@@ -544,6 +534,20 @@ public class UserDataService : SolvaraMonoSingleton<UserDataService>
 		data["clearTime"] = now;
 		ServerCall.Send<GameResultReturnData>("/userCompleteGame.php", data, (reply, error) =>
 		{
+			// Booked on the answer: the stage-end panel, opened meanwhile, animates the exp from the
+			// level the player had before the battle.
+			if (reply != null)
+			{
+				int lvl = User.Progression.CalculateCurLvl();
+				User.Progression.Exp += earnings.PlayerExpEarned;
+				int newLvl = User.Progression.CalculateCurLvl();
+				if (newLvl > lvl)
+				{
+					User.Currencies.Stamina = Mathf.Max(User.Currencies.Stamina, UserCurrencies.GetMaxStaminaAtLvl(newLvl));
+				}
+				User.Progression.StagesCleared[clearKey] = now;
+				Save();
+			}
 			if (reply != null && reply.DailyMissions != null)
 			{
 				User.DailyMissions = reply.DailyMissions;

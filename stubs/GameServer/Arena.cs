@@ -20,7 +20,8 @@ namespace GameServer
 		{
 			On("/arenaGetRewards.php", (c, a) => Standing(a, "Rewards", arena["Leagues"]), false);
 			On("/arenaGetRankings.php", (c, a) => Standing(a, "Rankings", new JArray(Ranked(a).Take(50))), false);
-			On("/arenaGetHallOfFame.php", (c, a) => Standing(a, "HallOfFame", arena["HallOfFame"]), false);
+			On("/arenaGetHallOfFame.php", (c, a) => Standing(a, "HallOfFame", new JArray(arena["HallOfFame"]
+				.Select(p => { p = p.DeepClone(); p["LastVictoriousTeam"] = Slots(p["LastVictoriousTeam"]); return p; }))), false);
 			On("/arenaGetDefenseTeam.php", (c, a) =>
 			{
 				JObject player = Ranked(a).FirstOrDefault(p => (string)p["_id"] == c.Str("userId"));
@@ -61,9 +62,18 @@ namespace GameServer
 					Rating = a.Rating,
 					ArenaDefenseTeam = a.DefenseTeam.Select(a.User.GetUnitById).Where(u => u != null).ToArray(),
 				})))
+				.Select(p => { p["ArenaDefenseTeam"] = Slots(p["ArenaDefenseTeam"]); return p; })
 				.OrderByDescending(p => (int)p["Rating"]).ToList();
 			for (int i = 0; i < list.Count; i++) list[i]["Rank"] = i + 1;
 			return list;
+		}
+
+		// A team as the game holds one: its four slots, the empty ones null.
+		static JArray Slots(JToken team)
+		{
+			var slots = team is JArray ? (JArray)team.DeepClone() : new JArray();
+			while (slots.Count < 4) slots.Add(JValue.CreateNull());
+			return slots;
 		}
 
 		// The highest league whose rank (0 = any) and rating the player meets.
@@ -88,7 +98,7 @@ namespace GameServer
 			if (c.Bool("refresh") || a.Opponents.Count == 0)
 			{
 				if (c.Bool("refresh")) SpendTicket(a);
-				a.Opponents = Ranked(a).Where(p => (string)p["_id"] != a.User.MongoId && p["ArenaDefenseTeam"].Any())
+				a.Opponents = Ranked(a).Where(p => (string)p["_id"] != a.User.MongoId && p["ArenaDefenseTeam"].Any(u => u.Type != JTokenType.Null))
 					.OrderBy(p => random.Next()).Take((int)arena["OpponentsShown"]).Select(p => (string)p["_id"]).ToList();
 				a.Defeated.Clear();
 			}

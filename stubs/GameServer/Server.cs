@@ -69,7 +69,8 @@ namespace GameServer
 		readonly object gate = new object();
 		readonly Random random = new Random();
 		readonly Dictionary<string, Func<Call, object>> routes = new Dictionary<string, Func<Call, object>>();
-		JObject units, worlds, skills, language, account, shop, arena;
+		JObject units, worlds, language, account, shop, arena;
+		internal JObject skills; // the asset bundles (skills and unit art) by file name
 		string news;
 		JArray unitList;
 		long lastId;

@@ -18,9 +18,9 @@ namespace Player
 		public static readonly (string Scene, string[] Roots)[] Scenes =
 		{
 			("PreloadScene", new[] { "PreLoadSceneManager" }),
-			("MainMenuScene", new[] { "MainMenuManager", "MainMenuTopBar", "MainMenuBtmBar", "HomePanel", "AdventureMap", "TutorialPanel", "ChatPanel" }),
+			("MainMenuScene", new[] { "MainMenuManager", "MainMenuTopBar", "MainMenuBtmBar", "HomePanel", "AdventureMap", "TutorialPanel", "ChatPanel", "SolvaraWebViewService" }),
 			("CoreGameScene", new[] { "CoreGameManager", "CoreGameTutorialManager", "CoreGameMissionsController", "CoreGameNetworkController",
-				"CoreGameBtmPanel", "UIToastController", "UIUnitHighlightController" }),
+				"CoreGameBtmPanel", "UIToastController", "UIUnitHighlightController", "CutscenesPanel" }),
 		};
 
 		/// <summary>A class named in a field value (resolved when the table is registered).</summary>
@@ -76,10 +76,17 @@ namespace Player
 			("ArenaPanelRewardScrollItem", "RewardsTextMesh", 3),
 			// The home and summon carousels scroll by index / 100 over 101 rows.
 			("HomePanel", "_quickScrollArea._contentLength", 101),
-			("SummonPanel", "_quickScrollArea._contentLength", 101),
+			("SummonPanel", "SummonTypesQuickScroll._contentLength", 101),
+			("SummonPanel", "SummonTypesQuickScroll.ScrollItemTemplate", T("SummonPanelSummonTypeScrollItem")),
+			("ShopPanel", "_buyGemsQuickScroll.ScrollItemTemplate", T("ShopPanelScrollItem")),
+			("ShopPanel", "_buySubscriptionQuickScroll.ScrollItemTemplate", T("ShopPanelScrollItem")),
+			("ShopPanel", "_buyCoinsQuickScroll.ScrollItemTemplate", T("ShopPanelScrollItem")),
+			("ShopPanel", "_valorShopQuickScroll.ScrollItemTemplate", T("ShopPanelScrollItem")),
 			// Battle units: the cast collider is a sphere, the movement part sits on the unit and points back to it,
 			// and sweeps see every layer.
 			("UserUnit", "_colliderCast", typeof(SphereCollider)),
+			// A unit's own sphere is a trigger, as a creep's is: contacts with team-mates and enemies come as trigger messages.
+			("UserUnit", "SphereCollider.<isTrigger>k__BackingField", true),
 			("UnitEntity", "_mvtControl", Engine.OnOwner),
 			("MovementController", "_parent", Engine.FromAncestor),
 			("MovementController", "_raycastLayer", -5),

@@ -1,6 +1,7 @@
 // Stands in for Unity's Application, Time (simulated), Input (fed by the host through Engine.SetPointer/PressKey),
 // Screen (640 x 1136), Debug (to standard error), PlayerPrefs and the data folder (setting GAME_DATA_DIR),
-// TouchScreenKeyboard (none on this device) and the platform enums.
+// TouchScreenKeyboard (none on this device) and the platform enums. A development build (Debug.isDebugBuild) unless
+// the setting GAME_DEBUG_BUILD is 0 (a release build: the game then keeps its downloaded bundles between starts).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -117,7 +118,7 @@ namespace UnityEngine
 
 	public static class Debug
 	{
-		public static bool isDebugBuild { get { return true; } }
+		public static bool isDebugBuild { get { return Environment.GetEnvironmentVariable("GAME_DEBUG_BUILD") != "0"; } }
 		public static void Log(object message) { Write("", message); }
 		public static void Log(object message, Object context) { Write("", message); }
 		public static void LogWarning(object message) { Write("Warning: ", message); }

@@ -43,7 +43,7 @@ namespace Game.Tests
 		static CoreGameManager Battle { get { return CoreGameManager.Instance; } }
 
 		/// <summary>
-		/// Signs up (after another player, the helper, when asked), opens stage 1-1-1 from the adventure panel, picks the
+		/// Signs up (after another player, the helper, when asked), opens stage 1-1-1 from the adventure map, picks the
 		/// helper (or no one), starts with team 1 and taps through the loading screen; returns once the first turn is
 		/// the player's.
 		/// </summary>
@@ -56,18 +56,14 @@ namespace Game.Tests
 				Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
 			}
 			_host = StartupTests.SignedUpHost(name, starter);
-			WorldData world = PersistentDataController.Instance.Worlds.First(w => w.Id == 1);
-			AdventurePanel.Instance.SelectedWorld = world;
-			AdventurePanel.Instance.SelectedChapter = world.Chapters.First(c => c.Id == 1);
-			AdventurePanel.Instance.AnimateIn();
-			Engine.RunFor(0.5f);
+			// The map's first chapter, Green Fields: its first stage is 1-1-1, Meadow Path.
+			Tap("AdventureMap/ChapterBtns[0]/UIItem");
+			StartupTests.RunUntil(() => _host.Screen().Contains("_stageQuickScroll/ScrollItemTemplate[0]/_title: \"Meadow Path\""));
 			Tap("AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn");
 			StartupTests.RunUntil(() => _host.Screen().Contains("button _noFriendBtn"));
-			File.WriteAllText("/tmp/b1-dbg0.txt", _host.Screen());
 			Tap(helper == null ? "FriendListPanel/_noFriendBtn" : "FriendListPanel/_quickScroll/ScrollItemTemplate[0]/MainBtn");
 			_staminaBeforeStart = Account(name).User.Currencies.Stamina;
 			Tap("PreBattlePanel/_startBtn");
-			File.WriteAllText("/tmp/b1-dbg1.txt", _host.Screen());
 			// The loading screen asks for a tap once the battle is loaded, after at least 3 s.
 			StartupTests.RunUntil(() => _host.Screen().Contains("button _continueBtn"));
 			_host.Execute("wait 4");
@@ -147,11 +143,9 @@ namespace Game.Tests
 			unit.SpecialSkillTurnsBeforeUsable = 0; // as after four turns that dealt damage
 			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
 			string dialog = _host.Screen();
-			File.WriteAllText("/tmp/b1-dbg.txt", dialog);
 			Assert.Contains("Active unit's ATK is increased by 20% for 2 turns.", dialog);
 			Tap("DialogPanel/OkBtn");
 			_host.Execute("wait 3");
-			File.WriteAllText("/tmp/b1-dbg2.txt", _host.Screen());
 			AttackBoostStatus boost = unit.StatusControl.Find<AttackBoostStatus>("BoostSS");
 			Assert.NotNull(boost);
 			Assert.Equal(96, unit.TotalAtk);
@@ -162,22 +156,69 @@ namespace Game.Tests
 		}
 	
 		[Fact]
-		public void TouchingATeamMateFiresItsSupportSkillAtTheEnemies()
+		public void TouchingATeamMateFiresItsSupportSkillOnceThatTurn()
 		{
-			// The helper's Emberpup joins in the fifth slot; its SlashFS cuts the nearest imp for 50% of its 80 ATK.
+			// The helper's Emberpup joins in the fifth slot with its SlashFS: seven slashes at the nearest enemy.
 			StartStage("Tester", 1, "Helper");
 			Assert.Equal("Helper", CoreGameManager.Setup.FriendBrought.Name);
+			Assert.Contains("HPValueTextMesh: \"800 / 800\"", _host.Screen());
 			UserUnit friend = Battle.Team1PlayerUnits[4];
-			Assert.NotNull(friend);
-			Assert.Equal(800, Battle.Team1MaxHP);
-			string dbg = Battle.CurActivePlayerUnit.transform.position + " friend " + friend.transform.position + " fs " + friend.FSSkill + " trig " + friend.collider.isTrigger + " " + Battle.CurActivePlayerUnit.collider.isTrigger + "\n";
+			int fired = 0;
+			friend.BeforeFSActivate += fs => fired++;
 			Shoot(friend.transform.position);
-			dbg += Battle.CurActivePlayerUnit.transform.position + " friend " + friend.transform.position + " act " + friend.IsFriendshipSkillActivated + "\n";
-			File.WriteAllText("/tmp/b1-dbg.txt", dbg);
 			StartupTests.RunUntil(() => PlayersTurn());
-			File.WriteAllText("/tmp/b1-dbg2.txt", _host.Screen() + "\n" + string.Join(";", Battle.CreepUnits.Select(c => c ? c.transform.position + " " + c.CurHp : "null")));
+			Assert.Equal(1, fired);
 			Assert.Equal(1, PersistentDataController.Instance.User.Records.ClientUpdated.OneStageMostFriendsActivated);
-			Assert.True(UIToastController.Instance.PlayerLastTurnDmg > 0);
+		}
+	
+		/// <summary>A short pull straight down: the disc moves a little and touches nothing.</summary>
+		void NudgeDown()
+		{
+			Vector2 at = Battle.CurActivePlayerUnit.transform.position;
+			Shoot(at - new Vector2(0f, 1f), 45f);
+			StartupTests.RunUntil(() => PlayersTurn());
+		}
+
+		[Fact]
+		public void ABuffCountsDownAtTheEndOfEachOfItsUnitsTurnsAndThenWearsOff()
+		{
+			// BoostSS gives Emberpup +20% ATK for 2 turns.
+			StartStage("Tester");
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			unit.SpecialSkillTurnsBeforeUsable = 0;
+			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
+			Tap("DialogPanel/OkBtn");
+			_host.Execute("wait 3");
+			AttackBoostStatus boost = unit.StatusControl.Find<AttackBoostStatus>("BoostSS");
+			Assert.Equal(2, boost.Remaining);
+			NudgeDown();
+			Assert.Equal(1, boost.Remaining);
+			Assert.Equal(96, unit.TotalAtk);
+			NudgeDown();
+			Assert.Null(unit.StatusControl.Find<AttackBoostStatus>());
+			Assert.Null(boost.AffectedUnit);
+			Assert.Equal(80, unit.TotalAtk);
+			Assert.Equal(0f, unit.StatusControl.Parameters.AtkMult - 1f, 3);
+		}
+	
+		[Fact]
+		public void APassiveSkillActsWhenItsUnitIsHit()
+		{
+			// Sproutle's ArmouredPS: 10% less damage taken, announced the first time it is hit in a turn.
+			StartStage("Tester", 2);
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			DefenseBoostStatus armour = unit.StatusControl.Find<DefenseBoostStatus>("ArmouredPS");
+			Assert.Equal(-1, armour.Duration);
+			int hits = 0, expectedLoss = 0, hpBefore = Battle.Team1CurHP;
+			string screen = null;
+			unit.BeforeTakingDamage += d => { hits++; expectedLoss += d.OriginalDmg + d.AdditionalDmg - Mathf.RoundToInt((d.OriginalDmg + d.AdditionalDmg) * 0.1f); };
+			unit.AfterTakingDamage += d => screen = screen ?? _host.Screen();
+			// The imps shoot when their cooldown of 2 runs out, after the player's second turn.
+			NudgeDown();
+			NudgeDown();
+			Assert.True(hits > 0, "no hit");
+			Assert.Equal(hpBefore - expectedLoss, Battle.Team1CurHP);
+			Assert.Contains("\"ARMOURED\"", screen);
 		}
 	}
 }

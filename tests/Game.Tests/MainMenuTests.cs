@@ -5,7 +5,6 @@ using Player;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Game.Tests
 {
@@ -15,14 +14,12 @@ namespace Game.Tests
 	{
 		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
 		readonly GameServer.Server _server;
-		readonly ITestOutputHelper _out;
 		Host _host;
 
-		public MainMenuTests(ITestOutputHelper output)
+		public MainMenuTests()
 		{
-			_out = output;
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
-			Engine.Quiet = Environment.GetEnvironmentVariable("MENU_LOUD") == null;
+			Engine.Quiet = true;
 			Engine.Reset();
 			_server = GameServer.Server.Start();
 			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
@@ -45,11 +42,11 @@ namespace Game.Tests
 		}
 
 		/// <summary>A player signed up through the game's own sign-up call, whose save then starts the game at the main menu.</summary>
-		Host AtMainMenu(bool tutorialDone = true, string name = "Tester", int unitNum = 1)
+		Host AtMainMenu(bool tutorialDone = true, string name = "Tester", Action<UserData> books = null)
 		{
 			PersistentDataController pdc = PersistentDataController.Instance;
 			RunUntil(() => pdc.IsInitialised);
-			UserDataService.Instance.Signup(name, unitNum, null);
+			UserDataService.Instance.Signup(name, 1, null);
 			RunUntil(() => !string.IsNullOrEmpty(pdc.User.MongoId));
 			if (tutorialDone)
 			{
@@ -57,6 +54,7 @@ namespace Game.Tests
 				UserUnitDataService.Instance.CompleteTutorial();
 				Engine.RunFor(1f);
 			}
+			if (books != null) books(_server.accounts[pdc.User.MongoId].User);
 			Engine.Reset();
 			_host = new Host().Start();
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == name, 60f);
@@ -71,10 +69,13 @@ namespace Game.Tests
 				.Select(g => g.GetComponents<Component>().OfType<UnitSelectionGridUnitIcon>().FirstOrDefault())
 				.First(i => i != null && i.AssociatedPlayerUnitData != null && i.AssociatedPlayerUnitData.UnitNum == unitNum && Engine.PathOf(i.gameObject).Contains(panel));
 			string path = Engine.PathOf(icon.gameObject);
-			return panel + path.Substring(path.IndexOf(panel) + path.Substring(path.IndexOf(panel)).IndexOf('/')) + "/UIItem";
+			return panel + path.Substring(path.IndexOf('/', path.IndexOf(panel))) + "/UIItem";
 		}
 
 		static UserData User { get { return PersistentDataController.Instance.User; } }
+
+		/// <summary>The player's account in the server's books.</summary>
+		UserData Books { get { return _server.accounts[User.MongoId].User; } }
 
 		void Do(params string[] commands)
 		{
@@ -160,6 +161,7 @@ namespace Game.Tests
 			Assert.Contains("_teamCostTextMesh: \"COST 13/30\"", _host.Screen());
 			Do("tap TeamPanel/_backBtn", "wait 1");
 			Assert.Equal(64, User.GetTeamSlot(0, 1).UnitNum);
+			Assert.Equal(User.GetTeamSlot(0, 1).MongoId, Books.TeamData[0][1]);
 		}
 
 		// Job 33: fusing a material into a unit costs coins, removes the material and gives its exp.
@@ -195,23 +197,160 @@ namespace Game.Tests
 			Assert.Contains("SUCCESS!", _host.Screen());
 		}
 
+		// Job 35: a unit picked in the sell grid is sold for its sell value.
 		[Fact]
-		public void Explore()
+		public void SellingAUnitGivesItsSellValue()
 		{
-			var err = new StringWriter();
-			if (Environment.GetEnvironmentVariable("MENU_LOUD") != null) Console.SetError(err);
-			Host host = AtMainMenu(Environment.GetEnvironmentVariable("MENU_TUT") != null);
-			_out.WriteLine(host.Screen());
-			foreach (string cmd in (Environment.GetEnvironmentVariable("MENU_CMDS") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+			AtMainMenu(false);
+			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/SellBtn", "wait 1");
+			Do("tap " + Icon("UnitsInventoryPanel", 56));
+			Assert.Contains("_sellUnitsCoinsCountTextMesh: \"50\"", _host.Screen());
+			Do("tap UnitsInventoryPanel/_sellBtn", "tap DialogPanel/OkBtn", "wait 1");
+			Assert.Contains("CoinsTextMesh: \"5,050\"", _host.Screen());
+			Assert.DoesNotContain(User.Units, u => u.UnitNum == 56);
+			Assert.DoesNotContain(Books.Units, u => u.UnitNum == 56);
+			Assert.Equal(5050, Books.Currencies.Coins);
+		}
+
+		// Job 36: the inventory opens a unit's details (stats, skills); its lock is kept and sent on leaving; the
+		// gallery opens the details of a unit owned before.
+		[Fact]
+		public void UnitDetailsShowStatsAndLockTheUnit()
+		{
+			AtMainMenu(false);
+			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/ViewInventoryBtn", "wait 1");
+			Do("tap " + Icon("UnitsInventoryPanel", 64), "wait 1");
+			string screen = _host.Screen();
+			Assert.Contains("_nameTextMesh: \"Glimmerbug\"", screen);
+			Assert.Contains("LevelTextMesh: \"Lv 1/5\"", screen);
+			Assert.Contains("_skillNameTextMesh: \"BoostSS\"", screen);
+			Do("tap UnitDescriptionPanel/_lockToggle", "tap UnitDescriptionPanel/_backBtn", "wait 1");
+			UserUnitData unit = User.Units.Single(u => u.UnitNum == 64);
+			Assert.True(unit.Lock);
+			Assert.Contains(unit.MongoId, Books.LockedUnits);
+
+			Do("tap MainMenuBtmBar/SettingsBtn", "tap SettingsPanel/_unitsListBtn", "wait 1");
+			Assert.Contains("_titleTextMesh: \"GALLERY\"", _host.Screen());
+			Do("tap UnitsInventoryPanel/_unitsSelectionGrid/_unitsQuickScroll/ScrollItemTemplate[0]/UnitIcons[0]/UIItem", "wait 1");
+			Assert.Contains("_nameTextMesh: \"Emberpup\"", _host.Screen());
+		}
+
+		// Job 37: the leader button's dialog opens the leader picker; the unit picked becomes the leader.
+		[Fact]
+		public void LeaderUnitIsChosenFromTheInventory()
+		{
+			AtMainMenu(false);
+			Do("key F10", "tap MainMenuTopBar/LeaderUnitBtn", "tap DialogPanel/OkBtn", "wait 1");
+			Assert.Contains("_titleTextMesh: \"SET LEADER\"", _host.Screen());
+			Do("tap " + Icon("UnitsInventoryPanel", 64), "wait 1");
+			Assert.Equal(64, User.LeaderUnit.UnitNum);
+			Assert.Equal(64, Books.LeaderUnit.UnitNum);
+			Assert.Null(NonStackablePanelCurrentDisplay.CurrentDisplayedPanel);
+		}
+
+		// Job 9: back in the game after more than five minutes away, the services are reset and the game reloads
+		// through the preload scene; a short break changes nothing.
+		[Fact]
+		public void ResumingAfterFiveMinutesAwayReloadsThroughThePreloadScene()
+		{
+			AtMainMenu(false);
+			Do("key F10", "wait 10");
+			Engine.SendApplicationPause(true);
+			Do("wait 60");
+			Engine.SendApplicationPause(false);
+			Engine.RunFrame();
+			Assert.Equal("MainMenuScene", Application.loadedLevelName);
+
+			Engine.SendApplicationPause(true);
+			Do("wait 301");
+			Engine.SendApplicationPause(false);
+			Engine.RunFrame();
+			Assert.Equal("PreloadScene", Application.loadedLevelName);
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == "Tester", 60f);
+		}
+
+		// Job 35: units in a team or locked cannot be picked for sale.
+		[Fact]
+		public void TeamAndLockedUnitsCannotBeSold()
+		{
+			AtMainMenu(false);
+			User.Units.Single(u => u.UnitNum == 64).Lock = true;
+			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/SellBtn", "wait 1");
+			Do("tap " + Icon("UnitsInventoryPanel", 1));
+			Do("tap " + Icon("UnitsInventoryPanel", 64));
+			Assert.Contains("_sellUnitsSelectedCountTextMesh: \"0/10\"", _host.Screen());
+			Do("tap " + Icon("UnitsInventoryPanel", 56));
+			Assert.Contains("_sellUnitsSelectedCountTextMesh: \"1/10\"", _host.Screen());
+		}
+
+		// Job 34: a unit below its max level is refused with a message, and nothing is sent.
+		[Fact]
+		public void EvolveRefusesAUnitBelowItsMaxLevel()
+		{
+			AtMainMenu(false);
+			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/EvolveBtn", "wait 1");
+			Do("tap " + Icon("UnitsInventoryPanel", 64), "wait 1");
+			Do("tap " + Icon("EvolvePanel", 56), "tap EvolvePanel/EvolveBtn");
+			Assert.Contains("Main unit needs to be at max level to evolve!", _host.Screen());
+			Assert.Contains(User.Units, u => u.UnitNum == 64);
+		}
+
+
+		// Job 12: an event chapter whose limited time ran out is reopened for gems from the events list.
+		[Fact]
+		public void EndedLimitedTimeEventIsReopenedForGems()
+		{
+			AtMainMenu(false);
+			// The player started a game in the 30-minute event an hour ago.
+			User.LimitedDurationChapterStartTime["0-2"] = GeneralService.Instance.TryGetServerTime - 3600;
+			Do("key F10", "tap MainMenuBtmBar/HomeBtn", "tap MainMenuBtmBar/_additionalUIBtnUI/_eventsHotkey", "wait 2");
+			Assert.Contains("_endingTimeTextMesh: \"Time Over!\"", _host.Screen());
+			Do("tap AdventurePanel/_chapterQuickScroll/ScrollItemTemplate[1]/_btn");
+			Assert.Contains("unlock it for 30 mins using 10 Gems?", _host.Screen());
+			Do("tap DialogPanel/OkBtn", "wait 1");
+			Assert.Contains("Event duration has been reset!", _host.Screen());
+			Assert.Contains("_endingTimeTextMesh: \"30 mins left!\"", _host.Screen());
+			Assert.Equal(50, User.Currencies.Gems);
+		}
+
+		// Job 11: above level 4 the news opens by itself at the start of the day's first visit, not again that day.
+		[Fact]
+		public void NewsOpensByItselfOnceADayAboveLevel4()
+		{
+			AtMainMenu(false, books: u => u.Progression.Exp = 1000);
+			Assert.True(User.Progression.CalculateCurLvl() > 4);
+			Assert.True(SolvaraWebViewService.Instance.IsShowing);
+			Do("tap SolvaraWebViewService/_closeBtn");
+			PersistentDataController.Instance.SaveLocalData();
+
+			Engine.Reset();
+			_host = new Host().Start();
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == "Tester", 60f);
+			Do("wait 2");
+			Assert.False(SolvaraWebViewService.Instance.IsShowing);
+		}
+
+		// Job 36: the details of a newly summoned unit offer a share, which posts to Facebook.
+		[Fact]
+		public void NewUnitDetailsShareToFacebook()
+		{
+			AtMainMenu(false);
+			Environment.SetEnvironmentVariable("FACEBOOK_USER", "fb1:Tester");
+			try
 			{
-				_out.WriteLine("> " + cmd);
-				_out.WriteLine(host.Execute(cmd));
-				_out.WriteLine(host.Screen());
-				_out.WriteLine("ERR: " + err.ToString()); err.GetStringBuilder().Clear();
-				foreach (var i in Engine.AllGameObjects().Where(g => g.activeInHierarchy).Select(g => g.GetComponents<Component>().OfType<UnitSelectionGridUnitIcon>().FirstOrDefault()).Where(i => i != null))
-					_out.WriteLine("ICON " + Engine.PathOf(i.gameObject) + " = " + (i.AssociatedPlayerUnitData == null ? "-" : i.AssociatedPlayerUnitData.UnitNum.ToString()));
-				_out.WriteLine("tut showing=" + TutorialPanel.Instance.IsShowing + " stack0=" + StackablePanelStacks.Stacks[0] + " cur=" + NonStackablePanelCurrentDisplay.CurrentDisplayedPanel + " active=" + TutorialPanel.Instance.gameObject.activeSelf);
+				Prime31.FacebookSignIn.Shared.Clear();
+				Do("key F10", "tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_summon1Btn", "wait 8", "tap SummonAnimationPanel/_closePanelBtn", "wait 5");
+				Assert.True(UnitDescriptionPanel.Instance.IsShowing);
+				Do("tap UnitDescriptionPanel/_shareBtn", "wait 1");
+				Assert.Single(Prime31.FacebookSignIn.Shared);
+				Assert.StartsWith("Look at my new unit", Prime31.FacebookSignIn.Shared[0]);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("FACEBOOK_USER", null);
+				Prime31.FacebookSignIn.Logout();
 			}
 		}
+
 	}
 }

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Player;
+using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 using Xunit.Abstractions;
@@ -43,11 +45,7 @@ namespace Game.Tests
 		// A player past the demo battle signs up as a guest named name and reaches the main menu.
 		Host SignUp(string name)
 		{
-			PersistentDataController pdc = PersistentDataController.Instance;
-			Engine.RunFor(0.1f);
-			pdc.UserPref.WentThroughDemoGame = true;
-			pdc.SaveLocalData();
-			Engine.Reset();
+			PastTheDemo(_dir);
 			_host = new Host().Start(3f);
 			Do("tap _unitSelectionBtns[0]");
 			Do("tap _okBtn");
@@ -55,6 +53,19 @@ namespace Game.Tests
 			Do("tap GuestLoginBtn");
 			Do("wait 5");
 			return _host;
+		}
+
+		// A device whose player has played the demo battle (the start then offers the starter units and sign-up).
+		static void PastTheDemo(string dir)
+		{
+			string own = Environment.GetEnvironmentVariable("GAME_DATA_DIR");
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", dir);
+			PersistentDataController pdc = PersistentDataController.Instance;
+			Engine.RunFor(0.1f);
+			pdc.UserPref.WentThroughDemoGame = true;
+			pdc.SaveLocalData();
+			Engine.Reset();
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", own);
 		}
 
 		string Do(string command)
@@ -72,6 +83,36 @@ namespace Game.Tests
 			Do("tap HomeBtn");
 		}
 
+		// Job 29, random matchmaking: a player finding no open game of a like team "meta score" (four searches, each with a
+		// wider band) opens one in the SQL lobby; the next player's first search finds it, and the duel starts.
+		[Fact]
+		public void RandomMatchmakingPairsTwoPlayersOfLikeTeamsIntoADuel()
+		{
+			string rivalDir = Path.Combine(_dir, "rival");
+			PastTheDemo(rivalDir);
+			ToMap("Hosty");
+			Do("tap _duelBtn");
+			Do("wait 2");
+			Do("tap _randomGameBtn");
+			Do("tap _selectedTeamSearchOrHostGameBtn");
+			Do("wait 8");
+			_out.WriteLine(_host.Screen());
+			Assert.Contains("\"No available games! Looking for players..\"", _host.Screen());
+			Assert.Equal(21, PhotonNetwork.room.customProperties["C0"]);
+			using (ChildPlayer rival = OtherPlayer(rivalDir, "Rival"))
+			{
+				foreach (string command in new[] { "tap _duelBtn", "wait 2", "tap _randomGameBtn", "tap _selectedTeamSearchOrHostGameBtn", "wait 2" })
+					rival.Execute(command);
+				Assert.Contains("\"Opponent found! Starting game!\"", rival.Execute("screen"));
+				Do("wait 5");
+				Assert.Equal(GameModeEnum.Duel, CoreGameManager.Setup.GameMode);
+				Assert.Equal("Rival", CoreGameManager.Setup.OpponentName);
+				Assert.StartsWith("== CoreGameScene", _host.Screen());
+				rival.Execute("wait 5");
+				Assert.StartsWith("== CoreGameScene", rival.Execute("screen"));
+			}
+		}
+
 		// A player of level 10 (the arena opens at 6) past the story's first stages (and so its guided tutorial) at the
 		// world map: the server's books are raised after sign-up and pulled on the next start.
 		void ToMapAtLevel10(string name)
@@ -87,27 +128,106 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void Explore()
-		{
-			var err = new StringWriter();
-			Console.SetError(err);
-			Engine.Quiet = false;
-			try { Explore2(); } finally { _out.WriteLine(string.Join("\n", err.ToString().Split('\n').Where(l => true).SkipWhile(l => !l.Contains("arenaStartGame")).Take(60).Select(l => l.Length > 300 ? l.Substring(0, 300) : l))); }
-		}
-
-		void Explore2()
+		public void ArenaMatchAgainstAnAIPlayedDefenceTeamBooksTheResultAndATicket()
 		{
 			ToMapAtLevel10("Hosty");
-			Do("screen");
 			Do("tap _arenaBtn");
 			Do("wait 3");
+			string arena = _host.Screen();
+			Assert.Contains("_ratingTextMesh: \"1000\"", arena);
+			Assert.Contains("_staminaTextMesh: \"5/5\"", arena);
+			Assert.Contains("ScrollItemTemplate[0]/NameTextMesh: \"Rival\"", arena);
+
 			Do("tap BattleBtn");
-			Do("screen");
+			Assert.Contains("_titleTextMesh: \"VS Rival\"", _host.Screen());
 			Do("tap PreBattlePanel/_startBtn");
+			Do("wait 3");
+			Do("tap SceneTransitionTipsOverlay/_continueBtn");
 			Do("wait 5");
-			Do("screen");
-			Do("tap MenuBtn");
-			Do("screen");
+			Assert.Equal(GameModeEnum.Arena, CoreGameManager.Setup.GameMode);
+			PlayArenaMatch();
+			// The defence team is far stronger; whoever won, the rating moved by what the match's start offered.
+			bool won = CoreGameManager.Instance.Team1CurHP > 0;
+			string rating = won ? "1020" : "990";
+			Do("wait 5");
+			string end = _host.Screen();
+			Assert.Contains("_player1RatingChangeTextMesh: \"" + (won ? "+20" : "-10") + "\"", end);
+			Assert.Contains("_gloryTextmesh: \"" + (won ? "10" : "0") + "\"", end);
+
+			Do("tap PvpEndPanel/_okBtn");
+			Do("wait 3");
+			Do("tap SceneTransitionTipsOverlay/_continueBtn");
+			Do("wait 5");
+			Assert.Equal("MainMenuScene", Application.loadedLevelName);
+			Do("tap HomeBtn");
+			Do("tap _arenaBtn");
+			Do("wait 3");
+			arena = _host.Screen();
+			Assert.Contains("_ratingTextMesh: \"" + rating + "\"", arena);
+			Assert.Contains("_staminaTextMesh: \"4/5\"", arena);
+			Assert.Contains("_valorTextMesh: \"" + (won ? "10" : "0") + "\"", arena);
+			GameServer.Server.Account account = _server.accounts.Values.Single(a => a.User.Name == "Hosty");
+			Assert.Equal(int.Parse(rating), account.Rating);
+			Assert.Equal(4, account.User.Currencies.ArenaTickets);
+		}
+
+		[Fact]
+		public void ArenaRankingsWeeklyRewardsAndHallOfFameShowTheRankedPlayersAndTheirTeams()
+		{
+			ToMapAtLevel10("Hosty");
+			Do("tap _arenaBtn");
+			Do("wait 3");
+			Do("tap _rankingsBtn");
+			Do("wait 1");
+			string rankings = _host.Screen();
+			Assert.Contains("_arenaRankingScrollableArea/ScrollItemTemplate[0]/NameTextMesh: \"Rival\"", rankings);
+			Assert.Contains("_arenaRankingScrollableArea/ScrollItemTemplate[1]/NameTextMesh: \"Hosty\"", rankings);
+			Assert.Contains("_rankingsTab/_rankCountTextMesh: \"2\"", rankings);
+
+			Do("tap ScrollItemTemplate[0]/InspectBtn");
+			Do("wait 1");
+			string rival = _host.Screen();
+			Assert.Contains("_teamDetail/TeamTitleTextMesh: \"Rival\"", rival);
+			Assert.Contains("_teamDetail/UnitIcons[2]/LevelTextMesh: \"Lv 5\"", rival);
+			Do("tap ArenaRankedUserDetailPanel/_backBtn");
+
+			Do("tap _weeklyRewardsBtn");
+			Do("wait 1");
+			string rewards = _host.Screen();
+			Assert.Contains("ScrollItemTemplate[0]/LeagueNameTextMesh: \"Gold\"", rewards);
+			Assert.Contains("ScrollItemTemplate[0]/LeagueRankTextMesh: \"Rank 10\"", rewards);
+			Assert.Contains("ScrollItemTemplate[2]/RewardsTextMesh[0]: \"1000\"", rewards);
+
+			Do("tap ArenaPanel/_backBtn");
+			Do("wait 1");
+			Do("tap _hallOfFameBtn");
+			Do("wait 3");
+			Assert.Contains("ScrollItemTemplate[0]/NameTextMesh: \"Champion\"", _host.Screen());
+			Do("tap ArenaHallOfFamePanel/_quickScroll/ScrollItemTemplate[0]/Btn");
+			Do("wait 1");
+			string champion = _host.Screen();
+			Assert.Contains("_teamDetail/TeamTitleTextMesh: \"Champion\"", champion);
+			Assert.Contains("_teamDetail/UnitIcons[1]/LevelTextMesh: \"Lv 10\"", champion);
+		}
+
+		// Plays the arena match, aiming each shot at the nearest unit of the defence team, until the end panel shows.
+		void PlayArenaMatch()
+		{
+			for (float t = 0; !(PvpEndPanel.Reference && PvpEndPanel.Instance.IsShowing); t += 0.2f)
+			{
+				Assert.True(t < 600, "the match did not end");
+				CoreGameManager battle = CoreGameManager.Instance;
+				UserUnit unit = battle.CurActivePlayerUnit;
+				UserUnit target = battle.Team2PlayerUnits.Where(u => u).OrderBy(u => unit ? (u.transform.position - unit.transform.position).sqrMagnitude : 0).FirstOrDefault();
+				if (battle.CurActiveTeamIdx == 1 && unit != null && !unit.HasMadeMoveYet && CoreGameInputController.Instance.EnableUserInput && target)
+				{
+					Vector2 at = unit.transform.position;
+					Vector2 from = at + new Vector2(Screen.width / 2f, Screen.height / 2f);
+					Vector2 to = from - ((Vector2)target.transform.position - at).normalized * 300f;
+					_host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y));
+				}
+				Engine.RunFor(0.2f);
+			}
 		}
 
 		// The RPC a peer got by that name, with its arguments.
@@ -122,60 +242,86 @@ namespace Game.Tests
 		[Fact]
 		public void CoOpHostOpensARoomAFriendJoinsByNameAndTheHostStartsTheSharedBattle()
 		{
+			string friendDir = Path.Combine(_dir, "friend");
+			PastTheDemo(friendDir);
 			ToMap("Hosty");
 			Do("tap ChapterBtns[0]/UIItem");
 			Do("wait 2");
 			Do("tap ScrollItemTemplate[0]/_startCoOpBtn");
 			Do("tap PreBattlePanel/_startBtn");
 			Do("wait 2");
-			var friend = new RelayPeer(_host.ServerUrl, "Buddy", 5);
-			friend.Send(RelayPeer.Op("join", "room", "Hostycoop"));
-			Do("wait 1");
-			string room = _host.Screen();
-			Assert.Contains("ScrollItemTemplate[1]/PlayerCountTextMesh: \"P2\"", room);
-			Assert.Contains("ScrollItemTemplate[1]/UsernameTextMesh: \"Buddy\"", room);
 
-			Do("tap _startBattleBtn");
-			Do("wait 3");
-			var setup = JObject.Parse((string)Rpc(friend, "StartCoOpGame")[0]);
-			Assert.Equal((int)GameModeEnum.Coop, (int)setup["GameMode"]);
-			Assert.Equal("1-1-1", (string)setup["StageId"]);
-			Assert.False(string.IsNullOrEmpty((string)setup["GameInstanceId"]));
-			Assert.Equal(new[] { "Hosty", "Buddy" }, setup["CoopPlayerNames"].ToObject<string[]>());
-			Assert.Equal(5, (int)setup["Team1StartingUnits"][1]["UnitNum"]);
-			Assert.Equal(1, (int)setup["Team1UnitsPlayerIdx"][1]);
-			Do("wait 3");
-			string battle = _host.Screen();
-			Assert.StartsWith("== CoreGameScene", battle);
-			Assert.Contains("PlayerUnit 1/_playerIdxTextMesh: \"P2\"", battle);
+			using (var friend = new ChildPlayer(_server.Url, friendDir))
+			{
+				foreach (string command in new[] { "tap _unitSelectionBtns[1]", "tap _okBtn", "type NameInput Buddy", "tap GuestLoginBtn", "wait 5",
+					"key F10", "tap HomeBtn", "tap _coOpBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchGameBtn", "wait 2" })
+					_out.WriteLine("friend> " + command + "\n" + friend.Execute(command));
+				Do("wait 1");
+				string room = _host.Screen();
+				Assert.Contains("ScrollItemTemplate[1]/PlayerCountTextMesh: \"P2\"", room);
+				Assert.Contains("ScrollItemTemplate[1]/UsernameTextMesh: \"Buddy\"", room);
+				string friendRoom = friend.Execute("screen");
+				_out.WriteLine(friendRoom);
+				Assert.Contains("ScrollItemTemplate[0]/UsernameTextMesh: \"Hosty\"", friendRoom);
+				Assert.Contains("ScrollItemTemplate[1]/UsernameTextMesh: \"Buddy\"", friendRoom);
+
+				Do("tap _startBattleBtn");
+				Do("wait 5");
+				string battle = _host.Screen();
+				Assert.StartsWith("== CoreGameScene", battle);
+				Assert.Equal(GameModeEnum.Coop, CoreGameManager.Setup.GameMode);
+				Assert.Equal(new[] { "Hosty", "Buddy" }, CoreGameManager.Setup.CoopPlayerNames);
+				Assert.Contains("PlayerUnit 1/_playerIdxTextMesh: \"P2\"", battle);
+				friend.Execute("wait 5");
+				string friendBattle = friend.Execute("screen");
+				_out.WriteLine(friendBattle);
+				Assert.StartsWith("== CoreGameScene", friendBattle);
+				Assert.Contains("PlayerUnit 1/_playerIdxTextMesh: \"P2\"", friendBattle);
+			}
+		}
+
+		// A second Player who signs up as name on a device of its own (prepared before this process's Player starts) and
+		// goes to the world map.
+		ChildPlayer OtherPlayer(string dir, string name)
+		{
+			var other = new ChildPlayer(_server.Url, dir);
+			foreach (string command in new[] { "tap _unitSelectionBtns[1]", "tap _okBtn", "type NameInput " + name, "tap GuestLoginBtn", "wait 5", "key F10", "tap HomeBtn" })
+				other.Execute(command);
+			return other;
 		}
 
 		[Fact]
-		public void LiveDuelHostOpensARoomARivalJoinsByNameAndBothGetTheDuelSetup()
+		public void LiveDuelHostOpensARoomARivalJoinsByNameAndBothStartTheDuel()
 		{
+			string rivalDir = Path.Combine(_dir, "rival");
+			PastTheDemo(rivalDir);
 			ToMap("Hosty");
 			Do("tap _duelBtn");
 			Do("wait 2");
 			Do("tap _hostGameBtn");
 			Do("tap _selectedTeamSearchOrHostGameBtn");
 			Do("wait 1");
-			var rival = new RelayPeer(_host.ServerUrl, "Rival", 5);
-			rival.Send(RelayPeer.Op("join", "room", "Hostyduel"));
-			Do("wait 1");
-			Assert.Contains("_challengerTeamDisplay/TeamTitleTextMesh: \"Rival\"", _host.Screen());
+			using (ChildPlayer rival = OtherPlayer(rivalDir, "Rival"))
+			{
+				foreach (string command in new[] { "tap _duelBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchOrHostGameBtn", "wait 2" })
+					rival.Execute(command);
+				Do("wait 1");
+				Assert.Contains("_challengerTeamDisplay/TeamTitleTextMesh: \"Rival\"", _host.Screen());
+				Assert.Contains("_hostTeamDisplay/TeamTitleTextMesh: \"Hosty\"", rival.Execute("screen"));
 
-			Do("tap _startBattleBtn");
-			Do("wait 3");
-			var setup = JObject.Parse((string)Rpc(rival, "StartDuelGame")[0]);
-			Assert.Equal((int)GameModeEnum.Duel, (int)setup["GameMode"]);
-			Assert.Equal("Rival", (string)setup["OpponentName"]);
-			Assert.Equal(5, (int)setup["Team2StartingUnits"][0]["UnitNum"]);
-			Assert.Equal(new[] { 1, 1, 1, 1 }, setup["Team2UnitsPlayerIdx"].ToObject<int[]>());
-			Do("wait 3");
-			string battle = _host.Screen();
-			Assert.StartsWith("== CoreGameScene", battle);
-			Assert.Contains("_player2TextMesh: \"Rival\"", battle);
-			Assert.Contains("OpponentPlayerUnit 0/_playerIdxTextMesh: \"P2\"", battle);
+				Do("tap _startBattleBtn");
+				Do("wait 5");
+				Assert.Equal(GameModeEnum.Duel, CoreGameManager.Setup.GameMode);
+				Assert.Equal(1, CoreGameManager.Setup.TeamIdx);
+				string battle = _host.Screen();
+				Assert.StartsWith("== CoreGameScene", battle);
+				Assert.Contains("_player2TextMesh: \"Rival\"", battle);
+				rival.Execute("wait 5");
+				string rivalBattle = rival.Execute("screen");
+				Assert.StartsWith("== CoreGameScene", rivalBattle);
+				Assert.Contains("_player1TextMesh: \"Hosty\"", rivalBattle);
+				Assert.Contains("_player2TextMesh: \"Rival\"", rivalBattle);
+			}
 		}
 	}
 
@@ -210,6 +356,50 @@ namespace Game.Tests
 			var events = ((JArray)JObject.Parse(reply.Content.ReadAsStringAsync().Result)["events"]).Cast<JObject>().ToList();
 			Events.AddRange(events);
 			return events;
+		}
+	}
+
+	// A second Player, in a process of its own (the engine is one per process), on the same server, driven through its
+	// standard input as a user types. Each command is followed by an unknown one, whose answer marks the end of the output.
+	sealed class ChildPlayer : IDisposable
+	{
+		readonly System.Diagnostics.Process _process;
+
+		public ChildPlayer(string serverUrl, string dataDir)
+		{
+			var start = new System.Diagnostics.ProcessStartInfo("dotnet", "\"" + typeof(Host).Assembly.Location + "\"")
+			{
+				RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+			};
+			start.Environment["GAME_SERVER_URL"] = serverUrl;
+			start.Environment["GAME_DATA_DIR"] = dataDir;
+			_process = System.Diagnostics.Process.Start(start);
+			_process.ErrorDataReceived += (s, e) => { };
+			_process.BeginErrorReadLine();
+			Execute("wait 0");
+		}
+
+		public string Execute(string command)
+		{
+			_process.StandardInput.WriteLine(command);
+			_process.StandardInput.WriteLine("end-of-output");
+			_process.StandardInput.Flush();
+			var output = new StringBuilder();
+			string line;
+			while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("unknown command: end-of-output"))
+				output.AppendLine(line);
+			return output.ToString();
+		}
+
+		public void Dispose()
+		{
+			if (!_process.HasExited)
+			{
+				_process.StandardInput.WriteLine("quit");
+				_process.StandardInput.Flush();
+				if (!_process.WaitForExit(20000)) _process.Kill();
+			}
+			_process.Dispose();
 		}
 	}
 }

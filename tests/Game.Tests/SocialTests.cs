@@ -152,7 +152,6 @@ namespace Game.Tests
 			Do("tap SocialPanel/_friendListBtn");
 
 			string screen = _host.Screen();
-			_out.WriteLine(screen);
 			Assert.Contains("_titleTextMesh: \"FRIENDS 1/30\"", screen);
 			Assert.Contains("NameTextMesh: \"Tester\"", screen);
 			Assert.Equal("Tester", User.Friends.Active.Single().Name);
@@ -375,7 +374,12 @@ namespace Game.Tests
 				}
 				Engine.RunFor(0.2f);
 			}
-			RunUntil(() => _host.Screen().Contains("StageEndPanel") && StageEndPanel.Instance.IsShowing && _host.Execute("tap StageEndPanel/_okBtn").StartsWith("tapped"), 120);
+			// The victory animation shows each newly captured unit until its page is closed, then offers OK.
+			RunUntil(() =>
+			{
+				if (UnitDescriptionPanel.Reference && UnitDescriptionPanel.Instance.IsShowing) _host.Execute("tap UnitDescriptionPanel/_backBtn");
+				return _host.Execute("tap StageEndPanel/_okBtn").StartsWith("tapped");
+			}, 120);
 		}
 
 		// Job 48: a player above level 8 who won a stage is asked for a review; OK opens the store page and ends the prompts.
@@ -384,8 +388,10 @@ namespace Game.Tests
 		{
 			SignedUp("Tester");
 			_host.Dispose();
-			// Level 10 in the server's books (900 exp reach it), pulled on the next start.
-			_server.accounts.Values.Single(a => a.User.Name == "Tester").User.Progression.Exp = 1000;
+			// A seasoned player in the server's books, pulled on the next start: level 10 (900 exp reach it), units at their top level.
+			UserData books = _server.accounts.Values.Single(a => a.User.Name == "Tester").User;
+			books.Progression.Exp = 1000;
+			foreach (UserUnitData unit in books.Units) unit.Exp = 10000000;
 			AtMainMenu("Tester");
 			PlayStageUntilItEnds();
 			Assert.True(CoreGameManager.Instance.Team1CurHP > 0);
@@ -400,20 +406,6 @@ namespace Game.Tests
 			Do("wait 4");
 			Do("tap SceneTransitionTipsOverlay/_continueBtn");
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene", 60);
-		}
-
-		[Fact]
-		public void Explore()
-		{
-			if (Environment.GetEnvironmentVariable("SOCIAL_SAVE") != null) { Environment.SetEnvironmentVariable("GAME_DATA_DIR", Environment.GetEnvironmentVariable("SOCIAL_SAVE")); StartupTests.MarkDemoPlayed(); return; }
-			Host host = SignedUp("Tester");
-			_out.WriteLine(host.Screen());
-			foreach (string cmd in (Environment.GetEnvironmentVariable("SOCIAL_CMDS") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
-			{
-				Do(cmd);
-				_out.WriteLine(host.Screen());
-				_out.WriteLine("stack0=" + StackablePanelStacks.Stacks[0] + " cur=" + NonStackablePanelCurrentDisplay.CurrentDisplayedPanel + " tut=" + User.Progression.TutorialClearedTimestamp);
-			}
 		}
 	}
 }

@@ -474,5 +474,32 @@ namespace Game.Tests
 			Assert.Null(Pdc.User.FacebookId);
 			Assert.Null(ServerAccount("Second1").User.FacebookId);
 		}
+
+		// Job 8: art of a unit in bundle 1 (Sproutle, the third starter) is downloaded, cached in the data folder and
+		// shown (the leader icon); a release build keeps the cache, so the next start loads it with the server's copy gone.
+		[Fact]
+		public void UnitArtBundlesAreDownloadedCachedAndLoadedFromTheCacheAtTheNextStart()
+		{
+			Environment.SetEnvironmentVariable("GAME_DEBUG_BUILD", "0");
+			try
+			{
+				_host = SignedUpHost("Artist1", 2);
+				RunUntil(() => MainMenuTopBar.Instance.LeaderUnitIcon.Collection != null);
+				Assert.Equal("UnitIcons1SpriteCollection", MainMenuTopBar.Instance.LeaderUnitIcon.Collection.name);
+				Assert.True(File.Exists(Path.Combine(_dir, "UnityCache", "android_icons1.unity3d@1")));
+
+				foreach (string art in new[] { "portraits", "icons", "creeps", "discs" })
+					_server.skills.Remove("android_" + art + "1");
+				Restart();
+				RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
+				RunUntil(() => MainMenuTopBar.Instance.LeaderUnitIcon.Collection != null);
+				Assert.Equal("UnitIcons1SpriteCollection", MainMenuTopBar.Instance.LeaderUnitIcon.Collection.name);
+				Assert.Equal("UnitPortraits1SpriteCollection", DynamicAssetsManager.Instance.GetPortraitSpriteCollectionByUnit(9).name);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("GAME_DEBUG_BUILD", null);
+			}
+		}
 	}
 }

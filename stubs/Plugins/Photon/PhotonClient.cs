@@ -177,7 +177,7 @@ internal static class PhotonClient
 				state = PeerState.JoinedLobby;
 				var codeAndMsg = new object[] { (int)ev["code"], (string)ev["msg"] };
 				string op = (string)ev["op"];
-				Callback(op == "create" ? "OnPhotonCreateRoomFailed" : op == "join" ? "OnPhotonJoinRoomFailed" : "OnPhotonRandomJoinFailed", codeAndMsg);
+				Callback(op == "create" ? "OnPhotonCreateRoomFailed" : op == "join" ? "OnPhotonJoinRoomFailed" : "OnPhotonRandomJoinFailed", (object)codeAndMsg);
 				break;
 			}
 			case "left":

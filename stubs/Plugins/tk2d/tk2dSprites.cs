@@ -2,7 +2,7 @@
 // tk2dSpriteCollectionData, tk2dSpriteDefinition, tk2dFontData and tk2dSystem. Written from the game's calls.
 // The art is blank: a collection knows every sprite name it is asked for (one name table for all collections,
 // so a sprite id means the same name everywhere) and describes each as a blank 100 x 100 image.
-// Sprites keep their sprite name/id, colour, scale and flips; nothing is drawn.
+// Sprites keep their collection, sprite name/id, colour, scale and flips; nothing is drawn.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -75,6 +75,7 @@ public class tk2dBaseSprite : MonoBehaviour
 	public Vector3 scale = Vector3.one;
 	public bool FlipX, FlipY;
 	public int spriteId;
+	public tk2dSpriteCollectionData Collection { get; private set; }
 
 	public tk2dSpriteDefinition CurrentSprite { get { return tk2dSpriteCollectionData.definition(spriteId); } }
 	public tk2dSpriteDefinition GetCurrentSpriteDef() { return CurrentSprite; }
@@ -83,8 +84,8 @@ public class tk2dBaseSprite : MonoBehaviour
 
 	public void SetSprite(int newSpriteId) { spriteId = newSpriteId; }
 	public void SetSprite(string spriteName) { SetSprite(GetSpriteIdByName(spriteName)); }
-	public void SetSprite(tk2dSpriteCollectionData newCollection, int newSpriteId) { SetSprite(newSpriteId); }
-	public void SetSprite(tk2dSpriteCollectionData newCollection, string spriteName) { SetSprite(spriteName); }
+	public void SetSprite(tk2dSpriteCollectionData newCollection, int newSpriteId) { Collection = newCollection; SetSprite(newSpriteId); }
+	public void SetSprite(tk2dSpriteCollectionData newCollection, string spriteName) { Collection = newCollection; SetSprite(spriteName); }
 
 	// The sprite's box in its own space, scaled.
 	public virtual Bounds GetBounds()

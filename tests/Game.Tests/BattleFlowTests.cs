@@ -1,0 +1,359 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using GameServer;
+using Player;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+	// Jobs 19-24: creep turns, the arena AI's turn, waves, the stage's end and its rewards, the in-battle menu, and
+	// saving and resuming a battle. The battle is entered the way PreBattlePanel enters it (the server starts the
+	// game, the setup is filled, CoreGameScene loads); from there the Player's taps and drags drive it.
+	[Collection("Engine")]
+	public class BattleFlowTests : IDisposable
+	{
+		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+		readonly Server _server;
+		Host _host;
+
+		public BattleFlowTests()
+		{
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
+			_server = Server.Start();
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
+			Engine.Quiet = true;
+			Engine.Reset();
+		}
+
+		public void Dispose()
+		{
+			if (_host != null) _host.Dispose();
+			Engine.Reset();
+			_server.Stop();
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
+			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+		}
+
+		static CoreGameManager Battle { get { return CoreGameManager.Instance; } }
+		static PersistentDataController Pdc { get { return PersistentDataController.Instance; } }
+		static CreepUnit[] Creeps { get { return Battle.CreepUnits.Where(c => c).ToArray(); } }
+		Server.Account Account { get { return _server.accounts.Values.First(a => a.User.Name == "Tester"); } }
+
+		/// <summary>Signs up, has the server start stage 1-1-1 (with the starter alone or the first four units) and
+		/// enters the battle as PreBattlePanel does; returns at the player's first turn.</summary>
+		void StartStory(bool fourUnits)
+		{
+			_host = StartupTests.SignedUpHost();
+			WorldData world = Pdc.Worlds.First(w => w.Id == 1);
+			ChapterData chapter = world.Chapters.First(c => c.Id == 1);
+			UserUnitData[] team = fourUnits ? Pdc.User.Units.Take(4).ToArray() : Pdc.User.GetTeam(0);
+			UserDataService.StartGameReturnData started = null;
+			UserDataService.Instance.StartGame(world, chapter, chapter.Stages[0], team, null, (ok, r) => started = r);
+			StartupTests.RunUntil(() => started != null);
+
+			CoreGameSetup setup = new CoreGameSetup();
+			setup.GameMode = GameModeEnum.Adventure;
+			setup.ChapterName = chapter.Name;
+			setup.ChapterCreationTimestamp = chapter.CreationTimestamp;
+			setup.WorldType = world.Type;
+			setup.GameInstanceId = started.GameInstanceId;
+			setup.RandomSeed = started.RandomSeed;
+			setup.StageData = started.StageData;
+			setup.WorldId = started.WorldId;
+			setup.ChapterId = started.ChapterId;
+			setup.StageId = started.StageData.Id;
+			UserUnitData[] units = new UserUnitData[5];
+			Array.Copy(team, units, team.Length);
+			Enter(setup, units);
+		}
+
+		/// <summary>Has the server start an arena match against the first opponent offered, entered as PreBattlePanel
+		/// does (the defence team is team 2, played by the AI).</summary>
+		void StartArena()
+		{
+			_host = StartupTests.SignedUpHost();
+			UserUnitData[] team = Pdc.User.Units.Take(4).ToArray();
+			bool started = false;
+			ArenaService.Instance.GetArenaOpponents(false, () =>
+				ArenaService.Instance.StartArenaGame(ArenaService.Instance.OpponentList[0], team, ok => started = ok));
+			StartupTests.RunUntil(() => started);
+
+			ArenaOpponentData opponent = ArenaService.Instance.OpponentList[0];
+			CoreGameSetup setup = new CoreGameSetup();
+			setup.GameMode = GameModeEnum.Arena;
+			setup.RandomSeed = ArenaService.Instance.CurArenaGame.RandomSeed;
+			setup.ChapterName = "Arena";
+			setup.OpponentName = opponent.Name;
+			setup.Team2StartingUnits = opponent.ArenaDefenseTeam;
+			setup.Team2UnitsPlayerIdx = Enumerable.Repeat(1, opponent.ArenaDefenseTeam.Length).ToArray();
+			Enter(setup, team);
+		}
+
+		void Enter(CoreGameSetup setup, UserUnitData[] team1)
+		{
+			setup.TeamIdx = 1;
+			setup.PlayerIdx = 0;
+			setup.Team1StartingUnits = team1;
+			setup.Team1UnitsPlayerIdx = new int[team1.Length];
+			CoreGameManager.Setup = setup;
+			Application.LoadLevel("CoreGameScene");
+			StartupTests.RunUntil(() => CoreGameManager.Reference && PlayersTurn(), 60);
+		}
+
+		static bool PlayersTurn()
+		{
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			return Battle.CurActiveTeamIdx == 1 && unit != null && !unit.HasMadeMoveYet && CoreGameInputController.Instance.EnableUserInput;
+		}
+
+		/// <summary>The Player's drag: presses on the active disc and pulls back away from the target (screen pixels
+		/// are world + half the screen), then waits for the player's next turn.</summary>
+		void Shoot(Vector2 target, float pull = 300f)
+		{
+			int turn = Battle.TurnNumber;
+			Vector2 at = Battle.CurActivePlayerUnit.transform.position;
+			Vector2 from = at + new Vector2(Screen.width / 2f, Screen.height / 2f);
+			Vector2 to = from - (target - at).normalized * pull;
+			Assert.Equal("dragged", _host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y)));
+			StartupTests.RunUntil(() => Battle.TurnNumber > turn && PlayersTurn() || Battle.Team1CurHP <= 0 || StageEndPanel.Instance.IsShowing, 60);
+		}
+
+		/// <summary>Shoots at the weakest creep until the condition holds.</summary>
+		void ShootCreepsUntil(Func<bool> condition, int turns = 30)
+		{
+			for (int i = 0; !condition(); i++)
+			{
+				Assert.True(i < turns && Battle.Team1CurHP > 0, "the battle did not get there");
+				Shoot(Creeps.OrderBy(c => c.CurHp).First().transform.position);
+			}
+		}
+
+		void Tap(string name)
+		{
+			Assert.StartsWith("tapped", _host.Execute("tap " + name));
+		}
+
+		/// <summary>Leaves through the loading screen's tap to continue.</summary>
+		void ContinueToMainMenu()
+		{
+			StartupTests.RunUntil(() => _host.Screen().Contains("button _continueBtn"), 30);
+			_host.Execute("wait 4");
+			Tap("SceneTransitionTipsOverlay/_continueBtn");
+			StartupTests.RunUntil(() => Application.loadedLevelName == "MainMenuScene");
+		}
+
+		/// <summary>The server closed the game as given up: a claim of its rewards is refused.</summary>
+		void AssertClosedAsGivenUp(CoreGameSetup setup, int coins)
+		{
+			bool answered = false;
+			UserDataService.Instance.OnSubmitGameResultComplete += () => answered = true;
+			CoreGameEarnings claim = new CoreGameEarnings();
+			claim.CoinsEarned = 100;
+			UserDataService.Instance.CompleteGame(setup, claim);
+			StartupTests.RunUntil(() => answered);
+			Assert.Equal(coins, Account.User.Currencies.Coins);
+		}
+
+		[Fact]
+		public void CreepsCountDownTheirAttacksAndFireWhenReady()
+		{
+			StartStory(false);
+			Assert.Equal(2, Creeps.Length);
+			Assert.All(Creeps, c => Assert.Equal(2, c.AttackSkillsCooldown[0]));
+			// A soft shot down, away from the imps: the creep phase only counts down.
+			Shoot(Battle.CurActivePlayerUnit.transform.position + Vector3.down * 100, 60);
+			Assert.Equal(2, Creeps.Length);
+			Assert.Contains("_atkCdTextMeshTemplate: \"1\"", _host.Screen());
+			Assert.Contains("HPValueTextMesh: \"400 / 400\"", _host.Screen());
+
+			Shoot(Battle.CurActivePlayerUnit.transform.position + Vector3.down * 100, 60);
+			// At 0 each imp fires its sniper shot at the team, and its cooldown starts again.
+			Assert.True(Battle.Team1CurHP < 400, "the imps' shots hit nothing");
+			// The HP shown rolls down to the team's HP.
+			StartupTests.RunUntil(() => _host.Screen().Contains("HPValueTextMesh: \"" + Battle.Team1CurHP + " / 400\""), 5);
+			Assert.All(Creeps, c => Assert.Equal(2, c.AttackSkillsCooldown[0]));
+		}
+
+		[Fact]
+		public void TheArenaOpponentAimsAndShootsOnItsTurn()
+		{
+			StartArena();
+			UserUnit[] opponents = Battle.Team2PlayerUnits.Where(u => u != null).ToArray();
+			Vector3[] before = opponents.Select(u => u.transform.position).ToArray();
+			Shoot(Battle.CurActivePlayerUnit.transform.position + Vector3.down * 100, 60);
+			// Team 2 had its turn (the AI's shot) before team 1's next one.
+			Assert.Equal(1, Battle.TurnNumber);
+			UserUnit shooter = opponents[0];
+			Assert.True(shooter.HasMadeMoveYet);
+			Assert.True((shooter.transform.position - before[0]).magnitude > 20f, "the opponent did not move");
+		}
+
+		[Fact]
+		public void ClearingAWaveBringsInTheNextOne()
+		{
+			StartStory(true);
+			Assert.Equal(0, Battle.WaveNumber);
+			Assert.True(Creeps.All(c => c.AssignedCreepUnitData.UnitNum == 20));
+			ShootCreepsUntil(() => Battle.WaveNumber == 1);
+			StartupTests.RunUntil(() => PlayersTurn());
+			// Wave 2 of 2: its one slime, announced by the next-wave banner.
+			Assert.Contains("_textMesh: \"Wave 2/2\"", _host.Screen());
+			Assert.Equal(new[] { 21 }, Creeps.Select(c => c.AssignedCreepUnitData.UnitNum).ToArray());
+			Assert.True(CoreGameManager.Earnings.PlayerExpEarned > 0);
+		}
+
+		[Fact]
+		public void WinningAStageSubmitsItsEarningsAndTheServerCreditsThem()
+		{
+			StartStory(true);
+			int coins = Account.User.Currencies.Coins, gems = Account.User.Currencies.Gems;
+			ShootCreepsUntil(() => StageEndPanel.Instance.IsShowing);
+			CoreGameEarnings earned = CoreGameManager.Earnings;
+			// The first clear of the stage pays its gem reward.
+			Assert.True(earned.GemsEarned >= 1);
+			for (int i = 0; Application.loadedLevelName == "CoreGameScene" && !_host.Screen().Contains("button _continueBtn"); i++)
+			{
+				Assert.True(i < 60, "the stage end did not finish");
+				if (UserLevelUpDialogPanel.Reference && UserLevelUpDialogPanel.Instance.IsShowing) Tap("UserLevelUpDialogPanel/_backBtn");
+				else if (UnitDescriptionPanel.Reference && UnitDescriptionPanel.Instance.IsShowing) Tap("UnitDescriptionPanel/_backBtn");
+				else if (_host.Screen().Contains("button _okBtn") && StageEndPanel.Instance.IsShowing) _host.Execute("tap StageEndPanel/_okBtn");
+				_host.Execute("wait 1");
+			}
+			string end = _host.Screen();
+			Assert.Contains("_coinsTextmesh: \"" + earned.CoinsEarned + "\"", end);
+			// The panel counted the battle's exp once, from the level before the battle.
+			Assert.Contains("_playerLvlTextmesh: \"LV " + Pdc.User.Progression.CalculateCurLvl() + "\"", end);
+			ContinueToMainMenu();
+
+			Server.Account account = Account;
+			Assert.Equal(coins + earned.CoinsEarned, account.User.Currencies.Coins);
+			Assert.Equal(gems + earned.GemsEarned, account.User.Currencies.Gems);
+			Assert.Equal(earned.PlayerExpEarned, account.User.Progression.Exp);
+			Assert.Equal(4 + earned.CapturedUnits.Count, account.User.Units.Count);
+			Assert.True(account.User.Progression.StagesCleared.ContainsKey("1-1-1"));
+			Assert.Equal(account.User.Currencies.Coins, Pdc.User.Currencies.Coins);
+			Assert.Null(Pdc.SaveGame);
+		}
+
+		[Fact]
+		public void QuittingFromTheBattleMenuForfeitsTheStage()
+		{
+			StartStory(false);
+			int coins = Account.User.Currencies.Coins;
+			Tap("CoreGameBtmPanel/MenuBtn");
+			string menu = _host.Screen();
+			Assert.Contains("_chapterTextMesh: \"Green Fields\"", menu);
+			Assert.Contains("_stageTextMesh: \"Meadow Path\"", menu);
+			Assert.Contains("_waveTextMesh: \"Wave 1/2\"", menu);
+			Tap("CoreGameMenuPanel/_bgmToggleBtn");
+			Assert.False(Pdc.UserPref.BGMOn);
+
+			Tap("CoreGameMenuPanel/_quitBtn");
+			Assert.Contains("You will lose all of the coins and units captured", _host.Screen());
+			Tap("DialogPanel/OkBtn");
+			ContinueToMainMenu();
+			Assert.Null(Pdc.SaveGame);
+			AssertClosedAsGivenUp(CoreGameManager.Setup, coins);
+		}
+
+		[Fact]
+		public void ABattleLeftMidwayIsOfferedOnTheNextStartAndRebuilt()
+		{
+			StartStory(false);
+			Shoot(Creeps[0].transform.position);
+			int turn = Battle.TurnNumber, hp = Battle.Team1CurHP;
+			int[] creepHp = Creeps.Select(c => c.CurHp).ToArray();
+			Assert.Equal(turn, Pdc.SaveGame.TurnNum);
+			// The app is put away, then started again.
+			Engine.SendApplicationPause(true);
+			_host.Dispose();
+			_host = new Host().Start();
+			StartupTests.RunUntil(() => _host.Screen().Contains("Do you wish to resume the battle?"), 60);
+			Tap("DialogPanel/OkBtn");
+			StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && PlayersTurn(), 60);
+
+			Assert.Equal(turn, Battle.TurnNumber);
+			Assert.Equal(hp, Battle.Team1CurHP);
+			Assert.Equal(creepHp, Creeps.Select(c => c.CurHp).ToArray());
+			Assert.Equal(1, Pdc.SaveGame.ResumeCount);
+			Assert.Equal("1-1-1", CoreGameManager.Setup.StageId);
+		}
+
+		[Fact]
+		public void ALostBattleRevivesTheTeamForGemsAndGoesOn()
+		{
+			StartStory(false);
+			int gems = Account.User.Currencies.Gems;
+			for (int i = 0; Battle.Team1CurHP > 0; i++)
+			{
+				Assert.True(i < 20, "the team did not fall");
+				Shoot(Battle.CurActivePlayerUnit.transform.position + Vector3.down * 100, 60);
+			}
+			StartupTests.RunUntil(() => StageEndPanel.Instance.IsShowing);
+			Assert.Contains("_reviveCostTextmesh: \"5\"", _host.Screen());
+			Tap("StageEndPanel/_reviveBtn");
+			StartupTests.RunUntil(() => PlayersTurn());
+			Assert.Equal(400, Battle.Team1CurHP);
+			Assert.Equal(gems - 5, Account.User.Currencies.Gems);
+			Assert.Equal(gems - 5, Pdc.User.Currencies.Gems);
+			// The next revive of this battle costs more.
+			Assert.Equal(1, CoreGameManager.Setup.ReviveCount.Value);
+		}
+
+		[Fact]
+		public void DecliningToResumeReportsTheBattleGivenUp()
+		{
+			StartStory(false);
+			int coins = Account.User.Currencies.Coins;
+			Shoot(Creeps[0].transform.position);
+			CoreGameSetup setup = CoreGameManager.Setup;
+			Engine.SendApplicationPause(true);
+			_host.Dispose();
+			_host = new Host().Start();
+			StartupTests.RunUntil(() => _host.Screen().Contains("Do you wish to resume the battle?"), 60);
+			Tap("DialogPanel/CancelBtn");
+			StartupTests.RunUntil(() => Application.loadedLevelName == "MainMenuScene");
+			Assert.Null(Pdc.SaveGame);
+			AssertClosedAsGivenUp(setup, coins);
+		}
+
+		[Fact]
+		public void QuittingAnArenaMatchCountsAsALoss()
+		{
+			StartArena();
+			int rating = Account.Rating;
+			Tap("CoreGameBtmPanel/MenuBtn");
+			Assert.Contains("_stageTextMesh: \"Tester VS Rival\"", _host.Screen());
+			Tap("CoreGameMenuPanel/_quitBtn");
+			Assert.Contains("You will lose the match if you quit", _host.Screen());
+			Tap("DialogPanel/OkBtn");
+			ContinueToMainMenu();
+			Assert.Equal(rating - 10, Account.Rating);
+			Assert.Equal(0, Account.ArenaWins);
+		}
+
+		[Fact]
+		public void ABattleResumedOnceIsNotOfferedAgain()
+		{
+			StartStory(false);
+			Shoot(Creeps[0].transform.position);
+			for (int start = 0; start < 2; start++)
+			{
+				Engine.SendApplicationPause(true);
+				_host.Dispose();
+				_host = new Host().Start();
+				StartupTests.RunUntil(() => _host.Screen().Contains("Do you wish to resume the battle?") || Application.loadedLevelName == "MainMenuScene", 60);
+				if (start == 1) break;
+				Tap("DialogPanel/OkBtn");
+				StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && PlayersTurn(), 60);
+			}
+			Assert.Equal("MainMenuScene", Application.loadedLevelName);
+			Assert.Equal(1, Pdc.SaveGame.ResumeCount);
+		}
+	}
+}

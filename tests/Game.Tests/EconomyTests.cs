@@ -1,0 +1,145 @@
+using System;
+using System.IO;
+using System.Linq;
+using Player;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Game.Tests
+{
+	/// <summary>Set-up shared by the economy and tutorial tests: a data folder and a server per test; the player
+	/// signs up through the game's own sign-up call, and the Player then starts from that save.</summary>
+	public abstract class SignedUpPlayerTest : IDisposable
+	{
+		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+		protected readonly GameServer.Server Server;
+		protected Host Host;
+
+		protected SignedUpPlayerTest()
+		{
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
+			Engine.Quiet = true;
+			Engine.Reset();
+			Server = GameServer.Server.Start();
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", Server.Url);
+		}
+
+		public void Dispose()
+		{
+			if (Host != null) Host.Dispose();
+			Engine.Reset();
+			Server.Stop();
+			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
+			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+		}
+
+		protected static UserData User { get { return PersistentDataController.Instance.User; } }
+
+		protected static void RunUntil(Func<bool> done, float seconds = 20f)
+		{
+			for (float t = 0; t < seconds && !done(); t += 0.1f) Engine.RunFor(0.1f);
+			Assert.True(done(), "timed out");
+		}
+
+		/// <summary>Signs up "Tester"; the account's server books may be set up before the Player starts at the main menu.</summary>
+		protected void AtMainMenu(bool tutorialDone = true, Action<UserData> serverBooks = null, bool skipGuide = true)
+		{
+			PersistentDataController pdc = PersistentDataController.Instance;
+			RunUntil(() => pdc.IsInitialised);
+			UserDataService.Instance.Signup("Tester", 1, null);
+			RunUntil(() => !string.IsNullOrEmpty(pdc.User.MongoId));
+			if (tutorialDone)
+			{
+				pdc.User.Progression.TutorialClearedTimestamp = GeneralService.Instance.TryGetServerTime;
+				UserUnitDataService.Instance.CompleteTutorial();
+				Engine.RunFor(1f);
+			}
+			if (serverBooks != null) serverBooks(Server.accounts[pdc.User.MongoId].User);
+			Engine.Reset();
+			Host = new Host().Start();
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == "Tester", 60f);
+			Host.Execute("wait 1");
+			// F10 skips the main menu's guided tutorial.
+			if (skipGuide) Host.Execute("key F10");
+		}
+
+		protected void Do(params string[] commands)
+		{
+			foreach (string c in commands)
+			{
+				string r = Host.Execute(c);
+				Assert.False(r.StartsWith("no shown") || r.StartsWith("input is off"), c + ": " + r);
+			}
+		}
+	}
+
+	[Collection("Engine")]
+	public class EconomyTests : SignedUpPlayerTest
+	{
+		// Job 38: a premium summon pays the gems, and the unit the server rolled joins the box and is shown.
+		[Fact]
+		public void PremiumSummonPaysGemsAndAddsTheRolledUnit()
+		{
+			AtMainMenu();
+			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_summon1Btn", "wait 3");
+
+			Assert.Equal(10, User.Currencies.Gems);
+			Assert.Equal(5, User.Units.Count);
+			Assert.True(SummonAnimationPanel.Instance.IsShowing);
+			Assert.Contains("GemsTextMesh: \"10\"", Host.Screen());
+			Assert.Equal(5, Server.accounts[User.MongoId].User.Units.Count);
+		}
+
+		// Job 39: the shop sells inventory space for gems behind a confirmation.
+		[Fact]
+		public void ShopExpandsTheInventoryForGems()
+		{
+			AtMainMenu();
+			Do("tap MainMenuBtmBar/ShopBtn", "tap ShopPanel/_buyBoxBtn");
+			Assert.Contains("It cost 10 gems to expand 5 slots", Host.Screen());
+			Do("tap DialogPanel/OkBtn", "wait 2");
+
+			Assert.Contains("Unit Inventory Expanded!", Host.Screen());
+			Assert.Equal(45, User.Currencies.BoxSpace);
+			Assert.Equal(50, User.Currencies.Gems);
+			Assert.Equal(45, Server.accounts[User.MongoId].User.Currencies.BoxSpace);
+		}
+
+		// Job 40: a gem pack is booked only once the store has been paid; the billing stand-in answers unpaid
+		// unless the test approves the purchase.
+		[Fact]
+		public void GemPackIsBookedOnlyWhenTheStoreIsPaid()
+		{
+			AtMainMenu();
+			Do("tap MainMenuBtmBar/ShopBtn", "tap ShopPanel/_buyGemsBtn", "wait 1");
+			Assert.Contains("Handful of Gems", Host.Screen());
+
+			Do("tap _buyGemsQuickScroll/ScrollItemTemplate[0]/Btn", "wait 2");
+			Assert.Equal(60, User.Currencies.Gems);
+
+			Unibiller.TestApproveNextPurchase();
+			Do("tap _buyGemsQuickScroll/ScrollItemTemplate[0]/Btn", "wait 2");
+			Assert.Equal(80, User.Currencies.Gems);
+			Assert.Equal(80, Server.accounts[User.MongoId].User.Currencies.Gems);
+		}
+
+		// Job 41: the top bar counts stamina back with the server clock and queues the "stamina full" notification.
+		[Fact]
+		public void StaminaComesBackWithTimeAndTheFullNotificationIsQueued()
+		{
+			int now = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+			AtMainMenu(serverBooks: u => { u.Currencies.Stamina = 18; u.Currencies.LastStamRegen = now - 250; });
+			Assert.Contains("StaminaTextMesh: \"18/20\"", Host.Screen());
+			Assert.Matches("^0:[3-5][0-9]$", MainMenuTopBar.Instance.StaminaCooldownTextMesh.text);
+			double fullIn = (SolvaraLocalNotification.Scheduled["Your stamina is full. Time to battle!"] - DateTime.UtcNow).TotalSeconds;
+			Assert.InRange(fullIn, 320, 352);
+
+			Do("wait 60");
+			Assert.Contains("StaminaTextMesh: \"19/20\"", Host.Screen());
+			Assert.Matches("^4:[3-5][0-9]$", MainMenuTopBar.Instance.StaminaCooldownTextMesh.text);
+			Assert.Equal(19, User.Currencies.Stamina);
+		}
+	}
+}
