@@ -1,7 +1,6 @@
 /// <summary>
 /// A unit featured in the premium summon, and whether its rate is raised.
 /// </summary>
-[System.Serializable]
 public class SummonHighlightsData
 {
     public int UnitNum;

@@ -1,6 +1,7 @@
 // The host: plays the part of the Unity player and of the user. It starts the game's server stand-in in-process
 // (unless GAME_SERVER_URL names one already), registers the scene table, loads scene 0, runs frames and carries out
-// typed commands: tap NAME, type NAME TEXT, drag X1 Y1 X2 Y2, key KEY, wait SECONDS, screen, quit.
+// typed commands: tap NAME, type NAME TEXT, drag X1 Y1 X2 Y2, key KEY, wait SECONDS, screen, quit. The screen gives a
+// battle disc's button with the disc's place in pixels ("at X Y"), where a drag that aims it starts.
 // The tests drive the game through this same class.
 using System;
 using System.Collections.Generic;
@@ -81,7 +82,8 @@ namespace Player
 						result = "waited " + (w.Length > 1 ? w[1] : Settle.ToString(CultureInfo.InvariantCulture)) + " s";
 						break;
 					case "screen": return Screen();
-					case "quit": Quit = true; return "bye";
+					// Leaving the app puts it away first (OnApplicationPause(true)), as the phone does.
+					case "quit": Engine.SendApplicationPause(true); Quit = true; return "bye";
 					default: return "unknown command: " + w[0] + " (tap, type, drag, key, wait, screen, quit)";
 				}
 			}
@@ -196,7 +198,7 @@ namespace Player
 					else if (ut != null && ut.text.Length > 0) lines.Add("text " + "{0}: " + Quote(ut.text));
 					else if (c is tk2dUITextInput) lines.Add("field {0}: " + Quote(((tk2dUITextInput)c).Text));
 					else if (c is UnityEngine.UI.InputField) lines.Add("field {0}: " + Quote(((UnityEngine.UI.InputField)c).text));
-					else if (c is tk2dUIItem && ((tk2dUIItem)c).enabled) lines.Add("button {0}");
+					else if (c is tk2dUIItem && ((tk2dUIItem)c).enabled) lines.Add("button {0}" + DiscAt(g));
 				}
 				if (lines.Count == 0) continue;
 				GameObject panel = g;
@@ -218,6 +220,19 @@ namespace Player
 				foreach (string l in p.Value) sb.Append('\n').Append(l);
 			}
 			return sb.ToString();
+		}
+
+		/// <summary>For a battle disc (a unit or creep), where it is on the screen, in pixels: what a drag starts from.</summary>
+		static string DiscAt(GameObject g)
+		{
+			Type unit = SceneTable.Resolve("UnitEntity");
+			for (Transform t = g.transform; unit != null && t != null; t = t.parent)
+				if (t.gameObject.GetComponents<Component>().Any(x => unit.IsInstanceOfType(x)))
+				{
+					Vector3 p = Camera.main.WorldToScreenPoint(t.position);
+					return string.Format(CultureInfo.InvariantCulture, " at {0:0} {1:0}", p.x, p.y);
+				}
+			return "";
 		}
 
 		static string PanelName(GameObject g)

@@ -11,6 +11,8 @@ namespace Player
 			using (Host host = new Host().Start())
 			{
 				Console.Out.WriteLine("ready: tap NAME, type NAME TEXT, drag X1 Y1 X2 Y2, key KEY, wait SECONDS, screen, quit");
+				// A second Player started with GAME_SERVER_URL set to this address meets this one (co-op, duel, chat).
+				Console.Out.WriteLine("game server: " + host.ServerUrl);
 				string line;
 				while (!host.Quit && (line = Console.In.ReadLine()) != null)
 				{

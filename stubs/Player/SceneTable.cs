@@ -82,6 +82,9 @@ namespace Player
 			("ShopPanel", "_buySubscriptionQuickScroll.ScrollItemTemplate", T("ShopPanelScrollItem")),
 			("ShopPanel", "_buyCoinsQuickScroll.ScrollItemTemplate", T("ShopPanelScrollItem")),
 			("ShopPanel", "_valorShopQuickScroll.ScrollItemTemplate", T("ShopPanelScrollItem")),
+			("SummonHighlightsPanel", "_quickScroll.ScrollItemTemplate", T("SummonHighlightsPanelScrollItem")),
+			// A left-bar package's button is on the item itself (the click handler reads the item from the button).
+			("LeftBarScrollItem", "Btn", Engine.OnOwner),
 			// Battle units: the cast collider is a sphere, the movement part sits on the unit and points back to it,
 			// and sweeps see every layer.
 			("UserUnit", "_colliderCast", typeof(SphereCollider)),
@@ -101,6 +104,11 @@ namespace Player
 			("ProjectileEntity", "SphereCol", Engine.OnOwner),
 			("ProjectileEntity", "SphereCol.<isTrigger>k__BackingField", true),
 			("SnipeShotFS", "ProjectilePrefab", T("GrowingProjectileEntity")),
+			// A wave (RoarSS, SongSS, EnergyNovaFS...) is a sprite whose trigger sphere grows with it: radius 50, so the
+			// skills' scale of 28 reaches 1400, past the far corner of the field.
+			("WaveProjectileEntity", "WaveSprite", Engine.OnOwner),
+			("WaveProjectileEntity", "SphereCollider.<isTrigger>k__BackingField", true),
+			("WaveProjectileEntity", "SphereCollider.<radius>k__BackingField", 50f),
 		};
 
 		/// <summary>Parts that an object carrying the script always has, as its prefab would.</summary>
@@ -109,6 +117,7 @@ namespace Player
 			("UserUnit", new[] { "SphereCollider", "Rigidbody" }),
 			("CreepUnit", new[] { "Rigidbody" }),
 			("ProjectileEntity", new[] { "Rigidbody" }),
+			("WaveProjectileEntity", new[] { "SphereCollider" }),
 		};
 
 		static Assembly GameAssembly { get { return typeof(SolvaraMonoBehaviour).Assembly; } }

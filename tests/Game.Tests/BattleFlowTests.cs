@@ -36,7 +36,8 @@ namespace Game.Tests
 			_server.Stop();
 			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
-			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+			foreach (string d in new[] { _dir, _dir + "-helper" })
+				if (Directory.Exists(d)) Directory.Delete(d, true);
 		}
 
 		static CoreGameManager Battle { get { return CoreGameManager.Instance; } }
@@ -44,16 +45,25 @@ namespace Game.Tests
 		static CreepUnit[] Creeps { get { return Battle.CreepUnits.Where(c => c).ToArray(); } }
 		Server.Account Account { get { return _server.accounts.Values.First(a => a.User.Name == "Tester"); } }
 
-		/// <summary>Signs up, has the server start stage 1-1-1 (with the starter alone or the first four units) and
-		/// enters the battle as PreBattlePanel does; returns at the player's first turn.</summary>
-		void StartStory(bool fourUnits)
+		/// <summary>Signs up, has the server start a stage of chapter 1-1 (1-1-1 unless told) with the starter alone or
+		/// the first four units, and enters the battle as PreBattlePanel does; returns at the player's first turn.</summary>
+		void StartStory(bool fourUnits, int stage = 0, string helper = null)
 		{
+			if (helper != null)
+			{
+				Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir + "-helper");
+				StartupTests.SignedUpHost(helper).Dispose();
+				Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
+			}
 			_host = StartupTests.SignedUpHost();
+			FriendData friend = null;
+			if (helper != null) UserDataService.Instance.GetUserDetails(helper, f => friend = f);
+			if (helper != null) StartupTests.RunUntil(() => friend != null);
 			WorldData world = Pdc.Worlds.First(w => w.Id == 1);
 			ChapterData chapter = world.Chapters.First(c => c.Id == 1);
 			UserUnitData[] team = fourUnits ? Pdc.User.Units.Take(4).ToArray() : Pdc.User.GetTeam(0);
 			UserDataService.StartGameReturnData started = null;
-			UserDataService.Instance.StartGame(world, chapter, chapter.Stages[0], team, null, (ok, r) => started = r);
+			UserDataService.Instance.StartGame(world, chapter, chapter.Stages[stage], team, friend, (ok, r) => started = r);
 			StartupTests.RunUntil(() => started != null);
 
 			CoreGameSetup setup = new CoreGameSetup();
@@ -69,6 +79,13 @@ namespace Game.Tests
 			setup.StageId = started.StageData.Id;
 			UserUnitData[] units = new UserUnitData[5];
 			Array.Copy(team, units, team.Length);
+			if (friend != null)
+			{
+				// A helper not on the friend list fights in the fifth slot.
+				units[4] = friend.LeaderUnit;
+				setup.FriendBrought = friend;
+				setup.IsFriendBroughtStranger = true;
+			}
 			Enter(setup, units);
 		}
 
@@ -147,6 +164,19 @@ namespace Game.Tests
 			StartupTests.RunUntil(() => Application.loadedLevelName == "MainMenuScene");
 		}
 
+		/// <summary>Closes the level-up and new-unit pop-ups of the victory animation and taps OK, until the condition.</summary>
+		void TapThroughStageEnd(Func<bool> until)
+		{
+			for (int i = 0; !until(); i++)
+			{
+				Assert.True(i < 60, "the stage end did not finish");
+				if (UserLevelUpDialogPanel.Reference && UserLevelUpDialogPanel.Instance.IsShowing) Tap("UserLevelUpDialogPanel/_backBtn");
+				else if (UnitDescriptionPanel.Reference && UnitDescriptionPanel.Instance.IsShowing) Tap("UnitDescriptionPanel/_backBtn");
+				else if (_host.Screen().Contains("button _okBtn") && StageEndPanel.Instance.IsShowing) _host.Execute("tap StageEndPanel/_okBtn");
+				_host.Execute("wait 1");
+			}
+		}
+
 		/// <summary>The server closed the game as given up: a claim of its rewards is refused.</summary>
 		void AssertClosedAsGivenUp(CoreGameSetup setup, int coins)
 		{
@@ -216,14 +246,7 @@ namespace Game.Tests
 			CoreGameEarnings earned = CoreGameManager.Earnings;
 			// The first clear of the stage pays its gem reward.
 			Assert.True(earned.GemsEarned >= 1);
-			for (int i = 0; Application.loadedLevelName == "CoreGameScene" && !_host.Screen().Contains("button _continueBtn"); i++)
-			{
-				Assert.True(i < 60, "the stage end did not finish");
-				if (UserLevelUpDialogPanel.Reference && UserLevelUpDialogPanel.Instance.IsShowing) Tap("UserLevelUpDialogPanel/_backBtn");
-				else if (UnitDescriptionPanel.Reference && UnitDescriptionPanel.Instance.IsShowing) Tap("UnitDescriptionPanel/_backBtn");
-				else if (_host.Screen().Contains("button _okBtn") && StageEndPanel.Instance.IsShowing) _host.Execute("tap StageEndPanel/_okBtn");
-				_host.Execute("wait 1");
-			}
+			TapThroughStageEnd(() => _host.Screen().Contains("button _continueBtn"));
 			string end = _host.Screen();
 			Assert.Contains("_coinsTextmesh: \"" + earned.CoinsEarned + "\"", end);
 			// The panel counted the battle's exp once, from the level before the battle.
@@ -354,6 +377,46 @@ namespace Game.Tests
 			}
 			Assert.Equal("MainMenuScene", Application.loadedLevelName);
 			Assert.Equal(1, Pdc.SaveGame.ResumeCount);
+		}
+
+		[Fact]
+		public void ABossWaveIsAnnouncedAndBringsTheBossMusic()
+		{
+			StartStory(true, 2);
+			Assert.Equal("_battleBgm", tk2dUIAudioManager.Instance.BgmClip.name);
+			ShootCreepsUntil(() => Battle.WaveNumber == 1);
+			StartupTests.RunUntil(() => PlayersTurn());
+			CreepUnit boss = Creeps.Single();
+			Assert.True(boss.IsBoss);
+			Assert.Equal("_bossBgm", tk2dUIAudioManager.Instance.BgmClip.name);
+
+			// Its weak spot (the arrow around it) turns to a new angle each time it attacks.
+			Transform arrow = Engine.AllGameObjects().First(g => g.name == "_weakPointArrowRotationTransform" && Engine.PathOf(g).StartsWith(Engine.PathOf(boss.gameObject) + "/")).transform;
+			float before = arrow.localRotation.eulerAngles.z;
+			int[] cooldown = (int[])boss.AttackSkillsCooldown.Clone();
+			while (boss && boss.AttackSkillsCooldown[0] <= cooldown[0] && Battle.Team1CurHP > 0)
+			{
+				before = arrow.localRotation.eulerAngles.z;
+				cooldown = (int[])boss.AttackSkillsCooldown.Clone();
+				Shoot(Battle.CurActivePlayerUnit.transform.position + Vector3.down * 100, 60);
+			}
+			Assert.True(boss && Battle.Team1CurHP > 0, "the boss did not attack");
+			Assert.NotEqual(before, arrow.localRotation.eulerAngles.z, 1);
+		}
+
+		[Fact]
+		public void AfterAWinAStrangerHelperCanBeAskedToBeAFriend()
+		{
+			StartStory(true, 0, "Helper");
+			ShootCreepsUntil(() => StageEndPanel.Instance.IsShowing);
+			TapThroughStageEnd(() => FriendDetailPanel.Reference && FriendDetailPanel.Instance.IsShowing);
+			Assert.Contains("button _addFriendBtn", _host.Screen());
+			Tap("FriendDetailPanel/_addFriendBtn");
+			StartupTests.RunUntil(() => _host.Screen().Contains("Request sent!"));
+			Server.Account helper = _server.accounts.Values.First(a => a.User.Name == "Helper");
+			Assert.Contains(Account.User.MongoId, helper.RequestsIn);
+			Tap("DialogPanel/OkBtn");
+			ContinueToMainMenu();
 		}
 	}
 }

@@ -114,7 +114,7 @@ namespace Game.Tests
 			// The server started the game: the stage's 3 stamina are spent.
 			Assert.Equal(_staminaBeforeStart - 3, Account("Tester").User.Currencies.Stamina);
 		}
-	
+
 		[Fact]
 		public void PullingBackAndReleasingTheActiveDiscStrikesTheCreepItFliesInto()
 		{
@@ -132,7 +132,7 @@ namespace Game.Tests
 			// A turn that dealt damage brings the special skill a turn closer.
 			Assert.Contains("SSCooldownTM: \"4\"", _host.Screen());
 		}
-	
+
 		[Fact]
 		public void ActivatingAReadySpecialSkillBoostsTheActiveUnitAndRestartsItsCooldown()
 		{
@@ -154,7 +154,7 @@ namespace Game.Tests
 			Assert.Equal(1, PersistentDataController.Instance.User.Records.ClientUpdated.ActiveSkillActivations);
 			Assert.True(PlayersTurn());
 		}
-	
+
 		[Fact]
 		public void TouchingATeamMateFiresItsSupportSkillOnceThatTurn()
 		{
@@ -200,7 +200,7 @@ namespace Game.Tests
 			Assert.Equal(80, unit.TotalAtk);
 			Assert.Equal(0f, unit.StatusControl.Parameters.AtkMult - 1f, 3);
 		}
-	
+
 		[Fact]
 		public void APassiveSkillActsWhenItsUnitIsHit()
 		{
@@ -219,6 +219,99 @@ namespace Game.Tests
 			Assert.True(hits > 0, "no hit");
 			Assert.Equal(hpBefore - expectedLoss, Battle.Team1CurHP);
 			Assert.Contains("\"ARMOURED\"", screen);
+		}
+	
+		// Rules and branches of the battle.
+
+		[Fact]
+		public void APullShorterThanTheMinimumOrAPressOffTheDiscShootsNothing()
+		{
+			StartStage("Tester");
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			Vector2 target = Creeps[0].transform.position;
+			Shoot(target, CoreGameInputController.MIN_LENGTH_OF_PULL - 10f);
+			Assert.False(unit.HasMadeMoveYet);
+			Vector2 at = (Vector2)unit.transform.position + new Vector2(Screen.width / 2f, Screen.height / 2f);
+			_host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", at.x + 100f, at.y, at.x + 100f, at.y - 300f));
+			Assert.False(unit.HasMadeMoveYet);
+			Assert.Equal(0, Battle.TurnNumber);
+			Shoot(target);
+			Assert.True(unit.HasMadeMoveYet);
+		}
+
+		[Fact]
+		public void ASpecialSkillNotReadyOnlyShowsItsTurnsLeftAndATurnWithoutDamageBringsItNoCloser()
+		{
+			StartStage("Tester");
+			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
+			string dialog = _host.Screen();
+			Assert.Contains("(Ready in 4 Turns)", dialog);
+			Assert.DoesNotContain("button OkBtn", dialog);
+			Tap("DialogPanel/CancelBtn");
+			NudgeDown();
+			Assert.Equal(0, UIToastController.Instance.PlayerLastTurnDmg);
+			Assert.Equal(4, Battle.CurActivePlayerUnit.SpecialSkillTurnsBeforeUsable);
+		}
+
+		[Fact]
+		public void DamageTakenIsCutByPercentThenByAFlatAmountButNeverBelowOne()
+		{
+			// Tidefin's strike on a fire imp: 80 ATK + 50% = 120.
+			StartStage("Tester", 1);
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			CreepUnit imp = Creeps[0];
+			imp.StatusControl.Add(new DefenseBoostStatus { Name = "test", Duration = 3, AddedDmgReductionMult = 0.25f, AddedDmgReduction = 5 }, imp);
+			int hp = imp.CurHp;
+			DamageObject strike = unit.CreateDamageObj(imp, imp.transform.position, 1f, DamageType.Strike);
+			Assert.Equal(120, strike.OriginalDmg + strike.AdditionalDmg);
+			unit.DealDamageToTargetInDmgObj(strike);
+			Assert.Equal(hp - (120 - 30 - 5), imp.CurHp);
+			hp = imp.CurHp;
+			imp.StatusControl.Find<DefenseBoostStatus>("test").ResetValue(500);
+			unit.DealDamageToTargetInDmgObj(unit.CreateDamageObj(imp, imp.transform.position, 1f, DamageType.Strike));
+			Assert.Equal(hp - 1, imp.CurHp);
+		}
+
+		[Fact]
+		public void PoisonTakesItsShareOfHealthAtEachEnemyTurnUntilItRunsOutAndImmunityTurnsItAway()
+		{
+			StartStage("Tester");
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			CreepUnit[] imps = Creeps;
+			imps[1].StatusControl.Add(new ImmunityStatus { Duration = 3 }, imps[1]);
+			imps[1].StatusControl.Add(new PoisonStatus { Duration = 2, DamagePercent = 5 }, unit);
+			Assert.Null(imps[1].StatusControl.Find<PoisonStatus>());
+			PoisonStatus poison = new PoisonStatus { Duration = 2, DamagePercent = 5 };
+			imps[0].StatusControl.Add(poison, unit);
+			int max = imps[0].TotalHp;
+			NudgeDown();
+			Assert.Equal(max - max / 20, imps[0].CurHp);
+			Assert.Equal(1, poison.Remaining);
+			NudgeDown();
+			Assert.Equal(max - 2 * (max / 20), imps[0].CurHp);
+			Assert.Null(imps[0].StatusControl.Find<PoisonStatus>());
+			NudgeDown();
+			Assert.Equal(max - 2 * (max / 20), imps[0].CurHp);
+			Assert.Equal(max, imps[1].CurHp);
+		}
+	
+		[Fact]
+		public void ARoarLowersTheDefenceOfEveryEnemyItsWaveReaches()
+		{
+			// Sproutle's RoarSS: enemies take 20% more damage for 2 turns.
+			StartStage("Tester", 2);
+			Battle.CurActivePlayerUnit.SpecialSkillTurnsBeforeUsable = 0;
+			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
+			Tap("DialogPanel/OkBtn");
+			// Input comes back once the wave has passed.
+			StartupTests.RunUntil(() => Creeps.All(c => c.StatusControl.Find<DefenseBoostStatus>("RoarSS") != null) && PlayersTurn());
+			foreach (CreepUnit imp in Creeps)
+			{
+				DefenseBoostStatus roar = imp.StatusControl.Find<DefenseBoostStatus>("RoarSS");
+				Assert.Equal(-0.2f, roar.AddedDmgReductionMult, 3);
+				Assert.Equal(2, roar.Remaining);
+				Assert.Equal("+20% in damage received", roar.Description);
+			}
 		}
 	}
 }

@@ -78,7 +78,8 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class EconomyTests : SignedUpPlayerTest
 	{
-		// Job 38: a premium summon pays the gems, and the unit the server rolled joins the box and is shown.
+		// Job 38: a premium summon pays the gems, and the unit the server rolled joins the box and is shown (and told of
+		// in the chat when it is flagged so).
 		[Fact]
 		public void PremiumSummonPaysGemsAndAddsTheRolledUnit()
 		{
@@ -90,6 +91,11 @@ namespace Game.Tests
 			Assert.True(SummonAnimationPanel.Instance.IsShowing);
 			Assert.Contains("GemsTextMesh: \"10\"", Host.Screen());
 			Assert.Equal(5, Server.accounts[User.MongoId].User.Units.Count);
+
+			// A unit flagged to be told of is broadcast to the chat channel.
+			UnitData rolled = UnitDataService.Instance.GetLocalGameUnitData(User.Units.Last().UnitNum);
+			Do("wait 5");
+			Assert.Equal(rolled.IsToastWhenSummon > 0, Host.Screen().Contains("_headerText/UnitNameText: \"" + rolled.Name + "\""));
 		}
 
 		// Job 39: the shop sells inventory space for gems behind a confirmation.
@@ -105,6 +111,25 @@ namespace Game.Tests
 			Assert.Equal(45, User.Currencies.BoxSpace);
 			Assert.Equal(50, User.Currencies.Gems);
 			Assert.Equal(45, Server.accounts[User.MongoId].User.Currencies.BoxSpace);
+		}
+
+		// Valor items are limited per arena season: the fourth Gem Bundle of the season is refused.
+		[Fact]
+		public void ValorShopLimitsAnItemPerArenaSeason()
+		{
+			AtMainMenu(serverBooks: u => u.Currencies.ValorPoints = 300);
+			Do("tap MainMenuBtmBar/ShopBtn", "tap ShopPanel/_buyValorItemsBtn", "wait 1");
+			for (int i = 0; i < 3; i++)
+			{
+				Do("tap _valorShopQuickScroll/ScrollItemTemplate[0]/Btn", "wait 2");
+				Assert.Contains("You received 10 gems.", Host.Screen());
+				Do("tap DialogPanel/OkBtn");
+			}
+			Do("tap _valorShopQuickScroll/ScrollItemTemplate[0]/Btn", "wait 2");
+
+			Assert.Contains("This item is only limited to 3 purchase(s) per week.", Host.Screen());
+			Assert.Equal(150, User.Currencies.ValorPoints);
+			Assert.Equal(90, Server.accounts[User.MongoId].User.Currencies.Gems);
 		}
 
 		// Job 40: a gem pack is booked only once the store has been paid; the billing stand-in answers unpaid
@@ -123,6 +148,67 @@ namespace Game.Tests
 			Do("tap _buyGemsQuickScroll/ScrollItemTemplate[0]/Btn", "wait 2");
 			Assert.Equal(80, User.Currencies.Gems);
 			Assert.Equal(80, Server.accounts[User.MongoId].User.Currencies.Gems);
+		}
+
+		// Without the gems for another summon the game offers the gem shop instead.
+		[Fact]
+		public void SummonWithoutEnoughGemsOffersTheGemShop()
+		{
+			AtMainMenu();
+			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_summon1Btn", "wait 3", "tap SummonAnimationPanel/_closePanelBtn", "wait 1");
+			Do("tap SummonPanel/_summon1Btn");
+			Assert.Contains("Not enough Gems!", Host.Screen());
+			Do("tap DialogPanel/OkBtn", "wait 1");
+
+			Assert.Contains("Handful of Gems", Host.Screen());
+			Assert.Equal(10, Server.accounts[User.MongoId].User.Currencies.Gems);
+			Assert.Equal(5, User.Units.Count);
+		}
+
+		// A paid 30-day pass adds its days and mails its reward; bought again while more than 3 days remain, it
+		// asks to extend first.
+		[Fact]
+		public void SubscriptionAddsItsDaysAndAsksToExtendWhileTimeRemains()
+		{
+			AtMainMenu();
+			Do("tap MainMenuBtmBar/ShopBtn", "tap ShopPanel/_buySubscriptionBtn", "wait 1");
+			Unibiller.TestApproveNextPurchase();
+			Do("tap _buySubscriptionQuickScroll/ScrollItemTemplate[0]/Btn", "wait 2");
+
+			Assert.InRange(User.IAPRecords.EndSubscriptionTimestamp - GeneralService.Instance.ServerTimestamp, 30 * 86400 - 60, 30 * 86400);
+			Assert.Contains(Server.accounts[User.MongoId].User.Mail, m => m.Title == "30-Day Pass");
+
+			Do("tap _buySubscriptionQuickScroll/ScrollItemTemplate[0]/Btn");
+			Assert.Contains("Extend the duration of your subscription by another 30 days.", Host.Screen());
+		}
+
+		// "View offers" lists the units featured in the premium summon, from the server's list.
+		[Fact]
+		public void ViewOffersListsTheFeaturedPremiumUnits()
+		{
+			AtMainMenu();
+			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_viewOffersBtn", "wait 2");
+			string screen = Host.Screen();
+			Assert.Contains("ScrollItemTemplate[0]/NameTextmesh: \"Infernox\"", screen);
+			Assert.Contains("ScrollItemTemplate[1]/NameTextmesh: \"Leviacrest\"", screen);
+			Assert.Contains("ScrollItemTemplate[2]/NameTextmesh: \"Verdantus\"", screen);
+		}
+
+		// The top bar's time-limited package opens its offer; once paid, its rewards are given and the offer, bought
+		// out, closes.
+		[Fact]
+		public void PaidPackageFromTheTopBarGivesItsRewards()
+		{
+			AtMainMenu();
+			Do("tap MainMenuTopBar/_instantiatedScrollItems[0]", "wait 1");
+			Assert.Contains("_packageNameTextMesh: \"Starter Pack\"", Host.Screen());
+			Unibiller.TestApproveNextPurchase();
+			Do("tap ShopPackagePanel/_buyBtn", "wait 3");
+
+			Assert.Equal(110, User.Currencies.Gems);
+			Assert.Contains(User.Units, u => u.UnitNum == 3);
+			Assert.False(ShopPackagePanel.Instance.IsShowing);
+			Assert.Equal(1, Server.accounts[User.MongoId].PackagesBought["pkgstarter"]);
 		}
 
 		// Job 41: the top bar counts stamina back with the server clock and queues the "stamina full" notification.

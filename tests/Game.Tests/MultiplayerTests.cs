@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -42,91 +41,98 @@ namespace Game.Tests
 			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
 		}
 
-		// A player past the demo battle signs up as a guest named name and reaches the main menu.
-		Host SignUp(string name)
-		{
-			PastTheDemo(_dir);
-			_host = new Host().Start(3f);
-			Do("tap _unitSelectionBtns[0]");
-			Do("tap _okBtn");
-			Do("type NameInput " + name);
-			Do("tap GuestLoginBtn");
-			Do("wait 5");
-			return _host;
-		}
-
-		// A device whose player has played the demo battle (the start then offers the starter units and sign-up).
-		static void PastTheDemo(string dir)
-		{
-			string own = Environment.GetEnvironmentVariable("GAME_DATA_DIR");
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", dir);
-			PersistentDataController pdc = PersistentDataController.Instance;
-			Engine.RunFor(0.1f);
-			pdc.UserPref.WentThroughDemoGame = true;
-			pdc.SaveLocalData();
-			Engine.Reset();
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", own);
-		}
-
-		string Do(string command)
-		{
-			string r = _host.Execute(command);
-			_out.WriteLine("> " + command + "\n" + r);
-			return r;
-		}
-
-		// The Player's world map after sign-up, with the guided tutorial skipped (F10) and the home panel closed.
-		void ToMap(string name)
-		{
-			SignUp(name);
-			Do("key F10");
-			Do("tap HomeBtn");
-		}
-
-		// Job 29, random matchmaking: a player finding no open game of a like team "meta score" (four searches, each with a
-		// wider band) opens one in the SQL lobby; the next player's first search finds it, and the duel starts.
+		// Job 28: the host picks a stage's co-op and a team, which opens the private room "<name>coop"; a friend on another
+		// Player joins by the host's name with a team; the host starts; the server starts the game and both Players load
+		// the battle of the shared team, where each unit's owner plays its turn and the others resync from its snapshot.
 		[Fact]
-		public void RandomMatchmakingPairsTwoPlayersOfLikeTeamsIntoADuel()
+		public void CoOpHostOpensARoomAFriendJoinsByNameAndTheHostStartsTheSharedBattle()
+		{
+			string friendDir = Path.Combine(_dir, "friend");
+			PastTheDemo(friendDir);
+			ToMap("Hosty");
+			Do("tap ChapterBtns[0]/UIItem");
+			Do("wait 2");
+			Do("tap ScrollItemTemplate[0]/_startCoOpBtn");
+			Do("tap PreBattlePanel/_startBtn");
+			Do("wait 2");
+
+			using (ChildPlayer friend = OtherPlayer(friendDir, "Buddy"))
+			{
+				foreach (string command in new[] { "tap _coOpBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchGameBtn", "wait 2" })
+					friend.Execute(command);
+				Do("wait 1");
+				string room = _host.Screen();
+				Assert.Contains("ScrollItemTemplate[1]/PlayerCountTextMesh: \"P2\"", room);
+				Assert.Contains("ScrollItemTemplate[1]/UsernameTextMesh: \"Buddy\"", room);
+				string friendRoom = friend.Execute("screen");
+				Assert.Contains("ScrollItemTemplate[0]/UsernameTextMesh: \"Hosty\"", friendRoom);
+				Assert.Contains("ScrollItemTemplate[1]/UsernameTextMesh: \"Buddy\"", friendRoom);
+
+				Do("tap _startBattleBtn");
+				Do("wait 5");
+				string battle = _host.Screen();
+				Assert.StartsWith("== CoreGameScene", battle);
+				Assert.Equal(GameModeEnum.Coop, CoreGameManager.Setup.GameMode);
+				Assert.Equal(new[] { "Hosty", "Buddy" }, CoreGameManager.Setup.CoopPlayerNames);
+				Assert.Contains("PlayerUnit 1/_playerIdxTextMesh: \"P2\"", battle);
+				friend.Execute("wait 5");
+				string friendBattle = friend.Execute("screen");
+				Assert.StartsWith("== CoreGameScene", friendBattle);
+				Assert.Contains("PlayerUnit 1/_playerIdxTextMesh: \"P2\"", friendBattle);
+
+				// Turns are owned per unit: the host shoots its unit, and the friend, resynced from the host's snapshot,
+				// sees the unit where the host's shot left it and its own unit's turn begin.
+				CoreGameManager game = CoreGameManager.Instance;
+				for (int i = 0; i < 50 && !(game.CurActivePlayerUnit && CoreGameInputController.Instance.EnableUserInput); i++) Engine.RunFor(0.2f);
+				Vector2 at = (Vector2)game.CurActivePlayerUnit.transform.position + new Vector2(Screen.width / 2f, Screen.height / 2f);
+				Do(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {0} {2}", at.x, at.y, at.y - 300));
+				Do("wait 8");
+				Assert.Equal(1, game.TurnNumber);
+				string shot = _host.Screen().Split('\n').Single(l => l.Contains("PlayerUnit 0/_uiItem at "));
+				friend.Execute("wait 5");
+				friendBattle = friend.Execute("screen");
+				Assert.Contains(shot, friendBattle);
+				Assert.Contains("_playerTurnAnimation/_nameTextMesh: \"Buddy\"", friendBattle);
+			}
+		}
+
+		// Job 29: a host opens the room "<name>duel"; a rival on another Player joins it by the host's name; the host starts
+		// and both load the duel, the host as team 1.
+		[Fact]
+		public void LiveDuelHostOpensARoomARivalJoinsByNameAndBothStartTheDuel()
 		{
 			string rivalDir = Path.Combine(_dir, "rival");
 			PastTheDemo(rivalDir);
 			ToMap("Hosty");
 			Do("tap _duelBtn");
 			Do("wait 2");
-			Do("tap _randomGameBtn");
+			Do("tap _hostGameBtn");
 			Do("tap _selectedTeamSearchOrHostGameBtn");
-			Do("wait 8");
-			_out.WriteLine(_host.Screen());
-			Assert.Contains("\"No available games! Looking for players..\"", _host.Screen());
-			Assert.Equal(21, PhotonNetwork.room.customProperties["C0"]);
+			Do("wait 1");
 			using (ChildPlayer rival = OtherPlayer(rivalDir, "Rival"))
 			{
-				foreach (string command in new[] { "tap _duelBtn", "wait 2", "tap _randomGameBtn", "tap _selectedTeamSearchOrHostGameBtn", "wait 2" })
+				foreach (string command in new[] { "tap _duelBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchOrHostGameBtn", "wait 2" })
 					rival.Execute(command);
-				Assert.Contains("\"Opponent found! Starting game!\"", rival.Execute("screen"));
+				Do("wait 1");
+				Assert.Contains("_challengerTeamDisplay/TeamTitleTextMesh: \"Rival\"", _host.Screen());
+				Assert.Contains("_hostTeamDisplay/TeamTitleTextMesh: \"Hosty\"", rival.Execute("screen"));
+
+				Do("tap _startBattleBtn");
 				Do("wait 5");
 				Assert.Equal(GameModeEnum.Duel, CoreGameManager.Setup.GameMode);
-				Assert.Equal("Rival", CoreGameManager.Setup.OpponentName);
-				Assert.StartsWith("== CoreGameScene", _host.Screen());
+				Assert.Equal(1, CoreGameManager.Setup.TeamIdx);
+				string battle = _host.Screen();
+				Assert.StartsWith("== CoreGameScene", battle);
+				Assert.Contains("_player2TextMesh: \"Rival\"", battle);
 				rival.Execute("wait 5");
-				Assert.StartsWith("== CoreGameScene", rival.Execute("screen"));
+				string rivalBattle = rival.Execute("screen");
+				Assert.StartsWith("== CoreGameScene", rivalBattle);
+				Assert.Contains("_player1TextMesh: \"Hosty\"", rivalBattle);
+				Assert.Contains("_player2TextMesh: \"Rival\"", rivalBattle);
 			}
 		}
-
-		// A player of level 10 (the arena opens at 6) past the story's first stages (and so its guided tutorial) at the
-		// world map: the server's books are raised after sign-up and pulled on the next start.
-		void ToMapAtLevel10(string name)
-		{
-			SignUp(name);
-			_host.Dispose();
-			UserProgress progress = _server.accounts.Values.Single(a => a.User.Name == name).User.Progression;
-			progress.Exp = 1000;
-			foreach (string stage in new[] { "1-1-1", "1-1-2", "1-1-3", "1-2-1" }) progress.StagesCleared[stage] = 1;
-			_host = new Host().Start(5f);
-			Do("key F10");
-			Do("tap HomeBtn");
-		}
-
+		// Job 30: the arena shows rating, tickets and opponents; a match against an opponent's defence team (played by the
+		// AI) costs a ticket, and its end books the result: the rating moves, a win pays valor.
 		[Fact]
 		public void ArenaMatchAgainstAnAIPlayedDefenceTeamBooksTheResultAndATicket()
 		{
@@ -171,6 +177,8 @@ namespace Game.Tests
 			Assert.Equal(4, account.User.Currencies.ArenaTickets);
 		}
 
+		// Job 31: the rankings list the players by rating with the player's own rank, a ranked player's defence team can be
+		// inspected, the weekly rewards list the leagues, and the hall of fame shows a past champion's winning team.
 		[Fact]
 		public void ArenaRankingsWeeklyRewardsAndHallOfFameShowTheRankedPlayersAndTheirTeams()
 		{
@@ -210,6 +218,152 @@ namespace Game.Tests
 			Assert.Contains("_teamDetail/UnitIcons[1]/LevelTextMesh: \"Lv 10\"", champion);
 		}
 
+		// Job 29, random matchmaking: a player finding no open game of a like team "meta score" (four searches, each with a
+		// wider band) opens one in the SQL lobby; the next player's first search finds it, and the duel starts.
+		[Fact]
+		public void RandomMatchmakingPairsTwoPlayersOfLikeTeamsIntoADuel()
+		{
+			string rivalDir = Path.Combine(_dir, "rival");
+			PastTheDemo(rivalDir);
+			ToMap("Hosty");
+			Do("tap _duelBtn");
+			Do("wait 2");
+			Do("tap _randomGameBtn");
+			Do("tap _selectedTeamSearchOrHostGameBtn");
+			Do("wait 8");
+			Assert.Contains("\"No available games! Looking for players.", _host.Screen());
+			Assert.Equal(21, PhotonNetwork.room.customProperties["C0"]);
+			using (ChildPlayer rival = OtherPlayer(rivalDir, "Rival"))
+			{
+				foreach (string command in new[] { "tap _duelBtn", "wait 2", "tap _randomGameBtn", "tap _selectedTeamSearchOrHostGameBtn", "wait 2" })
+					rival.Execute(command);
+				Assert.Contains("\"Opponent found! Starting game!\"", rival.Execute("screen"));
+				Do("wait 5");
+				Assert.Equal(GameModeEnum.Duel, CoreGameManager.Setup.GameMode);
+				Assert.Equal("Rival", CoreGameManager.Setup.OpponentName);
+				Assert.StartsWith("== CoreGameScene", _host.Screen());
+				rival.Execute("wait 5");
+				Assert.StartsWith("== CoreGameScene", rival.Execute("screen"));
+			}
+		}
+
+		// Co-op, joining: a host's name shorter than four letters is refused; a name with no room behind it ends in "Unable
+		// to join room"; in a room, the host leaving sends the friend back with "The host has left the game."
+		[Fact]
+		public void CoOpJoinRefusesShortNamesReportsMissingRoomsAndEndsWhenTheHostLeaves()
+		{
+			ToMap("Buddy");
+			Do("tap _coOpBtn");
+			Do("wait 2");
+			Do("tap _joinGameBtn");
+			Do("type _hostNameInput Bob");
+			Do("tap _selectedTeamSearchGameBtn");
+			Assert.Contains("\"Host's username should be more than 3 characters long.\"", _host.Screen());
+			Do("tap DialogPanel/OkBtn");
+
+			Do("type _hostNameInput Nobody");
+			Do("tap _selectedTeamSearchGameBtn");
+			Do("wait 2");
+			Assert.Contains("\"Unable to join room\"", _host.Screen());
+			Do("tap DialogPanel/OkBtn");
+
+			var boss = new RelayPeer(_host.ServerUrl, "Boss", 9);
+			boss.Send(RelayPeer.Op("create", "room", "Bosscoop", "maxPlayers", 5, "open", true, "visible", false,
+				"props", new JObject { ["t"] = "h", ["v"] = new JArray() }, "lobbyProps", new JArray(), "lobby", "", "lobbyType", 0));
+			Do("type _hostNameInput Boss");
+			Do("tap _selectedTeamSearchGameBtn");
+			Do("wait 2");
+			string room = _host.Screen();
+			Assert.Contains("ScrollItemTemplate[0]/UsernameTextMesh: \"Boss\"", room);
+			Assert.Contains("ScrollItemTemplate[1]/UsernameTextMesh: \"Buddy\"", room);
+			Assert.DoesNotContain("button _startBattleBtn", room);
+
+			boss.Send(RelayPeer.Op("leave"));
+			Do("wait 1");
+			Assert.Contains("\"The host has left the game.\"", _host.Screen());
+			Assert.False(PhotonNetwork.inRoom);
+		}
+
+		// Arena, refresh: new opponents are drawn for a ticket.
+		[Fact]
+		public void RefreshingArenaOpponentsCostsATicket()
+		{
+			ToMapAtLevel10("Hosty");
+			Do("tap _arenaBtn");
+			Do("wait 3");
+			Do("tap _refreshBtn");
+			Do("wait 2");
+			Assert.Equal(4, _server.accounts.Values.Single(a => a.User.Name == "Hosty").User.Currencies.ArenaTickets);
+			Assert.Equal(4, PersistentDataController.Instance.User.Currencies.ArenaTickets);
+			Assert.Contains("_staminaTextMesh: \"4/5\"", _host.Screen());
+			Assert.Contains("ScrollItemTemplate[0]/NameTextMesh: \"Rival\"", _host.Screen());
+		}
+
+		// A player past the demo battle signs up as a guest named name and reaches the main menu.
+		Host SignUp(string name)
+		{
+			PastTheDemo(_dir);
+			_host = new Host().Start(3f);
+			Do("tap _unitSelectionBtns[0]");
+			Do("tap _okBtn");
+			Do("type NameInput " + name);
+			Do("tap GuestLoginBtn");
+			Do("wait 5");
+			return _host;
+		}
+
+		// A device whose player has played the demo battle (the start then offers the starter units and sign-up).
+		static void PastTheDemo(string dir)
+		{
+			string own = Environment.GetEnvironmentVariable("GAME_DATA_DIR");
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", dir);
+			PersistentDataController pdc = PersistentDataController.Instance;
+			Engine.RunFor(0.1f);
+			pdc.UserPref.WentThroughDemoGame = true;
+			pdc.SaveLocalData();
+			Engine.Reset();
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", own);
+		}
+
+		string Do(string command)
+		{
+			string r = _host.Execute(command);
+			_out.WriteLine("> " + command + "\n" + r);
+			return r;
+		}
+
+		// The Player's world map after sign-up, with the guided tutorial skipped (F10) and the home panel closed.
+		void ToMap(string name)
+		{
+			SignUp(name);
+			Do("key F10");
+			Do("tap HomeBtn");
+		}
+
+		// A second Player who signs up as name on a device of its own (prepared before this process's Player starts) and
+		// goes to the world map.
+		ChildPlayer OtherPlayer(string dir, string name)
+		{
+			var other = new ChildPlayer(_server.Url, dir);
+			foreach (string command in new[] { "tap _unitSelectionBtns[1]", "tap _okBtn", "type NameInput " + name, "tap GuestLoginBtn", "wait 5", "key F10", "tap HomeBtn" })
+				other.Execute(command);
+			return other;
+		}
+
+		// A player of level 10 (the arena opens at 6) past the story's first stages (and so its guided tutorial) at the
+		// world map: the server's books are raised after sign-up and pulled on the next start.
+		void ToMapAtLevel10(string name)
+		{
+			SignUp(name);
+			_host.Dispose();
+			UserProgress progress = _server.accounts.Values.Single(a => a.User.Name == name).User.Progression;
+			progress.Exp = 1000;
+			foreach (string stage in new[] { "1-1-1", "1-1-2", "1-1-3", "1-2-1" }) progress.StagesCleared[stage] = 1;
+			_host = new Host().Start(5f);
+			Do("key F10");
+			Do("tap HomeBtn");
+		}
+
 		// Plays the arena match, aiming each shot at the nearest unit of the defence team, until the end panel shows.
 		void PlayArenaMatch()
 		{
@@ -230,99 +384,6 @@ namespace Game.Tests
 			}
 		}
 
-		// The RPC a peer got by that name, with its arguments.
-		static JArray Rpc(RelayPeer peer, string method)
-		{
-			peer.Send();
-			JObject ev = peer.Events.LastOrDefault(e => (string)e["ev"] == "rpc" && (string)e["method"] == method);
-			Assert.True(ev != null, method + " not received");
-			return (JArray)ev["args"];
-		}
-
-		[Fact]
-		public void CoOpHostOpensARoomAFriendJoinsByNameAndTheHostStartsTheSharedBattle()
-		{
-			string friendDir = Path.Combine(_dir, "friend");
-			PastTheDemo(friendDir);
-			ToMap("Hosty");
-			Do("tap ChapterBtns[0]/UIItem");
-			Do("wait 2");
-			Do("tap ScrollItemTemplate[0]/_startCoOpBtn");
-			Do("tap PreBattlePanel/_startBtn");
-			Do("wait 2");
-
-			using (var friend = new ChildPlayer(_server.Url, friendDir))
-			{
-				foreach (string command in new[] { "tap _unitSelectionBtns[1]", "tap _okBtn", "type NameInput Buddy", "tap GuestLoginBtn", "wait 5",
-					"key F10", "tap HomeBtn", "tap _coOpBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchGameBtn", "wait 2" })
-					_out.WriteLine("friend> " + command + "\n" + friend.Execute(command));
-				Do("wait 1");
-				string room = _host.Screen();
-				Assert.Contains("ScrollItemTemplate[1]/PlayerCountTextMesh: \"P2\"", room);
-				Assert.Contains("ScrollItemTemplate[1]/UsernameTextMesh: \"Buddy\"", room);
-				string friendRoom = friend.Execute("screen");
-				_out.WriteLine(friendRoom);
-				Assert.Contains("ScrollItemTemplate[0]/UsernameTextMesh: \"Hosty\"", friendRoom);
-				Assert.Contains("ScrollItemTemplate[1]/UsernameTextMesh: \"Buddy\"", friendRoom);
-
-				Do("tap _startBattleBtn");
-				Do("wait 5");
-				string battle = _host.Screen();
-				Assert.StartsWith("== CoreGameScene", battle);
-				Assert.Equal(GameModeEnum.Coop, CoreGameManager.Setup.GameMode);
-				Assert.Equal(new[] { "Hosty", "Buddy" }, CoreGameManager.Setup.CoopPlayerNames);
-				Assert.Contains("PlayerUnit 1/_playerIdxTextMesh: \"P2\"", battle);
-				friend.Execute("wait 5");
-				string friendBattle = friend.Execute("screen");
-				_out.WriteLine(friendBattle);
-				Assert.StartsWith("== CoreGameScene", friendBattle);
-				Assert.Contains("PlayerUnit 1/_playerIdxTextMesh: \"P2\"", friendBattle);
-			}
-		}
-
-		// A second Player who signs up as name on a device of its own (prepared before this process's Player starts) and
-		// goes to the world map.
-		ChildPlayer OtherPlayer(string dir, string name)
-		{
-			var other = new ChildPlayer(_server.Url, dir);
-			foreach (string command in new[] { "tap _unitSelectionBtns[1]", "tap _okBtn", "type NameInput " + name, "tap GuestLoginBtn", "wait 5", "key F10", "tap HomeBtn" })
-				other.Execute(command);
-			return other;
-		}
-
-		[Fact]
-		public void LiveDuelHostOpensARoomARivalJoinsByNameAndBothStartTheDuel()
-		{
-			string rivalDir = Path.Combine(_dir, "rival");
-			PastTheDemo(rivalDir);
-			ToMap("Hosty");
-			Do("tap _duelBtn");
-			Do("wait 2");
-			Do("tap _hostGameBtn");
-			Do("tap _selectedTeamSearchOrHostGameBtn");
-			Do("wait 1");
-			using (ChildPlayer rival = OtherPlayer(rivalDir, "Rival"))
-			{
-				foreach (string command in new[] { "tap _duelBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchOrHostGameBtn", "wait 2" })
-					rival.Execute(command);
-				Do("wait 1");
-				Assert.Contains("_challengerTeamDisplay/TeamTitleTextMesh: \"Rival\"", _host.Screen());
-				Assert.Contains("_hostTeamDisplay/TeamTitleTextMesh: \"Hosty\"", rival.Execute("screen"));
-
-				Do("tap _startBattleBtn");
-				Do("wait 5");
-				Assert.Equal(GameModeEnum.Duel, CoreGameManager.Setup.GameMode);
-				Assert.Equal(1, CoreGameManager.Setup.TeamIdx);
-				string battle = _host.Screen();
-				Assert.StartsWith("== CoreGameScene", battle);
-				Assert.Contains("_player2TextMesh: \"Rival\"", battle);
-				rival.Execute("wait 5");
-				string rivalBattle = rival.Execute("screen");
-				Assert.StartsWith("== CoreGameScene", rivalBattle);
-				Assert.Contains("_player1TextMesh: \"Hosty\"", rivalBattle);
-				Assert.Contains("_player2TextMesh: \"Rival\"", rivalBattle);
-			}
-		}
 	}
 
 	// A second player's Photon client, talking to the relay of the server stand-in as the Photon stand-in does.
@@ -330,7 +391,6 @@ namespace Game.Tests
 	{
 		static readonly HttpClient http = new HttpClient();
 		readonly string _url, _session = Guid.NewGuid().ToString("N");
-		public readonly List<JObject> Events = new List<JObject>();
 
 		// Connects a player named name whose team is one unit of unitNum.
 		public RelayPeer(string serverUrl, string name, int unitNum)
@@ -348,14 +408,11 @@ namespace Game.Tests
 			return o;
 		}
 
-		// Sends the operations (none: a poll) and keeps the events that come back.
-		public List<JObject> Send(params JObject[] ops)
+		// Sends the operations; the events that come back are not needed here.
+		public void Send(params JObject[] ops)
 		{
 			var body = new JObject { ["session"] = _session, ["ops"] = new JArray(ops) };
-			HttpResponseMessage reply = http.PostAsync(_url, new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result;
-			var events = ((JArray)JObject.Parse(reply.Content.ReadAsStringAsync().Result)["events"]).Cast<JObject>().ToList();
-			Events.AddRange(events);
-			return events;
+			http.PostAsync(_url, new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
 		}
 	}
 

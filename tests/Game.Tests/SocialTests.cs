@@ -155,6 +155,7 @@ namespace Game.Tests
 			Assert.Contains("_titleTextMesh: \"FRIENDS 1/30\"", screen);
 			Assert.Contains("NameTextMesh: \"Tester\"", screen);
 			Assert.Equal("Tester", User.Friends.Active.Single().Name);
+			Assert.Contains(User.MongoId, _server.accounts.Values.Single(a => a.User.Name == "Tester").Friends);
 		}
 
 		// Job 45: another player's referral code entered on the social panel gives the referral reward.

@@ -115,5 +115,20 @@ namespace Game.Tests
 			Transform pointer = Engine.AllGameObjects().First(g => g.name == "_pointerSprite").transform;
 			Assert.Equal(PreBattlePanel.Instance.StartBtn, pointer.parent);
 		}
+
+		// Past the first chapter, with no gems for the summon lesson, the guide records itself done on the server.
+		[Fact]
+		public void GuideIsRecordedDoneOnceTheFirstChapterIsCleared()
+		{
+			int now = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+			AtMainMenu(false, u =>
+			{
+				u.Currencies.Gems = 0;
+				foreach (string id in new[] { "1-1-1", "1-1-2", "1-1-3" }) u.Progression.StagesCleared[id] = now;
+			}, false);
+
+			Assert.True(User.Progression.TutorialClearedTimestamp > 0);
+			RunUntil(() => Server.accounts[User.MongoId].User.Progression.TutorialClearedTimestamp == User.Progression.TutorialClearedTimestamp);
+		}
 	}
 }
