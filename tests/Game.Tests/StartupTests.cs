@@ -150,7 +150,7 @@ namespace Game.Tests
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene");
 			Assert.True(GeneralService.Instance.IsServerClockLoaded);
 			Assert.Equal(1234, Pdc.User.Currencies.Coins);
-			Assert.Contains("CoinsTextMesh: \"1,234\"", _host.Screen());
+			RunUntil(() => _host.Screen().Contains("CoinsTextMesh: \"1,234\""), 5);
 		}
 
 		// Job 2.
