@@ -352,14 +352,15 @@ namespace GameServer
 			return new { StageData = stage, GameInstanceId = id, RandomSeed = random.Next(), WorldId = worldId, ChapterId = chapterId, Currencies = cur };
 		}
 
-		// A game is booked once for each of its players (the host and the co-op players it named).
+		// A game is booked once for each of its players (the host and the co-op players it named by their Photon names,
+		// which CoOpPanel sets to the accounts' ids).
 		Game EndGame(Call c, Account a)
 		{
 			KeepClientCounts(c, a);
 			Game game;
 			string id = c.Str("gameInstanceId") ?? "";
 			if (!games.TryGetValue(id, out game) || game.Arena != null) throw new Refusal("No such game");
-			if (game.Owner != a.User.MongoId && !game.Players.Contains(a.User.Name)) throw new Refusal("Not your game");
+			if (game.Owner != a.User.MongoId && !game.Players.Contains(a.User.MongoId)) throw new Refusal("Not your game");
 			if (!game.Booked.Add(a.User.MongoId)) throw new Refusal("This game is already booked");
 			return game;
 		}

@@ -89,7 +89,7 @@ namespace Player
 			// and sweeps see every layer.
 			("UserUnit", "_colliderCast", typeof(SphereCollider)),
 			// A unit's own sphere is a trigger, as a creep's is: contacts with team-mates and enemies come as trigger messages.
-//TMP			("UserUnit", "SphereCollider.<isTrigger>k__BackingField", true),
+			("UserUnit", "SphereCollider.<isTrigger>k__BackingField", true),
 			("UnitEntity", "_mvtControl", Engine.OnOwner),
 			("MovementController", "_parent", Engine.FromAncestor),
 			("MovementController", "_raycastLayer", -5),

@@ -164,13 +164,16 @@ namespace Game.Tests
 			Assert.Contains("HPValueTextMesh: \"800 / 800\"", _host.Screen());
 			UserUnit friend = Battle.Team1PlayerUnits[4];
 			int fired = 0;
-			friend.BeforeFSActivate += fs => fired++;
+			FriendshipSkillBase skill = null;
+			friend.BeforeFSActivate += fs => { fired++; skill = fs; };
 			Shoot(friend.transform.position);
 			StartupTests.RunUntil(() => PlayersTurn());
 			Assert.Equal(1, fired);
+			Assert.IsType<SlashFS>(skill);
+			Assert.Same(friend.FSSkill, skill);
 			Assert.Equal(1, PersistentDataController.Instance.User.Records.ClientUpdated.OneStageMostFriendsActivated);
 		}
-	
+
 		/// <summary>A short pull straight down: the disc moves a little and touches nothing.</summary>
 		void NudgeDown()
 		{
@@ -220,7 +223,7 @@ namespace Game.Tests
 			Assert.Equal(hpBefore - expectedLoss, Battle.Team1CurHP);
 			Assert.Contains("\"ARMOURED\"", screen);
 		}
-	
+
 		// Rules and branches of the battle.
 
 		[Fact]
@@ -294,7 +297,7 @@ namespace Game.Tests
 			Assert.Equal(max - 2 * (max / 20), imps[0].CurHp);
 			Assert.Equal(max, imps[1].CurHp);
 		}
-	
+
 		[Fact]
 		public void ARoarLowersTheDefenceOfEveryEnemyItsWaveReaches()
 		{
@@ -312,6 +315,37 @@ namespace Game.Tests
 				Assert.Equal(2, roar.Remaining);
 				Assert.Equal("+20% in damage received", roar.Description);
 			}
+		}
+	
+		[Fact]
+		public void ACriticalStrikeAddsTwiceItsDamageAndIsAnnounced()
+		{
+			// Emberpup's CriticalStrikePS gives a 10% chance; made certain here.
+			StartStage("Tester");
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			Assert.Equal(0.1f, unit.StatusControl.Parameters.CriticalPctChance, 3);
+			unit.StatusControl.Parameters.CriticalPctChance = 1f;
+			CreepUnit imp = Creeps[0];
+			int hp = imp.CurHp;
+			unit.DealDamageToTargetInDmgObj(unit.CreateDamageObj(imp, imp.transform.position, 1f, DamageType.Strike));
+			Assert.Equal(hp - 240, imp.CurHp);
+			Assert.Contains("\"CRITICAL\"", _host.Screen());
+		}
+
+		[Fact]
+		public void AStunnedTeamMateIsPushedButFiresNoSupportSkill()
+		{
+			StartStage("Tester", 1, "Helper");
+			UserUnit friend = Battle.Team1PlayerUnits[4];
+			friend.StatusControl.Add(new StunStatus { Duration = 1 }, Creeps[0]);
+			Vector3 start = friend.transform.position;
+			int fired = 0;
+			friend.BeforeFSActivate += fs => fired++;
+			Shoot(friend.transform.position);
+			StartupTests.RunUntil(() => PlayersTurn());
+			Assert.Equal(0, fired);
+			Assert.NotEqual(start, friend.transform.position);
+			Assert.Equal(0, PersistentDataController.Instance.User.Records.ClientUpdated.OneStageMostFriendsActivated);
 		}
 	}
 }

@@ -96,8 +96,8 @@ namespace Game.Tests
 			}
 		}
 
-		// Job 29: a host opens the room "<name>duel"; a rival on another Player joins it by the host's name; the host starts
-		// and both load the duel, the host as team 1.
+		// Job 29: a host opens the room "<name>duel"; a rival on another Player joins it by the host's name; the host starts,
+		// both load the duel (the host as team 1), and they play alternate turns, each game following the other's moves.
 		[Fact]
 		public void LiveDuelHostOpensARoomARivalJoinsByNameAndBothStartTheDuel()
 		{
@@ -129,6 +129,19 @@ namespace Game.Tests
 				Assert.StartsWith("== CoreGameScene", rivalBattle);
 				Assert.Contains("_player1TextMesh: \"Hosty\"", rivalBattle);
 				Assert.Contains("_player2TextMesh: \"Rival\"", rivalBattle);
+
+				// The players take turns: the host's shot hits the rival's unit, and the rival's game shows the same damage.
+				CoreGameManager game = CoreGameManager.Instance;
+				for (int i = 0; i < 50 && !(game.CurActivePlayerUnit && CoreGameInputController.Instance.EnableUserInput); i++) Engine.RunFor(0.2f);
+				Vector2 at = (Vector2)game.CurActivePlayerUnit.transform.position + new Vector2(Screen.width / 2f, Screen.height / 2f);
+				Do(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {0} {2}", at.x, at.y, at.y - 300));
+				Do("wait 8");
+				Assert.Equal(2, game.CurActiveTeamIdx);
+				Assert.True(game.Team2CurHP < game.Team2MaxHP);
+				string[] host = _host.Screen().Split('\n');
+				string damaged = host.SkipWhile(l => !l.StartsWith("[EnemyStatusPanel")).First(l => l.Contains("HPValueTextMesh"));
+				rival.Execute("wait 5");
+				Assert.Contains("[CoreGameBtmPanel]\n" + damaged, rival.Execute("screen"));
 			}
 		}
 		// Job 30: the arena shows rating, tickets and opponents; a match against an opponent's defence team (played by the
