@@ -113,8 +113,24 @@ namespace Player
 
 		static List<T> Shown<T>(string name) where T : Component
 		{
-			return Engine.AllGameObjects().Where(g => g.activeInHierarchy && Matches(g, name))
+			return Engine.AllGameObjects().Where(g => IsShown(g) && Matches(g, name))
 				.Select(g => g.GetComponents<T>().FirstOrDefault()).Where(c => c != null).ToList();
+		}
+
+		/// <summary>Active, and not on a closed panel that was slid off the screen (closed panels stay active).</summary>
+		static bool IsShown(GameObject g)
+		{
+			if (!g.activeInHierarchy) return false;
+			Type panelBase = SceneTable.Resolve("PanelBase");
+			for (Transform t = g.transform; t != null; t = t.parent)
+			{
+				Component panel = t.gameObject.GetComponents<Component>().FirstOrDefault(c => panelBase.IsInstanceOfType(c));
+				if (panel == null || (bool)panelBase.GetProperty("IsShowing").GetValue(panel)) continue;
+				Vector3 anchor = t.parent != null ? t.parent.position : Vector3.zero;
+				Vector3 at = g.transform.position;
+				if (Mathf.Abs(at.x - anchor.x) >= 900f || Mathf.Abs(at.y - anchor.y) >= 900f) return false;
+			}
+			return true;
 		}
 
 		/// <summary>The front-most of several matches (smallest z), the latest made on a tie.</summary>
@@ -188,7 +204,7 @@ namespace Player
 			var groups = new List<KeyValuePair<GameObject, List<string>>>();
 			foreach (GameObject g in Engine.AllGameObjects())
 			{
-				if (!g.activeInHierarchy) continue;
+				if (!IsShown(g)) continue;
 				var lines = new List<string>();
 				foreach (Component c in g.GetComponents<Component>())
 				{
