@@ -117,7 +117,7 @@ namespace Player
 				.Select(g => g.GetComponents<T>().FirstOrDefault()).Where(c => c != null).ToList();
 		}
 
-		/// <summary>Active, and not on a closed panel that was slid off the screen (closed panels stay active).</summary>
+		/// <summary>Active, and not on a panel that is closed (closed panels stay active, off the screen).</summary>
 		static bool IsShown(GameObject g)
 		{
 			if (!g.activeInHierarchy) return false;
@@ -125,10 +125,7 @@ namespace Player
 			for (Transform t = g.transform; t != null; t = t.parent)
 			{
 				Component panel = t.gameObject.GetComponents<Component>().FirstOrDefault(c => panelBase.IsInstanceOfType(c));
-				if (panel == null || (bool)panelBase.GetProperty("IsShowing").GetValue(panel)) continue;
-				Vector3 anchor = t.parent != null ? t.parent.position : Vector3.zero;
-				Vector3 at = g.transform.position;
-				if (Mathf.Abs(at.x - anchor.x) >= 900f || Mathf.Abs(at.y - anchor.y) >= 900f) return false;
+				if (panel != null && !(bool)panelBase.GetProperty("IsShowing").GetValue(panel)) return false;
 			}
 			return true;
 		}
