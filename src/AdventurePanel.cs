@@ -456,6 +456,7 @@ public class AdventurePanel : NonStackablePanel<AdventurePanel>
         // GameGlobals.UnlockChapterGem.
         if (this.SelectedChapter.LimitedDurationResetCost > PersistentDataController.Instance.User.Currencies.Gems)
         {
+            SolvaraMonoSingletonPanel<DialogPanel>.Instance.AnimateIn(0f);
             SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel(null, "You do not have sufficent gems. Would you like to buy some?", "Ok", "Cancel", true, true);
             SolvaraMonoSingletonPanel<DialogPanel>.Instance.OkBtn.OnClick += new Action(this.HandleBuyGemOkOnClick);
             return;

@@ -101,14 +101,15 @@ public class ChatService : SolvaraMonoSingleton<ChatService> {
 		float t = 0f;
 
 		int channel = SolvaraMonoSingleton<PersistentDataController>.Instance.UserPref.LastChatChannel;
-		// A channel of 0 or below means none has been joined yet, so a random one is picked. The
+		// The channel joined before is kept; a channel of 0 or below means none has been joined
+		// yet, so a random one is picked. The
 		// int overload of Random.Range excludes the upper bound, hence the +1, giving 1 to
 		// MaxChatChannel inclusive.
-		if (_curChannel <= 0) {
+		if (_curChannel <= 0 && channel <= 0) {
 			channel = Random.Range( 1, SolvaraMonoSingleton<PersistentDataController>.Instance.User.MaxChatChannel + 1 );;
 		}
 		else {
-			channel = _curChannel;
+			channel = _curChannel > 0 ? _curChannel : channel;
 		}
 		Get(channel);
 		// The poll loop must not start until the first join finishes, or two requests would race

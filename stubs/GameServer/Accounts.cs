@@ -400,14 +400,18 @@ namespace GameServer
 			return new { Currencies = u.Currencies, NewUnits = made, DailyMissions = u.DailyMissions, LifetimeMissions = u.LifetimeMissions, EventMissions = u.EventMissions };
 		}
 
-		// Stage missions are done when their stage is cleared, chapter missions when every stage of the chapter is.
+		// Stage missions are done when their stage is cleared, chapter missions when every stage of the chapter is;
+		// self-recorded ones when the client's count reaches the number after the stage id (or world and chapter ids).
 		void CheckMissions(UserData u)
 		{
 			var cleared = u.Progression.StagesCleared;
 			foreach (MissionData m in AllMissions(u).Where(m => !m.IsComplete))
 			{
 				object[] p = m.MissionParams ?? new object[0];
-				if (m.Type == MissionType.WinStage && p.Length > 0)
+				int at = (int)m.Type < 4000 ? 2 : 1;
+				if (m.IsSelfRecordingMission)
+					m.IsComplete = p.Length > at && m.CurValueClientSet >= Convert.ToInt32(p[at]);
+				else if (m.Type == MissionType.WinStage && p.Length > 0)
 					m.IsComplete = cleared.ContainsKey(Convert.ToString(p[0]));
 				else if (m.Type == MissionType.WinChapter && p.Length > 1)
 				{

@@ -109,6 +109,9 @@ namespace Player
 			("WaveProjectileEntity", "WaveSprite", Engine.OnOwner),
 			("WaveProjectileEntity", "SphereCollider.<isTrigger>k__BackingField", true),
 			("WaveProjectileEntity", "SphereCollider.<radius>k__BackingField", 50f),
+			// A slash (SlashFS) gathers what its own box trigger touches; the box turns with the slash.
+			("SlashEntity", "BoxCollider", Engine.OnOwner),
+			("SlashEntity", "BoxCollider.<isTrigger>k__BackingField", true),
 		};
 
 		/// <summary>Parts that an object carrying the script always has, as its prefab would.</summary>

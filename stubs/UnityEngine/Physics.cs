@@ -1,5 +1,5 @@
 // Stands in for Unity's 3D physics, reduced to what the battle uses: sphere and box colliders on the play plane
-// (x/y; z and rotation ignored, boxes are axis-aligned), triggers (OnTriggerEnter/Stay/Exit each fixed step between
+// (x/y; z ignored; a box turns with its object about z for overlaps and sweeps, box against box stays axis-aligned), triggers (OnTriggerEnter/Stay/Exit each fixed step between
 // overlapping colliders where one is a trigger and one has a Rigidbody), Rigidbody velocity/MovePosition applied at
 // the physics step (no gravity, no collision response: the game moves its units itself), sphere casts and overlaps.
 // As in the Unity 4 era, sweeps ignore colliders that already overlap the sphere at the start; hits are returned
@@ -80,7 +80,10 @@ namespace UnityEngine
 				Vector2 d = p - c;
 				return d.magnitude <= h.x ? p : c + d.normalized * h.x;
 			}
-			return new Vector2(Mathf.Clamp(p.x, c.x - h.x, c.x + h.x), Mathf.Clamp(p.y, c.y - h.y, c.y + h.y));
+			Quaternion r = transform.rotation;
+			Vector2 l = c + (Vector2)(Quaternion.Inverse(r) * (Vector3)(p - c));
+			l = new Vector2(Mathf.Clamp(l.x, c.x - h.x, c.x + h.x), Mathf.Clamp(l.y, c.y - h.y, c.y + h.y));
+			return c + (Vector2)(r * (Vector3)(l - c));
 		}
 		internal bool Overlaps(Collider o)
 		{
@@ -98,6 +101,10 @@ namespace UnityEngine
 			if (OverlapsCircle(o, r)) return -1f;
 			Vector2 c = Center2, h = Half;
 			if (IsSphere) return RayCircle(o, dir, c, h.x + r, max);
+			// In the box's own frame (turned about z).
+			Quaternion back = Quaternion.Inverse(transform.rotation);
+			o = c + (Vector2)(back * (Vector3)(o - c));
+			dir = back * (Vector3)dir;
 			float best = -1f;
 			// Ray against the box grown by r on each side, then the four rounded corners.
 			float t = RayBox(o, dir, c, h + new Vector2(r, r));

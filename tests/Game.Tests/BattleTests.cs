@@ -347,5 +347,40 @@ namespace Game.Tests
 			Assert.NotEqual(start, friend.transform.position);
 			Assert.Equal(0, PersistentDataController.Instance.User.Records.ClientUpdated.OneStageMostFriendsActivated);
 		}
-	}
+
+		[Fact]
+		public void ASupportSkillsSlashesStrikeTheNearestCreep()
+		{
+			// The helper's Emberpup (80 ATK), as a turn may leave it, 180 below an imp: SlashFS cuts at that imp for 50%
+			// of its ATK a slash (fire on fire: no element bonus; no critical here).
+			StartStage("Tester", 1, "Helper");
+			UserUnit friend = Battle.Team1PlayerUnits[4];
+			CreepUnit imp = Creeps.OrderBy(c => c.transform.position.x).Last();
+			friend.transform.position = imp.transform.position + new Vector3(0f, -180f, -1f);
+			friend.StatusControl.Parameters.CriticalPctChance = 0f;
+			var slashes = new System.Collections.Generic.List<int>();
+			imp.BeforeTakingDamage += d => { if (d.DamageType == DamageType.FS && d.Originator == friend) slashes.Add(d.OriginalDmg + d.AdditionalDmg); };
+			Shoot(friend.transform.position);
+			StartupTests.RunUntil(() => PlayersTurn());
+			Assert.NotEmpty(slashes);
+			Assert.All(slashes, dmg => Assert.Equal(40, dmg));
+		}
+			[Fact]
+		public void ZZProbe14()
+		{
+			StartStage("Tester", 1);
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			var log = new System.Collections.Generic.List<string>();
+			unit.CollidedWithWall += p => log.Add("wall " + p + " v " + unit.transform.position);
+			unit.CollidedWithEnemyUnit += e => log.Add("enemy " + e.name + " at " + unit.transform.position);
+			unit.BeforeActivateDeposit += d => log.Add("deposit " + d.name);
+			CreepUnit imp = Creeps[0];
+			Console.WriteLine("unit " + unit.transform.position + " imp " + imp.transform.position);
+			unit.AfterTriggerEnter += c => log.Add("trig " + c.gameObject.name + " at " + unit.transform.position + " vel " + unit.GetComponent<MovementController>().velocity);
+			Shoot(imp.transform.position);
+			StartupTests.RunUntil(() => PlayersTurn());
+			foreach (string l in log) Console.WriteLine(l);
+			Console.WriteLine("end " + unit.transform.position + " hp " + Battle.Team1CurHP);
+		}
+}
 }

@@ -227,5 +227,69 @@ namespace Game.Tests
 			Assert.Matches("^4:[3-5][0-9]$", MainMenuTopBar.Instance.StaminaCooldownTextMesh.text);
 			Assert.Equal(19, User.Currencies.Stamina);
 		}
+
+		// Job 38: the orb summon (the carousel's next type) summons one, then as many as the orbs pay for, each paid
+		// in orbs; several summoned units are listed together. The summon panel shows the server's advert image.
+		[Fact]
+		public void OrbSummonsOneAndSeveralForOrbs()
+		{
+			AtMainMenu(serverBooks: u => u.Currencies.Orbs = 800);
+			Do("tap MainMenuBtmBar/SummonBtn", "wait 1");
+			Assert.True(Engine.AllGameObjects().Single(g => g.name == "_adImageRenderer").GetComponent<Renderer>().enabled);
+			Do("tap SummonPanel/_rightBtn", "wait 1");
+			Assert.Contains("_summonXTextMesh: \"4\"", Host.Screen());
+			Do("tap SummonPanel/_summon1Btn", "wait 3", "tap SummonAnimationPanel/_closePanelBtn", "wait 5");
+			Assert.Equal(600, User.Currencies.Orbs);
+			Assert.Equal(5, User.Units.Count);
+
+			Do("tap UnitDescriptionPanel/_backBtn", "wait 1", "tap SummonPanel/_leftBtn", "tap SummonPanel/_rightBtn", "wait 1");
+			Assert.Contains("_summonXCostTextMesh: \"600\"", Host.Screen());
+			Do("tap SummonPanel/_summonXBtn", "wait 3", "tap SummonAnimationPanel/_closePanelBtn", "wait 1", "tap SummonAnimationPanel/_closePanelBtn", "wait 2");
+			Assert.True(SummonMultiResultPanel.Instance.IsShowing);
+			Assert.Equal(8, User.Units.Count);
+			Assert.Equal(0, Server.accounts[User.MongoId].User.Currencies.Orbs);
+			Assert.Equal(8, Server.accounts[User.MongoId].User.Units.Count);
+		}
+
+		// A summon is refused while the box holds more units than its space, or without the orbs it costs.
+		[Fact]
+		public void SummonIsRefusedWithAnOverfullBoxOrTooFewOrbs()
+		{
+			AtMainMenu(serverBooks: u => { u.Currencies.BoxSpace = 3; u.Currencies.Orbs = 100; });
+			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_summon1Btn");
+			Assert.Contains("You have too many units (4/3). Please free your inventory or increase space.", Host.Screen());
+			Do("tap DialogPanel/CancelBtn", "wait 1");
+			Assert.True(ShopPanel.Instance.IsShowing);
+
+			User.Currencies.BoxSpace = 40;
+			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_rightBtn", "wait 1", "tap SummonPanel/_summonXBtn");
+			Assert.Contains("Not enough Orbs!", Host.Screen());
+			Do("tap DialogPanel/OkBtn", "wait 1");
+			Assert.Equal(4, Server.accounts[User.MongoId].User.Units.Count);
+			Assert.Equal(60, Server.accounts[User.MongoId].User.Currencies.Gems);
+			Assert.Equal(100, Server.accounts[User.MongoId].User.Currencies.Orbs);
+		}
+
+		// Job 41: the arena counts its tickets back with the server clock, showing the time to the next one.
+		[Fact]
+		public void ArenaTicketsComeBackWithTimeAndTheCountdownIsShown()
+		{
+			int now = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+			AtMainMenu(serverBooks: u => { u.Progression.Exp = 1000; u.Currencies.ArenaTickets = 3; u.Currencies.LastArenaTicketsRefresh = now - 1790; });
+			Do("tap MainMenuBtmBar/_additionalUIBtnUI/_arenasHotkey", "wait 3");
+			Assert.Fail(Host.Screen());
+			Assert.Matches("^\\(0:0[0-9]\\)$", Shown("_staminaTimerTextMesh"));
+
+			Do("wait 15");
+			Assert.Contains("_staminaTextMesh: \"4/5\"", Host.Screen());
+			Assert.Matches("^\\(29:[45][0-9]\\)$", Shown("_staminaTimerTextMesh"));
+			Assert.Equal(4, User.Currencies.ArenaTickets);
+		}
+
+		string Shown(string textMesh)
+		{
+			string line = Host.Screen().Split('\n').First(l => l.Contains(textMesh + ": "));
+			return line.Substring(line.IndexOf(": \"") + 3).TrimEnd('"');
+		}
 	}
 }

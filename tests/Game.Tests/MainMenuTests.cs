@@ -352,5 +352,89 @@ namespace Game.Tests
 			}
 		}
 
+		// Job 12: hard mode is locked until every stage of the area is cleared in normal; then the mode button switches
+		// between the lists, and a hard stage starts from the hard list, booked under its hard clear key.
+		[Fact]
+		public void HardModeOpensOnceTheAreaIsClearedInNormal()
+		{
+			AtMainMenu(false);
+			Do("key F10", "tap MainMenuBtmBar/HomeBtn", "tap AdventureMap/ChapterBtns[0]/UIItem", "wait 2", "tap AdventurePanel/_modeBtn");
+			Assert.Contains("Hard mode will only be unlocked when you clear this area in Normal mode", _host.Screen());
+			Do("tap DialogPanel/OkBtn", "tap AdventurePanel/_backBtn", "wait 1");
+
+			foreach (string id in new[] { "1-1-1", "1-1-2", "1-1-3" }) User.Progression.StagesCleared[id] = GeneralService.Instance.TryGetServerTime;
+			Do("tap AdventureMap/ChapterBtns[0]/UIItem", "wait 2");
+			Assert.Contains("_modeText: \"HARD\"", _host.Screen());
+			Assert.DoesNotContain("Reed Bank", _host.Screen());
+			Do("tap AdventurePanel/_modeBtn", "wait 1");
+			Assert.Contains("_modeText: \"NORMAL\"", _host.Screen());
+			Assert.Contains("Old Gate", _host.Screen());
+			Do("tap AdventurePanel/_modeBtn", "wait 1");
+
+			Do("tap AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn", "wait 2", "tap FriendListPanel/_noFriendBtn", "wait 1", "tap PreBattlePanel/_startBtn");
+			RunUntil(() => _host.Screen().Contains("button _continueBtn"));
+			Do("wait 4", "tap SceneTransitionTipsOverlay/_continueBtn");
+			RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && CoreGameManager.Instance.CreepUnits.Any(c => c), 30f);
+			Assert.Equal(1, CoreGameManager.Setup.Difficulty);
+			Assert.All(CoreGameManager.Instance.CreepUnits.Where(c => c), c => Assert.Equal(6, c.AssignedCreepUnitData.Lvl));
+
+			bool booked = false;
+			UserDataService.Instance.OnSubmitGameResultComplete += () => booked = true;
+			UserDataService.Instance.CompleteGame(CoreGameManager.Setup, CoreGameManager.Earnings);
+			RunUntil(() => booked);
+			Assert.True(Books.Progression.StagesCleared.ContainsKey("1-1-1_D2"));
+		}
+
+		// Job 12: without the gems, reopening an ended event is refused and the gem shop is offered instead.
+		[Fact]
+		public void ReopeningAnEventWithoutTheGemsOffersTheGemShop()
+		{
+			AtMainMenu(false, books: u => u.Currencies.Gems = 5);
+			User.LimitedDurationChapterStartTime["0-2"] = GeneralService.Instance.TryGetServerTime - 3600;
+			Do("key F10", "tap MainMenuBtmBar/HomeBtn", "tap MainMenuBtmBar/_additionalUIBtnUI/_eventsHotkey", "wait 2");
+			Do("tap AdventurePanel/_chapterQuickScroll/ScrollItemTemplate[1]/_btn", "tap DialogPanel/OkBtn", "wait 1");
+			Assert.Contains("You do not have sufficent gems. Would you like to buy some?", _host.Screen());
+			Do("tap DialogPanel/OkBtn", "wait 1");
+			Assert.Contains("Handful of Gems", _host.Screen());
+			Assert.Equal(5, Books.Currencies.Gems);
+			Assert.Equal(5, User.Currencies.Gems);
+		}
+
+		// Job 32: a unit whose cost would take the team over the cost limit is refused (its icon reads COST).
+		[Fact]
+		public void TeamSetupRefusesAUnitOverTheCostLimit()
+		{
+			AtMainMenu(false, books: u =>
+			{
+				u.Units.Add(new UserUnitData { MongoId = "infernox", UnitNum = 3 });
+				u.Units.Add(new UserUnitData { MongoId = "leviacrest", UnitNum = 7 });
+				u.TeamData[0][1] = "infernox";
+			});
+			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/TeamSetupBtn");
+			Assert.Contains("_teamCostTextMesh: \"COST 24/30\"", _host.Screen());
+			Do("tap TeamPanel/_scrollItemTemplate/UnitIcons[2]/UIItem", "wait 1");
+			string leviacrest = Icon("UnitsInventoryPanel", 7);
+			Assert.Contains(leviacrest.Replace("UnitsInventoryPanel/", "").Replace("/UIItem", "/CenterTextMesh") + ": \"COST\"", _host.Screen());
+			Do("tap " + leviacrest, "wait 1");
+			Assert.True(UnitsInventoryPanel.Instance.IsShowing);
+			Assert.Null(User.GetTeamSlot(0, 2));
+		}
+
+		// Job 33: a fusion the player's coins cannot pay for is refused, and nothing is fused.
+		[Fact]
+		public void FusionWithoutTheCoinsIsRefused()
+		{
+			AtMainMenu(false, books: u => u.Currencies.Coins = 10);
+			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/LevelUpBtn", "wait 1");
+			Do("tap " + Icon("UnitsInventoryPanel", 1), "wait 1");
+			Do("tap " + Icon("FusionPanel", 170));
+			Assert.Contains("_coinsRequiredTextMesh: \"20\"", _host.Screen());
+			Do("tap FusionPanel/_fuseBtn");
+			Assert.Contains("Not enough coins!", _host.Screen());
+			Do("tap DialogPanel/OkBtn", "wait 2");
+			Assert.Contains(User.Units, u => u.UnitNum == 170);
+			Assert.Contains(Books.Units, u => u.UnitNum == 170);
+			Assert.Equal(10, Books.Currencies.Coins);
+		}
 	}
 }

@@ -160,24 +160,21 @@ namespace Game.Tests
 			Do("tap BattleBtn");
 			Assert.Contains("_titleTextMesh: \"VS Rival\"", _host.Screen());
 			Do("tap PreBattlePanel/_startBtn");
-			Do("wait 3");
-			Do("tap SceneTransitionTipsOverlay/_continueBtn");
-			Do("wait 5");
+			ContinueTo("CoreGameScene");
 			Assert.Equal(GameModeEnum.Arena, CoreGameManager.Setup.GameMode);
 			PlayArenaMatch();
 			// The defence team is far stronger; whoever won, the rating moved by what the match's start offered.
 			bool won = CoreGameManager.Instance.Team1CurHP > 0;
 			string rating = won ? "1020" : "990";
-			Do("wait 5");
+			// The end panel counts up the winnings, then offers OK; after a win a player of this level is asked for a
+			// store review (job 48), answered "no".
+			TapWhenShown("PvpEndPanel/_okBtn");
 			string end = _host.Screen();
 			Assert.Contains("_player1RatingChangeTextMesh: \"" + (won ? "+20" : "-10") + "\"", end);
 			Assert.Contains("_gloryTextmesh: \"" + (won ? "10" : "0") + "\"", end);
-
-			Do("tap PvpEndPanel/_okBtn");
-			Do("wait 3");
-			Do("tap SceneTransitionTipsOverlay/_continueBtn");
-			Do("wait 5");
-			Assert.Equal("MainMenuScene", Application.loadedLevelName);
+			if (won) TapWhenShown("AskForReviewPanel/_noBtn");
+			ContinueTo("MainMenuScene");
+			Do("wait 2");
 			Do("tap HomeBtn");
 			Do("tap _arenaBtn");
 			Do("wait 3");
@@ -375,6 +372,26 @@ namespace Game.Tests
 			_host = new Host().Start(5f);
 			Do("key F10");
 			Do("tap HomeBtn");
+		}
+
+		void TapWhenShown(string button)
+		{
+			for (float t = 0; !_host.Execute("tap " + button).StartsWith("tapped"); t += 0.5f)
+			{
+				Assert.True(t < 60, button + " not shown");
+				Engine.RunFor(0.5f);
+			}
+		}
+
+		// Taps the loading overlay's "tap to continue" (shown once the next scene is ready) until that scene is loaded.
+		void ContinueTo(string scene)
+		{
+			for (float t = 0; Application.loadedLevelName != scene; t += 0.5f)
+			{
+				Assert.True(t < 60, scene + " did not load");
+				_host.Execute("tap SceneTransitionTipsOverlay/_continueBtn");
+				Engine.RunFor(0.5f);
+			}
 		}
 
 		// Plays the arena match, aiming each shot at the nearest unit of the defence team, until the end panel shows.

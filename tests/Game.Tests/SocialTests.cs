@@ -408,5 +408,301 @@ namespace Game.Tests
 			Do("tap SceneTransitionTipsOverlay/_continueBtn");
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene", 60);
 		}
+
+		/// <summary>A returning player whose books the server changed since the last start (units at their top level...).</summary>
+		Host WithBooks(string name, Action<UserData> change)
+		{
+			_host.Dispose();
+			change(_server.accounts.Values.Single(a => a.User.Name == name).User);
+			return AtMainMenu(name);
+		}
+
+		// Job 42: a mission not done yet shows "Ongoing", and its button claims nothing.
+		[Fact]
+		public void AMissionNotDoneYetCannotBeClaimed()
+		{
+			SignedUp("Tester");
+			int gems = User.Currencies.Gems;
+			Do("tap HomePanel/_missionBtn");
+			Assert.Contains("CollectBtnTextmesh: \"Ongoing\"", _host.Screen());
+			Do("tap CollectBtn");
+			Do("wait 1");
+
+			Assert.Contains("CollectBtnTextmesh: \"Ongoing\"", _host.Screen());
+			Assert.Equal(gems, User.Currencies.Gems);
+			Assert.False(User.DailyMissions.Single().Claimed);
+		}
+
+		// Job 42: the creeps defeated in a won stage count towards a self-recorded mission, which the server then finds done.
+		[Fact]
+		public void CreepsDefeatedInAWonStageCountTowardsASelfRecordedMission()
+		{
+			SignedUp("Tester");
+			WithBooks("Tester", u => { foreach (UserUnitData unit in u.Units) unit.Exp = 10000000; });
+			PlayStageUntilItEnds();
+			RunUntil(() => _host.Screen().Contains("button _continueBtn"), 60);
+			Do("wait 4");
+			Do("tap SceneTransitionTipsOverlay/_continueBtn");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference, 60);
+			Do("wait 1");
+
+			MissionData hunt = User.LifetimeMissions.Single(m => m.Title == "Imp Hunter");
+			Assert.Equal(3, hunt.CurValueClientSet);
+			Assert.True(hunt.IsComplete);
+			Do("tap HomePanel/_missionBtn");
+			Do("tap MissionPanel/_btnLifetimeMission");
+			string screen = _host.Screen();
+			Assert.Contains("ScrollItemTemplate[0]/MissionTitle: \"Imp Hunter\"", screen);
+			Assert.Contains("ScrollItemTemplate[0]/CollectBtnTextmesh: \"Claim\"", screen);
+		}
+
+		// Job 43: "accept all" takes every mail but those holding units (taken one by one); expired mail is not listed.
+		[Fact]
+		public void AcceptAllLeavesUnitMailAndExpiredMailIsNotListed()
+		{
+			SignedUp("Tester");
+			WithBooks("Tester", u =>
+			{
+				int sent = u.Mail[0].Timestamp;
+				u.Mail.Add(new MailData { MongoId = "m2", Title = "Coin gift", Timestamp = sent, Reward = new RewardData { Type = RewardData.RewardTypeEnum.Coins, Qty = 100, ItemIcon = "iconCoin" } });
+				u.Mail.Add(new MailData { MongoId = "m3", Title = "Unit gift", Timestamp = sent, Reward = new RewardData { Type = RewardData.RewardTypeEnum.Unit, Qty = 1, Params = new[] { 20 } } });
+				u.Mail.Add(new MailData { MongoId = "m4", Title = "Old gift", Timestamp = sent - 15 * 86400, Reward = new RewardData { Type = RewardData.RewardTypeEnum.Gems, Qty = 50, ItemIcon = "iconGem" } });
+			});
+			int gems = User.Currencies.Gems, coins = User.Currencies.Coins;
+			Do("tap HomePanel/_mailBtn");
+			string screen = _host.Screen();
+			Assert.Contains("MailTitle: \"Welcome!\"", screen);
+			Assert.Contains("MailTitle: \"Coin gift\"", screen);
+			Assert.DoesNotContain("Old gift", screen);
+
+			Do("tap MailPanel/_btnAcceptAll");
+			screen = _host.Screen();
+			Assert.Contains("MailTitle: \"Unit gift\"", screen);
+			Assert.DoesNotContain("Welcome!", screen);
+			Assert.Equal(gems + 10, User.Currencies.Gems);
+			Assert.Equal(coins + 100, User.Currencies.Coins);
+			Assert.Equal("Unit gift", User.Mail.Single().Title);
+		}
+
+		// Job 44: a received request shows as a badge on the Friends tab until it is accepted; a friend's row opens the friend's details.
+		[Fact]
+		public void ARequestBadgesTheFriendsTabAndAFriendsRowShowsTheDetails()
+		{
+			SignedUpElsewhere("Friend");
+			SignedUp("Tester");
+			UserDataService.Instance.FriendSearchAndAdd("Friend", null);
+			Do("wait 1");
+			_host.Dispose();
+
+			AtMainMenu("Friend");
+			Do("screen");
+			Assert.Contains("_friendRequestOutstandingTextmesh: \"1\"", _host.Screen());
+			Do("tap FriendsBtn");
+			Do("tap SocialPanel/_friendRequestBtn");
+			Do("tap AcceptBtn");
+			Do("screen");
+			Assert.DoesNotContain("_friendRequestOutstandingTextmesh: \"1\"", _host.Screen());
+
+			Do("tap FriendListPanel/_backBtn");
+			Do("tap SocialPanel/_friendListBtn");
+			Do("tap MainBtn");
+			Do("screen");
+			string screen = _host.Screen();
+			Assert.Contains("FriendDetailPanel/_nameTextMesh: \"Tester\"", screen);
+			Assert.Contains("FriendDetailPanel/_levelTextMesh: \"Lv 1\"", screen);
+		}
+
+		// Job 48: "Remind" puts the review prompt off for 6 hours: the next won stage does not ask.
+		[Fact]
+		public void RemindPutsTheReviewPromptOffForSixHours()
+		{
+			SignedUp("Tester");
+			WithBooks("Tester", u => { u.Progression.Exp = 1000; foreach (UserUnitData unit in u.Units) unit.Exp = 10000000; });
+			PlayStageUntilItEnds();
+			Assert.True(AskForReviewPanel.Instance.IsShowing);
+			Do("tap AskForReviewPanel/_remindBtn");
+			Assert.InRange(PersistentDataController.Instance.UserPref.AskForReviewHibernateTimestamp - GeneralService.Instance.ServerTimestamp, 6 * 60 * 60 - 2, 6 * 60 * 60);
+			RunUntil(() => _host.Screen().Contains("button _continueBtn"), 60);
+			Do("wait 4");
+			Do("tap SceneTransitionTipsOverlay/_continueBtn");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference, 60);
+			Do("wait 1");
+
+			PlayStageUntilItEnds();
+			RunUntil(() => _host.Screen().Contains("button _continueBtn"), 60);
+			Assert.False(AskForReviewPanel.Reference && AskForReviewPanel.Instance.IsShowing);
+		}
+
+		// Job 49: on the main menu (past the guided tutorial) the back key with no panel open asks "Quit?", and OK quits.
+		[Fact]
+		public void TheBackKeyOnTheMainMenuAsksAndOkQuits()
+		{
+			SignedUp("Tester");
+			// Stages 1-1-1 to 1-2-1 cleared on this device (the guide reads the saved progress) and in the server's books.
+			int now = GeneralService.Instance.TryGetServerTime;
+			Action<UserData> past = u =>
+			{
+				u.Progression.TutorialClearedTimestamp = now;
+				foreach (string stage in new[] { "1-1-1", "1-1-2", "1-1-3", "1-2-1" }) u.Progression.StagesCleared[stage] = now;
+			};
+			past(User);
+			PersistentDataController.Instance.SaveLocalData();
+			WithBooks("Tester", past);
+			// The home panel is the menu's first panel; the Home tab closes it, leaving the map. The day's calendar then
+			// pops up, and the back key closes it as it closes any open panel.
+			Do("wait 1");
+			Do("tap MainMenuBtmBar/HomeBtn");
+			RunUntil(() => CalendarPanel.Reference && CalendarPanel.Instance.IsShowing);
+			Do("key escape");
+			Do("wait 1");
+			Assert.False(CalendarPanel.Instance.IsShowing);
+			Do("key escape");
+			Assert.Contains("Title: \"Quit?\"", _host.Screen());
+			Assert.Contains("the game quit", Do("tap DialogPanel/OkBtn"));
+			Assert.True(Engine.QuitRequested);
+		}
+
+		// Job 46, chat between players: what another player's chat sends to the chat server, as ChatService sends it (the
+		// AES-encrypted sender name, channel, message, type and whisper list); a message of null only reads the channel.
+		ChatService.ReturnData ChatAs(string name, int channel, string msg, ChatService.ChatMessageTypeEnum type = ChatService.ChatMessageTypeEnum.Channel, string[] to = null)
+		{
+			string iv = SolvaraAES.Instance.GenerateEncryptionVectorString();
+			string data = Newtonsoft.Json.JsonConvert.SerializeObject(new { userName = name, channel, msg, chatType = type, whisperList = to });
+			var form = new System.Net.Http.FormUrlEncodedContent(new[] { new System.Collections.Generic.KeyValuePair<string, string>("iv", iv), new System.Collections.Generic.KeyValuePair<string, string>("data", SolvaraAES.Instance.Encrypt(data, iv)) });
+			using (var http = new System.Net.Http.HttpClient())
+			{
+				string reply = http.PostAsync(_server.Url + (msg == null ? "/chatGet.php" : "/chatSendNGet.php"), form).Result.Content.ReadAsStringAsync().Result;
+				return Newtonsoft.Json.JsonConvert.DeserializeObject<ChatService.ReturnData>(reply);
+			}
+		}
+
+		/// <summary>Friend (signed up elsewhere) says hello in Tester's channel; Tester taps the message, which opens Friend's pop-up.</summary>
+		void OpenTheSendersPopUp()
+		{
+			SignedUpElsewhere("Friend");
+			SignedUp("Tester");
+			Do("tap ChatPanel/_openChatBtn");
+			ChatAs("Friend", ChatService.Instance.Channel, "Hello");
+			Do("wait 3");
+			Assert.Contains("ScrollItemTemplate[1]/BodyText: \"<color=#eeeeeeff>[Friend] Hello</color>\"", _host.Screen());
+			Do("tap ChatPanel/_quickScroll/ScrollItemTemplate[1]/LeftBtn");
+			Assert.Contains("_userDetailNameText: \"Friend\"", _host.Screen());
+		}
+
+		// Job 46: two Players on one server, in one channel, see each other's messages; a flagged unit summoned by one is
+		// shown off in the other's chat, where tapping it shows the unit.
+		[Fact]
+		public void TwoPlayersSeeEachOthersMessagesAndSummonsInTheChat()
+		{
+			string buddyDir = Path.Combine(_dir, "Buddy");
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", buddyDir);
+			StartupTests.MarkDemoPlayed();
+			SignedUp("Tester");
+			WithBooks("Tester", u => u.Currencies.Gems = 1000);
+			using (var buddy = new ChildPlayer(_server.Url, buddyDir))
+			{
+				foreach (string command in new[] { "tap _unitSelectionBtns[1]", "tap _okBtn", "type NameInput Buddy", "tap GuestLoginBtn", "wait 5", "tap ChatPanel/_openChatBtn", "type ChatPanel/_channelField 5" })
+					buddy.Execute(command);
+				Do("tap ChatPanel/_openChatBtn");
+				Do("type ChatPanel/_channelField 5");
+				Do("wait 1");
+				buddy.Execute("type ChatPanel/_messageField Hi Tester");
+				Do("wait 3");
+				Do("type ChatPanel/_messageField Hello Buddy");
+				buddy.Execute("wait 3");
+				Assert.Contains("BodyText: \"<color=#eeeeeeff>[Buddy] Hi Tester</color>\"", _host.Screen());
+				Assert.Contains("BodyText: \"<color=#eeeeeeff>[Tester] Hello Buddy</color>\"", buddy.Execute("screen"));
+
+				// Premium summons (the server rolls the unit) until one of the units flagged to be told of comes.
+				Do("tap MainMenuBtmBar/SummonBtn");
+				Do("wait 1");
+				for (int i = 0; i < 20 && UnitDataService.Instance.GetLocalGameUnitData(User.Units.Last().UnitNum).IsToastWhenSummon == 0; i++)
+				{
+					Do("tap SummonPanel/_summon1Btn");
+					Do("wait 3");
+					Do("tap SummonAnimationPanel/_closePanelBtn");
+				}
+				string unit = UnitDataService.Instance.GetLocalGameUnitData(User.Units.Last().UnitNum).Name;
+				buddy.Execute("wait 3");
+				string screen = buddy.Execute("screen");
+				Assert.Contains("ScrollItemTemplate[3]/BodyText: \"<color=#ffff00ff>Tester has summoned </color>\"", screen);
+				Assert.Contains("ScrollItemTemplate[3]/UnitNameText: \"" + unit + "\"", screen);
+				buddy.Execute("tap ScrollItemTemplate[3]/UnitUIItem");
+				string shown = buddy.Execute("screen");
+				Assert.Contains("[UnitDescriptionPanel", shown);
+				Assert.Contains("_nameTextMesh: \"" + unit + "\"", shown);
+			}
+		}
+
+		// Job 46: "whisper" on a sender's pop-up addresses the next message to that player.
+		[Fact]
+		public void AWhisperFromASendersPopUpGoesToThatPlayer()
+		{
+			OpenTheSendersPopUp();
+			Do("tap ChatPanel/_whisperBtn");
+			Do("type ChatPanel/_messageField psst");
+			Do("wait 1");
+
+			string screen = _host.Screen();
+			Assert.Contains("_targetField: \"Friend\"", screen);
+			Assert.Contains("ScrollItemTemplate[2]/BodyText: \"<color=#00ffffff>[To: Friend] psst</color>\"", screen);
+			ChatService.ChatMessage got = ChatAs("Friend", ChatService.Instance.Channel, null).Msgs.Single();
+			Assert.Equal(("Tester", "psst", ChatService.ChatMessageTypeEnum.Whisper), (got.Sender, got.Msg, got.Type));
+		}
+
+		// Job 46: a sender blocked from its pop-up (the server keeps the block too) whispers unseen; its channel messages still show.
+		[Fact]
+		public void ABlockedSendersWhispersAreNoLongerShown()
+		{
+			OpenTheSendersPopUp();
+			Do("tap ChatPanel/_blockToggleBtn");
+			Assert.True(User.ChatBlockDict.ContainsKey("Friend"));
+			Assert.True(_server.accounts[User.MongoId].User.ChatBlockDict.ContainsKey("Friend"));
+
+			ChatAs("Friend", ChatService.Instance.Channel, "secret", ChatService.ChatMessageTypeEnum.Whisper, new[] { "Tester" });
+			ChatAs("Friend", ChatService.Instance.Channel, "still here");
+			Do("wait 3");
+			Assert.Contains("[Friend] still here", _host.Screen());
+			Assert.DoesNotContain(ChatService.Instance.Messages, m => m.Msg == "secret");
+		}
+
+		// Job 46: a friend request from a sender's pop-up reaches that player; a second one is refused on the device.
+		[Fact]
+		public void AFriendRequestFromASendersPopUpIsSentOnce()
+		{
+			OpenTheSendersPopUp();
+			Do("tap ChatPanel/_friendRequestBtn");
+			Assert.Contains("DialogBoxText: \"Request sent!\"", _host.Screen());
+			Assert.Equal("Friend", User.Friends.PendingOtherApproval.Single().Name);
+			Assert.Contains(User.MongoId, _server.accounts.Values.Single(a => a.User.Name == "Friend").RequestsIn);
+
+			Do("tap DialogPanel/OkBtn");
+			Do("tap ChatPanel/_friendRequestBtn");
+			Assert.Contains("DialogBoxText: \"You have already sent a request to this player previously.\"", _host.Screen());
+		}
+
+		// Job 46: in the Middle East release the chat is off: no chat on the main menu, nothing polled.
+		[Fact]
+		public void TheChatIsOffInTheMiddleEastRelease()
+		{
+			Environment.SetEnvironmentVariable("GAME_REGION", "MiddleEast");
+			try
+			{
+				Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(_dir, "Amira"));
+				StartupTests.MarkDemoPlayed();
+				_host = new Host().Start();
+				foreach (string command in new[] { "tap LanguageBtnGrp/toggleBtns[0]", "tap LanguagePanel/ConfirmBtn", "wait 2", "tap InitialUnitSelectionPanel/_okBtn", "type LoginPanel/NameInput Amira", "tap LoginPanel/GuestLoginBtn", "wait 5" })
+					Do(command);
+
+				Assert.Contains("NameTextMesh: \"Amira\"", _host.Screen());
+				Assert.StartsWith("no shown button", Do("tap ChatPanel/_openChatBtn"));
+				Assert.Empty(ChatService.Instance.Messages);
+				Assert.Equal(ChatService.ConnectionStateEnum.Disconnected, ChatService.Instance.ConnectionState);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("GAME_REGION", null);
+			}
+		}
 	}
 }

@@ -130,5 +130,83 @@ namespace Game.Tests
 			Assert.True(User.Progression.TutorialClearedTimestamp > 0);
 			RunUntil(() => Server.accounts[User.MongoId].User.Progression.TutorialClearedTimestamp == User.Progression.TutorialClearedTimestamp);
 		}
+
+		/// <summary>Starts at the main menu with the guide on, the account's progress set on the server: the first
+		/// stages of chapter 1 cleared, gems held and spent on summons, units on team 1 (besides the leader), exp.</summary>
+		void AtGuide(int stages, int gems = 60, int gemsSummoned = 0, int teamSize = 1, int exp = 0)
+		{
+			int now = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+			AtMainMenu(false, u =>
+			{
+				foreach (string id in new[] { "1-1-1", "1-1-2", "1-1-3" }.Take(stages)) u.Progression.StagesCleared[id] = now;
+				u.Currencies.Gems = gems;
+				u.Records.ServerUpdated.GemsUsedToSummonUnits = gemsSummoned;
+				for (int i = 1; i < teamSize; i++) u.TeamData[0][i] = u.Units[i].MongoId;
+				u.Progression.Exp = exp;
+				// The fusion lesson leaves the unit of the evolve lesson at its top level.
+				if (stages >= 2) u.Units.First(x => x.UnitNum == TutorialUnits.EVOLVE_UNIT).Exp = 100000;
+				// The chapter's mission is done once its last stage is cleared, as the server books it at a game's end.
+				foreach (MissionData m in u.LifetimeMissions) m.IsComplete = m.Type == MissionType.WinChapter && stages == 3;
+			}, false);
+			Do("wait 2");
+		}
+
+		// The lesson the main menu's guide picks from the account's progress: fusion after 1-1-1, evolve after 1-1-2,
+		// summon with 50 gems after 1-1-3, then placing a unit on a short team, then the quest board; level 6 the arena.
+		[Theory]
+		[InlineData(1, 60, 0, 1, 0, "FUSION")]
+		[InlineData(2, 60, 0, 1, 0, "EVOLVE")]
+		[InlineData(3, 60, 0, 1, 0, "SUMMONING")]
+		[InlineData(3, 10, 50, 1, 0, "TEAM SETUP")]
+		[InlineData(3, 10, 50, 3, 0, "QUESTS")]
+		[InlineData(3, 0, 0, 1, 1000, "ARENA")]
+		public void GuidePicksTheLessonTheProgressCallsFor(int stages, int gems, int gemsSummoned, int teamSize, int exp, string lesson)
+		{
+			AtGuide(stages, gems, gemsSummoned, teamSize, exp);
+			// From level 5 the day's news opens first; the arena lesson waits for it to be closed.
+			if (exp > 0) Do("tap SolvaraWebViewService/_closeBtn", "wait 2");
+			Assert.Equal(lesson, Shown("TutorialPanel", "_titleTextMesh"));
+		}
+
+		/// <summary>Taps the button the guide's pointer is on (or the icon under the pointer).</summary>
+		void TapPointed(string button)
+		{
+			Transform pointer = Engine.AllGameObjects().First(g => g.name == "_pointerSprite").transform;
+			Assert.True(pointer.gameObject.activeInHierarchy, "no pointer before " + button);
+			Assert.EndsWith(button.Replace("/UIItem", ""), Engine.PathOf(pointer.parent.gameObject));
+			Do("tap " + button, "wait 2");
+		}
+
+		// After the first summon the team lesson points the way to placing a unit on team 1, then the quest lesson
+		// to claiming the chapter's reward; its end records the guide done on the server.
+		[Fact]
+		public void TeamAndQuestLessonsLeadToTheGuidesEnd()
+		{
+			AtGuide(3, gems: 10, gemsSummoned: 50);
+			Assert.Equal("TEAM SETUP", Shown("TutorialPanel", "_titleTextMesh"));
+			Do("drag 320 100 320 100", "wait 1");
+			TapPointed("MainMenuBtmBar/UnitsBtn");
+			TapPointed("UnitsPanel/TeamSetupBtn");
+			Do("drag 320 100 320 100", "wait 1");
+			TapPointed("TeamPanel/_scrollItemTemplate/UnitIcons[1]/UIItem");
+			TapPointed("UnitsInventoryPanel/_unitsSelectionGrid/_unitsQuickScroll/ScrollItemTemplate[0]/UnitIcons[3]/UIItem");
+			Assert.NotNull(User.TeamData[0][1]);
+			Assert.Equal("Your team looks so much stronger now!", Shown("TutorialPanel", "_contentTextMesh"));
+
+			Do("drag 320 100 320 100", "wait 2", "drag 320 100 320 100", "wait 1");
+			TapPointed("MainMenuBtmBar/HomeBtn");
+			Do("drag 320 100 320 100", "wait 1");
+			TapPointed("MainMenuBtmBar/_additionalUIBtnUI/_missionBtn");
+			TapPointed("MissionPanel/_btnLifetimeMission");
+			Assert.Equal("ACHIEVEMENTS", Shown("TutorialPanel", "_titleTextMesh"));
+			TapPointed("MissionPanel/_quickScroll/ScrollItemTemplate[0]/CollectBtn");
+			Assert.Equal("GOOD LUCK", Shown("TutorialPanel", "_titleTextMesh"));
+			Assert.Equal(0, User.Progression.TutorialClearedTimestamp);
+
+			// The reward is a summon; the tap closing it ends the guide.
+			Do("wait 6", "tap SummonAnimationPanel/_closePanelBtn");
+			Assert.True(User.Progression.TutorialClearedTimestamp > 0);
+			RunUntil(() => Server.accounts[User.MongoId].User.Progression.TutorialClearedTimestamp == User.Progression.TutorialClearedTimestamp);
+		}
 	}
 }
