@@ -165,6 +165,7 @@ namespace GameServer
 		object Restore(Account a)
 		{
 			Login(a);
+			Mailbox(a);
 			a.User.Friends = FriendsOf(a);
 			a.User.Strangers = Strangers(a);
 			return JToken.FromObject(new { User = a.User });

@@ -224,7 +224,8 @@ namespace GameServer
 			int count = c.Int("count"), cost = c.Int("cost");
 			bool gems = c.Int("type") == (int)UserUnitDataService.GachaType.Gem;
 			if (count < 1) throw new Refusal("Bad count");
-			if (a.User.Units.Count + count > a.User.Currencies.BoxSpace) throw new Refusal("Your unit box is full.");
+			// As the summon panel checks: a box already over its space is full; a summon may fill it past its space.
+			if (a.User.Units.Count > a.User.Currencies.BoxSpace) throw new Refusal("Your unit box is full.");
 			Pay(a, 0, gems ? cost : 0, gems ? 0 : cost);
 			if (gems) a.User.Records.ServerUpdated.GemsUsedToSummonUnits += cost;
 			var made = new List<UserUnitData>();

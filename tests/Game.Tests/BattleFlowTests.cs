@@ -418,5 +418,36 @@ namespace Game.Tests
 			Tap("DialogPanel/OkBtn");
 			ContinueToMainMenu();
 		}
-	}
+			[Fact]
+		public void AWinShowsTheGemsExpLevelUpAndCapturedUnits()
+		{
+			StartStory(true);
+			// 10 exp from earlier battles: the stage's kills reach level 2 (20). Every creep is caught here.
+			Pdc.User.Progression.Exp = Account.User.Progression.Exp = 10;
+			foreach (StageCreepWaveData wave in CoreGameManager.Setup.StageData.CreepWaves)
+				foreach (CreepUnitData creep in wave.Creeps) creep.CaptureData[0].Chance = 1f;
+			ShootCreepsUntil(() => StageEndPanel.Instance.IsShowing);
+			CoreGameEarnings earned = CoreGameManager.Earnings;
+			Assert.Equal(3, earned.CapturedUnits.Count);
+			string levelUp = null, newUnit = null;
+			TapThroughStageEnd(() =>
+			{
+				if (levelUp == null && UserLevelUpDialogPanel.Reference && UserLevelUpDialogPanel.Instance.IsShowing) levelUp = _host.Screen();
+				if (newUnit == null && UnitDescriptionPanel.Reference && UnitDescriptionPanel.Instance.IsShowing) newUnit = _host.Screen();
+				return _host.Screen().Contains("button _continueBtn");
+			});
+			string end = _host.Screen();
+			Assert.Contains("_gemsTextmesh: \"" + earned.GemsEarned + "\"", end);
+			Assert.Contains("_expGainedTextmesh: \"" + earned.PlayerExpEarned + "\"", end);
+			Assert.Contains("_playerLvlTextmesh: \"LV 2\"", end);
+			Assert.Contains("_levelTextMesh: \"Level 2\"", levelUp);
+			// The first catch of a kind opens its description, with a share button.
+			Assert.Contains("_nameTextMesh: \"Cinder Imp\"", newUnit);
+			Assert.Contains("button _shareBtn", newUnit);
+			// One disc a captured unit, with its icon.
+			UIStageClearPanelUnitIcon[] icons = UnityEngine.Object.FindObjectsOfType(typeof(UIStageClearPanelUnitIcon)).Cast<UIStageClearPanelUnitIcon>().ToArray();
+			Assert.Equal(3, icons.Length);
+			Assert.All(icons, i => Assert.True(i.Icon.gameObject.activeSelf));
+		}
+}
 }

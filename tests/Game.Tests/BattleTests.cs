@@ -366,21 +366,35 @@ namespace Game.Tests
 			Assert.All(slashes, dmg => Assert.Equal(40, dmg));
 		}
 			[Fact]
-		public void ZZProbe14()
+		public void AShotBouncesOffWallsAndEnemiesAndPicksUpAHealOnItsWay()
 		{
+			// Tidefin (REC 30) alone: a heal pickup on the top edge (where the game drops them) heals the team by 30.
 			StartStage("Tester", 1);
 			UserUnit unit = Battle.CurActivePlayerUnit;
-			var log = new System.Collections.Generic.List<string>();
-			unit.CollidedWithWall += p => log.Add("wall " + p + " v " + unit.transform.position);
-			unit.CollidedWithEnemyUnit += e => log.Add("enemy " + e.name + " at " + unit.transform.position);
-			unit.BeforeActivateDeposit += d => log.Add("deposit " + d.name);
-			CreepUnit imp = Creeps[0];
-			Console.WriteLine("unit " + unit.transform.position + " imp " + imp.transform.position);
-			unit.AfterTriggerEnter += c => log.Add("trig " + c.gameObject.name + " at " + unit.transform.position + " vel " + unit.GetComponent<MovementController>().velocity);
+			Vector2 top = new Vector2(unit.transform.position.x, 1290f);
+			Battle.CreateDeposit("Heal", top);
+			Battle.Team1CurHP -= 100;
+			Vector2 wall = Vector2.zero;
+			unit.CollidedWithWall += at => wall = at;
+			Shoot(top);
+			StartupTests.RunUntil(() => PlayersTurn());
+			Assert.Equal(330, Battle.Team1CurHP);
+			Assert.Empty(Battle.Deposits.Where(d => d));
+			Assert.Equal(1, DepositEntity.OneStageMostBoostsCollected);
+			// It met the top wall and came back down.
+			Assert.True(wall.y > 1290f, "no wall at " + wall);
+			Assert.True(unit.transform.position.y < wall.y - 100f);
+
+			// Straight at an imp from below: it strikes it and comes back off it.
+			CreepUnit imp = Creeps.OrderBy(c => Mathf.Abs(c.transform.position.x - unit.transform.position.x)).First();
+			unit = Battle.CurActivePlayerUnit;
+			UnitEntity met = null;
+			unit.CollidedWithEnemyUnit += e => met = met ?? e;
+			unit.transform.position = new Vector3(imp.transform.position.x, 300f, unit.transform.position.z);
 			Shoot(imp.transform.position);
 			StartupTests.RunUntil(() => PlayersTurn());
-			foreach (string l in log) Console.WriteLine(l);
-			Console.WriteLine("end " + unit.transform.position + " hp " + Battle.Team1CurHP);
+			Assert.Same(imp, met);
+			Assert.True(unit.transform.position.y < imp.transform.position.y - 80f, "ended at " + unit.transform.position);
 		}
 }
 }

@@ -251,13 +251,16 @@ namespace Game.Tests
 			Assert.Equal(8, Server.accounts[User.MongoId].User.Units.Count);
 		}
 
-		// A summon is refused while the box holds more units than its space, or without the orbs it costs.
+		// A summon is refused once the box holds more units than its space (a box just full may still summon, past
+		// its space), or without the orbs it costs.
 		[Fact]
 		public void SummonIsRefusedWithAnOverfullBoxOrTooFewOrbs()
 		{
-			AtMainMenu(serverBooks: u => { u.Currencies.BoxSpace = 3; u.Currencies.Orbs = 100; });
-			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_summon1Btn");
-			Assert.Contains("You have too many units (4/3). Please free your inventory or increase space.", Host.Screen());
+			AtMainMenu(serverBooks: u => { u.Currencies.BoxSpace = 4; u.Currencies.Orbs = 100; });
+			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_summon1Btn", "wait 3", "tap SummonAnimationPanel/_closePanelBtn", "wait 5");
+			Assert.Equal(5, User.Units.Count);
+			Do("tap UnitDescriptionPanel/_backBtn", "wait 1", "tap SummonPanel/_summon1Btn");
+			Assert.Contains("You have too many units (5/4). Please free your inventory or increase space.", Host.Screen());
 			Do("tap DialogPanel/CancelBtn", "wait 1");
 			Assert.True(ShopPanel.Instance.IsShowing);
 
@@ -265,8 +268,8 @@ namespace Game.Tests
 			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_rightBtn", "wait 1", "tap SummonPanel/_summonXBtn");
 			Assert.Contains("Not enough Orbs!", Host.Screen());
 			Do("tap DialogPanel/OkBtn", "wait 1");
-			Assert.Equal(4, Server.accounts[User.MongoId].User.Units.Count);
-			Assert.Equal(60, Server.accounts[User.MongoId].User.Currencies.Gems);
+			Assert.Equal(5, Server.accounts[User.MongoId].User.Units.Count);
+			Assert.Equal(10, Server.accounts[User.MongoId].User.Currencies.Gems);
 			Assert.Equal(100, Server.accounts[User.MongoId].User.Currencies.Orbs);
 		}
 
@@ -276,8 +279,8 @@ namespace Game.Tests
 		{
 			int now = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 			AtMainMenu(serverBooks: u => { u.Progression.Exp = 1000; u.Currencies.ArenaTickets = 3; u.Currencies.LastArenaTicketsRefresh = now - 1790; });
-			Do("tap MainMenuBtmBar/_additionalUIBtnUI/_arenasHotkey", "wait 3");
-			Assert.Fail(Host.Screen());
+			Do("tap MainMenuBtmBar/HomeBtn", "tap MainMenuBtmBar/_additionalUIBtnUI/_arenasHotkey", "wait 3");
+			Assert.Contains("_staminaTextMesh: \"3/5\"", Host.Screen());
 			Assert.Matches("^\\(0:0[0-9]\\)$", Shown("_staminaTimerTextMesh"));
 
 			Do("wait 15");

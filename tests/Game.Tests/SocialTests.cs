@@ -495,21 +495,20 @@ namespace Game.Tests
 			_host.Dispose();
 
 			AtMainMenu("Friend");
-			Do("screen");
 			Assert.Contains("_friendRequestOutstandingTextmesh: \"1\"", _host.Screen());
 			Do("tap FriendsBtn");
 			Do("tap SocialPanel/_friendRequestBtn");
 			Do("tap AcceptBtn");
-			Do("screen");
-			Assert.DoesNotContain("_friendRequestOutstandingTextmesh: \"1\"", _host.Screen());
+			Assert.Contains("_friendRequestOutstandingTextmesh: \"0\"", _host.Screen());
 
 			Do("tap FriendListPanel/_backBtn");
 			Do("tap SocialPanel/_friendListBtn");
 			Do("tap MainBtn");
-			Do("screen");
 			string screen = _host.Screen();
-			Assert.Contains("FriendDetailPanel/_nameTextMesh: \"Tester\"", screen);
-			Assert.Contains("FriendDetailPanel/_levelTextMesh: \"Lv 1\"", screen);
+			Assert.Contains("[FriendDetailPanel", screen);
+			Assert.Contains("_nameTextMesh: \"Tester\"", screen);
+			Assert.Contains("_leaderStatsPane/LevelTextMesh: \"Lv 1/20\"", screen);
+			Assert.DoesNotContain("button _addFriendBtn", screen);
 		}
 
 		// Job 48: "Remind" puts the review prompt off for 6 hours: the next won stage does not ask.
@@ -529,6 +528,7 @@ namespace Game.Tests
 			Do("wait 1");
 
 			PlayStageUntilItEnds();
+			Assert.True(CoreGameManager.Instance.Team1CurHP > 0);
 			RunUntil(() => _host.Screen().Contains("button _continueBtn"), 60);
 			Assert.False(AskForReviewPanel.Reference && AskForReviewPanel.Instance.IsShowing);
 		}

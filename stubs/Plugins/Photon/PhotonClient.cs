@@ -265,7 +265,6 @@ internal static class PhotonClient
 		inflight = null;
 		inbox.Clear();
 		driver = null;
-		PhotonNetwork.SendMonoMessageTargets = null;
 	}
 
 	static void LeaveOnExit()
