@@ -449,5 +449,77 @@ namespace Game.Tests
 			Assert.Equal(3, icons.Length);
 			Assert.All(icons, i => Assert.True(i.Icon.gameObject.activeSelf));
 		}
+		/// <summary>Worn down to 1 HP by earlier turns, the team falls to the imps' next shots.</summary>
+		void LoseTheTeam()
+		{
+			Battle.Team1CurHP = 1;
+			for (int i = 0; Battle.Team1CurHP > 0; i++)
+			{
+				Assert.True(i < 10, "the team did not fall");
+				Shoot(Battle.CurActivePlayerUnit.transform.position + Vector3.down * 100, 60);
+			}
+			StartupTests.RunUntil(() => StageEndPanel.Instance.IsShowing);
+		}
+
+		[Fact]
+		public void EachReviveCostsMoreAndOneThePlayerCannotPayIsRefused()
+		{
+			StartStory(false);
+			Pdc.User.Currencies.Gems = Account.User.Currencies.Gems = 12;
+			LoseTheTeam();
+			Assert.Contains("_reviveCostTextmesh: \"5\"", _host.Screen());
+			Tap("StageEndPanel/_reviveBtn");
+			StartupTests.RunUntil(() => PlayersTurn());
+			LoseTheTeam();
+			Assert.Contains("_reviveCostTextmesh: \"10\"", _host.Screen());
+			// 7 gems left: the game offers the gem shop instead.
+			Tap("StageEndPanel/_reviveBtn");
+			Assert.Contains("You have insufficent gems. Do you wish to purchase some?", _host.Screen());
+			_host.Execute("wait 1");
+			Assert.Equal(7, Account.User.Currencies.Gems);
+			Assert.Equal(0, Battle.Team1CurHP);
+			Assert.Equal(1, CoreGameManager.Setup.ReviveCount.Value);
+			Tap("DialogPanel/OkBtn");
+			StartupTests.RunUntil(() => ShopPanel.Reference && ShopPanel.Instance.IsShowing);
+			Assert.Contains("TitleTextMesh: \"Handful of Gems\"", _host.Screen());
+		}
+		/// <summary>What a resumed battle must give back: wave, turn, HP, places, statuses and cooldowns.</summary>
+		static string BattleState()
+		{
+			Func<StatusController, string> statuses = c => string.Join(",", c.Statuses.Select(st => st.GetType().Name + " " + st.Name + " " + st.Remaining));
+			string s = "wave " + Battle.WaveNumber + " turn " + Battle.TurnNumber + " hp " + Battle.Team1CurHP + "/" + Battle.Team1MaxHP;
+			foreach (UserUnit u in Battle.Team1PlayerUnits.Where(u => u != null))
+				s += string.Format(CultureInfo.InvariantCulture, "\nunit {0:F1},{1:F1} ss {2} atk {3} [{4}]", u.transform.position.x, u.transform.position.y, u.SpecialSkillTurnsBeforeUsable, u.TotalAtk, statuses(u.StatusControl));
+			foreach (CreepUnit c in Creeps)
+				s += string.Format(CultureInfo.InvariantCulture, "\ncreep {0:F1},{1:F1} hp {2} cd {3} [{4}]", c.transform.position.x, c.transform.position.y, c.CurHp, string.Join(",", c.AttackSkillsCooldown), statuses(c.StatusControl));
+			return s;
+		}
+
+		[Fact]
+		public void AResumedBattleGetsBackItsStatusesCooldownsAndPlaces()
+		{
+			StartStory(false);
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			// A poison an earlier turn left on an imp; a strike, then Emberpup's BoostSS (+20% ATK for 2 turns) and a
+			// turn in which the imps shoot back.
+			Creeps[0].StatusControl.Add(new PoisonStatus { Duration = 4, DamagePercent = 5 }, unit);
+			Shoot(Creeps[1].transform.position);
+			unit.SpecialSkillTurnsBeforeUsable = 0;
+			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
+			Tap("DialogPanel/OkBtn");
+			_host.Execute("wait 3");
+			Shoot(unit.transform.position + Vector3.down * 100, 60);
+			Assert.True(Battle.Team1CurHP < 400, "the imps did not shoot");
+			Assert.NotNull(unit.StatusControl.Find<AttackBoostStatus>("BoostSS"));
+			string before = BattleState();
+			Assert.Contains("[PoisonStatus  2]", before);
+			Engine.SendApplicationPause(true);
+			_host.Dispose();
+			_host = new Host().Start();
+			StartupTests.RunUntil(() => _host.Screen().Contains("Do you wish to resume the battle?"), 60);
+			Tap("DialogPanel/OkBtn");
+			StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && PlayersTurn(), 60);
+			Assert.Equal(before, BattleState());
+		}
 }
 }
