@@ -365,7 +365,8 @@ namespace Game.Tests
 			Assert.NotEmpty(slashes);
 			Assert.All(slashes, dmg => Assert.Equal(40, dmg));
 		}
-			[Fact]
+
+		[Fact]
 		public void AShotBouncesOffWallsAndEnemiesAndPicksUpAHealOnItsWay()
 		{
 			// Tidefin (REC 30) alone: a heal pickup on the top edge (where the game drops them) heals the team by 30.
@@ -396,5 +397,5 @@ namespace Game.Tests
 			Assert.Same(imp, met);
 			Assert.True(unit.transform.position.y < imp.transform.position.y - 80f, "ended at " + unit.transform.position);
 		}
-}
+	}
 }
