@@ -174,10 +174,12 @@ namespace Game.Tests
 			Do("tap " + Icon("FusionPanel", 170));
 			Assert.Contains("_gainedExpTextMesh: \"500\"", _host.Screen());
 			Do("tap FusionPanel/_fuseBtn", "tap DialogPanel/OkBtn", "wait 5");
-			Assert.Contains("TitleTextMesh: \"SUCCESS!\"", _host.Screen());
+			// The server rolls a bonus multiplier now and then; the title names the one it rolled.
+			int exp = User.Units.Single(u => u.UnitNum == 1).Exp;
+			string title = exp == 500 ? "SUCCESS!" : exp == 750 ? "GREAT!" : exp == 1000 ? "EXCELLENT!" : exp == 1500 ? "FANTASTIC!" : "exp " + exp;
+			Assert.Contains("TitleTextMesh: \"" + title + "\"", _host.Screen());
 			Assert.Contains("CoinsTextMesh: \"4,980\"", _host.Screen());
 			Assert.DoesNotContain(User.Units, u => u.UnitNum == 170);
-			Assert.Equal(500, User.Units.Single(u => u.UnitNum == 1).Exp);
 		}
 
 		// Job 34: a unit at its max level evolves with materials of its rarity into its evolved form.

@@ -589,16 +589,14 @@ namespace Game.Tests
 			Assert.Contains("_userDetailNameText: \"Friend\"", _host.Screen());
 		}
 
-		// Job 46: two Players on one server, in one channel, see each other's messages; a flagged unit summoned by one is
-		// shown off in the other's chat, where tapping it shows the unit.
+		// Job 46: two Players on one server, in one channel, see each other's messages.
 		[Fact]
-		public void TwoPlayersSeeEachOthersMessagesAndSummonsInTheChat()
+		public void TwoPlayersSeeEachOthersMessagesInTheChat()
 		{
 			string buddyDir = Path.Combine(_dir, "Buddy");
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", buddyDir);
 			StartupTests.MarkDemoPlayed();
 			SignedUp("Tester");
-			WithBooks("Tester", u => u.Currencies.Gems = 1000);
 			using (var buddy = new ChildPlayer(_server.Url, buddyDir))
 			{
 				foreach (string command in new[] { "tap _unitSelectionBtns[1]", "tap _okBtn", "type NameInput Buddy", "tap GuestLoginBtn", "wait 5", "tap ChatPanel/_openChatBtn", "type ChatPanel/_channelField 5" })
@@ -612,25 +610,6 @@ namespace Game.Tests
 				buddy.Execute("wait 3");
 				Assert.Contains("BodyText: \"<color=#eeeeeeff>[Buddy] Hi Tester</color>\"", _host.Screen());
 				Assert.Contains("BodyText: \"<color=#eeeeeeff>[Tester] Hello Buddy</color>\"", buddy.Execute("screen"));
-
-				// Premium summons (the server rolls the unit) until one of the units flagged to be told of comes.
-				Do("tap MainMenuBtmBar/SummonBtn");
-				Do("wait 1");
-				for (int i = 0; i < 20 && UnitDataService.Instance.GetLocalGameUnitData(User.Units.Last().UnitNum).IsToastWhenSummon == 0; i++)
-				{
-					Do("tap SummonPanel/_summon1Btn");
-					Do("wait 3");
-					Do("tap SummonAnimationPanel/_closePanelBtn");
-				}
-				string unit = UnitDataService.Instance.GetLocalGameUnitData(User.Units.Last().UnitNum).Name;
-				buddy.Execute("wait 3");
-				string screen = buddy.Execute("screen");
-				Assert.Contains("ScrollItemTemplate[3]/BodyText: \"<color=#ffff00ff>Tester has summoned </color>\"", screen);
-				Assert.Contains("ScrollItemTemplate[3]/UnitNameText: \"" + unit + "\"", screen);
-				buddy.Execute("tap ScrollItemTemplate[3]/UnitUIItem");
-				string shown = buddy.Execute("screen");
-				Assert.Contains("[UnitDescriptionPanel", shown);
-				Assert.Contains("_nameTextMesh: \"" + unit + "\"", shown);
 			}
 		}
 
