@@ -19,7 +19,7 @@ namespace GameServer
 			public int DailyMissionsDay;
 			public readonly HashSet<string> Friends = new HashSet<string>(), RequestsIn = new HashSet<string>(), RequestsOut = new HashSet<string>();
 			public readonly Dictionary<string, int> PackagesBought = new Dictionary<string, int>();
-			public int Rating, ArenaWins;
+			public int Rating, ArenaWins, DuelWins, DuelLosses;
 			public List<string> DefenseTeam = new List<string>(), Opponents = new List<string>();
 			public readonly HashSet<string> Defeated = new HashSet<string>();
 		}
@@ -132,7 +132,7 @@ namespace GameServer
 			On("/userStartGame.php", StartGame);
 			On("/userCompleteGame.php", CompleteGame);
 			On("/userIncompleteGame.php", (c, a) => { EndGame(c, a); return new { }; });
-			On("/userCompleteDuel.php", (c, a) => { KeepClientCounts(c, a); return new { }; });
+			On("/userCompleteDuel.php", CompleteDuel);
 		}
 
 		#region Accounts
@@ -382,6 +382,17 @@ namespace GameServer
 		static IEnumerable<MissionData> AllMissions(UserData u)
 		{
 			return u.DailyMissions.Concat(u.LifetimeMissions).Concat(u.EventMissions);
+		}
+
+		// The duel's winner reports it, naming the opponent (a user name), who is booked the loss.
+		object CompleteDuel(Call c, Account a)
+		{
+			KeepClientCounts(c, a);
+			if (!c.Bool("won")) return new { };
+			a.DuelWins++;
+			Account loser = accounts.Values.FirstOrDefault(o => o != a && o.User.Name == c.Str("opponent"));
+			if (loser != null) loser.DuelLosses++;
+			return new { };
 		}
 
 		// Books the won stage's earnings as the client counted them, then checks the missions.

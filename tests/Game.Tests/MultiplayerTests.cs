@@ -144,6 +144,103 @@ namespace Game.Tests
 				Assert.Contains("[CoreGameBtmPanel]\n" + damaged, rival.Execute("screen"));
 			}
 		}
+		// Job 28, to its end: the host and the friend each play their own unit's turns until the stage is won; both games
+		// show the stage's end, and the server books the won stage for both players.
+		[Fact]
+		public void CoOpBattlePlayedToItsEndIsBookedForBothPlayers()
+		{
+			string friendDir = Path.Combine(_dir, "friend");
+			PastTheDemo(friendDir);
+			ToMap("Hosty");
+			Do("tap ChapterBtns[0]/UIItem");
+			Do("wait 2");
+			Do("tap ScrollItemTemplate[0]/_startCoOpBtn");
+			Do("tap PreBattlePanel/_startBtn");
+			Do("wait 2");
+			using (ChildPlayer friend = OtherPlayer(friendDir, "Buddy"))
+			{
+				foreach (string command in new[] { "tap _coOpBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchGameBtn", "wait 2" })
+					friend.Execute(command);
+				Do("wait 1");
+				Do("tap _startBattleBtn");
+				Do("wait 5");
+				friend.Execute("wait 5");
+				CoreGameManager battle = CoreGameManager.Instance;
+				for (float t = 0; !(StageEndPanel.Reference && StageEndPanel.Instance.IsShowing); t += 0.2f)
+				{
+					Assert.True(t < 600, "the stage did not end");
+					UserUnit unit = battle.CurActivePlayerUnit;
+					if (battle.CurActiveTeamIdx == 1 && unit && !unit.HasMadeMoveYet && battle.CreepUnits.Any(c => c))
+					{
+						string shot = Aim(unit, battle.CreepUnits.Where(c => c).Select(c => c.transform));
+						if (!battle.IsOwnerOfCurActivePlayerUnit) friend.Execute(shot);
+						else if (CoreGameInputController.Instance.EnableUserInput) _host.Execute(shot);
+					}
+					Engine.RunFor(0.2f);
+					friend.Execute("wait 0.2");
+				}
+				Assert.True(battle.Team1CurHP > 0);
+				friend.Execute("wait 5");
+				Assert.Contains("_stageAndChapterTextmesh: \"Green Fields\\nMeadow Path\"", friend.Execute("screen"));
+				foreach (string name in new[] { "Hosty", "Buddy" })
+				{
+					UserProgress books = _server.accounts.Values.Single(a => a.User.Name == name).User.Progression;
+					Assert.True(books.StagesCleared.ContainsKey("1-1-1"), name);
+					Assert.True(books.Exp > 0, name);
+				}
+			}
+		}
+
+		// Job 29, to its end: host and rival take turns shooting at the other's unit until one team has no HP left; both
+		// games leave the duel, and the winner's report books the duel on the server as its win and the opponent's loss.
+		[Fact]
+		public void LiveDuelPlayedToItsEndBooksTheWinnerAndTheLoser()
+		{
+			string rivalDir = Path.Combine(_dir, "rival");
+			PastTheDemo(rivalDir);
+			ToMap("Hosty");
+			Do("tap _duelBtn");
+			Do("wait 2");
+			Do("tap _hostGameBtn");
+			Do("tap _selectedTeamSearchOrHostGameBtn");
+			Do("wait 1");
+			using (ChildPlayer rival = OtherPlayer(rivalDir, "Rival"))
+			{
+				foreach (string command in new[] { "tap _duelBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchOrHostGameBtn", "wait 2" })
+					rival.Execute(command);
+				Do("wait 1");
+				Do("tap _startBattleBtn");
+				Do("wait 5");
+				rival.Execute("wait 5");
+				CoreGameManager battle = CoreGameManager.Instance;
+				for (float t = 0; battle.Team1CurHP > 0 && battle.Team2CurHP > 0; t += 0.2f)
+				{
+					Assert.True(t < 600, "the duel did not end");
+					UserUnit unit = battle.CurActivePlayerUnit;
+					var foes = (battle.CurActiveTeamIdx == 1 ? battle.Team2PlayerUnits : battle.Team1PlayerUnits).Where(u => u);
+					if (unit && !unit.HasMadeMoveYet && foes.Any())
+					{
+						string shot = Aim(unit, foes.Select(u => u.transform));
+						if (battle.CurActiveTeamIdx == 2) rival.Execute(shot);
+						else if (CoreGameInputController.Instance.EnableUserInput) _host.Execute(shot);
+					}
+					Engine.RunFor(0.2f);
+					rival.Execute("wait 0.2");
+				}
+				// Both games leave the duel for the main menu (the loading overlay offers to continue).
+				for (float t = 0; !(_host.Screen().Contains("button _continueBtn") && rival.Execute("screen").Contains("button _continueBtn")); t += 0.5f)
+				{
+					Assert.True(t < 30, "the duel was not left\n" + _host.Screen() + rival.Execute("screen"));
+					Engine.RunFor(0.5f);
+					rival.Execute("wait 0.5");
+				}
+				string winner = battle.Team1CurHP > 0 ? "Hosty" : "Rival", loser = winner == "Hosty" ? "Rival" : "Hosty";
+				Assert.Equal(1, _server.accounts.Values.Single(a => a.User.Name == winner).DuelWins);
+				Assert.Equal(1, _server.accounts.Values.Single(a => a.User.Name == loser).DuelLosses);
+				Assert.Equal(2, _server.accounts.Values.Sum(a => a.DuelWins + a.DuelLosses));
+			}
+		}
+
 		// Job 30: the arena shows rating, tickets and opponents; a match against an opponent's defence team (played by the
 		// AI) costs a ticket, and its end books the result: the rating moves, a win pays valor.
 		[Fact]
@@ -392,6 +489,16 @@ namespace Game.Tests
 				_host.Execute("tap SceneTransitionTipsOverlay/_continueBtn");
 				Engine.RunFor(0.5f);
 			}
+		}
+
+		// The drag that shoots unit at the nearest of the targets.
+		static string Aim(UserUnit unit, System.Collections.Generic.IEnumerable<Transform> targets)
+		{
+			Vector2 at = unit.transform.position;
+			Vector2 target = targets.OrderBy(x => ((Vector2)x.position - at).sqrMagnitude).First().position;
+			Vector2 from = at + new Vector2(Screen.width / 2f, Screen.height / 2f);
+			Vector2 to = from - (target - at).normalized * 300f;
+			return string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y);
 		}
 
 		// Plays the arena match, aiming each shot at the nearest unit of the defence team, until the end panel shows.
