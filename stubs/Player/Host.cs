@@ -146,7 +146,8 @@ namespace Player
 			Vector3 at = Camera.main.WorldToScreenPoint(item.transform.position);
 			Engine.SetPointer(at, true);
 			Engine.RunFrame();
-			item.SimulateClick();
+			// As in Unity, an exception in a handler is logged and the game goes on.
+			try { item.SimulateClick(); } catch (Exception e) { Debug.LogException(e); }
 			Engine.SetPointer(at, false);
 			RunSettle();
 			return "tapped " + Engine.PathOf(item.gameObject);
@@ -157,7 +158,7 @@ namespace Player
 			tk2dUITextInput input = Front(Shown<tk2dUITextInput>(name));
 			if (input != null)
 			{
-				input.Text = text;
+				try { input.Text = text; } catch (Exception e) { Debug.LogException(e); }
 				RunSettle();
 				return "typed into " + Engine.PathOf(input.gameObject);
 			}
