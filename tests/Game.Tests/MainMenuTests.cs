@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Player;
 using UnityEngine;
@@ -10,58 +9,8 @@ namespace Game.Tests
 {
 	// Jobs 9-12 (main menu, calendar, news, adventure map) and 32-37 (units), driven as a user does through the Player.
 	[Collection("Engine")]
-	public class MainMenuTests : IDisposable
+	public class MainMenuTests : SignedUpPlayerTest
 	{
-		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-		readonly GameServer.Server _server;
-		Host _host;
-
-		public MainMenuTests()
-		{
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
-			Engine.Quiet = true;
-			Engine.Reset();
-			_server = GameServer.Server.Start();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
-		}
-
-		public void Dispose()
-		{
-			if (_host != null) _host.Dispose();
-			Engine.Reset();
-			_server.Stop();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
-			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
-		}
-
-		static void RunUntil(Func<bool> done, float seconds = 20f)
-		{
-			for (float t = 0; t < seconds && !done(); t += 0.1f) Engine.RunFor(0.1f);
-			Assert.True(done(), "timed out");
-		}
-
-		/// <summary>A player signed up through the game's own sign-up call, whose save then starts the game at the main menu.</summary>
-		Host AtMainMenu(bool tutorialDone = true, string name = "Tester", Action<UserData> books = null)
-		{
-			PersistentDataController pdc = PersistentDataController.Instance;
-			RunUntil(() => pdc.IsInitialised);
-			UserDataService.Instance.Signup(name, 1, null);
-			RunUntil(() => !string.IsNullOrEmpty(pdc.User.MongoId));
-			if (tutorialDone)
-			{
-				pdc.User.Progression.TutorialClearedTimestamp = GeneralService.Instance.TryGetServerTime;
-				UserUnitDataService.Instance.CompleteTutorial();
-				Engine.RunFor(1f);
-			}
-			if (books != null) books(_server.accounts[pdc.User.MongoId].User);
-			Engine.Reset();
-			_host = new Host().Start();
-			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == name, 60f);
-			_host.Execute("wait 1");
-			return _host;
-		}
-
 		/// <summary>The tap path of the shown grid icon of the given unit in the named panel.</summary>
 		static string Icon(string panel, int unitNum)
 		{
@@ -72,28 +21,17 @@ namespace Game.Tests
 			return panel + path.Substring(path.IndexOf('/', path.IndexOf(panel))) + "/UIItem";
 		}
 
-		static UserData User { get { return PersistentDataController.Instance.User; } }
-
 		/// <summary>The player's account in the server's books.</summary>
-		UserData Books { get { return _server.accounts[User.MongoId].User; } }
-
-		void Do(params string[] commands)
-		{
-			foreach (string c in commands)
-			{
-				string r = _host.Execute(c);
-				Assert.False(r.StartsWith("no shown"), r);
-			}
-		}
+		UserData Books { get { return Server.accounts[User.MongoId].User; } }
 
 		// Job 9: the home screen shows the active team and the mail badge; leaving it lets the queued pop-ups show
 		// (the daily calendar); the back key closes the open panel, then asks to quit.
 		[Fact]
 		public void MainMenuHomeScreenQueuesPopUpsAndBackKeyClosesPanels()
 		{
-			AtMainMenu();
+			AtMainMenu(skipGuide: false);
 			Do("key F10");
-			string home = _host.Screen();
+			string home = Host.Screen();
 			Assert.Contains("_teamTitle: \"TEAM 1\"", home);
 			Assert.Contains("_mailCountTextMesh: \"1\"", home);
 			Assert.Contains("NameTextMesh: \"Tester\"", home);
@@ -103,16 +41,16 @@ namespace Game.Tests
 			Do("key escape");
 			Assert.Null(NonStackablePanelCurrentDisplay.CurrentDisplayedPanel);
 			Do("key escape");
-			Assert.Contains("Do you wish to quit the game?", _host.Screen());
+			Assert.Contains("Do you wish to quit the game?", Host.Screen());
 		}
 
 		// Job 10: the calendar pops up once a server day and claims today's reward.
 		[Fact]
 		public void DailyCalendarClaimsTodaysReward()
 		{
-			AtMainMenu();
+			AtMainMenu(skipGuide: false);
 			Do("key F10", "tap MainMenuBtmBar/HomeBtn", "wait 3");
-			string screen = _host.Screen();
+			string screen = Host.Screen();
 			Assert.Contains("_daysLoggedInTextMesh: \"1\"", screen);
 			Assert.Contains("CoinsTextMesh: \"5,500\"", screen);
 			Assert.Equal(1, User.CalendarRecords.NumOfCalendarCollectionThisMonth);
@@ -127,11 +65,11 @@ namespace Game.Tests
 		[Fact]
 		public void NewsButtonShowsTheServersNewsPage()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Do("key F10", "tap MainMenuBtmBar/SettingsBtn", "tap SettingsPanel/_newsBtn", "wait 1");
 			UniWebView web = SolvaraWebViewService.Instance.GetComponent<UniWebView>();
 			Assert.True(SolvaraWebViewService.Instance.IsShowing);
-			Assert.StartsWith(_server.Url + "/news/index.php?uid=" + User.MongoId + "&", web.url);
+			Assert.StartsWith(Server.Url + "/news/index.php?uid=" + User.MongoId + "&", web.url);
 
 			Do("tap SolvaraWebViewService/_closeBtn");
 			Assert.False(SolvaraWebViewService.Instance.IsShowing);
@@ -142,10 +80,10 @@ namespace Game.Tests
 		[Fact]
 		public void MapChapterListsItsOpenStages()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Do("key F10", "tap MainMenuBtmBar/HomeBtn", "tap AdventureMap/ChapterBtns[0]/UIItem", "wait 2");
 			Assert.Equal(1, AdventurePanel.Instance.SelectedChapter.Id);
-			string screen = _host.Screen();
+			string screen = Host.Screen();
 			Assert.Contains("_title: \"Meadow Path\"", screen);
 			Assert.Contains("_staminaTextMesh: \"3\"", screen);
 			Assert.DoesNotContain("Reed Bank", screen);
@@ -155,10 +93,10 @@ namespace Game.Tests
 		[Fact]
 		public void TeamSetupPutsAUnitInASlot()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/TeamSetupBtn", "tap TeamPanel/_scrollItemTemplate/UnitIcons[1]/UIItem", "wait 1");
 			Do("tap " + Icon("UnitsInventoryPanel", 64), "wait 1");
-			Assert.Contains("_teamCostTextMesh: \"COST 13/30\"", _host.Screen());
+			Assert.Contains("_teamCostTextMesh: \"COST 13/30\"", Host.Screen());
 			Do("tap TeamPanel/_backBtn", "wait 1");
 			Assert.Equal(64, User.GetTeamSlot(0, 1).UnitNum);
 			Assert.Equal(User.GetTeamSlot(0, 1).MongoId, Books.TeamData[0][1]);
@@ -168,17 +106,17 @@ namespace Game.Tests
 		[Fact]
 		public void FusionFeedsAMaterialToAUnit()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/LevelUpBtn", "wait 1");
 			Do("tap " + Icon("UnitsInventoryPanel", 1), "wait 1");
 			Do("tap " + Icon("FusionPanel", 170));
-			Assert.Contains("_gainedExpTextMesh: \"500\"", _host.Screen());
+			Assert.Contains("_gainedExpTextMesh: \"500\"", Host.Screen());
 			Do("tap FusionPanel/_fuseBtn", "tap DialogPanel/OkBtn", "wait 5");
 			// The server rolls a bonus multiplier now and then; the title names the one it rolled.
 			int exp = User.Units.Single(u => u.UnitNum == 1).Exp;
 			string title = exp == 500 ? "SUCCESS!" : exp == 750 ? "GREAT!" : exp == 1000 ? "EXCELLENT!" : exp == 1500 ? "FANTASTIC!" : "exp " + exp;
-			Assert.Contains("TitleTextMesh: \"" + title + "\"", _host.Screen());
-			Assert.Contains("CoinsTextMesh: \"4,980\"", _host.Screen());
+			Assert.Contains("TitleTextMesh: \"" + title + "\"", Host.Screen());
+			Assert.Contains("CoinsTextMesh: \"4,980\"", Host.Screen());
 			Assert.DoesNotContain(User.Units, u => u.UnitNum == 170);
 		}
 
@@ -186,7 +124,7 @@ namespace Game.Tests
 		[Fact]
 		public void EvolveTurnsAMaxLevelUnitIntoItsEvolvedForm()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/LevelUpBtn", "wait 1");
 			Do("tap " + Icon("UnitsInventoryPanel", 64), "wait 1");
 			Do("tap " + Icon("FusionPanel", 170), "tap FusionPanel/_fuseBtn", "tap DialogPanel/OkBtn", "wait 5");
@@ -196,19 +134,19 @@ namespace Game.Tests
 			Do("tap " + Icon("EvolvePanel", 56), "tap EvolvePanel/EvolveBtn", "tap DialogPanel/OkBtn", "wait 5");
 			Assert.Contains(User.Units, u => u.UnitNum == 65);
 			Assert.DoesNotContain(User.Units, u => u.UnitNum == 64 || u.UnitNum == 56);
-			Assert.Contains("SUCCESS!", _host.Screen());
+			Assert.Contains("SUCCESS!", Host.Screen());
 		}
 
 		// Job 35: a unit picked in the sell grid is sold for its sell value.
 		[Fact]
 		public void SellingAUnitGivesItsSellValue()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/SellBtn", "wait 1");
 			Do("tap " + Icon("UnitsInventoryPanel", 56));
-			Assert.Contains("_sellUnitsCoinsCountTextMesh: \"50\"", _host.Screen());
+			Assert.Contains("_sellUnitsCoinsCountTextMesh: \"50\"", Host.Screen());
 			Do("tap UnitsInventoryPanel/_sellBtn", "tap DialogPanel/OkBtn", "wait 1");
-			Assert.Contains("CoinsTextMesh: \"5,050\"", _host.Screen());
+			Assert.Contains("CoinsTextMesh: \"5,050\"", Host.Screen());
 			Assert.DoesNotContain(User.Units, u => u.UnitNum == 56);
 			Assert.DoesNotContain(Books.Units, u => u.UnitNum == 56);
 			Assert.Equal(5050, Books.Currencies.Coins);
@@ -219,10 +157,10 @@ namespace Game.Tests
 		[Fact]
 		public void UnitDetailsShowStatsAndLockTheUnit()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/ViewInventoryBtn", "wait 1");
 			Do("tap " + Icon("UnitsInventoryPanel", 64), "wait 1");
-			string screen = _host.Screen();
+			string screen = Host.Screen();
 			Assert.Contains("_nameTextMesh: \"Glimmerbug\"", screen);
 			Assert.Contains("LevelTextMesh: \"Lv 1/5\"", screen);
 			Assert.Contains("_skillNameTextMesh: \"BoostSS\"", screen);
@@ -232,18 +170,18 @@ namespace Game.Tests
 			Assert.Contains(unit.MongoId, Books.LockedUnits);
 
 			Do("tap MainMenuBtmBar/SettingsBtn", "tap SettingsPanel/_unitsListBtn", "wait 1");
-			Assert.Contains("_titleTextMesh: \"GALLERY\"", _host.Screen());
+			Assert.Contains("_titleTextMesh: \"GALLERY\"", Host.Screen());
 			Do("tap UnitsInventoryPanel/_unitsSelectionGrid/_unitsQuickScroll/ScrollItemTemplate[0]/UnitIcons[0]/UIItem", "wait 1");
-			Assert.Contains("_nameTextMesh: \"Emberpup\"", _host.Screen());
+			Assert.Contains("_nameTextMesh: \"Emberpup\"", Host.Screen());
 		}
 
 		// Job 37: the leader button's dialog opens the leader picker; the unit picked becomes the leader.
 		[Fact]
 		public void LeaderUnitIsChosenFromTheInventory()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Do("key F10", "tap MainMenuTopBar/LeaderUnitBtn", "tap DialogPanel/OkBtn", "wait 1");
-			Assert.Contains("_titleTextMesh: \"SET LEADER\"", _host.Screen());
+			Assert.Contains("_titleTextMesh: \"SET LEADER\"", Host.Screen());
 			Do("tap " + Icon("UnitsInventoryPanel", 64), "wait 1");
 			Assert.Equal(64, User.LeaderUnit.UnitNum);
 			Assert.Equal(64, Books.LeaderUnit.UnitNum);
@@ -255,7 +193,7 @@ namespace Game.Tests
 		[Fact]
 		public void ResumingAfterFiveMinutesAwayReloadsThroughThePreloadScene()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Do("key F10", "wait 10");
 			Engine.SendApplicationPause(true);
 			Do("wait 60");
@@ -275,25 +213,25 @@ namespace Game.Tests
 		[Fact]
 		public void TeamAndLockedUnitsCannotBeSold()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			User.Units.Single(u => u.UnitNum == 64).Lock = true;
 			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/SellBtn", "wait 1");
 			Do("tap " + Icon("UnitsInventoryPanel", 1));
 			Do("tap " + Icon("UnitsInventoryPanel", 64));
-			Assert.Contains("_sellUnitsSelectedCountTextMesh: \"0/10\"", _host.Screen());
+			Assert.Contains("_sellUnitsSelectedCountTextMesh: \"0/10\"", Host.Screen());
 			Do("tap " + Icon("UnitsInventoryPanel", 56));
-			Assert.Contains("_sellUnitsSelectedCountTextMesh: \"1/10\"", _host.Screen());
+			Assert.Contains("_sellUnitsSelectedCountTextMesh: \"1/10\"", Host.Screen());
 		}
 
 		// Job 34: a unit below its max level is refused with a message, and nothing is sent.
 		[Fact]
 		public void EvolveRefusesAUnitBelowItsMaxLevel()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/EvolveBtn", "wait 1");
 			Do("tap " + Icon("UnitsInventoryPanel", 64), "wait 1");
 			Do("tap " + Icon("EvolvePanel", 56), "tap EvolvePanel/EvolveBtn");
-			Assert.Contains("Main unit needs to be at max level to evolve!", _host.Screen());
+			Assert.Contains("Main unit needs to be at max level to evolve!", Host.Screen());
 			Assert.Contains(User.Units, u => u.UnitNum == 64);
 		}
 
@@ -302,16 +240,16 @@ namespace Game.Tests
 		[Fact]
 		public void EndedLimitedTimeEventIsReopenedForGems()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			// The player started a game in the 30-minute event an hour ago.
 			User.LimitedDurationChapterStartTime["0-2"] = GeneralService.Instance.TryGetServerTime - 3600;
 			Do("key F10", "tap MainMenuBtmBar/HomeBtn", "tap MainMenuBtmBar/_additionalUIBtnUI/_eventsHotkey", "wait 2");
-			Assert.Contains("_endingTimeTextMesh: \"Time Over!\"", _host.Screen());
+			Assert.Contains("_endingTimeTextMesh: \"Time Over!\"", Host.Screen());
 			Do("tap AdventurePanel/_chapterQuickScroll/ScrollItemTemplate[1]/_btn");
-			Assert.Contains("unlock it for 30 mins using 10 Gems?", _host.Screen());
+			Assert.Contains("unlock it for 30 mins using 10 Gems?", Host.Screen());
 			Do("tap DialogPanel/OkBtn", "wait 1");
-			Assert.Contains("Event duration has been reset!", _host.Screen());
-			Assert.Contains("_endingTimeTextMesh: \"30 mins left!\"", _host.Screen());
+			Assert.Contains("Event duration has been reset!", Host.Screen());
+			Assert.Contains("_endingTimeTextMesh: \"30 mins left!\"", Host.Screen());
 			Assert.Equal(50, User.Currencies.Gems);
 		}
 
@@ -319,14 +257,14 @@ namespace Game.Tests
 		[Fact]
 		public void NewsOpensByItselfOnceADayAboveLevel4()
 		{
-			AtMainMenu(false, books: u => u.Progression.Exp = 1000);
+			AtMainMenu(false, skipGuide: false, serverBooks: u => u.Progression.Exp = 1000);
 			Assert.True(User.Progression.CalculateCurLvl() > 4);
 			Assert.True(SolvaraWebViewService.Instance.IsShowing);
 			Do("tap SolvaraWebViewService/_closeBtn");
 			PersistentDataController.Instance.SaveLocalData();
 
 			Engine.Reset();
-			_host = new Host().Start();
+			Host = new Host().Start();
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == "Tester", 60f);
 			Do("wait 2");
 			Assert.False(SolvaraWebViewService.Instance.IsShowing);
@@ -336,7 +274,7 @@ namespace Game.Tests
 		[Fact]
 		public void NewUnitDetailsShareToFacebook()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Environment.SetEnvironmentVariable("FACEBOOK_USER", "fb1:Tester");
 			try
 			{
@@ -359,22 +297,22 @@ namespace Game.Tests
 		[Fact]
 		public void HardModeOpensOnceTheAreaIsClearedInNormal()
 		{
-			AtMainMenu(false);
+			AtMainMenu(false, skipGuide: false);
 			Do("key F10", "tap MainMenuBtmBar/HomeBtn", "tap AdventureMap/ChapterBtns[0]/UIItem", "wait 2", "tap AdventurePanel/_modeBtn");
-			Assert.Contains("Hard mode will only be unlocked when you clear this area in Normal mode", _host.Screen());
+			Assert.Contains("Hard mode will only be unlocked when you clear this area in Normal mode", Host.Screen());
 			Do("tap DialogPanel/OkBtn", "tap AdventurePanel/_backBtn", "wait 1");
 
 			foreach (string id in new[] { "1-1-1", "1-1-2", "1-1-3" }) User.Progression.StagesCleared[id] = GeneralService.Instance.TryGetServerTime;
 			Do("tap AdventureMap/ChapterBtns[0]/UIItem", "wait 2");
-			Assert.Contains("_modeText: \"HARD\"", _host.Screen());
-			Assert.DoesNotContain("Reed Bank", _host.Screen());
+			Assert.Contains("_modeText: \"HARD\"", Host.Screen());
+			Assert.DoesNotContain("Reed Bank", Host.Screen());
 			Do("tap AdventurePanel/_modeBtn", "wait 1");
-			Assert.Contains("_modeText: \"NORMAL\"", _host.Screen());
-			Assert.Contains("Old Gate", _host.Screen());
+			Assert.Contains("_modeText: \"NORMAL\"", Host.Screen());
+			Assert.Contains("Old Gate", Host.Screen());
 			Do("tap AdventurePanel/_modeBtn", "wait 1");
 
 			Do("tap AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn", "wait 2", "tap FriendListPanel/_noFriendBtn", "wait 1", "tap PreBattlePanel/_startBtn");
-			RunUntil(() => _host.Screen().Contains("button _continueBtn"));
+			RunUntil(() => Host.Screen().Contains("button _continueBtn"));
 			Do("wait 4", "tap SceneTransitionTipsOverlay/_continueBtn");
 			RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && CoreGameManager.Instance.CreepUnits.Any(c => c), 30f);
 			Assert.Equal(1, CoreGameManager.Setup.Difficulty);
@@ -391,13 +329,13 @@ namespace Game.Tests
 		[Fact]
 		public void ReopeningAnEventWithoutTheGemsOffersTheGemShop()
 		{
-			AtMainMenu(false, books: u => u.Currencies.Gems = 5);
+			AtMainMenu(false, skipGuide: false, serverBooks: u => u.Currencies.Gems = 5);
 			User.LimitedDurationChapterStartTime["0-2"] = GeneralService.Instance.TryGetServerTime - 3600;
 			Do("key F10", "tap MainMenuBtmBar/HomeBtn", "tap MainMenuBtmBar/_additionalUIBtnUI/_eventsHotkey", "wait 2");
 			Do("tap AdventurePanel/_chapterQuickScroll/ScrollItemTemplate[1]/_btn", "tap DialogPanel/OkBtn", "wait 1");
-			Assert.Contains("You do not have sufficent gems. Would you like to buy some?", _host.Screen());
+			Assert.Contains("You do not have sufficent gems. Would you like to buy some?", Host.Screen());
 			Do("tap DialogPanel/OkBtn", "wait 1");
-			Assert.Contains("Handful of Gems", _host.Screen());
+			Assert.Contains("Handful of Gems", Host.Screen());
 			Assert.Equal(5, Books.Currencies.Gems);
 			Assert.Equal(5, User.Currencies.Gems);
 		}
@@ -406,17 +344,17 @@ namespace Game.Tests
 		[Fact]
 		public void TeamSetupRefusesAUnitOverTheCostLimit()
 		{
-			AtMainMenu(false, books: u =>
+			AtMainMenu(false, skipGuide: false, serverBooks: u =>
 			{
 				u.Units.Add(new UserUnitData { MongoId = "infernox", UnitNum = 3 });
 				u.Units.Add(new UserUnitData { MongoId = "leviacrest", UnitNum = 7 });
 				u.TeamData[0][1] = "infernox";
 			});
 			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/TeamSetupBtn");
-			Assert.Contains("_teamCostTextMesh: \"COST 24/30\"", _host.Screen());
+			Assert.Contains("_teamCostTextMesh: \"COST 24/30\"", Host.Screen());
 			Do("tap TeamPanel/_scrollItemTemplate/UnitIcons[2]/UIItem", "wait 1");
 			string leviacrest = Icon("UnitsInventoryPanel", 7);
-			Assert.Contains(leviacrest.Replace("UnitsInventoryPanel/", "").Replace("/UIItem", "/CenterTextMesh") + ": \"COST\"", _host.Screen());
+			Assert.Contains(leviacrest.Replace("UnitsInventoryPanel/", "").Replace("/UIItem", "/CenterTextMesh") + ": \"COST\"", Host.Screen());
 			Do("tap " + leviacrest, "wait 1");
 			Assert.True(UnitsInventoryPanel.Instance.IsShowing);
 			Assert.Null(User.GetTeamSlot(0, 2));
@@ -426,13 +364,13 @@ namespace Game.Tests
 		[Fact]
 		public void FusionWithoutTheCoinsIsRefused()
 		{
-			AtMainMenu(false, books: u => u.Currencies.Coins = 10);
+			AtMainMenu(false, skipGuide: false, serverBooks: u => u.Currencies.Coins = 10);
 			Do("key F10", "tap MainMenuBtmBar/UnitsBtn", "tap UnitsPanel/LevelUpBtn", "wait 1");
 			Do("tap " + Icon("UnitsInventoryPanel", 1), "wait 1");
 			Do("tap " + Icon("FusionPanel", 170));
-			Assert.Contains("_coinsRequiredTextMesh: \"20\"", _host.Screen());
+			Assert.Contains("_coinsRequiredTextMesh: \"20\"", Host.Screen());
 			Do("tap FusionPanel/_fuseBtn");
-			Assert.Contains("Not enough coins!", _host.Screen());
+			Assert.Contains("Not enough coins!", Host.Screen());
 			Do("tap DialogPanel/OkBtn", "wait 2");
 			Assert.Contains(User.Units, u => u.UnitNum == 170);
 			Assert.Contains(Books.Units, u => u.UnitNum == 170);

@@ -47,20 +47,8 @@ namespace Game.Tests
 		[Fact]
 		public void CoOpHostOpensARoomAFriendJoinsByNameAndTheHostStartsTheSharedBattle()
 		{
-			string friendDir = Path.Combine(_dir, "friend");
-			PastTheDemo(friendDir);
-			ToMap("Hosty");
-			Do("tap ChapterBtns[0]/UIItem");
-			Do("wait 2");
-			Do("tap ScrollItemTemplate[0]/_startCoOpBtn");
-			Do("tap PreBattlePanel/_startBtn");
-			Do("wait 2");
-
-			using (ChildPlayer friend = OtherPlayer(friendDir, "Buddy"))
+			using (ChildPlayer friend = FriendInTheCoOpRoom())
 			{
-				foreach (string command in new[] { "tap _coOpBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchGameBtn", "wait 2" })
-					friend.Execute(command);
-				Do("wait 1");
 				string room = _host.Screen();
 				Assert.Contains("ScrollItemTemplate[1]/PlayerCountTextMesh: \"P2\"", room);
 				Assert.Contains("ScrollItemTemplate[1]/UsernameTextMesh: \"Buddy\"", room);
@@ -101,19 +89,8 @@ namespace Game.Tests
 		[Fact]
 		public void LiveDuelHostOpensARoomARivalJoinsByNameAndBothStartTheDuel()
 		{
-			string rivalDir = Path.Combine(_dir, "rival");
-			PastTheDemo(rivalDir);
-			ToMap("Hosty");
-			Do("tap _duelBtn");
-			Do("wait 2");
-			Do("tap _hostGameBtn");
-			Do("tap _selectedTeamSearchOrHostGameBtn");
-			Do("wait 1");
-			using (ChildPlayer rival = OtherPlayer(rivalDir, "Rival"))
+			using (ChildPlayer rival = RivalInTheDuelRoom())
 			{
-				foreach (string command in new[] { "tap _duelBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchOrHostGameBtn", "wait 2" })
-					rival.Execute(command);
-				Do("wait 1");
 				Assert.Contains("_challengerTeamDisplay/TeamTitleTextMesh: \"Rival\"", _host.Screen());
 				Assert.Contains("_hostTeamDisplay/TeamTitleTextMesh: \"Hosty\"", rival.Execute("screen"));
 
@@ -149,19 +126,8 @@ namespace Game.Tests
 		[Fact]
 		public void CoOpBattlePlayedToItsEndIsBookedForBothPlayers()
 		{
-			string friendDir = Path.Combine(_dir, "friend");
-			PastTheDemo(friendDir);
-			ToMap("Hosty");
-			Do("tap ChapterBtns[0]/UIItem");
-			Do("wait 2");
-			Do("tap ScrollItemTemplate[0]/_startCoOpBtn");
-			Do("tap PreBattlePanel/_startBtn");
-			Do("wait 2");
-			using (ChildPlayer friend = OtherPlayer(friendDir, "Buddy"))
+			using (ChildPlayer friend = FriendInTheCoOpRoom())
 			{
-				foreach (string command in new[] { "tap _coOpBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchGameBtn", "wait 2" })
-					friend.Execute(command);
-				Do("wait 1");
 				Do("tap _startBattleBtn");
 				Do("wait 5");
 				friend.Execute("wait 5");
@@ -196,19 +162,8 @@ namespace Game.Tests
 		[Fact]
 		public void LiveDuelPlayedToItsEndBooksTheWinnerAndTheLoser()
 		{
-			string rivalDir = Path.Combine(_dir, "rival");
-			PastTheDemo(rivalDir);
-			ToMap("Hosty");
-			Do("tap _duelBtn");
-			Do("wait 2");
-			Do("tap _hostGameBtn");
-			Do("tap _selectedTeamSearchOrHostGameBtn");
-			Do("wait 1");
-			using (ChildPlayer rival = OtherPlayer(rivalDir, "Rival"))
+			using (ChildPlayer rival = RivalInTheDuelRoom())
 			{
-				foreach (string command in new[] { "tap _duelBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchOrHostGameBtn", "wait 2" })
-					rival.Execute(command);
-				Do("wait 1");
 				Do("tap _startBattleBtn");
 				Do("wait 5");
 				rival.Execute("wait 5");
@@ -504,21 +459,58 @@ namespace Game.Tests
 		// Plays the arena match, aiming each shot at the nearest unit of the defence team, until the end panel shows.
 		void PlayArenaMatch()
 		{
-			for (float t = 0; !(PvpEndPanel.Reference && PvpEndPanel.Instance.IsShowing); t += 0.2f)
+			ShootUntil(_host, () => PvpEndPanel.Reference && PvpEndPanel.Instance.IsShowing, battle => battle.Team2PlayerUnits.Where(u => u).Select(u => u.transform));
+		}
+
+		/// <summary>Shoots each of the player's turns at the nearest of the targets until done.</summary>
+		internal static void ShootUntil(Host host, Func<bool> done, Func<CoreGameManager, System.Collections.Generic.IEnumerable<Transform>> targets)
+		{
+			for (float t = 0; !done(); t += 0.2f)
 			{
-				Assert.True(t < 600, "the match did not end");
+				Assert.True(t < 600, "the battle did not end");
 				CoreGameManager battle = CoreGameManager.Instance;
 				UserUnit unit = battle.CurActivePlayerUnit;
-				UserUnit target = battle.Team2PlayerUnits.Where(u => u).OrderBy(u => unit ? (u.transform.position - unit.transform.position).sqrMagnitude : 0).FirstOrDefault();
-				if (battle.CurActiveTeamIdx == 1 && unit != null && !unit.HasMadeMoveYet && CoreGameInputController.Instance.EnableUserInput && target)
-				{
-					Vector2 at = unit.transform.position;
-					Vector2 from = at + new Vector2(Screen.width / 2f, Screen.height / 2f);
-					Vector2 to = from - ((Vector2)target.transform.position - at).normalized * 300f;
-					_host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y));
-				}
+				var left = targets(battle).ToList();
+				if (battle.CurActiveTeamIdx == 1 && unit != null && !unit.HasMadeMoveYet && CoreGameInputController.Instance.EnableUserInput && left.Count > 0)
+					host.Execute(Aim(unit, left));
 				Engine.RunFor(0.2f);
 			}
+		}
+
+		// The host opens the co-op room of stage 1-1-1 with its team; a friend on another Player joins it by the host's name.
+		ChildPlayer FriendInTheCoOpRoom()
+		{
+			string friendDir = Path.Combine(_dir, "friend");
+			PastTheDemo(friendDir);
+			ToMap("Hosty");
+			Do("tap ChapterBtns[0]/UIItem");
+			Do("wait 2");
+			Do("tap ScrollItemTemplate[0]/_startCoOpBtn");
+			Do("tap PreBattlePanel/_startBtn");
+			Do("wait 2");
+			ChildPlayer friend = OtherPlayer(friendDir, "Buddy");
+			foreach (string command in new[] { "tap _coOpBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchGameBtn", "wait 2" })
+				friend.Execute(command);
+			Do("wait 1");
+			return friend;
+		}
+
+		// The host opens a duel room with its team; a rival on another Player joins it by the host's name.
+		ChildPlayer RivalInTheDuelRoom()
+		{
+			string rivalDir = Path.Combine(_dir, "rival");
+			PastTheDemo(rivalDir);
+			ToMap("Hosty");
+			Do("tap _duelBtn");
+			Do("wait 2");
+			Do("tap _hostGameBtn");
+			Do("tap _selectedTeamSearchOrHostGameBtn");
+			Do("wait 1");
+			ChildPlayer rival = OtherPlayer(rivalDir, "Rival");
+			foreach (string command in new[] { "tap _duelBtn", "wait 2", "tap _joinGameBtn", "type _hostNameInput Hosty", "tap _selectedTeamSearchOrHostGameBtn", "wait 2" })
+				rival.Execute(command);
+			Do("wait 1");
+			return rival;
 		}
 
 	}

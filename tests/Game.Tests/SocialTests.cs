@@ -360,21 +360,7 @@ namespace Game.Tests
 			Do("wait 4");
 			Do("tap SceneTransitionTipsOverlay/_continueBtn");
 			RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference, 60);
-			for (float t = 0; !(StageEndPanel.Reference && StageEndPanel.Instance.IsShowing); t += 0.2f)
-			{
-				Assert.True(t < 600, "the stage did not end");
-				CoreGameManager battle = CoreGameManager.Instance;
-				UserUnit unit = battle.CurActivePlayerUnit;
-				CreepUnit target = battle.CreepUnits.Where(c => c).OrderBy(c => unit ? (c.transform.position - unit.transform.position).sqrMagnitude : 0).FirstOrDefault();
-				if (battle.CurActiveTeamIdx == 1 && unit != null && !unit.HasMadeMoveYet && CoreGameInputController.Instance.EnableUserInput && target)
-				{
-					Vector2 at = unit.transform.position;
-					Vector2 from = at + new Vector2(Screen.width / 2f, Screen.height / 2f);
-					Vector2 to = from - ((Vector2)target.transform.position - at).normalized * 300f;
-					_host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y));
-				}
-				Engine.RunFor(0.2f);
-			}
+			MultiplayerTests.ShootUntil(_host, () => StageEndPanel.Reference && StageEndPanel.Instance.IsShowing, battle => battle.CreepUnits.Where(c => c).Select(c => c.transform));
 			// The victory animation shows each newly captured unit until its page is closed, then offers OK.
 			RunUntil(() =>
 			{
