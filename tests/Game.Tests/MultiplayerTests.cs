@@ -131,6 +131,8 @@ namespace Game.Tests
 				Do("tap _startBattleBtn");
 				Do("wait 5");
 				friend.Execute("wait 5");
+				// The start comes through the relay, which may take a few more frames on a busy machine.
+				StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference, 30);
 				CoreGameManager battle = CoreGameManager.Instance;
 				for (float t = 0; !(StageEndPanel.Reference && StageEndPanel.Instance.IsShowing); t += 0.2f)
 				{
@@ -167,6 +169,8 @@ namespace Game.Tests
 				Do("tap _startBattleBtn");
 				Do("wait 5");
 				rival.Execute("wait 5");
+				// The start comes through the relay, which may take a few more frames on a busy machine.
+				StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference, 30);
 				CoreGameManager battle = CoreGameManager.Instance;
 				for (float t = 0; battle.Team1CurHP > 0 && battle.Team2CurHP > 0; t += 0.2f)
 				{
