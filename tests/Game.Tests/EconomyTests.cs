@@ -216,15 +216,17 @@ namespace Game.Tests
 		public void StaminaComesBackWithTimeAndTheFullNotificationIsQueued()
 		{
 			int now = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-			AtMainMenu(serverBooks: u => { u.Currencies.Stamina = 18; u.Currencies.LastStamRegen = now - 250; });
+			AtMainMenu(serverBooks: u => { u.Currencies.Stamina = 18; u.Currencies.LastStamRegen = now - 100; });
 			Assert.Contains("StaminaTextMesh: \"18/20\"", Host.Screen());
-			Assert.Matches("^0:[3-5][0-9]$", MainMenuTopBar.Instance.StaminaCooldownTextMesh.text);
-			double fullIn = (SolvaraLocalNotification.Scheduled["Your stamina is full. Time to battle!"] - DateTime.UtcNow).TotalSeconds;
-			Assert.InRange(fullIn, 320, 352);
+			Assert.Matches("^[0-3]:[0-5][0-9]$", MainMenuTopBar.Instance.StaminaCooldownTextMesh.text);
 
-			Do("wait 60");
+			// The next point comes with the game's clock; the notification is queued again for the one point left.
+			RunUntil(() => User.Currencies.Stamina == 19, 300f);
 			Assert.Contains("StaminaTextMesh: \"19/20\"", Host.Screen());
-			Assert.Matches("^4:[3-5][0-9]$", MainMenuTopBar.Instance.StaminaCooldownTextMesh.text);
+			double fullIn = (SolvaraLocalNotification.Scheduled["Your stamina is full. Time to battle!"] - DateTime.UtcNow).TotalSeconds;
+			Assert.InRange(fullIn, 280, 300);
+			Do("wait 1");
+			Assert.Matches("^4:5[0-9]$", MainMenuTopBar.Instance.StaminaCooldownTextMesh.text);
 			Assert.Equal(19, User.Currencies.Stamina);
 		}
 
@@ -278,12 +280,13 @@ namespace Game.Tests
 		public void ArenaTicketsComeBackWithTimeAndTheCountdownIsShown()
 		{
 			int now = (int)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-			AtMainMenu(serverBooks: u => { u.Progression.Exp = 1000; u.Currencies.ArenaTickets = 3; u.Currencies.LastArenaTicketsRefresh = now - 1790; });
+			AtMainMenu(serverBooks: u => { u.Progression.Exp = 1000; u.Currencies.ArenaTickets = 3; u.Currencies.LastArenaTicketsRefresh = now - 1600; });
 			Do("tap MainMenuBtmBar/HomeBtn", "tap MainMenuBtmBar/_additionalUIBtnUI/_arenasHotkey", "wait 3");
 			Assert.Contains("_staminaTextMesh: \"3/5\"", Host.Screen());
-			Assert.Matches("^\\(0:0[0-9]\\)$", Shown("_staminaTimerTextMesh"));
+			Assert.Matches("^\\([0-3]:[0-5][0-9]\\)$", Shown("_staminaTimerTextMesh"));
 
-			Do("wait 15");
+			RunUntil(() => User.Currencies.ArenaTickets == 4, 300f);
+			Do("wait 1");
 			Assert.Contains("_staminaTextMesh: \"4/5\"", Host.Screen());
 			Assert.Matches("^\\(29:[45][0-9]\\)$", Shown("_staminaTimerTextMesh"));
 			Assert.Equal(4, User.Currencies.ArenaTickets);

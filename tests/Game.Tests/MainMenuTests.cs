@@ -21,6 +21,18 @@ namespace Game.Tests
 			return panel + path.Substring(path.IndexOf('/', path.IndexOf(panel))) + "/UIItem";
 		}
 
+		/// <summary>The player started a game of the 30-minute event Crystal Rush at its daily opening, and the game's
+		/// clock runs until that game's time is over (at once, unless the event opened less than 30 minutes ago).</summary>
+		static void CrystalRushTimerRunOut()
+		{
+			WorldData events = PersistentDataController.Instance.Worlds.Single(w => w.Id == 0);
+			ChapterData crystalRush = events.Chapters.Single(c => c.Id == 2);
+			User.LimitedDurationChapterStartTime["0-2"] = crystalRush.GetActivateTime();
+			bool started, over;
+			int left;
+			RunUntil(() => { StageDataUtility.ProcessTimeLimitedEvent(events, crystalRush, out started, out over, out left); return over; }, 1900f);
+		}
+
 		/// <summary>The player's account in the server's books.</summary>
 		UserData Books { get { return Server.accounts[User.MongoId].User; } }
 
@@ -241,8 +253,7 @@ namespace Game.Tests
 		public void EndedLimitedTimeEventIsReopenedForGems()
 		{
 			AtMainMenu(false, skipGuide: false);
-			// The player started a game in the 30-minute event an hour ago.
-			User.LimitedDurationChapterStartTime["0-2"] = GeneralService.Instance.TryGetServerTime - 3600;
+			CrystalRushTimerRunOut();
 			Do("key F10", "tap MainMenuBtmBar/HomeBtn", "tap MainMenuBtmBar/_additionalUIBtnUI/_eventsHotkey", "wait 2");
 			Assert.Contains("_endingTimeTextMesh: \"Time Over!\"", Host.Screen());
 			Do("tap AdventurePanel/_chapterQuickScroll/ScrollItemTemplate[1]/_btn");
@@ -330,7 +341,7 @@ namespace Game.Tests
 		public void ReopeningAnEventWithoutTheGemsOffersTheGemShop()
 		{
 			AtMainMenu(false, skipGuide: false, serverBooks: u => u.Currencies.Gems = 5);
-			User.LimitedDurationChapterStartTime["0-2"] = GeneralService.Instance.TryGetServerTime - 3600;
+			CrystalRushTimerRunOut();
 			Do("key F10", "tap MainMenuBtmBar/HomeBtn", "tap MainMenuBtmBar/_additionalUIBtnUI/_eventsHotkey", "wait 2");
 			Do("tap AdventurePanel/_chapterQuickScroll/ScrollItemTemplate[1]/_btn", "tap DialogPanel/OkBtn", "wait 1");
 			Assert.Contains("You do not have sufficent gems. Would you like to buy some?", Host.Screen());

@@ -63,10 +63,7 @@ namespace Game.Tests
 				Assert.Equal(GameModeEnum.Coop, CoreGameManager.Setup.GameMode);
 				Assert.Equal(new[] { "Hosty", "Buddy" }, CoreGameManager.Setup.CoopPlayerNames);
 				Assert.Contains("PlayerUnit 1/_playerIdxTextMesh: \"P2\"", battle);
-				friend.Execute("wait 5");
-				string friendBattle = friend.Execute("screen");
-				Assert.StartsWith("== CoreGameScene", friendBattle);
-				Assert.Contains("PlayerUnit 1/_playerIdxTextMesh: \"P2\"", friendBattle);
+				friend.WaitFor(s => s.StartsWith("== CoreGameScene") && s.Contains("PlayerUnit 1/_playerIdxTextMesh: \"P2\""));
 
 				// Turns are owned per unit: the host shoots its unit, and the friend, resynced from the host's snapshot,
 				// sees the unit where the host's shot left it and its own unit's turn begin.
@@ -77,10 +74,7 @@ namespace Game.Tests
 				Do("wait 8");
 				Assert.Equal(1, game.TurnNumber);
 				string shot = _host.Screen().Split('\n').Single(l => l.Contains("PlayerUnit 0/_uiItem at "));
-				friend.Execute("wait 5");
-				friendBattle = friend.Execute("screen");
-				Assert.Contains(shot, friendBattle);
-				Assert.Contains("_playerTurnAnimation/_nameTextMesh: \"Buddy\"", friendBattle);
+				friend.WaitFor(s => s.Contains(shot) && s.Contains("_playerTurnAnimation/_nameTextMesh: \"Buddy\""));
 			}
 		}
 
@@ -101,11 +95,7 @@ namespace Game.Tests
 				string battle = _host.Screen();
 				Assert.StartsWith("== CoreGameScene", battle);
 				Assert.Contains("_player2TextMesh: \"Rival\"", battle);
-				rival.Execute("wait 5");
-				string rivalBattle = rival.Execute("screen");
-				Assert.StartsWith("== CoreGameScene", rivalBattle);
-				Assert.Contains("_player1TextMesh: \"Hosty\"", rivalBattle);
-				Assert.Contains("_player2TextMesh: \"Rival\"", rivalBattle);
+				rival.WaitFor(s => s.StartsWith("== CoreGameScene") && s.Contains("_player1TextMesh: \"Hosty\"") && s.Contains("_player2TextMesh: \"Rival\""));
 
 				// The players take turns: the host's shot hits the rival's unit, and the rival's game shows the same damage.
 				CoreGameManager game = CoreGameManager.Instance;
@@ -117,8 +107,7 @@ namespace Game.Tests
 				Assert.True(game.Team2CurHP < game.Team2MaxHP);
 				string[] host = _host.Screen().Split('\n');
 				string damaged = host.SkipWhile(l => !l.StartsWith("[EnemyStatusPanel")).First(l => l.Contains("HPValueTextMesh"));
-				rival.Execute("wait 5");
-				Assert.Contains("[CoreGameBtmPanel]\n" + damaged, rival.Execute("screen"));
+				rival.WaitFor(s => s.Contains("[CoreGameBtmPanel]\n" + damaged));
 			}
 		}
 		// Job 28, to its end: the host and the friend each play their own unit's turns until the stage is won; both games
@@ -148,8 +137,7 @@ namespace Game.Tests
 					friend.Execute("wait 0.2");
 				}
 				Assert.True(battle.Team1CurHP > 0);
-				friend.Execute("wait 5");
-				Assert.Contains("_stageAndChapterTextmesh: \"Green Fields\\nMeadow Path\"", friend.Execute("screen"));
+				friend.WaitFor(s => s.Contains("_stageAndChapterTextmesh: \"Green Fields\\nMeadow Path\""));
 				foreach (string name in new[] { "Hosty", "Buddy" })
 				{
 					UserProgress books = _server.accounts.Values.Single(a => a.User.Name == name).User.Progression;
@@ -304,12 +292,10 @@ namespace Game.Tests
 				foreach (string command in new[] { "tap _duelBtn", "wait 2", "tap _randomGameBtn", "tap _selectedTeamSearchOrHostGameBtn", "wait 2" })
 					rival.Execute(command);
 				Assert.Contains("\"Opponent found! Starting game!\"", rival.Execute("screen"));
-				Do("wait 5");
+				StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference, 30);
 				Assert.Equal(GameModeEnum.Duel, CoreGameManager.Setup.GameMode);
 				Assert.Equal("Rival", CoreGameManager.Setup.OpponentName);
-				Assert.StartsWith("== CoreGameScene", _host.Screen());
-				rival.Execute("wait 5");
-				Assert.StartsWith("== CoreGameScene", rival.Execute("screen"));
+				rival.WaitFor(s => s.StartsWith("== CoreGameScene"));
 			}
 		}
 
@@ -579,6 +565,17 @@ namespace Game.Tests
 			while ((line = _process.StandardOutput.ReadLine()) != null && !line.StartsWith("unknown command: end-of-output"))
 				output.AppendLine(line);
 			return output.ToString();
+		}
+
+		/// <summary>Lets this Player's time run until its screen shows what is asked (fails after 30 simulated seconds).</summary>
+		public void WaitFor(Func<string, bool> shown)
+		{
+			string screen;
+			for (float t = 0; !shown(screen = Execute("screen")); t += 0.5f)
+			{
+				Assert.True(t < 30, "not shown:\n" + screen);
+				Execute("wait 0.5");
+			}
 		}
 
 		public void Dispose()
