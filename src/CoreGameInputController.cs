@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// The player's aim and shot. While EnableUserInput is on and this player owns the active unit, a
-/// press on that unit followed by a drag pulls back a slingshot: the arrow points the opposite way
+/// press anywhere on the screen followed by a drag pulls back a slingshot: the arrow points the opposite way
 /// and grows with the pull (held to MAX_LENGTH_OF_PULL), and the release sends the unit off that way
 /// with power pull / MAX_LENGTH_OF_PULL. A pull shorter than MIN_LENGTH_OF_PULL shoots nothing. In
 /// co-op and duel the aim and the shot go to the other players too. The arena AI and the tutorial
@@ -61,8 +61,7 @@ public class CoreGameInputController : SolvaraMonoSingleton<CoreGameInputControl
         Vector2 pointerPos = Camera.main.ScreenToWorldPoint(Input.mousePosition);
         if (Input.GetMouseButtonDown(0))
         {
-            // Only a press on the active unit's disc starts aiming.
-            _isDragging = (pointerPos - (Vector2)unit.transform.position).magnitude <= unit.Radius;
+            _isDragging = true;
             _dragStartPos = pointerPos;
         }
         else if (_isDragging)

@@ -284,12 +284,12 @@ public abstract class UnitEntity : GameEntity
         if (BeforeTakingDamage != null)
             BeforeTakingDamage(damage);
 
-        // Percentage reduction is clamped to 0 to 1 and applied first, then the flat reduction.
-        // Example: 100 damage with 0.2 and 5 gives 75.
+        // Percentage reduction is clamped to -1 to 1 and applied first, then the flat reduction; a
+        // negative reduction raises the damage. Example: 100 damage with 0.2 and 5 gives 75.
         int dmgAfterMod = damage.OriginalDmg + damage.AdditionalDmg;
 
         //Apply damage reduction
-        damage.AdditionalDmg -= Mathf.RoundToInt(dmgAfterMod * Mathf.Clamp01(StatusControl.Parameters.DmgReductionMult));
+        damage.AdditionalDmg -= Mathf.RoundToInt(dmgAfterMod * Mathf.Clamp(StatusControl.Parameters.DmgReductionMult, -1f, 1f));
 
         //Apply damage reduction
         damage.AdditionalDmg -= StatusControl.Parameters.DmgReduction;

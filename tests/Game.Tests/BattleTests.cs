@@ -87,13 +87,13 @@ namespace Game.Tests
 		}
 
 		/// <summary>
-		/// Presses on the active unit's disc and pulls back by the given length, away from the world point, then
-		/// releases: the Player's drag, in screen pixels (world + (320, 568)).
+		/// Presses at the screen point (on the active unit's disc unless given) and pulls back by the given length, away
+		/// from the world point, then releases: the Player's drag, in screen pixels (world + (320, 568)).
 		/// </summary>
-		void Shoot(Vector2 target, float pull = 300f)
+		void Shoot(Vector2 target, float pull = 300f, Vector2? pressAt = null)
 		{
 			Vector2 at = Battle.CurActivePlayerUnit.transform.position;
-			Vector2 from = at + new Vector2(Screen.width / 2f, Screen.height / 2f);
+			Vector2 from = pressAt ?? at + new Vector2(Screen.width / 2f, Screen.height / 2f);
 			Vector2 to = from - (target - at).normalized * pull;
 			Assert.Equal("dragged", _host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y)));
 		}
@@ -122,7 +122,10 @@ namespace Game.Tests
 			StartStage("Tester", 1);
 			UserUnit unit = Battle.CurActivePlayerUnit;
 			Assert.Contains("SSCooldownTM: \"5\"", _host.Screen());
-			Shoot(Creeps.OrderBy(c => c.transform.position.x).Last().transform.position);
+			// The drag may start anywhere on the screen: here well away from the disc.
+			Vector2 pressAt = new Vector2(320f, 900f);
+			Assert.True((pressAt - new Vector2(Screen.width / 2f, Screen.height / 2f) - (Vector2)unit.transform.position).magnitude > 3 * unit.Radius);
+			Shoot(Creeps.OrderBy(c => c.transform.position.x).Last().transform.position, pressAt: pressAt);
 			Assert.True(unit.HasMadeMoveYet);
 			StartupTests.RunUntil(() => PlayersTurn());
 			int dealt = UIToastController.Instance.PlayerLastTurnDmg;
@@ -227,15 +230,12 @@ namespace Game.Tests
 		// Rules and branches of the battle.
 
 		[Fact]
-		public void APullShorterThanTheMinimumOrAPressOffTheDiscShootsNothing()
+		public void APullShorterThanTheMinimumShootsNothing()
 		{
 			StartStage("Tester");
 			UserUnit unit = Battle.CurActivePlayerUnit;
 			Vector2 target = Creeps[0].transform.position;
 			Shoot(target, CoreGameInputController.MIN_LENGTH_OF_PULL - 10f);
-			Assert.False(unit.HasMadeMoveYet);
-			Vector2 at = (Vector2)unit.transform.position + new Vector2(Screen.width / 2f, Screen.height / 2f);
-			_host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", at.x + 100f, at.y, at.x + 100f, at.y - 300f));
 			Assert.False(unit.HasMadeMoveYet);
 			Assert.Equal(0, Battle.TurnNumber);
 			Shoot(target);
@@ -303,7 +303,9 @@ namespace Game.Tests
 		{
 			// Sproutle's RoarSS: enemies take 20% more damage for 2 turns.
 			StartStage("Tester", 2);
-			Battle.CurActivePlayerUnit.SpecialSkillTurnsBeforeUsable = 0;
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			int strike = unit.CreateDamageObj(Creeps[0], Creeps[0].transform.position, 1f, DamageType.Strike).OriginalDmg;
+			unit.SpecialSkillTurnsBeforeUsable = 0;
 			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
 			Tap("DialogPanel/OkBtn");
 			// Input comes back once the wave has passed.
@@ -315,6 +317,11 @@ namespace Game.Tests
 				Assert.Equal(2, roar.Remaining);
 				Assert.Equal("+20% in damage received", roar.Description);
 			}
+			int hp = Creeps[0].CurHp;
+			DamageObject roared = unit.CreateDamageObj(Creeps[0], Creeps[0].transform.position, 1f, DamageType.Strike);
+			Assert.Equal(strike, roared.OriginalDmg + roared.AdditionalDmg);
+			unit.DealDamageToTargetInDmgObj(roared);
+			Assert.Equal(hp - Mathf.RoundToInt(strike * 1.2f), Creeps[0].CurHp);
 		}
 	
 		[Fact]
