@@ -45,6 +45,7 @@ public class PreferencePanel : NonStackablePanel<PreferencePanel>
 
     void HandleNotificationsOnToggle(tk2dUIToggleButton obj)
     {
+        SolvaraMonoSingleton<PersistentDataController>.Instance.UserPref.NotificationOn = obj.IsOn;
     }
 
     /// <summary>

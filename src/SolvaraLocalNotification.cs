@@ -5,7 +5,8 @@ using UnityEngine;
 /// <summary>
 /// The local notifications that tell the player stamina or arena tickets are full again. There
 /// is no device here to show them, so the queued ones are kept in Scheduled (message and time
-/// due) and logged; queueing one again replaces the earlier.
+/// due) and logged; queueing one again replaces the earlier. While the player has turned
+/// notifications off, queueing one only cancels the earlier.
 /// </summary>
 public static class SolvaraLocalNotification
 {
@@ -36,6 +37,11 @@ public static class SolvaraLocalNotification
 
 	private static void Queue(string message, int secondsFromNow)
 	{
+		if (!SolvaraMonoSingleton<PersistentDataController>.Instance.UserPref.NotificationOn)
+		{
+			Cancel(message);
+			return;
+		}
 		Scheduled[message] = DateTime.UtcNow.AddSeconds(secondsFromNow);
 		Debug.Log("Local notification in " + secondsFromNow + " s: " + message);
 	}

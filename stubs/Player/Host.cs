@@ -208,7 +208,7 @@ namespace Player
 				{
 					tk2dTextMesh tm = c as tk2dTextMesh;
 					UnityEngine.UI.Text ut = c as UnityEngine.UI.Text;
-					if (tm != null && tm.text.Length > 0) lines.Add("text " + "{0}: " + Quote(tm.text));
+					if (tm != null && tm.text.Length > 0) lines.Add("text " + "{0}: " + Quote(tm.shownText));
 					else if (ut != null && ut.text.Length > 0) lines.Add("text " + "{0}: " + Quote(ut.text));
 					else if (c is tk2dUITextInput) lines.Add("field {0}: " + Quote(((tk2dUITextInput)c).Text));
 					else if (c is UnityEngine.UI.InputField) lines.Add("field {0}: " + Quote(((UnityEngine.UI.InputField)c).text));

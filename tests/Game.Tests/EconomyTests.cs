@@ -230,6 +230,27 @@ namespace Game.Tests
 			Assert.Equal(19, User.Currencies.Stamina);
 		}
 
+		// Job 41: notifications turned off in the preferences stay off in the save, and spending stamina then queues no
+		// "stamina full" notification; tapped again, they are back on.
+		[Fact]
+		public void NotificationsTurnedOffQueueNoStaminaFullNotification()
+		{
+			AtMainMenu(serverBooks: u => u.Currencies.Stamina = 10);
+			Do("tap MainMenuBtmBar/SettingsBtn", "tap SettingsPanel/_preferenceBtn", "tap PreferencePanel/_notificationToggleBtn");
+			Do("tap MainMenuBtmBar/HomeBtn", "tap AdventureMap/ChapterBtns[0]/UIItem", "wait 2", "tap AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn",
+				"wait 2", "tap FriendListPanel/_noFriendBtn", "wait 1", "tap PreBattlePanel/_startBtn");
+			RunUntil(() => User.Currencies.Stamina == 7);
+			Do("wait 1");
+			Assert.False(SolvaraLocalNotification.Scheduled.ContainsKey("Your stamina is full. Time to battle!"));
+
+			Engine.Reset();
+			Host = new Host().Start();
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == "Tester", 60f);
+			Assert.False(PersistentDataController.Instance.UserPref.NotificationOn);
+			Do("key F10", "tap MainMenuBtmBar/SettingsBtn", "tap SettingsPanel/_preferenceBtn", "tap PreferencePanel/_notificationToggleBtn");
+			Assert.True(PersistentDataController.Instance.UserPref.NotificationOn);
+		}
+
 		// Job 38: the orb summon (the carousel's next type) summons one, then as many as the orbs pay for, each paid
 		// in orbs; several summoned units are listed together. The summon panel shows the server's advert image.
 		[Fact]

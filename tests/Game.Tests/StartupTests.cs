@@ -408,6 +408,31 @@ namespace Game.Tests
 
 			Assert.Equal(Language.Arabic, Pdc.User.PreferredLanguage);
 			Assert.Equal(Language.Arabic, Pdc.LanguagePack.CurrentLanguage);
+			Assert.Contains("_descriptionTextMesh: \"\u0627\u0644\u0639\u0641\u0627\u0631\u064a\u062a \u0627\u0644\u0628\u0631\u064a\u0629", StageList());
+
+			// Back to English, then the program is quit and started again: the texts are English again.
+			Tap("SettingsBtn");
+			Tap("SettingsPanel/_languageBtn");
+			Tap("LanguageBtnGrp/toggleBtns[0]");
+			Tap("LanguagePanel/ConfirmBtn");
+			RunUntil(() => Application.loadedLevelName == "PreloadScene");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
+			_host.Execute("quit");
+			Restart();
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
+			Assert.Contains("_descriptionTextMesh: \"Wild imps block the meadow path.\"", StageList());
+		}
+
+		/// <summary>The screen of the first chapter's stage list, opened from the world map.</summary>
+		string StageList()
+		{
+			_host.Execute("key F10");
+			Tap("HomeBtn");
+			Tap("AdventureMap/ChapterBtns[0]/UIItem");
+			_host.Execute("wait 2");
+			string screen = _host.Screen();
+			_host.Execute("key escape");
+			return screen;
 		}
 
 		// Job 7: the F2P release has English only.
