@@ -399,28 +399,29 @@ namespace Game.Tests
 			SignUpChoosingLanguage(0, "Amira1");
 			Assert.Equal(Language.English, Pdc.User.PreferredLanguage);
 
-			Tap("SettingsBtn");
-			Tap("SettingsPanel/_languageBtn");
-			Tap("LanguageBtnGrp/toggleBtns[1]");
-			Tap("LanguagePanel/ConfirmBtn");
-			RunUntil(() => Application.loadedLevelName == "PreloadScene");
-			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
+			ChooseLanguageInSettings(1);
 
 			Assert.Equal(Language.Arabic, Pdc.User.PreferredLanguage);
 			Assert.Equal(Language.Arabic, Pdc.LanguagePack.CurrentLanguage);
 			Assert.Contains("_descriptionTextMesh: \"\u0627\u0644\u0639\u0641\u0627\u0631\u064a\u062a \u0627\u0644\u0628\u0631\u064a\u0629", StageList());
 
 			// Back to English, then the program is quit and started again: the texts are English again.
-			Tap("SettingsBtn");
-			Tap("SettingsPanel/_languageBtn");
-			Tap("LanguageBtnGrp/toggleBtns[0]");
-			Tap("LanguagePanel/ConfirmBtn");
-			RunUntil(() => Application.loadedLevelName == "PreloadScene");
-			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
+			ChooseLanguageInSettings(0);
 			_host.Execute("quit");
 			Restart();
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
 			Assert.Contains("_descriptionTextMesh: \"Wild imps block the meadow path.\"", StageList());
+		}
+
+		/// <summary>Chooses the language in Settings; the game restarts into the main menu.</summary>
+		void ChooseLanguageInSettings(int language)
+		{
+			Tap("SettingsBtn");
+			Tap("SettingsPanel/_languageBtn");
+			Tap("LanguageBtnGrp/toggleBtns[" + language + "]");
+			Tap("LanguagePanel/ConfirmBtn");
+			RunUntil(() => Application.loadedLevelName == "PreloadScene");
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
 		}
 
 		/// <summary>The screen of the first chapter's stage list, opened from the world map.</summary>
