@@ -30,6 +30,9 @@ namespace Player
 		/// <summary>(class, field or path of fields, value) as Engine.SetField takes them.</summary>
 		public static readonly (string Owner, string Field, object Value)[] Fields =
 		{
+			// The first start's restore buttons are in the restore group, shown and hidden with it.
+			("PreLoadSceneManager", "FBRestoreBtn", new Engine.Under("RestoreGroupGO")),
+			("PreLoadSceneManager", "GoPlayRestoreBtn", new Engine.Under("RestoreGroupGO")),
 			// The battle's bottom panel shows the four team slots and the friend's fifth.
 			("CoreGameBtmPanel", "UnitIcons", 5),
 			// A team shows four slots; a unit grid row is five wide.
@@ -94,6 +97,11 @@ namespace Player
 			("MovementController", "_parent", Engine.FromAncestor),
 			("MovementController", "_raycastLayer", -5),
 			("CoreGameAIController", "_coreGameEntityLayer", -5),
+			// A disc's status label, the next-wave banner's text and a special skill's title sit under the node that is
+			// hidden when they are done.
+			("UnitEntity", "_statusDisplayTextMesh", new Engine.Under("_statusDisplayRootNode")),
+			("UINextWaveTitleAnimation", "_textMesh", new Engine.Under("_activationNodeGO")),
+			("UIActivateSSTitleAnimation", "SkillNameTextMesh", new Engine.Under("_activationNodeGO")),
 			// The battle's banners are each of their own title-animation class.
 			("UITurnTitleController", "_startGameAnimation", T("UIStartGameTitleAnimation")),
 			("UITurnTitleController", "_playerTurnAnimation", T("UIPlayerTurnTitleAnimation")),

@@ -229,10 +229,13 @@ namespace Game.Tests
 			StartStory(true);
 			Assert.Equal(0, Battle.WaveNumber);
 			Assert.True(Creeps.All(c => c.AssignedCreepUnitData.UnitNum == 20));
+			// Wave 2 of 2: its one slime, announced by the next-wave banner, which is gone by the player's turn.
+			bool announced = false;
+			Engine.OnFrame(() => { if (!announced && Battle.WaveNumber == 1) announced = _host.Screen().Contains("_textMesh: \"Wave 2/2\""); });
 			ShootCreepsUntil(() => Battle.WaveNumber == 1);
 			StartupTests.RunUntil(() => PlayersTurn());
-			// Wave 2 of 2: its one slime, announced by the next-wave banner.
-			Assert.Contains("_textMesh: \"Wave 2/2\"", _host.Screen());
+			Assert.True(announced);
+			Assert.DoesNotContain("Wave 2/2", _host.Screen());
 			Assert.Equal(new[] { 21 }, Creeps.Select(c => c.AssignedCreepUnitData.UnitNum).ToArray());
 			Assert.True(CoreGameManager.Earnings.PlayerExpEarned > 0);
 		}

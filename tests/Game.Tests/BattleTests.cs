@@ -197,11 +197,13 @@ namespace Game.Tests
 			_host.Execute("wait 3");
 			AttackBoostStatus boost = unit.StatusControl.Find<AttackBoostStatus>("BoostSS");
 			Assert.Equal(2, boost.Remaining);
+			Assert.Contains("_statusDisplayTextMesh: \"ATK\"", _host.Screen());
 			NudgeDown();
 			Assert.Equal(1, boost.Remaining);
 			Assert.Equal(96, unit.TotalAtk);
 			NudgeDown();
 			Assert.Null(unit.StatusControl.Find<AttackBoostStatus>());
+			Assert.DoesNotContain("_statusDisplayTextMesh", _host.Screen());
 			Assert.Null(boost.AffectedUnit);
 			Assert.Equal(80, unit.TotalAtk);
 			Assert.Equal(0f, unit.StatusControl.Parameters.AtkMult - 1f, 3);

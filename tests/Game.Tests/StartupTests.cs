@@ -21,6 +21,7 @@ namespace Game.Tests
 		public StartupTests()
 		{
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
+			Environment.SetEnvironmentVariable("GOPLAY_ACCOUNTS", Path.Combine(_dir, "goplay-accounts.json"));
 			Environment.SetEnvironmentVariable("FACEBOOK_USER", null);
 			_server = Server.Start();
 			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
@@ -37,6 +38,7 @@ namespace Game.Tests
 			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
 			Environment.SetEnvironmentVariable("FACEBOOK_USER", null);
 			Environment.SetEnvironmentVariable("GAME_REGION", null);
+			Environment.SetEnvironmentVariable("GOPLAY_ACCOUNTS", null);
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
 			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
 		}
@@ -136,7 +138,7 @@ namespace Game.Tests
 			Assert.True(UnitDataService.Instance.IsInitialised);
 			Assert.True(DynamicAssetsManager.Instance.IsSkillsLoadingComplete);
 			Assert.Equal(Language.English, Pdc.LanguagePack.CurrentLanguage);
-			Assert.Contains("button FBRestoreBtn", _host.Screen());
+			Assert.Contains("button RestoreGroupGO/FBRestoreBtn", _host.Screen());
 		}
 
 		// Job 1: a start with an account syncs the clock and the account with the server and opens the main menu.

@@ -67,6 +67,7 @@ namespace Game.Tests
 			Assert.Contains(tips, t => t.StartsWith("NICE! You ^cff4fcaptured"));
 			Assert.Contains(tips, t => t.EndsWith("Byeeee!"));
 			Assert.True(PersistentDataController.Instance.UserPref.WentThroughDemoGame);
+			Assert.DoesNotContain("RestoreBtn", Host.Screen());
 			Assert.Empty(Server.accounts);
 		}
 

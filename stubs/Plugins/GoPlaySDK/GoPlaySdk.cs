@@ -1,13 +1,12 @@
-// Plain stand-in for the GoPlay SDK (sign-in service): a sign-in service is not rebuilt. Accounts (user name,
-// salted password hash, e-mail, id) live in goplay-accounts.json under Application.persistentDataPath (the folder of
-// the setting GAME_DATA_DIR), so a register in one run and a login in a later one work. Results come as the
-// OnLogin / OnRegister / OnLogOut events, raised in the SDK object's next Update (inside a frame).
+// Plain stand-in for the GoPlay SDK (sign-in service): a sign-in service is not rebuilt. Its accounts (user name,
+// password, e-mail, id) live in one file that every install on this machine reaches, as the service's books would:
+// the setting GOPLAY_ACCOUNTS, by default goplay-accounts.json in the system temp folder. So a user registered on
+// one install logs in on another, and ids are unique in the file. Results come as the OnLogin / OnRegister /
+// OnLogOut events, raised in the SDK object's next Update (inside a frame).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using Newtonsoft.Json;
 using UnityEngine;
 
@@ -68,7 +67,7 @@ namespace GoPlaySDK
 		class Account
 		{
 			public int Id;
-			public string UserName, Email, NickName, Gender, Referral, Salt, PasswordHash;
+			public string UserName, Email, NickName, Gender, Referral, Password;
 		}
 
 		const int ErrorBadInput = 1, ErrorUserExists = 2, ErrorNoUser = 3, ErrorWrongPassword = 4;
@@ -87,7 +86,7 @@ namespace GoPlaySDK
 		{
 			Account a = Load().FirstOrDefault(x => string.Equals(x.UserName, userName, StringComparison.OrdinalIgnoreCase));
 			Result r = a == null ? Fail(ErrorNoUser, "No GoPlay account with that user name")
-				: Hash(a.Salt, password) != a.PasswordHash ? Fail(ErrorWrongPassword, "Wrong password") : new Result { Succeeded = true };
+				: a.Password != password ? Fail(ErrorWrongPassword, "Wrong password") : new Result { Succeeded = true };
 			pending.Add(() =>
 			{
 				if (r.Succeeded) session.CurrentUser = new GoPlayUser { Id = a.Id };
@@ -112,11 +111,10 @@ namespace GoPlaySDK
 			else if (accounts.Any(x => string.Equals(x.UserName, userName, StringComparison.OrdinalIgnoreCase))) r = Fail(ErrorUserExists, "That user name is taken");
 			else
 			{
-				string salt = Guid.NewGuid().ToString("N");
 				accounts.Add(new Account
 				{
 					Id = accounts.Count == 0 ? 1 : accounts.Max(x => x.Id) + 1, UserName = userName, Email = email, NickName = nickName,
-					Gender = gender.ToString(), Referral = referralCode, Salt = salt, PasswordHash = Hash(salt, password),
+					Gender = gender.ToString(), Referral = referralCode, Password = password,
 				});
 				Directory.CreateDirectory(Path.GetDirectoryName(StorePath));
 				File.WriteAllText(StorePath, JsonConvert.SerializeObject(accounts, Formatting.Indented));
@@ -132,7 +130,14 @@ namespace GoPlaySDK
 			foreach (var action in now) action();
 		}
 
-		static string StorePath { get { return Path.Combine(Application.persistentDataPath, "goplay-accounts.json"); } }
+		static string StorePath
+		{
+			get
+			{
+				string path = Environment.GetEnvironmentVariable("GOPLAY_ACCOUNTS");
+				return string.IsNullOrEmpty(path) ? Path.Combine(Path.GetTempPath(), "goplay-accounts.json") : path;
+			}
+		}
 
 		static List<Account> Load()
 		{
@@ -140,11 +145,5 @@ namespace GoPlaySDK
 		}
 
 		static Result Fail(int code, string message) { return new Result { ErrorCode = code, Message = message }; }
-
-		static string Hash(string salt, string password)
-		{
-			using (var sha = SHA256.Create())
-				return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(salt + ":" + (password ?? ""))));
-		}
 	}
 }
