@@ -76,7 +76,7 @@ public class AdventureMapChapterBtn : SolvaraMonoBehaviour
 		}
 	}
 	
-	void HandleOnClick()
+	public void HandleOnClick()
 	{
 		AdventureMap.Instance.HandlePlayerMoveToNode( this._world.Id, this._chapter.Id, () =>
 		{

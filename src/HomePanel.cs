@@ -232,7 +232,7 @@ public class HomePanel : NonStackablePanel<HomePanel>
 				return;
 			}
 			FadeCamera.FadeOut(0.2f, delegate() {
-				AdventurePanel.Instance.AnimateIn();
+				(AdventureMap.Instance.GetAdventureMapNode(PersistentDataController.Instance.UserPref.LastVisitedWorld, PersistentDataController.Instance.UserPref.LastVisitedChapter) ?? AdventureMap.Instance.TutorialChapter).HandleOnClick();
 			});
 		} else if (curRowIdxShow == 1)
 		{

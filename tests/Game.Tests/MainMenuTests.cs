@@ -101,6 +101,40 @@ namespace Game.Tests
 			Assert.DoesNotContain("Reed Bank", screen);
 		}
 
+		// Job 12: the home panel's story icon opens the chapter where the map token stands (Green Fields on a new
+		// account, and the map's first chapter while the token stands on the events node); a stage starts from it.
+		[Fact]
+		public void HomeStoryIconOpensTheChapterOfTheMapToken()
+		{
+			void ContinueOnceLoaded()
+			{
+				RunUntil(() => Host.Screen().Contains("button _continueBtn") && !Host.Screen().Contains("_indicatorText"));
+				Do("tap SceneTransitionTipsOverlay/_continueBtn");
+			}
+			void StartFirstStage()
+			{
+				Do("tap AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn", "wait 2", "tap FriendListPanel/_noFriendBtn", "wait 1", "tap PreBattlePanel/_startBtn");
+				ContinueOnceLoaded();
+				RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && CoreGameManager.Instance.CreepUnits.Any(c => c), 30f);
+			}
+			AtMainMenu(false, skipGuide: false);
+			Do("key F10", "tap HomePanel/_quickScrollArea/ScrollItemTemplate[50]/Btn", "wait 2");
+			Assert.Contains("_titleTextMesh: \"ADVENTURE\"", Host.Screen());
+			Assert.Contains("_title: \"Meadow Path\"", Host.Screen());
+
+			// The token goes to the events node; an event battle left there brings the home panel back.
+			Do("tap AdventurePanel/_backBtn", "wait 1", "tap AdventureMap/_eventBtn/UIItem", "wait 2", "tap AdventurePanel/_chapterQuickScroll/ScrollItemTemplate[0]/_btn", "wait 1");
+			StartFirstStage();
+			Do("tap CoreGameBtmPanel/MenuBtn", "tap CoreGameMenuPanel/_quitBtn", "tap DialogPanel/OkBtn");
+			ContinueOnceLoaded();
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && HomePanel.Reference && HomePanel.Instance.IsShowing, 60f);
+			Assert.Equal(0, PersistentDataController.Instance.UserPref.LastVisitedWorld);
+			Do("key F10", "tap HomePanel/_quickScrollArea/ScrollItemTemplate[50]/Btn", "wait 3");
+			Assert.Contains("_titleTextMesh: \"ADVENTURE\"", Host.Screen());
+			Assert.Contains("_title: \"Meadow Path\"", Host.Screen());
+			StartFirstStage();
+		}
+
 		// Job 32: a team slot takes a unit from the inventory within the cost limit; leaving sends the setup.
 		[Fact]
 		public void TeamSetupPutsAUnitInASlot()
