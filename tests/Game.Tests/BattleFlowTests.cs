@@ -14,36 +14,12 @@ namespace Game.Tests
 	// saving and resuming a battle. The battle is entered the way PreBattlePanel enters it (the server starts the
 	// game, the setup is filled, CoreGameScene loads); from there the Player's taps and drags drive it.
 	[Collection("Engine")]
-	public class BattleFlowTests : IDisposable
+	public class BattleFlowTests : SignedUpPlayerTest
 	{
-		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-		readonly Server _server;
-		Host _host;
-
-		public BattleFlowTests()
-		{
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
-			_server = Server.Start();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
-			Engine.Quiet = true;
-			Engine.Reset();
-		}
-
-		public void Dispose()
-		{
-			if (_host != null) _host.Dispose();
-			Engine.Reset();
-			_server.Stop();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
-			foreach (string d in new[] { _dir, _dir + "-helper" })
-				if (Directory.Exists(d)) Directory.Delete(d, true);
-		}
-
 		static CoreGameManager Battle { get { return CoreGameManager.Instance; } }
 		static PersistentDataController Pdc { get { return PersistentDataController.Instance; } }
 		static CreepUnit[] Creeps { get { return Battle.CreepUnits.Where(c => c).ToArray(); } }
-		Server.Account Account { get { return _server.accounts.Values.First(a => a.User.Name == "Tester"); } }
+		Server.Account Account { get { return Server.accounts.Values.First(a => a.User.Name == "Tester"); } }
 
 		/// <summary>Signs up, has the server start a stage of chapter 1-1 (1-1-1 unless told) with the starter alone or
 		/// the first four units, and enters the battle as PreBattlePanel does; returns at the player's first turn.</summary>
@@ -51,11 +27,11 @@ namespace Game.Tests
 		{
 			if (helper != null)
 			{
-				Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir + "-helper");
+				Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(Dir, "helper"));
 				StartupTests.SignedUpHost(helper).Dispose();
-				Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
+				Environment.SetEnvironmentVariable("GAME_DATA_DIR", Dir);
 			}
-			_host = StartupTests.SignedUpHost();
+			Host = StartupTests.SignedUpHost();
 			FriendData friend = null;
 			if (helper != null) UserDataService.Instance.GetUserDetails(helper, f => friend = f);
 			if (helper != null) StartupTests.RunUntil(() => friend != null);
@@ -93,7 +69,7 @@ namespace Game.Tests
 		/// does (the defence team is team 2, played by the AI).</summary>
 		void StartArena()
 		{
-			_host = StartupTests.SignedUpHost();
+			Host = StartupTests.SignedUpHost();
 			UserUnitData[] team = Pdc.User.Units.Take(4).ToArray();
 			bool started = false;
 			ArenaService.Instance.GetArenaOpponents(false, () =>
@@ -136,7 +112,7 @@ namespace Game.Tests
 			Vector2 at = Battle.CurActivePlayerUnit.transform.position;
 			Vector2 from = at + new Vector2(Screen.width / 2f, Screen.height / 2f);
 			Vector2 to = from - (target - at).normalized * pull;
-			Assert.Equal("dragged", _host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y)));
+			Assert.Equal("dragged", Host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y)));
 			StartupTests.RunUntil(() => Battle.TurnNumber > turn && PlayersTurn() || Battle.Team1CurHP <= 0 || StageEndPanel.Instance.IsShowing, 60);
 		}
 
@@ -152,14 +128,14 @@ namespace Game.Tests
 
 		void Tap(string name)
 		{
-			Assert.StartsWith("tapped", _host.Execute("tap " + name));
+			Assert.StartsWith("tapped", Host.Execute("tap " + name));
 		}
 
 		/// <summary>Leaves through the loading screen's tap to continue.</summary>
 		void ContinueToMainMenu()
 		{
-			StartupTests.RunUntil(() => _host.Screen().Contains("button _continueBtn"), 30);
-			_host.Execute("wait 4");
+			StartupTests.RunUntil(() => Host.Screen().Contains("button _continueBtn"), 30);
+			Host.Execute("wait 4");
 			Tap("SceneTransitionTipsOverlay/_continueBtn");
 			StartupTests.RunUntil(() => Application.loadedLevelName == "MainMenuScene");
 		}
@@ -172,8 +148,8 @@ namespace Game.Tests
 				Assert.True(i < 60, "the stage end did not finish");
 				if (UserLevelUpDialogPanel.Reference && UserLevelUpDialogPanel.Instance.IsShowing) Tap("UserLevelUpDialogPanel/_backBtn");
 				else if (UnitDescriptionPanel.Reference && UnitDescriptionPanel.Instance.IsShowing) Tap("UnitDescriptionPanel/_backBtn");
-				else if (_host.Screen().Contains("button _okBtn") && StageEndPanel.Instance.IsShowing) _host.Execute("tap StageEndPanel/_okBtn");
-				_host.Execute("wait 1");
+				else if (Host.Screen().Contains("button _okBtn") && StageEndPanel.Instance.IsShowing) Host.Execute("tap StageEndPanel/_okBtn");
+				Host.Execute("wait 1");
 			}
 		}
 
@@ -198,14 +174,14 @@ namespace Game.Tests
 			// A soft shot down, away from the imps: the creep phase only counts down.
 			Shoot(Battle.CurActivePlayerUnit.transform.position + Vector3.down * 100, 60);
 			Assert.Equal(2, Creeps.Length);
-			Assert.Contains("_atkCdTextMeshTemplate: \"1\"", _host.Screen());
-			Assert.Contains("HPValueTextMesh: \"400 / 400\"", _host.Screen());
+			Assert.Contains("_atkCdTextMeshTemplate: \"1\"", Host.Screen());
+			Assert.Contains("HPValueTextMesh: \"400 / 400\"", Host.Screen());
 
 			Shoot(Battle.CurActivePlayerUnit.transform.position + Vector3.down * 100, 60);
 			// At 0 each imp fires its sniper shot at the team, and its cooldown starts again.
 			Assert.True(Battle.Team1CurHP < 400, "the imps' shots hit nothing");
 			// The HP shown rolls down to the team's HP.
-			StartupTests.RunUntil(() => _host.Screen().Contains("HPValueTextMesh: \"" + Battle.Team1CurHP + " / 400\""), 5);
+			StartupTests.RunUntil(() => Host.Screen().Contains("HPValueTextMesh: \"" + Battle.Team1CurHP + " / 400\""), 5);
 			Assert.All(Creeps, c => Assert.Equal(2, c.AttackSkillsCooldown[0]));
 		}
 
@@ -231,11 +207,11 @@ namespace Game.Tests
 			Assert.True(Creeps.All(c => c.AssignedCreepUnitData.UnitNum == 20));
 			// Wave 2 of 2: its one slime, announced by the next-wave banner, which is gone by the player's turn.
 			bool announced = false;
-			Engine.OnFrame(() => { if (!announced && Battle.WaveNumber == 1) announced = _host.Screen().Contains("_textMesh: \"Wave 2/2\""); });
+			Engine.OnFrame(() => { if (!announced && Battle.WaveNumber == 1) announced = Host.Screen().Contains("_textMesh: \"Wave 2/2\""); });
 			ShootCreepsUntil(() => Battle.WaveNumber == 1);
 			StartupTests.RunUntil(() => PlayersTurn());
 			Assert.True(announced);
-			Assert.DoesNotContain("Wave 2/2", _host.Screen());
+			Assert.DoesNotContain("Wave 2/2", Host.Screen());
 			Assert.Equal(new[] { 21 }, Creeps.Select(c => c.AssignedCreepUnitData.UnitNum).ToArray());
 			Assert.True(CoreGameManager.Earnings.PlayerExpEarned > 0);
 		}
@@ -244,23 +220,44 @@ namespace Game.Tests
 		public void WinningAStageSubmitsItsEarningsAndTheServerCreditsThem()
 		{
 			StartStory(true);
+			// 10 exp from earlier battles: the stage's kills reach level 2 (20). Every creep is caught here.
+			Pdc.User.Progression.Exp = Account.User.Progression.Exp = 10;
+			foreach (StageCreepWaveData wave in CoreGameManager.Setup.StageData.CreepWaves)
+				foreach (CreepUnitData creep in wave.Creeps) creep.CaptureData[0].Chance = 1f;
 			int coins = Account.User.Currencies.Coins, gems = Account.User.Currencies.Gems;
 			ShootCreepsUntil(() => StageEndPanel.Instance.IsShowing);
 			CoreGameEarnings earned = CoreGameManager.Earnings;
 			// The first clear of the stage pays its gem reward.
 			Assert.True(earned.GemsEarned >= 1);
-			TapThroughStageEnd(() => _host.Screen().Contains("button _continueBtn"));
-			string end = _host.Screen();
+			Assert.Equal(3, earned.CapturedUnits.Count);
+			string levelUp = null, newUnit = null;
+			TapThroughStageEnd(() =>
+			{
+				if (levelUp == null && UserLevelUpDialogPanel.Reference && UserLevelUpDialogPanel.Instance.IsShowing) levelUp = Host.Screen();
+				if (newUnit == null && UnitDescriptionPanel.Reference && UnitDescriptionPanel.Instance.IsShowing) newUnit = Host.Screen();
+				return Host.Screen().Contains("button _continueBtn");
+			});
+			string end = Host.Screen();
 			// The panel counts the coins up only when some dropped (the drops are random).
 			if (earned.CoinsEarned > 0) Assert.Contains("_coinsTextmesh: \"" + earned.CoinsEarned + "\"", end);
+			Assert.Contains("_gemsTextmesh: \"" + earned.GemsEarned + "\"", end);
+			Assert.Contains("_expGainedTextmesh: \"" + earned.PlayerExpEarned + "\"", end);
 			// The panel counted the battle's exp once, from the level before the battle.
-			Assert.Contains("_playerLvlTextmesh: \"LV " + Pdc.User.Progression.CalculateCurLvl() + "\"", end);
+			Assert.Contains("_playerLvlTextmesh: \"LV 2\"", end);
+			Assert.Contains("_levelTextMesh: \"Level 2\"", levelUp);
+			// The first catch of a kind opens its description, with a share button.
+			Assert.Contains("_nameTextMesh: \"Cinder Imp\"", newUnit);
+			Assert.Contains("button _shareBtn", newUnit);
+			// One disc a captured unit, with its icon.
+			UIStageClearPanelUnitIcon[] icons = UnityEngine.Object.FindObjectsOfType(typeof(UIStageClearPanelUnitIcon)).Cast<UIStageClearPanelUnitIcon>().ToArray();
+			Assert.Equal(3, icons.Length);
+			Assert.All(icons, i => Assert.True(i.Icon.gameObject.activeSelf));
 			ContinueToMainMenu();
 
 			Server.Account account = Account;
 			Assert.Equal(coins + earned.CoinsEarned, account.User.Currencies.Coins);
 			Assert.Equal(gems + earned.GemsEarned, account.User.Currencies.Gems);
-			Assert.Equal(earned.PlayerExpEarned, account.User.Progression.Exp);
+			Assert.Equal(10 + earned.PlayerExpEarned, account.User.Progression.Exp);
 			Assert.Equal(4 + earned.CapturedUnits.Count, account.User.Units.Count);
 			Assert.True(account.User.Progression.StagesCleared.ContainsKey("1-1-1"));
 			Assert.Equal(account.User.Currencies.Coins, Pdc.User.Currencies.Coins);
@@ -273,7 +270,7 @@ namespace Game.Tests
 			StartStory(false);
 			int coins = Account.User.Currencies.Coins;
 			Tap("CoreGameBtmPanel/MenuBtn");
-			string menu = _host.Screen();
+			string menu = Host.Screen();
 			Assert.Contains("_chapterTextMesh: \"Green Fields\"", menu);
 			Assert.Contains("_stageTextMesh: \"Meadow Path\"", menu);
 			Assert.Contains("_waveTextMesh: \"Wave 1/2\"", menu);
@@ -281,7 +278,7 @@ namespace Game.Tests
 			Assert.False(Pdc.UserPref.BGMOn);
 
 			Tap("CoreGameMenuPanel/_quitBtn");
-			Assert.Contains("You will lose all of the coins and units captured", _host.Screen());
+			Assert.Contains("You will lose all of the coins and units captured", Host.Screen());
 			Tap("DialogPanel/OkBtn");
 			ContinueToMainMenu();
 			Assert.Null(Pdc.SaveGame);
@@ -292,21 +289,30 @@ namespace Game.Tests
 		public void ABattleLeftMidwayIsOfferedOnTheNextStartAndRebuilt()
 		{
 			StartStory(false);
-			Shoot(Creeps[0].transform.position);
-			int turn = Battle.TurnNumber, hp = Battle.Team1CurHP;
-			int[] creepHp = Creeps.Select(c => c.CurHp).ToArray();
-			Assert.Equal(turn, Pdc.SaveGame.TurnNum);
+			UserUnit unit = Battle.CurActivePlayerUnit;
+			// A poison an earlier turn left on an imp; a strike, then Emberpup's BoostSS (+20% ATK for 2 turns) and a
+			// turn in which the imps shoot back.
+			Creeps[0].StatusControl.Add(new PoisonStatus { Duration = 4, DamagePercent = 5 }, unit);
+			Shoot(Creeps[1].transform.position);
+			unit.SpecialSkillTurnsBeforeUsable = 0;
+			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
+			Tap("DialogPanel/OkBtn");
+			Host.Execute("wait 3");
+			Shoot(unit.transform.position + Vector3.down * 100, 60);
+			Assert.True(Battle.Team1CurHP < 400, "the imps did not shoot");
+			Assert.NotNull(unit.StatusControl.Find<AttackBoostStatus>("BoostSS"));
+			string before = BattleState();
+			Assert.Contains("[PoisonStatus  2]", before);
+			Assert.Equal(Battle.TurnNumber, Pdc.SaveGame.TurnNum);
 			// The app is put away, then started again.
 			Engine.SendApplicationPause(true);
-			_host.Dispose();
-			_host = new Host().Start();
-			StartupTests.RunUntil(() => _host.Screen().Contains("Do you wish to resume the battle?"), 60);
+			Host.Dispose();
+			Host = new Host().Start();
+			StartupTests.RunUntil(() => Host.Screen().Contains("Do you wish to resume the battle?"), 60);
 			Tap("DialogPanel/OkBtn");
 			StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && PlayersTurn(), 60);
 
-			Assert.Equal(turn, Battle.TurnNumber);
-			Assert.Equal(hp, Battle.Team1CurHP);
-			Assert.Equal(creepHp, Creeps.Select(c => c.CurHp).ToArray());
+			Assert.Equal(before, BattleState());
 			Assert.Equal(1, Pdc.SaveGame.ResumeCount);
 			Assert.Equal("1-1-1", CoreGameManager.Setup.StageId);
 		}
@@ -322,7 +328,7 @@ namespace Game.Tests
 				Shoot(Battle.CurActivePlayerUnit.transform.position + Vector3.down * 100, 60);
 			}
 			StartupTests.RunUntil(() => StageEndPanel.Instance.IsShowing);
-			Assert.Contains("_reviveCostTextmesh: \"5\"", _host.Screen());
+			Assert.Contains("_reviveCostTextmesh: \"5\"", Host.Screen());
 			Tap("StageEndPanel/_reviveBtn");
 			StartupTests.RunUntil(() => PlayersTurn());
 			Assert.Equal(400, Battle.Team1CurHP);
@@ -340,9 +346,9 @@ namespace Game.Tests
 			Shoot(Creeps[0].transform.position);
 			CoreGameSetup setup = CoreGameManager.Setup;
 			Engine.SendApplicationPause(true);
-			_host.Dispose();
-			_host = new Host().Start();
-			StartupTests.RunUntil(() => _host.Screen().Contains("Do you wish to resume the battle?"), 60);
+			Host.Dispose();
+			Host = new Host().Start();
+			StartupTests.RunUntil(() => Host.Screen().Contains("Do you wish to resume the battle?"), 60);
 			Tap("DialogPanel/CancelBtn");
 			StartupTests.RunUntil(() => Application.loadedLevelName == "MainMenuScene");
 			Assert.Null(Pdc.SaveGame);
@@ -355,9 +361,9 @@ namespace Game.Tests
 			StartArena();
 			int rating = Account.Rating;
 			Tap("CoreGameBtmPanel/MenuBtn");
-			Assert.Contains("_stageTextMesh: \"Tester VS Rival\"", _host.Screen());
+			Assert.Contains("_stageTextMesh: \"Tester VS Rival\"", Host.Screen());
 			Tap("CoreGameMenuPanel/_quitBtn");
-			Assert.Contains("You will lose the match if you quit", _host.Screen());
+			Assert.Contains("You will lose the match if you quit", Host.Screen());
 			Tap("DialogPanel/OkBtn");
 			ContinueToMainMenu();
 			Assert.Equal(rating - 10, Account.Rating);
@@ -372,9 +378,9 @@ namespace Game.Tests
 			for (int start = 0; start < 2; start++)
 			{
 				Engine.SendApplicationPause(true);
-				_host.Dispose();
-				_host = new Host().Start();
-				StartupTests.RunUntil(() => _host.Screen().Contains("Do you wish to resume the battle?") || Application.loadedLevelName == "MainMenuScene", 60);
+				Host.Dispose();
+				Host = new Host().Start();
+				StartupTests.RunUntil(() => Host.Screen().Contains("Do you wish to resume the battle?") || Application.loadedLevelName == "MainMenuScene", 60);
 				if (start == 1) break;
 				Tap("DialogPanel/OkBtn");
 				StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && PlayersTurn(), 60);
@@ -414,45 +420,15 @@ namespace Game.Tests
 			StartStory(true, 0, "Helper");
 			ShootCreepsUntil(() => StageEndPanel.Instance.IsShowing);
 			TapThroughStageEnd(() => FriendDetailPanel.Reference && FriendDetailPanel.Instance.IsShowing);
-			Assert.Contains("button _addFriendBtn", _host.Screen());
+			Assert.Contains("button _addFriendBtn", Host.Screen());
 			Tap("FriendDetailPanel/_addFriendBtn");
-			StartupTests.RunUntil(() => _host.Screen().Contains("Request sent!"));
-			Server.Account helper = _server.accounts.Values.First(a => a.User.Name == "Helper");
+			StartupTests.RunUntil(() => Host.Screen().Contains("Request sent!"));
+			Server.Account helper = Server.accounts.Values.First(a => a.User.Name == "Helper");
 			Assert.Contains(Account.User.MongoId, helper.RequestsIn);
 			Tap("DialogPanel/OkBtn");
 			ContinueToMainMenu();
 		}
-			[Fact]
-		public void AWinShowsTheGemsExpLevelUpAndCapturedUnits()
-		{
-			StartStory(true);
-			// 10 exp from earlier battles: the stage's kills reach level 2 (20). Every creep is caught here.
-			Pdc.User.Progression.Exp = Account.User.Progression.Exp = 10;
-			foreach (StageCreepWaveData wave in CoreGameManager.Setup.StageData.CreepWaves)
-				foreach (CreepUnitData creep in wave.Creeps) creep.CaptureData[0].Chance = 1f;
-			ShootCreepsUntil(() => StageEndPanel.Instance.IsShowing);
-			CoreGameEarnings earned = CoreGameManager.Earnings;
-			Assert.Equal(3, earned.CapturedUnits.Count);
-			string levelUp = null, newUnit = null;
-			TapThroughStageEnd(() =>
-			{
-				if (levelUp == null && UserLevelUpDialogPanel.Reference && UserLevelUpDialogPanel.Instance.IsShowing) levelUp = _host.Screen();
-				if (newUnit == null && UnitDescriptionPanel.Reference && UnitDescriptionPanel.Instance.IsShowing) newUnit = _host.Screen();
-				return _host.Screen().Contains("button _continueBtn");
-			});
-			string end = _host.Screen();
-			Assert.Contains("_gemsTextmesh: \"" + earned.GemsEarned + "\"", end);
-			Assert.Contains("_expGainedTextmesh: \"" + earned.PlayerExpEarned + "\"", end);
-			Assert.Contains("_playerLvlTextmesh: \"LV 2\"", end);
-			Assert.Contains("_levelTextMesh: \"Level 2\"", levelUp);
-			// The first catch of a kind opens its description, with a share button.
-			Assert.Contains("_nameTextMesh: \"Cinder Imp\"", newUnit);
-			Assert.Contains("button _shareBtn", newUnit);
-			// One disc a captured unit, with its icon.
-			UIStageClearPanelUnitIcon[] icons = UnityEngine.Object.FindObjectsOfType(typeof(UIStageClearPanelUnitIcon)).Cast<UIStageClearPanelUnitIcon>().ToArray();
-			Assert.Equal(3, icons.Length);
-			Assert.All(icons, i => Assert.True(i.Icon.gameObject.activeSelf));
-		}
+
 		/// <summary>Worn down to 1 HP by earlier turns, the team falls to the imps' next shots.</summary>
 		void LoseTheTeam()
 		{
@@ -471,22 +447,23 @@ namespace Game.Tests
 			StartStory(false);
 			Pdc.User.Currencies.Gems = Account.User.Currencies.Gems = 12;
 			LoseTheTeam();
-			Assert.Contains("_reviveCostTextmesh: \"5\"", _host.Screen());
+			Assert.Contains("_reviveCostTextmesh: \"5\"", Host.Screen());
 			Tap("StageEndPanel/_reviveBtn");
 			StartupTests.RunUntil(() => PlayersTurn());
 			LoseTheTeam();
-			Assert.Contains("_reviveCostTextmesh: \"10\"", _host.Screen());
+			Assert.Contains("_reviveCostTextmesh: \"10\"", Host.Screen());
 			// 7 gems left: the game offers the gem shop instead.
 			Tap("StageEndPanel/_reviveBtn");
-			Assert.Contains("You have insufficent gems. Do you wish to purchase some?", _host.Screen());
-			_host.Execute("wait 1");
+			Assert.Contains("You have insufficent gems. Do you wish to purchase some?", Host.Screen());
+			Host.Execute("wait 1");
 			Assert.Equal(7, Account.User.Currencies.Gems);
 			Assert.Equal(0, Battle.Team1CurHP);
 			Assert.Equal(1, CoreGameManager.Setup.ReviveCount.Value);
 			Tap("DialogPanel/OkBtn");
 			StartupTests.RunUntil(() => ShopPanel.Reference && ShopPanel.Instance.IsShowing);
-			Assert.Contains("TitleTextMesh: \"Handful of Gems\"", _host.Screen());
+			Assert.Contains("TitleTextMesh: \"Handful of Gems\"", Host.Screen());
 		}
+
 		/// <summary>What a resumed battle must give back: wave, turn, HP, places, statuses and cooldowns.</summary>
 		static string BattleState()
 		{
@@ -498,32 +475,5 @@ namespace Game.Tests
 				s += string.Format(CultureInfo.InvariantCulture, "\ncreep {0:F1},{1:F1} hp {2} cd {3} [{4}]", c.transform.position.x, c.transform.position.y, c.CurHp, string.Join(",", c.AttackSkillsCooldown), statuses(c.StatusControl));
 			return s;
 		}
-
-		[Fact]
-		public void AResumedBattleGetsBackItsStatusesCooldownsAndPlaces()
-		{
-			StartStory(false);
-			UserUnit unit = Battle.CurActivePlayerUnit;
-			// A poison an earlier turn left on an imp; a strike, then Emberpup's BoostSS (+20% ATK for 2 turns) and a
-			// turn in which the imps shoot back.
-			Creeps[0].StatusControl.Add(new PoisonStatus { Duration = 4, DamagePercent = 5 }, unit);
-			Shoot(Creeps[1].transform.position);
-			unit.SpecialSkillTurnsBeforeUsable = 0;
-			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
-			Tap("DialogPanel/OkBtn");
-			_host.Execute("wait 3");
-			Shoot(unit.transform.position + Vector3.down * 100, 60);
-			Assert.True(Battle.Team1CurHP < 400, "the imps did not shoot");
-			Assert.NotNull(unit.StatusControl.Find<AttackBoostStatus>("BoostSS"));
-			string before = BattleState();
-			Assert.Contains("[PoisonStatus  2]", before);
-			Engine.SendApplicationPause(true);
-			_host.Dispose();
-			_host = new Host().Start();
-			StartupTests.RunUntil(() => _host.Screen().Contains("Do you wish to resume the battle?"), 60);
-			Tap("DialogPanel/OkBtn");
-			StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && PlayersTurn(), 60);
-			Assert.Equal(before, BattleState());
-		}
-}
+	}
 }

@@ -13,32 +13,9 @@ namespace Game.Tests
 	// Jobs 13-18: start a story stage, aim and shoot, special skills, support (friendship) skills, passive skills and
 	// statuses, driven as a user does through the Player; then rules of the battle, through the game's own classes.
 	[Collection("Engine")]
-	public class BattleTests : IDisposable
+	public class BattleTests : SignedUpPlayerTest
 	{
-		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-		readonly Server _server;
-		Host _host;
 		int _staminaBeforeStart;
-
-		public BattleTests()
-		{
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
-			_server = Server.Start();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
-			Engine.Quiet = Environment.GetEnvironmentVariable("BATTLE_LOUD") == null;
-			Engine.Reset();
-		}
-
-		public void Dispose()
-		{
-			if (_host != null) _host.Dispose();
-			Engine.Reset();
-			_server.Stop();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
-			foreach (string d in new[] { _dir, _dir + "-helper" })
-				if (Directory.Exists(d)) Directory.Delete(d, true);
-		}
 
 		static CoreGameManager Battle { get { return CoreGameManager.Instance; } }
 
@@ -51,32 +28,32 @@ namespace Game.Tests
 		{
 			if (helper != null)
 			{
-				Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir + "-helper");
+				Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(Dir, "helper"));
 				StartupTests.SignedUpHost(helper).Dispose();
-				Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
+				Environment.SetEnvironmentVariable("GAME_DATA_DIR", Dir);
 			}
-			_host = StartupTests.SignedUpHost(name, starter);
+			Host = StartupTests.SignedUpHost(name, starter);
 			// The map's first chapter, Green Fields: its first stage is 1-1-1, Meadow Path.
 			Tap("AdventureMap/ChapterBtns[0]/UIItem");
-			StartupTests.RunUntil(() => _host.Screen().Contains("_stageQuickScroll/ScrollItemTemplate[0]/_title: \"Meadow Path\""));
+			StartupTests.RunUntil(() => Host.Screen().Contains("_stageQuickScroll/ScrollItemTemplate[0]/_title: \"Meadow Path\""));
 			Tap("AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn");
-			StartupTests.RunUntil(() => _host.Screen().Contains("button _noFriendBtn"));
+			StartupTests.RunUntil(() => Host.Screen().Contains("button _noFriendBtn"));
 			Tap(helper == null ? "FriendListPanel/_noFriendBtn" : "FriendListPanel/_quickScroll/ScrollItemTemplate[0]/MainBtn");
 			_staminaBeforeStart = Account(name).User.Currencies.Stamina;
 			Tap("PreBattlePanel/_startBtn");
 			// The loading screen asks for a tap once the battle is loaded, after at least 3 s.
-			StartupTests.RunUntil(() => _host.Screen().Contains("button _continueBtn"));
-			_host.Execute("wait 4");
+			StartupTests.RunUntil(() => Host.Screen().Contains("button _continueBtn"));
+			Host.Execute("wait 4");
 			Tap("SceneTransitionTipsOverlay/_continueBtn");
 			StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && PlayersTurn(), 60);
-			return _host;
+			return Host;
 		}
 
-		Server.Account Account(string name) { return _server.accounts.Values.First(a => a.User.Name == name); }
+		Server.Account Account(string name) { return Server.accounts.Values.First(a => a.User.Name == name); }
 
 		void Tap(string name)
 		{
-			string r = _host.Execute("tap " + name);
+			string r = Host.Execute("tap " + name);
 			Assert.StartsWith("tapped", r);
 		}
 
@@ -95,7 +72,7 @@ namespace Game.Tests
 			Vector2 at = Battle.CurActivePlayerUnit.transform.position;
 			Vector2 from = pressAt ?? at + new Vector2(Screen.width / 2f, Screen.height / 2f);
 			Vector2 to = from - (target - at).normalized * pull;
-			Assert.Equal("dragged", _host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y)));
+			Assert.Equal("dragged", Host.Execute(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2} {3}", from.x, from.y, to.x, to.y)));
 		}
 
 		static CreepUnit[] Creeps { get { return Battle.CreepUnits.Where(c => c).ToArray(); } }
@@ -121,7 +98,7 @@ namespace Game.Tests
 			// Tidefin (water, 80 ATK) against fire imps: each strike deals 80 + 50% = 120.
 			StartStage("Tester", 1);
 			UserUnit unit = Battle.CurActivePlayerUnit;
-			Assert.Contains("SSCooldownTM: \"5\"", _host.Screen());
+			Assert.Contains("SSCooldownTM: \"5\"", Host.Screen());
 			// The drag may start anywhere on the screen: here well away from the disc.
 			Vector2 pressAt = new Vector2(320f, 900f);
 			Assert.True((pressAt - new Vector2(Screen.width / 2f, Screen.height / 2f) - (Vector2)unit.transform.position).magnitude > 3 * unit.Radius);
@@ -133,7 +110,7 @@ namespace Game.Tests
 			Assert.Equal(dealt, PersistentDataController.Instance.User.Records.ClientUpdated.OneTurnMostDamage);
 			Assert.Equal(1, Battle.TurnNumber);
 			// A turn that dealt damage brings the special skill a turn closer.
-			Assert.Contains("SSCooldownTM: \"4\"", _host.Screen());
+			Assert.Contains("SSCooldownTM: \"4\"", Host.Screen());
 		}
 
 		[Fact]
@@ -145,15 +122,15 @@ namespace Game.Tests
 			Assert.Equal(80, unit.TotalAtk);
 			unit.SpecialSkillTurnsBeforeUsable = 0; // as after four turns that dealt damage
 			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
-			string dialog = _host.Screen();
+			string dialog = Host.Screen();
 			Assert.Contains("Active unit's ATK is increased by 20% for 2 turns.", dialog);
 			Tap("DialogPanel/OkBtn");
-			_host.Execute("wait 3");
+			Host.Execute("wait 3");
 			AttackBoostStatus boost = unit.StatusControl.Find<AttackBoostStatus>("BoostSS");
 			Assert.NotNull(boost);
 			Assert.Equal(96, unit.TotalAtk);
 			Assert.Equal(4, unit.SpecialSkillTurnsBeforeUsable);
-			Assert.Contains("SSCooldownTM: \"4\"", _host.Screen());
+			Assert.Contains("SSCooldownTM: \"4\"", Host.Screen());
 			Assert.Equal(1, PersistentDataController.Instance.User.Records.ClientUpdated.ActiveSkillActivations);
 			Assert.True(PlayersTurn());
 		}
@@ -164,8 +141,15 @@ namespace Game.Tests
 			// The helper's Emberpup joins in the fifth slot with its SlashFS: seven slashes at the nearest enemy.
 			StartStage("Tester", 1, "Helper");
 			Assert.Equal("Helper", CoreGameManager.Setup.FriendBrought.Name);
-			Assert.Contains("HPValueTextMesh: \"800 / 800\"", _host.Screen());
+			Assert.Contains("HPValueTextMesh: \"800 / 800\"", Host.Screen());
 			UserUnit friend = Battle.Team1PlayerUnits[4];
+			// Emberpup (80 ATK), as a turn may leave it, 180 below an imp: each slash cuts at that imp for 50% of its ATK
+			// (fire on fire: no element bonus; no critical here).
+			CreepUnit imp = Creeps.OrderBy(c => c.transform.position.x).Last();
+			friend.transform.position = imp.transform.position + new Vector3(0f, -180f, -1f);
+			friend.StatusControl.Parameters.CriticalPctChance = 0f;
+			var slashes = new System.Collections.Generic.List<int>();
+			imp.BeforeTakingDamage += d => { if (d.DamageType == DamageType.FS && d.Originator == friend) slashes.Add(d.OriginalDmg + d.AdditionalDmg); };
 			int fired = 0;
 			FriendshipSkillBase skill = null;
 			friend.BeforeFSActivate += fs => { fired++; skill = fs; };
@@ -175,6 +159,8 @@ namespace Game.Tests
 			Assert.IsType<SlashFS>(skill);
 			Assert.Same(friend.FSSkill, skill);
 			Assert.Equal(1, PersistentDataController.Instance.User.Records.ClientUpdated.OneStageMostFriendsActivated);
+			Assert.NotEmpty(slashes);
+			Assert.All(slashes, dmg => Assert.Equal(40, dmg));
 		}
 
 		/// <summary>A short pull straight down: the disc moves a little and touches nothing.</summary>
@@ -194,16 +180,16 @@ namespace Game.Tests
 			unit.SpecialSkillTurnsBeforeUsable = 0;
 			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
 			Tap("DialogPanel/OkBtn");
-			_host.Execute("wait 3");
+			Host.Execute("wait 3");
 			AttackBoostStatus boost = unit.StatusControl.Find<AttackBoostStatus>("BoostSS");
 			Assert.Equal(2, boost.Remaining);
-			Assert.Contains("_statusDisplayTextMesh: \"ATK\"", _host.Screen());
+			Assert.Contains("_statusDisplayTextMesh: \"ATK\"", Host.Screen());
 			NudgeDown();
 			Assert.Equal(1, boost.Remaining);
 			Assert.Equal(96, unit.TotalAtk);
 			NudgeDown();
 			Assert.Null(unit.StatusControl.Find<AttackBoostStatus>());
-			Assert.DoesNotContain("_statusDisplayTextMesh", _host.Screen());
+			Assert.DoesNotContain("_statusDisplayTextMesh", Host.Screen());
 			Assert.Null(boost.AffectedUnit);
 			Assert.Equal(80, unit.TotalAtk);
 			Assert.Equal(0f, unit.StatusControl.Parameters.AtkMult - 1f, 3);
@@ -220,7 +206,7 @@ namespace Game.Tests
 			int hits = 0, expectedLoss = 0, hpBefore = Battle.Team1CurHP;
 			string screen = null;
 			unit.BeforeTakingDamage += d => { hits++; expectedLoss += d.OriginalDmg + d.AdditionalDmg - Mathf.RoundToInt((d.OriginalDmg + d.AdditionalDmg) * 0.1f); };
-			unit.AfterTakingDamage += d => screen = screen ?? _host.Screen();
+			unit.AfterTakingDamage += d => screen = screen ?? Host.Screen();
 			// The imps shoot when their cooldown of 2 runs out, after the player's second turn.
 			NudgeDown();
 			NudgeDown();
@@ -249,7 +235,7 @@ namespace Game.Tests
 		{
 			StartStage("Tester");
 			Tap("CoreGameBtmPanel/UnitIcons[0]/UIItem");
-			string dialog = _host.Screen();
+			string dialog = Host.Screen();
 			Assert.Contains("(Ready in 4 Turns)", dialog);
 			Assert.DoesNotContain("button OkBtn", dialog);
 			Tap("DialogPanel/CancelBtn");
@@ -338,7 +324,7 @@ namespace Game.Tests
 			int hp = imp.CurHp;
 			unit.DealDamageToTargetInDmgObj(unit.CreateDamageObj(imp, imp.transform.position, 1f, DamageType.Strike));
 			Assert.Equal(hp - 240, imp.CurHp);
-			Assert.Contains("\"CRITICAL\"", _host.Screen());
+			Assert.Contains("\"CRITICAL\"", Host.Screen());
 		}
 
 		[Fact]
@@ -355,24 +341,6 @@ namespace Game.Tests
 			Assert.Equal(0, fired);
 			Assert.NotEqual(start, friend.transform.position);
 			Assert.Equal(0, PersistentDataController.Instance.User.Records.ClientUpdated.OneStageMostFriendsActivated);
-		}
-
-		[Fact]
-		public void ASupportSkillsSlashesStrikeTheNearestCreep()
-		{
-			// The helper's Emberpup (80 ATK), as a turn may leave it, 180 below an imp: SlashFS cuts at that imp for 50%
-			// of its ATK a slash (fire on fire: no element bonus; no critical here).
-			StartStage("Tester", 1, "Helper");
-			UserUnit friend = Battle.Team1PlayerUnits[4];
-			CreepUnit imp = Creeps.OrderBy(c => c.transform.position.x).Last();
-			friend.transform.position = imp.transform.position + new Vector3(0f, -180f, -1f);
-			friend.StatusControl.Parameters.CriticalPctChance = 0f;
-			var slashes = new System.Collections.Generic.List<int>();
-			imp.BeforeTakingDamage += d => { if (d.DamageType == DamageType.FS && d.Originator == friend) slashes.Add(d.OriginalDmg + d.AdditionalDmg); };
-			Shoot(friend.transform.position);
-			StartupTests.RunUntil(() => PlayersTurn());
-			Assert.NotEmpty(slashes);
-			Assert.All(slashes, dmg => Assert.Equal(40, dmg));
 		}
 
 		[Fact]

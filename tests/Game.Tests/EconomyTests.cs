@@ -10,29 +10,30 @@ namespace Game.Tests
 {
 	/// <summary>Set-up shared by the economy and tutorial tests: a data folder and a server per test; the player
 	/// signs up through the game's own sign-up call, and the Player then starts from that save.</summary>
+	// Each test has a data folder (Dir) and a server stand-in of its own, and the Player's Host once it is started.
 	public abstract class SignedUpPlayerTest : IDisposable
 	{
-		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+		protected readonly string Dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
 		protected readonly GameServer.Server Server;
 		protected Host Host;
 
 		protected SignedUpPlayerTest()
 		{
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", Dir);
 			Engine.Quiet = true;
 			Engine.Reset();
 			Server = GameServer.Server.Start();
 			Environment.SetEnvironmentVariable("GAME_SERVER_URL", Server.Url);
 		}
 
-		public void Dispose()
+		public virtual void Dispose()
 		{
 			if (Host != null) Host.Dispose();
 			Engine.Reset();
 			Server.Stop();
 			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
-			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+			if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
 		}
 
 		protected static UserData User { get { return PersistentDataController.Instance.User; } }
@@ -150,18 +151,25 @@ namespace Game.Tests
 			Assert.Equal(80, Server.accounts[User.MongoId].User.Currencies.Gems);
 		}
 
-		// Without the gems for another summon the game offers the gem shop instead.
+		// Without the gems for another summon the game offers the gem shop instead; without the orbs an orb summon is
+		// refused.
 		[Fact]
 		public void SummonWithoutEnoughGemsOffersTheGemShop()
 		{
-			AtMainMenu();
-			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_summon1Btn", "wait 3", "tap SummonAnimationPanel/_closePanelBtn", "wait 1");
+			AtMainMenu(serverBooks: u => u.Currencies.Orbs = 100);
+			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_rightBtn", "wait 1", "tap SummonPanel/_summonXBtn");
+			Assert.Contains("Not enough Orbs!", Host.Screen());
+			Do("tap DialogPanel/OkBtn", "wait 1", "tap SummonPanel/_leftBtn", "wait 1");
+
+			Do("tap SummonPanel/_summon1Btn", "wait 3", "tap SummonAnimationPanel/_closePanelBtn", "wait 1");
 			Do("tap SummonPanel/_summon1Btn");
 			Assert.Contains("Not enough Gems!", Host.Screen());
 			Do("tap DialogPanel/OkBtn", "wait 1");
 
 			Assert.Contains("Handful of Gems", Host.Screen());
 			Assert.Equal(10, Server.accounts[User.MongoId].User.Currencies.Gems);
+			Assert.Equal(100, Server.accounts[User.MongoId].User.Currencies.Orbs);
+			Assert.Equal(5, Server.accounts[User.MongoId].User.Units.Count);
 			Assert.Equal(5, User.Units.Count);
 		}
 
@@ -275,25 +283,19 @@ namespace Game.Tests
 		}
 
 		// A summon is refused once the box holds more units than its space (a box just full may still summon, past
-		// its space), or without the orbs it costs.
+		// its space).
 		[Fact]
-		public void SummonIsRefusedWithAnOverfullBoxOrTooFewOrbs()
+		public void SummonIsRefusedWithAnOverfullBox()
 		{
-			AtMainMenu(serverBooks: u => { u.Currencies.BoxSpace = 4; u.Currencies.Orbs = 100; });
+			AtMainMenu(serverBooks: u => u.Currencies.BoxSpace = 4);
 			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_summon1Btn", "wait 3", "tap SummonAnimationPanel/_closePanelBtn", "wait 5");
 			Assert.Equal(5, User.Units.Count);
 			Do("tap UnitDescriptionPanel/_backBtn", "wait 1", "tap SummonPanel/_summon1Btn");
 			Assert.Contains("You have too many units (5/4). Please free your inventory or increase space.", Host.Screen());
 			Do("tap DialogPanel/CancelBtn", "wait 1");
 			Assert.True(ShopPanel.Instance.IsShowing);
-
-			User.Currencies.BoxSpace = 40;
-			Do("tap MainMenuBtmBar/SummonBtn", "wait 1", "tap SummonPanel/_rightBtn", "wait 1", "tap SummonPanel/_summonXBtn");
-			Assert.Contains("Not enough Orbs!", Host.Screen());
-			Do("tap DialogPanel/OkBtn", "wait 1");
 			Assert.Equal(5, Server.accounts[User.MongoId].User.Units.Count);
 			Assert.Equal(10, Server.accounts[User.MongoId].User.Currencies.Gems);
-			Assert.Equal(100, Server.accounts[User.MongoId].User.Currencies.Orbs);
 		}
 
 		// Job 41: the arena counts its tickets back with the server clock, showing the time to the next one.

@@ -14,31 +14,13 @@ using Xunit.Abstractions;
 namespace Game.Tests
 {
 	[Collection("Engine")]
-	public class MultiplayerTests : IDisposable
+	public class MultiplayerTests : SignedUpPlayerTest
 	{
-		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
 		readonly ITestOutputHelper _out;
-		readonly GameServer.Server _server;
-		Host _host;
 
 		public MultiplayerTests(ITestOutputHelper output)
 		{
 			_out = output;
-			_server = GameServer.Server.Start();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
-			Engine.Quiet = true;
-			Engine.Reset();
-		}
-
-		public void Dispose()
-		{
-			if (_host != null) _host.Dispose();
-			Engine.Reset();
-			_server.Stop();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
-			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
 		}
 
 		// Job 28: the host picks a stage's co-op and a team, which opens the private room "<name>coop"; a friend on another
@@ -49,7 +31,7 @@ namespace Game.Tests
 		{
 			using (ChildPlayer friend = FriendInTheCoOpRoom())
 			{
-				string room = _host.Screen();
+				string room = Host.Screen();
 				Assert.Contains("ScrollItemTemplate[1]/PlayerCountTextMesh: \"P2\"", room);
 				Assert.Contains("ScrollItemTemplate[1]/UsernameTextMesh: \"Buddy\"", room);
 				string friendRoom = friend.Execute("screen");
@@ -58,7 +40,7 @@ namespace Game.Tests
 
 				Do("tap _startBattleBtn");
 				Do("wait 5");
-				string battle = _host.Screen();
+				string battle = Host.Screen();
 				Assert.StartsWith("== CoreGameScene", battle);
 				Assert.Equal(GameModeEnum.Coop, CoreGameManager.Setup.GameMode);
 				Assert.Equal(new[] { "Hosty", "Buddy" }, CoreGameManager.Setup.CoopPlayerNames);
@@ -73,7 +55,7 @@ namespace Game.Tests
 				Do(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {0} {2}", at.x, at.y, at.y - 300));
 				Do("wait 8");
 				Assert.Equal(1, game.TurnNumber);
-				string shot = _host.Screen().Split('\n').Single(l => l.Contains("PlayerUnit 0/_uiItem at "));
+				string shot = Host.Screen().Split('\n').Single(l => l.Contains("PlayerUnit 0/_uiItem at "));
 				friend.WaitFor(s => s.Contains(shot) && s.Contains("_playerTurnAnimation/_nameTextMesh: \"Buddy\""));
 			}
 		}
@@ -85,14 +67,14 @@ namespace Game.Tests
 		{
 			using (ChildPlayer rival = RivalInTheDuelRoom())
 			{
-				Assert.Contains("_challengerTeamDisplay/TeamTitleTextMesh: \"Rival\"", _host.Screen());
+				Assert.Contains("_challengerTeamDisplay/TeamTitleTextMesh: \"Rival\"", Host.Screen());
 				Assert.Contains("_hostTeamDisplay/TeamTitleTextMesh: \"Hosty\"", rival.Execute("screen"));
 
 				Do("tap _startBattleBtn");
 				Do("wait 5");
 				Assert.Equal(GameModeEnum.Duel, CoreGameManager.Setup.GameMode);
 				Assert.Equal(1, CoreGameManager.Setup.TeamIdx);
-				string battle = _host.Screen();
+				string battle = Host.Screen();
 				Assert.StartsWith("== CoreGameScene", battle);
 				Assert.Contains("_player2TextMesh: \"Rival\"", battle);
 				rival.WaitFor(s => s.StartsWith("== CoreGameScene") && s.Contains("_player1TextMesh: \"Hosty\"") && s.Contains("_player2TextMesh: \"Rival\""));
@@ -105,7 +87,7 @@ namespace Game.Tests
 				Do("wait 8");
 				Assert.Equal(2, game.CurActiveTeamIdx);
 				Assert.True(game.Team2CurHP < game.Team2MaxHP);
-				string[] host = _host.Screen().Split('\n');
+				string[] host = Host.Screen().Split('\n');
 				string damaged = host.SkipWhile(l => !l.StartsWith("[EnemyStatusPanel")).First(l => l.Contains("HPValueTextMesh"));
 				rival.WaitFor(s => s.Contains("[CoreGameBtmPanel]\n" + damaged));
 			}
@@ -131,7 +113,7 @@ namespace Game.Tests
 					{
 						string shot = Aim(unit, battle.CreepUnits.Where(c => c).Select(c => c.transform));
 						if (!battle.IsOwnerOfCurActivePlayerUnit) friend.Execute(shot);
-						else if (CoreGameInputController.Instance.EnableUserInput) _host.Execute(shot);
+						else if (CoreGameInputController.Instance.EnableUserInput) Host.Execute(shot);
 					}
 					Engine.RunFor(0.2f);
 					friend.Execute("wait 0.2");
@@ -140,7 +122,7 @@ namespace Game.Tests
 				friend.WaitFor(s => s.Contains("_stageAndChapterTextmesh: \"Green Fields\\nMeadow Path\""));
 				foreach (string name in new[] { "Hosty", "Buddy" })
 				{
-					UserProgress books = _server.accounts.Values.Single(a => a.User.Name == name).User.Progression;
+					UserProgress books = Server.accounts.Values.Single(a => a.User.Name == name).User.Progression;
 					Assert.True(books.StagesCleared.ContainsKey("1-1-1"), name);
 					Assert.True(books.Exp > 0, name);
 				}
@@ -169,22 +151,22 @@ namespace Game.Tests
 					{
 						string shot = Aim(unit, foes.Select(u => u.transform));
 						if (battle.CurActiveTeamIdx == 2) rival.Execute(shot);
-						else if (CoreGameInputController.Instance.EnableUserInput) _host.Execute(shot);
+						else if (CoreGameInputController.Instance.EnableUserInput) Host.Execute(shot);
 					}
 					Engine.RunFor(0.2f);
 					rival.Execute("wait 0.2");
 				}
 				// Both games leave the duel for the main menu (the loading overlay offers to continue).
-				for (float t = 0; !(_host.Screen().Contains("button _continueBtn") && rival.Execute("screen").Contains("button _continueBtn")); t += 0.5f)
+				for (float t = 0; !(Host.Screen().Contains("button _continueBtn") && rival.Execute("screen").Contains("button _continueBtn")); t += 0.5f)
 				{
-					Assert.True(t < 30, "the duel was not left\n" + _host.Screen() + rival.Execute("screen"));
+					Assert.True(t < 30, "the duel was not left\n" + Host.Screen() + rival.Execute("screen"));
 					Engine.RunFor(0.5f);
 					rival.Execute("wait 0.5");
 				}
 				string winner = battle.Team1CurHP > 0 ? "Hosty" : "Rival", loser = winner == "Hosty" ? "Rival" : "Hosty";
-				Assert.Equal(1, _server.accounts.Values.Single(a => a.User.Name == winner).DuelWins);
-				Assert.Equal(1, _server.accounts.Values.Single(a => a.User.Name == loser).DuelLosses);
-				Assert.Equal(2, _server.accounts.Values.Sum(a => a.DuelWins + a.DuelLosses));
+				Assert.Equal(1, Server.accounts.Values.Single(a => a.User.Name == winner).DuelWins);
+				Assert.Equal(1, Server.accounts.Values.Single(a => a.User.Name == loser).DuelLosses);
+				Assert.Equal(2, Server.accounts.Values.Sum(a => a.DuelWins + a.DuelLosses));
 			}
 		}
 
@@ -196,13 +178,13 @@ namespace Game.Tests
 			ToMapAtLevel10("Hosty");
 			Do("tap _arenaBtn");
 			Do("wait 3");
-			string arena = _host.Screen();
+			string arena = Host.Screen();
 			Assert.Contains("_ratingTextMesh: \"1000\"", arena);
 			Assert.Contains("_staminaTextMesh: \"5/5\"", arena);
 			Assert.Contains("ScrollItemTemplate[0]/NameTextMesh: \"Rival\"", arena);
 
 			Do("tap BattleBtn");
-			Assert.Contains("_titleTextMesh: \"VS Rival\"", _host.Screen());
+			Assert.Contains("_titleTextMesh: \"VS Rival\"", Host.Screen());
 			Do("tap PreBattlePanel/_startBtn");
 			ContinueTo("CoreGameScene");
 			Assert.Equal(GameModeEnum.Arena, CoreGameManager.Setup.GameMode);
@@ -213,7 +195,7 @@ namespace Game.Tests
 			// The end panel counts up the winnings, then offers OK; after a win a player of this level is asked for a
 			// store review (job 48), answered "no".
 			TapWhenShown("PvpEndPanel/_okBtn");
-			string end = _host.Screen();
+			string end = Host.Screen();
 			Assert.Contains("_player1RatingChangeTextMesh: \"" + (won ? "+20" : "-10") + "\"", end);
 			Assert.Contains("_gloryTextmesh: \"" + (won ? "10" : "0") + "\"", end);
 			if (won) TapWhenShown("AskForReviewPanel/_noBtn");
@@ -222,11 +204,11 @@ namespace Game.Tests
 			Do("tap HomeBtn");
 			Do("tap _arenaBtn");
 			Do("wait 3");
-			arena = _host.Screen();
+			arena = Host.Screen();
 			Assert.Contains("_ratingTextMesh: \"" + rating + "\"", arena);
 			Assert.Contains("_staminaTextMesh: \"4/5\"", arena);
 			Assert.Contains("_valorTextMesh: \"" + (won ? "10" : "0") + "\"", arena);
-			GameServer.Server.Account account = _server.accounts.Values.Single(a => a.User.Name == "Hosty");
+			GameServer.Server.Account account = Server.accounts.Values.Single(a => a.User.Name == "Hosty");
 			Assert.Equal(int.Parse(rating), account.Rating);
 			Assert.Equal(4, account.User.Currencies.ArenaTickets);
 		}
@@ -241,21 +223,21 @@ namespace Game.Tests
 			Do("wait 3");
 			Do("tap _rankingsBtn");
 			Do("wait 1");
-			string rankings = _host.Screen();
+			string rankings = Host.Screen();
 			Assert.Contains("_arenaRankingScrollableArea/ScrollItemTemplate[0]/NameTextMesh: \"Rival\"", rankings);
 			Assert.Contains("_arenaRankingScrollableArea/ScrollItemTemplate[1]/NameTextMesh: \"Hosty\"", rankings);
 			Assert.Contains("_rankingsTab/_rankCountTextMesh: \"2\"", rankings);
 
 			Do("tap ScrollItemTemplate[0]/InspectBtn");
 			Do("wait 1");
-			string rival = _host.Screen();
+			string rival = Host.Screen();
 			Assert.Contains("_teamDetail/TeamTitleTextMesh: \"Rival\"", rival);
 			Assert.Contains("_teamDetail/UnitIcons[2]/LevelTextMesh: \"Lv 5\"", rival);
 			Do("tap ArenaRankedUserDetailPanel/_backBtn");
 
 			Do("tap _weeklyRewardsBtn");
 			Do("wait 1");
-			string rewards = _host.Screen();
+			string rewards = Host.Screen();
 			Assert.Contains("ScrollItemTemplate[0]/LeagueNameTextMesh: \"Gold\"", rewards);
 			Assert.Contains("ScrollItemTemplate[0]/LeagueRankTextMesh: \"Rank 10\"", rewards);
 			Assert.Contains("ScrollItemTemplate[2]/RewardsTextMesh[0]: \"1000\"", rewards);
@@ -264,10 +246,10 @@ namespace Game.Tests
 			Do("wait 1");
 			Do("tap _hallOfFameBtn");
 			Do("wait 3");
-			Assert.Contains("ScrollItemTemplate[0]/NameTextMesh: \"Champion\"", _host.Screen());
+			Assert.Contains("ScrollItemTemplate[0]/NameTextMesh: \"Champion\"", Host.Screen());
 			Do("tap ArenaHallOfFamePanel/_quickScroll/ScrollItemTemplate[0]/Btn");
 			Do("wait 1");
-			string champion = _host.Screen();
+			string champion = Host.Screen();
 			Assert.Contains("_teamDetail/TeamTitleTextMesh: \"Champion\"", champion);
 			Assert.Contains("_teamDetail/UnitIcons[1]/LevelTextMesh: \"Lv 10\"", champion);
 		}
@@ -277,7 +259,7 @@ namespace Game.Tests
 		[Fact]
 		public void RandomMatchmakingPairsTwoPlayersOfLikeTeamsIntoADuel()
 		{
-			string rivalDir = Path.Combine(_dir, "rival");
+			string rivalDir = Path.Combine(Dir, "rival");
 			PastTheDemo(rivalDir);
 			ToMap("Hosty");
 			Do("tap _duelBtn");
@@ -285,7 +267,7 @@ namespace Game.Tests
 			Do("tap _randomGameBtn");
 			Do("tap _selectedTeamSearchOrHostGameBtn");
 			Do("wait 8");
-			Assert.Contains("\"No available games! Looking for players.", _host.Screen());
+			Assert.Contains("\"No available games! Looking for players.", Host.Screen());
 			Assert.Equal(21, PhotonNetwork.room.customProperties["C0"]);
 			using (ChildPlayer rival = OtherPlayer(rivalDir, "Rival"))
 			{
@@ -310,29 +292,29 @@ namespace Game.Tests
 			Do("tap _joinGameBtn");
 			Do("type _hostNameInput Bob");
 			Do("tap _selectedTeamSearchGameBtn");
-			Assert.Contains("\"Host's username should be more than 3 characters long.\"", _host.Screen());
+			Assert.Contains("\"Host's username should be more than 3 characters long.\"", Host.Screen());
 			Do("tap DialogPanel/OkBtn");
 
 			Do("type _hostNameInput Nobody");
 			Do("tap _selectedTeamSearchGameBtn");
 			Do("wait 2");
-			Assert.Contains("\"Unable to join room\"", _host.Screen());
+			Assert.Contains("\"Unable to join room\"", Host.Screen());
 			Do("tap DialogPanel/OkBtn");
 
-			var boss = new RelayPeer(_host.ServerUrl, "Boss", 9);
+			var boss = new RelayPeer(Host.ServerUrl, "Boss", 9);
 			boss.Send(RelayPeer.Op("create", "room", "Bosscoop", "maxPlayers", 5, "open", true, "visible", false,
 				"props", new JObject { ["t"] = "h", ["v"] = new JArray() }, "lobbyProps", new JArray(), "lobby", "", "lobbyType", 0));
 			Do("type _hostNameInput Boss");
 			Do("tap _selectedTeamSearchGameBtn");
 			Do("wait 2");
-			string room = _host.Screen();
+			string room = Host.Screen();
 			Assert.Contains("ScrollItemTemplate[0]/UsernameTextMesh: \"Boss\"", room);
 			Assert.Contains("ScrollItemTemplate[1]/UsernameTextMesh: \"Buddy\"", room);
 			Assert.DoesNotContain("button _startBattleBtn", room);
 
 			boss.Send(RelayPeer.Op("leave"));
 			Do("wait 1");
-			Assert.Contains("\"The host has left the game.\"", _host.Screen());
+			Assert.Contains("\"The host has left the game.\"", Host.Screen());
 			Assert.False(PhotonNetwork.inRoom);
 		}
 
@@ -345,23 +327,23 @@ namespace Game.Tests
 			Do("wait 3");
 			Do("tap _refreshBtn");
 			Do("wait 2");
-			Assert.Equal(4, _server.accounts.Values.Single(a => a.User.Name == "Hosty").User.Currencies.ArenaTickets);
+			Assert.Equal(4, Server.accounts.Values.Single(a => a.User.Name == "Hosty").User.Currencies.ArenaTickets);
 			Assert.Equal(4, PersistentDataController.Instance.User.Currencies.ArenaTickets);
-			Assert.Contains("_staminaTextMesh: \"4/5\"", _host.Screen());
-			Assert.Contains("ScrollItemTemplate[0]/NameTextMesh: \"Rival\"", _host.Screen());
+			Assert.Contains("_staminaTextMesh: \"4/5\"", Host.Screen());
+			Assert.Contains("ScrollItemTemplate[0]/NameTextMesh: \"Rival\"", Host.Screen());
 		}
 
 		// A player past the demo battle signs up as a guest named name and reaches the main menu.
 		Host SignUp(string name)
 		{
-			PastTheDemo(_dir);
-			_host = new Host().Start(3f);
+			PastTheDemo(Dir);
+			Host = new Host().Start(3f);
 			Do("tap _unitSelectionBtns[0]");
 			Do("tap _okBtn");
 			Do("type NameInput " + name);
 			Do("tap GuestLoginBtn");
 			Do("wait 5");
-			return _host;
+			return Host;
 		}
 
 		// A device whose player has played the demo battle (the start then offers the starter units and sign-up).
@@ -379,7 +361,7 @@ namespace Game.Tests
 
 		string Do(string command)
 		{
-			string r = _host.Execute(command);
+			string r = Host.Execute(command);
 			_out.WriteLine("> " + command + "\n" + r);
 			return r;
 		}
@@ -396,7 +378,7 @@ namespace Game.Tests
 		// goes to the world map.
 		ChildPlayer OtherPlayer(string dir, string name)
 		{
-			var other = new ChildPlayer(_server.Url, dir);
+			var other = new ChildPlayer(Server.Url, dir);
 			foreach (string command in new[] { "tap _unitSelectionBtns[1]", "tap _okBtn", "type NameInput " + name, "tap GuestLoginBtn", "wait 5", "key F10", "tap HomeBtn" })
 				other.Execute(command);
 			return other;
@@ -407,18 +389,18 @@ namespace Game.Tests
 		void ToMapAtLevel10(string name)
 		{
 			SignUp(name);
-			_host.Dispose();
-			UserProgress progress = _server.accounts.Values.Single(a => a.User.Name == name).User.Progression;
+			Host.Dispose();
+			UserProgress progress = Server.accounts.Values.Single(a => a.User.Name == name).User.Progression;
 			progress.Exp = 1000;
 			foreach (string stage in new[] { "1-1-1", "1-1-2", "1-1-3", "1-2-1" }) progress.StagesCleared[stage] = 1;
-			_host = new Host().Start(5f);
+			Host = new Host().Start(5f);
 			Do("key F10");
 			Do("tap HomeBtn");
 		}
 
 		void TapWhenShown(string button)
 		{
-			for (float t = 0; !_host.Execute("tap " + button).StartsWith("tapped"); t += 0.5f)
+			for (float t = 0; !Host.Execute("tap " + button).StartsWith("tapped"); t += 0.5f)
 			{
 				Assert.True(t < 60, button + " not shown");
 				Engine.RunFor(0.5f);
@@ -431,7 +413,7 @@ namespace Game.Tests
 			for (float t = 0; Application.loadedLevelName != scene; t += 0.5f)
 			{
 				Assert.True(t < 60, scene + " did not load");
-				_host.Execute("tap SceneTransitionTipsOverlay/_continueBtn");
+				Host.Execute("tap SceneTransitionTipsOverlay/_continueBtn");
 				Engine.RunFor(0.5f);
 			}
 		}
@@ -449,7 +431,7 @@ namespace Game.Tests
 		// Plays the arena match, aiming each shot at the nearest unit of the defence team, until the end panel shows.
 		void PlayArenaMatch()
 		{
-			ShootUntil(_host, () => PvpEndPanel.Reference && PvpEndPanel.Instance.IsShowing, battle => battle.Team2PlayerUnits.Where(u => u).Select(u => u.transform));
+			ShootUntil(Host, () => PvpEndPanel.Reference && PvpEndPanel.Instance.IsShowing, battle => battle.Team2PlayerUnits.Where(u => u).Select(u => u.transform));
 		}
 
 		/// <summary>Shoots each of the player's turns at the nearest of the targets until done.</summary>
@@ -470,7 +452,7 @@ namespace Game.Tests
 		// The host opens the co-op room of stage 1-1-1 with its team; a friend on another Player joins it by the host's name.
 		ChildPlayer FriendInTheCoOpRoom()
 		{
-			string friendDir = Path.Combine(_dir, "friend");
+			string friendDir = Path.Combine(Dir, "friend");
 			PastTheDemo(friendDir);
 			ToMap("Hosty");
 			Do("tap ChapterBtns[0]/UIItem");
@@ -488,7 +470,7 @@ namespace Game.Tests
 		// The host opens a duel room with its team; a rival on another Player joins it by the host's name.
 		ChildPlayer RivalInTheDuelRoom()
 		{
-			string rivalDir = Path.Combine(_dir, "rival");
+			string rivalDir = Path.Combine(Dir, "rival");
 			PastTheDemo(rivalDir);
 			ToMap("Hosty");
 			Do("tap _duelBtn");

@@ -12,30 +12,13 @@ namespace Game.Tests
 {
 	// Jobs 42-49: missions, mail, friends, invite/refer/share, chat, settings, review prompt, quit; driven through the Player.
 	[Collection("Engine")]
-	public class SocialTests : IDisposable
+	public class SocialTests : SignedUpPlayerTest
 	{
-		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-		readonly GameServer.Server _server;
 		readonly ITestOutputHelper _out;
-		Host _host;
 
 		public SocialTests(ITestOutputHelper output)
 		{
 			_out = output;
-			Engine.Quiet = true;
-			Engine.Reset();
-			_server = GameServer.Server.Start();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
-		}
-
-		public void Dispose()
-		{
-			if (_host != null) _host.Dispose();
-			Engine.Reset();
-			_server.Stop();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
-			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
 		}
 
 		static void RunUntil(Func<bool> done, float seconds = 30f) { StartupTests.RunUntil(done, seconds); }
@@ -43,10 +26,10 @@ namespace Game.Tests
 		/// <summary>A new player, signed up through the shared sign-up (StartupTests), on a device (data folder) of its own, at the main menu.</summary>
 		Host SignedUp(string name)
 		{
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(_dir, name));
-			_host = StartupTests.SignedUpHost(name);
-			_host.Execute("wait 1");
-			return _host;
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(Dir, name));
+			Host = StartupTests.SignedUpHost(name);
+			Host.Execute("wait 1");
+			return Host;
 		}
 
 		/// <summary>Another player, who signs up and leaves; returns the referral code the game made for that player.</summary>
@@ -54,23 +37,23 @@ namespace Game.Tests
 		{
 			SignedUp(name);
 			string code = User.GeneratePromoCode();
-			_host.Dispose();
+			Host.Dispose();
 			return code;
 		}
 
 		/// <summary>A returning player: starts the game on that player's device and waits for the main menu.</summary>
 		Host AtMainMenu(string name)
 		{
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(_dir, name));
-			_host = new Host().Start();
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(Dir, name));
+			Host = new Host().Start();
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled && MainMenuTopBar.Reference.NameTextMesh.text == name, 60f);
-			_host.Execute("wait 1");
-			return _host;
+			Host.Execute("wait 1");
+			return Host;
 		}
 
 		string Do(string cmd)
 		{
-			string r = _host.Execute(cmd);
+			string r = Host.Execute(cmd);
 			_out.WriteLine("> " + cmd + "\n" + r);
 			return r;
 		}
@@ -101,13 +84,13 @@ namespace Game.Tests
 			int gems = User.Currencies.Gems;
 
 			Do("tap HomePanel/_missionBtn");
-			Assert.Contains("MissionTitle: \"Daily Hunt\"", _host.Screen());
-			Assert.Contains("CollectBtnTextmesh: \"Claim\"", _host.Screen());
+			Assert.Contains("MissionTitle: \"Daily Hunt\"", Host.Screen());
+			Assert.Contains("CollectBtnTextmesh: \"Claim\"", Host.Screen());
 			Do("tap CollectBtn");
 
-			Assert.Contains("CollectBtnTextmesh: \"Claimed\"", _host.Screen());
+			Assert.Contains("CollectBtnTextmesh: \"Claimed\"", Host.Screen());
 			Assert.Equal(gems + 5, User.Currencies.Gems);
-			Assert.Contains("GemsTextMesh: \"" + (gems + 5) + "\"", _host.Screen());
+			Assert.Contains("GemsTextMesh: \"" + (gems + 5) + "\"", Host.Screen());
 			Assert.True(User.DailyMissions.Single().Claimed);
 		}
 
@@ -119,17 +102,18 @@ namespace Game.Tests
 			int gems = User.Currencies.Gems;
 
 			Do("tap HomePanel/_mailBtn");
-			Assert.Contains("MailTitle: \"Welcome!\"", _host.Screen());
+			Assert.Contains("MailTitle: \"Welcome!\"", Host.Screen());
 			Do("tap ReceiveMailBtn");
 
-			string screen = _host.Screen();
+			string screen = Host.Screen();
 			Assert.Contains("DialogBoxText: \"Gems x 10\"", screen);
 			Assert.Contains("GemsTextMesh: \"" + (gems + 10) + "\"", screen);
 			Assert.DoesNotContain("Welcome!", screen);
 			Assert.Empty(User.Mail);
 		}
 
-		// Job 44: a friend request sent by name is accepted on the other player's device; both then list each other.
+		// Job 44: a friend request sent by name badges the other player's Friends tab until it is accepted on that
+		// player's device; both then list each other, and a friend's row opens the friend's details.
 		[Fact]
 		public void AFriendRequestSentByNameIsAcceptedByTheOtherPlayer()
 		{
@@ -139,23 +123,31 @@ namespace Game.Tests
 			Do("tap SocialPanel/_addFriendBtn");
 			Do("type AddFriendsPanel/_nameInput Friend");
 			Do("tap AddFriendsPanel/_addBtn");
-			Assert.Contains("\"Request sent to Friend!\"", _host.Screen());
-			_host.Dispose();
+			Assert.Contains("\"Request sent to Friend!\"", Host.Screen());
+			Host.Dispose();
 
 			AtMainMenu("Friend");
 			Do("tap FriendsBtn");
-			Assert.Contains("_friendRequestOutstandingTextmesh: \"1\"", _host.Screen());
+			Assert.Contains("_friendRequestOutstandingTextmesh: \"1\"", Host.Screen());
 			Do("tap SocialPanel/_friendRequestBtn");
-			Assert.Contains("NameTextMesh: \"Tester\"", _host.Screen());
+			Assert.Contains("NameTextMesh: \"Tester\"", Host.Screen());
 			Do("tap AcceptBtn");
+			Assert.Contains("_friendRequestOutstandingTextmesh: \"0\"", Host.Screen());
 			Do("tap FriendListPanel/_backBtn");
 			Do("tap SocialPanel/_friendListBtn");
 
-			string screen = _host.Screen();
+			string screen = Host.Screen();
 			Assert.Contains("_titleTextMesh: \"FRIENDS 1/30\"", screen);
 			Assert.Contains("NameTextMesh: \"Tester\"", screen);
 			Assert.Equal("Tester", User.Friends.Active.Single().Name);
-			Assert.Contains(User.MongoId, _server.accounts.Values.Single(a => a.User.Name == "Tester").Friends);
+			Assert.Contains(User.MongoId, Server.accounts.Values.Single(a => a.User.Name == "Tester").Friends);
+
+			Do("tap MainBtn");
+			screen = Host.Screen();
+			Assert.Contains("[FriendDetailPanel", screen);
+			Assert.Contains("_nameTextMesh: \"Tester\"", screen);
+			Assert.Contains("_leaderStatsPane/LevelTextMesh: \"Lv 1/20\"", screen);
+			Assert.DoesNotContain("button _addFriendBtn", screen);
 		}
 
 		// Job 45: another player's referral code entered on the social panel gives the referral reward.
@@ -170,7 +162,7 @@ namespace Game.Tests
 			Do("type PromoCodePanel/_input " + code);
 			Do("tap PromoCodePanel/_submitBtn");
 
-			string screen = _host.Screen();
+			string screen = Host.Screen();
 			Assert.Contains("\"Referral code of Friend accepted!\"", screen);
 			Assert.Contains("GemsTextMesh: \"" + (gems + 20) + "\"", screen);
 			Assert.True(User.UsedPromoCode);
@@ -182,11 +174,11 @@ namespace Game.Tests
 		{
 			SignedUp("Tester");
 			Do("tap ChatPanel/_openChatBtn");
-			Assert.Contains("BodyText: \"<color=#00ffffff>Connected to channel " + ChatService.Instance.Channel + "</color>\"", _host.Screen());
+			Assert.Contains("BodyText: \"<color=#00ffffff>Connected to channel " + ChatService.Instance.Channel + "</color>\"", Host.Screen());
 			Do("type ChatPanel/_messageField Hello all");
 			Do("wait 1");
 
-			Assert.Contains("ScrollItemTemplate[1]/BodyText: \"<color=#eeeeeeff>[Tester] Hello all</color>\"", _host.Screen());
+			Assert.Contains("ScrollItemTemplate[1]/BodyText: \"<color=#eeeeeeff>[Tester] Hello all</color>\"", Host.Screen());
 			Assert.Equal("Tester", ChatService.Instance.Messages.Last().Sender);
 		}
 
@@ -203,7 +195,7 @@ namespace Game.Tests
 
 			Do("tap SettingsBtn");
 			Do("tap SettingsPanel/_playerInfoBtn");
-			Assert.Contains("_valuesTextMesh: \"1\\n1\\n", _host.Screen());
+			Assert.Contains("_valuesTextMesh: \"1\\n1\\n", Host.Screen());
 			Do("tap PlayerInfoPanel/_backBtn");
 			Do("tap SettingsPanel/_guideBtn");
 			Assert.Contains("http://battlespheres.wikia.com/", Engine.OpenedUrls);
@@ -213,14 +205,14 @@ namespace Game.Tests
 		[Fact]
 		public void TheBackKeyAsksBeforeQuitting()
 		{
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(_dir, "new"));
-			_host = new Host().Start();
+			Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(Dir, "new"));
+			Host = new Host().Start();
 			Do("key escape");
-			Assert.Contains("Title: \"Quit?\"", _host.Screen());
+			Assert.Contains("Title: \"Quit?\"", Host.Screen());
 			Do("tap DialogPanel/CancelBtn");
 			// A closed stackable panel is parked off-screen, still active: its showing flag tells.
 			Assert.False(DialogPanel.Instance.IsShowing);
-			Assert.False(_host.Quit);
+			Assert.False(Host.Quit);
 
 			Do("key escape");
 			Assert.Contains("the game quit", Do("tap DialogPanel/OkBtn"));
@@ -239,11 +231,11 @@ namespace Game.Tests
 				int coins = User.Currencies.Coins;
 				Do("tap FriendsBtn");
 				Do("tap SocialPanel/_facebookInviteBtn");
-				Assert.Contains("ScrollItemTemplate[0]/NameTextMesh: \"Alice\"", _host.Screen());
+				Assert.Contains("ScrollItemTemplate[0]/NameTextMesh: \"Alice\"", Host.Screen());
 				Do("tap ScrollItemTemplate[0]/ToggleBtn");
 				Do("tap InviteFriendsPanel/_inviteBtn");
 
-				string screen = _host.Screen();
+				string screen = Host.Screen();
 				Assert.Contains("\"You have sucessfully invited 1 new friend!\"", screen);
 				Assert.Contains("ScrollItemTemplate[0]/InfoTextMesh: \"Invite again in 30 days\"", screen);
 				Assert.Equal(new[] { "1000000000002" }, Prime31.FacebookSignIn.SentRequests.Last());
@@ -285,9 +277,9 @@ namespace Game.Tests
 			Do("type PromoCodePanel/_input " + code.Substring(0, code.Length - 1) + (code.EndsWith("0") ? "1" : "0"));
 			Do("tap PromoCodePanel/_submitBtn");
 
-			Assert.Contains("DialogBoxText: \"Not a valid Id.\"", _host.Screen());
+			Assert.Contains("DialogBoxText: \"Not a valid Id.\"", Host.Screen());
 			Assert.False(User.UsedPromoCode);
-			Assert.Equal(0, _server.accounts.Values.Single(a => a.User.Name == "Friend").User.ReferralCount);
+			Assert.Equal(0, Server.accounts.Values.Single(a => a.User.Name == "Friend").User.ReferralCount);
 		}
 
 		// Job 44: a request to a name no player has is refused by the server, and the refusal is shown.
@@ -300,7 +292,7 @@ namespace Game.Tests
 			Do("type AddFriendsPanel/_nameInput Nobody");
 			Do("tap AddFriendsPanel/_addBtn");
 
-			string screen = _host.Screen();
+			string screen = Host.Screen();
 			Assert.Contains("Title: \"Friends\"", screen);
 			Assert.Contains("DialogBoxText: \"There is no player named Nobody\"", screen);
 			Assert.Empty(User.Friends.PendingOtherApproval);
@@ -322,7 +314,7 @@ namespace Game.Tests
 			Do("wait 1");
 			Assert.Equal(next, ChatService.Instance.Channel);
 			Assert.Equal(next, PersistentDataController.Instance.UserPref.LastChatChannel);
-			Assert.Contains("_channelFieldPlaceholderText: \"Channel " + next + "\"", _host.Screen());
+			Assert.Contains("_channelFieldPlaceholderText: \"Channel " + next + "\"", Host.Screen());
 		}
 
 		// Job 46: a sixth channel message within five seconds is not sent; the chat shows a notice instead.
@@ -333,7 +325,7 @@ namespace Game.Tests
 			Do("tap ChatPanel/_openChatBtn");
 			for (int i = 1; i <= 6; i++)
 			{
-				_host.Execute("type ChatPanel/_messageField message " + i);
+				Host.Execute("type ChatPanel/_messageField message " + i);
 			}
 			Do("wait 1");
 
@@ -353,19 +345,19 @@ namespace Game.Tests
 			AdventurePanel.Instance.AnimateIn();
 			Do("wait 0.5");
 			Do("tap AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn");
-			RunUntil(() => _host.Screen().Contains("button _noFriendBtn"));
+			RunUntil(() => Host.Screen().Contains("button _noFriendBtn"));
 			Do("tap FriendListPanel/_noFriendBtn");
 			Do("tap PreBattlePanel/_startBtn");
-			RunUntil(() => _host.Screen().Contains("button _continueBtn"));
+			RunUntil(() => Host.Screen().Contains("button _continueBtn"));
 			Do("wait 4");
 			Do("tap SceneTransitionTipsOverlay/_continueBtn");
 			RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference, 60);
-			MultiplayerTests.ShootUntil(_host, () => StageEndPanel.Reference && StageEndPanel.Instance.IsShowing, battle => battle.CreepUnits.Where(c => c).Select(c => c.transform));
+			MultiplayerTests.ShootUntil(Host, () => StageEndPanel.Reference && StageEndPanel.Instance.IsShowing, battle => battle.CreepUnits.Where(c => c).Select(c => c.transform));
 			// The victory animation shows each newly captured unit until its page is closed, then offers OK.
 			RunUntil(() =>
 			{
-				if (UnitDescriptionPanel.Reference && UnitDescriptionPanel.Instance.IsShowing) _host.Execute("tap UnitDescriptionPanel/_backBtn");
-				return _host.Execute("tap StageEndPanel/_okBtn").StartsWith("tapped");
+				if (UnitDescriptionPanel.Reference && UnitDescriptionPanel.Instance.IsShowing) Host.Execute("tap UnitDescriptionPanel/_backBtn");
+				return Host.Execute("tap StageEndPanel/_okBtn").StartsWith("tapped");
 			}, 120);
 		}
 
@@ -374,9 +366,9 @@ namespace Game.Tests
 		public void AfterAWonStageAPlayerAboveLevel8IsAskedForAReview()
 		{
 			SignedUp("Tester");
-			_host.Dispose();
+			Host.Dispose();
 			// A seasoned player in the server's books, pulled on the next start: level 10 (900 exp reach it), units at their top level.
-			UserData books = _server.accounts.Values.Single(a => a.User.Name == "Tester").User;
+			UserData books = Server.accounts.Values.Single(a => a.User.Name == "Tester").User;
 			books.Progression.Exp = 1000;
 			foreach (UserUnitData unit in books.Units) unit.Exp = 10000000;
 			AtMainMenu("Tester");
@@ -388,7 +380,7 @@ namespace Game.Tests
 			Assert.Contains(GameGlobals.APP_STORE_URL, Engine.OpenedUrls);
 			Assert.Equal(int.MaxValue, PersistentDataController.Instance.UserPref.AskForReviewHibernateTimestamp);
 			// Then the game is left as after any won stage.
-			RunUntil(() => _host.Screen().Contains("button _continueBtn"), 60);
+			RunUntil(() => Host.Screen().Contains("button _continueBtn"), 60);
 			// The loading screen takes a tap after at least 3 s.
 			Do("wait 4");
 			Do("tap SceneTransitionTipsOverlay/_continueBtn");
@@ -398,8 +390,8 @@ namespace Game.Tests
 		/// <summary>A returning player whose books the server changed since the last start (units at their top level...).</summary>
 		Host WithBooks(string name, Action<UserData> change)
 		{
-			_host.Dispose();
-			change(_server.accounts.Values.Single(a => a.User.Name == name).User);
+			Host.Dispose();
+			change(Server.accounts.Values.Single(a => a.User.Name == name).User);
 			return AtMainMenu(name);
 		}
 
@@ -410,11 +402,11 @@ namespace Game.Tests
 			SignedUp("Tester");
 			int gems = User.Currencies.Gems;
 			Do("tap HomePanel/_missionBtn");
-			Assert.Contains("CollectBtnTextmesh: \"Ongoing\"", _host.Screen());
+			Assert.Contains("CollectBtnTextmesh: \"Ongoing\"", Host.Screen());
 			Do("tap CollectBtn");
 			Do("wait 1");
 
-			Assert.Contains("CollectBtnTextmesh: \"Ongoing\"", _host.Screen());
+			Assert.Contains("CollectBtnTextmesh: \"Ongoing\"", Host.Screen());
 			Assert.Equal(gems, User.Currencies.Gems);
 			Assert.False(User.DailyMissions.Single().Claimed);
 		}
@@ -426,7 +418,7 @@ namespace Game.Tests
 			SignedUp("Tester");
 			WithBooks("Tester", u => { foreach (UserUnitData unit in u.Units) unit.Exp = 10000000; });
 			PlayStageUntilItEnds();
-			RunUntil(() => _host.Screen().Contains("button _continueBtn"), 60);
+			RunUntil(() => Host.Screen().Contains("button _continueBtn"), 60);
 			Do("wait 4");
 			Do("tap SceneTransitionTipsOverlay/_continueBtn");
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference, 60);
@@ -437,7 +429,7 @@ namespace Game.Tests
 			Assert.True(hunt.IsComplete);
 			Do("tap HomePanel/_missionBtn");
 			Do("tap MissionPanel/_btnLifetimeMission");
-			string screen = _host.Screen();
+			string screen = Host.Screen();
 			Assert.Contains("ScrollItemTemplate[0]/MissionTitle: \"Imp Hunter\"", screen);
 			Assert.Contains("ScrollItemTemplate[0]/CollectBtnTextmesh: \"Claim\"", screen);
 		}
@@ -456,45 +448,18 @@ namespace Game.Tests
 			});
 			int gems = User.Currencies.Gems, coins = User.Currencies.Coins;
 			Do("tap HomePanel/_mailBtn");
-			string screen = _host.Screen();
+			string screen = Host.Screen();
 			Assert.Contains("MailTitle: \"Welcome!\"", screen);
 			Assert.Contains("MailTitle: \"Coin gift\"", screen);
 			Assert.DoesNotContain("Old gift", screen);
 
 			Do("tap MailPanel/_btnAcceptAll");
-			screen = _host.Screen();
+			screen = Host.Screen();
 			Assert.Contains("MailTitle: \"Unit gift\"", screen);
 			Assert.DoesNotContain("Welcome!", screen);
 			Assert.Equal(gems + 10, User.Currencies.Gems);
 			Assert.Equal(coins + 100, User.Currencies.Coins);
 			Assert.Equal("Unit gift", User.Mail.Single().Title);
-		}
-
-		// Job 44: a received request shows as a badge on the Friends tab until it is accepted; a friend's row opens the friend's details.
-		[Fact]
-		public void ARequestBadgesTheFriendsTabAndAFriendsRowShowsTheDetails()
-		{
-			SignedUpElsewhere("Friend");
-			SignedUp("Tester");
-			UserDataService.Instance.FriendSearchAndAdd("Friend", null);
-			Do("wait 1");
-			_host.Dispose();
-
-			AtMainMenu("Friend");
-			Assert.Contains("_friendRequestOutstandingTextmesh: \"1\"", _host.Screen());
-			Do("tap FriendsBtn");
-			Do("tap SocialPanel/_friendRequestBtn");
-			Do("tap AcceptBtn");
-			Assert.Contains("_friendRequestOutstandingTextmesh: \"0\"", _host.Screen());
-
-			Do("tap FriendListPanel/_backBtn");
-			Do("tap SocialPanel/_friendListBtn");
-			Do("tap MainBtn");
-			string screen = _host.Screen();
-			Assert.Contains("[FriendDetailPanel", screen);
-			Assert.Contains("_nameTextMesh: \"Tester\"", screen);
-			Assert.Contains("_leaderStatsPane/LevelTextMesh: \"Lv 1/20\"", screen);
-			Assert.DoesNotContain("button _addFriendBtn", screen);
 		}
 
 		// Job 48: "Remind" puts the review prompt off for 6 hours: the next won stage does not ask.
@@ -507,7 +472,7 @@ namespace Game.Tests
 			Assert.True(AskForReviewPanel.Instance.IsShowing);
 			Do("tap AskForReviewPanel/_remindBtn");
 			Assert.InRange(PersistentDataController.Instance.UserPref.AskForReviewHibernateTimestamp - GeneralService.Instance.ServerTimestamp, 6 * 60 * 60 - 2, 6 * 60 * 60);
-			RunUntil(() => _host.Screen().Contains("button _continueBtn"), 60);
+			RunUntil(() => Host.Screen().Contains("button _continueBtn"), 60);
 			Do("wait 4");
 			Do("tap SceneTransitionTipsOverlay/_continueBtn");
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference, 60);
@@ -515,7 +480,7 @@ namespace Game.Tests
 
 			PlayStageUntilItEnds();
 			Assert.True(CoreGameManager.Instance.Team1CurHP > 0);
-			RunUntil(() => _host.Screen().Contains("button _continueBtn"), 60);
+			RunUntil(() => Host.Screen().Contains("button _continueBtn"), 60);
 			Assert.False(AskForReviewPanel.Reference && AskForReviewPanel.Instance.IsShowing);
 		}
 
@@ -543,7 +508,7 @@ namespace Game.Tests
 			Do("wait 1");
 			Assert.False(CalendarPanel.Instance.IsShowing);
 			Do("key escape");
-			Assert.Contains("Title: \"Quit?\"", _host.Screen());
+			Assert.Contains("Title: \"Quit?\"", Host.Screen());
 			Assert.Contains("the game quit", Do("tap DialogPanel/OkBtn"));
 			Assert.True(Engine.QuitRequested);
 		}
@@ -557,7 +522,7 @@ namespace Game.Tests
 			var form = new System.Net.Http.FormUrlEncodedContent(new[] { new System.Collections.Generic.KeyValuePair<string, string>("iv", iv), new System.Collections.Generic.KeyValuePair<string, string>("data", SolvaraAES.Instance.Encrypt(data, iv)) });
 			using (var http = new System.Net.Http.HttpClient())
 			{
-				string reply = http.PostAsync(_server.Url + (msg == null ? "/chatGet.php" : "/chatSendNGet.php"), form).Result.Content.ReadAsStringAsync().Result;
+				string reply = http.PostAsync(Server.Url + (msg == null ? "/chatGet.php" : "/chatSendNGet.php"), form).Result.Content.ReadAsStringAsync().Result;
 				return Newtonsoft.Json.JsonConvert.DeserializeObject<ChatService.ReturnData>(reply);
 			}
 		}
@@ -570,20 +535,20 @@ namespace Game.Tests
 			Do("tap ChatPanel/_openChatBtn");
 			ChatAs("Friend", ChatService.Instance.Channel, "Hello");
 			Do("wait 3");
-			Assert.Contains("ScrollItemTemplate[1]/BodyText: \"<color=#eeeeeeff>[Friend] Hello</color>\"", _host.Screen());
+			Assert.Contains("ScrollItemTemplate[1]/BodyText: \"<color=#eeeeeeff>[Friend] Hello</color>\"", Host.Screen());
 			Do("tap ChatPanel/_quickScroll/ScrollItemTemplate[1]/LeftBtn");
-			Assert.Contains("_userDetailNameText: \"Friend\"", _host.Screen());
+			Assert.Contains("_userDetailNameText: \"Friend\"", Host.Screen());
 		}
 
 		// Job 46: two Players on one server, in one channel, see each other's messages.
 		[Fact]
 		public void TwoPlayersSeeEachOthersMessagesInTheChat()
 		{
-			string buddyDir = Path.Combine(_dir, "Buddy");
+			string buddyDir = Path.Combine(Dir, "Buddy");
 			Environment.SetEnvironmentVariable("GAME_DATA_DIR", buddyDir);
 			StartupTests.MarkDemoPlayed();
 			SignedUp("Tester");
-			using (var buddy = new ChildPlayer(_server.Url, buddyDir))
+			using (var buddy = new ChildPlayer(Server.Url, buddyDir))
 			{
 				foreach (string command in new[] { "tap _unitSelectionBtns[1]", "tap _okBtn", "type NameInput Buddy", "tap GuestLoginBtn", "wait 5", "tap ChatPanel/_openChatBtn", "type ChatPanel/_channelField 5" })
 					buddy.Execute(command);
@@ -594,7 +559,7 @@ namespace Game.Tests
 				Do("wait 3");
 				Do("type ChatPanel/_messageField Hello Buddy");
 				buddy.Execute("wait 3");
-				Assert.Contains("BodyText: \"<color=#eeeeeeff>[Buddy] Hi Tester</color>\"", _host.Screen());
+				Assert.Contains("BodyText: \"<color=#eeeeeeff>[Buddy] Hi Tester</color>\"", Host.Screen());
 				Assert.Contains("BodyText: \"<color=#eeeeeeff>[Tester] Hello Buddy</color>\"", buddy.Execute("screen"));
 			}
 		}
@@ -608,7 +573,7 @@ namespace Game.Tests
 			Do("type ChatPanel/_messageField psst");
 			Do("wait 1");
 
-			string screen = _host.Screen();
+			string screen = Host.Screen();
 			Assert.Contains("_targetField: \"Friend\"", screen);
 			Assert.Contains("ScrollItemTemplate[2]/BodyText: \"<color=#00ffffff>[To: Friend] psst</color>\"", screen);
 			ChatService.ChatMessage got = ChatAs("Friend", ChatService.Instance.Channel, null).Msgs.Single();
@@ -622,12 +587,12 @@ namespace Game.Tests
 			OpenTheSendersPopUp();
 			Do("tap ChatPanel/_blockToggleBtn");
 			Assert.True(User.ChatBlockDict.ContainsKey("Friend"));
-			Assert.True(_server.accounts[User.MongoId].User.ChatBlockDict.ContainsKey("Friend"));
+			Assert.True(Server.accounts[User.MongoId].User.ChatBlockDict.ContainsKey("Friend"));
 
 			ChatAs("Friend", ChatService.Instance.Channel, "secret", ChatService.ChatMessageTypeEnum.Whisper, new[] { "Tester" });
 			ChatAs("Friend", ChatService.Instance.Channel, "still here");
 			Do("wait 3");
-			Assert.Contains("[Friend] still here", _host.Screen());
+			Assert.Contains("[Friend] still here", Host.Screen());
 			Assert.DoesNotContain(ChatService.Instance.Messages, m => m.Msg == "secret");
 		}
 
@@ -637,13 +602,13 @@ namespace Game.Tests
 		{
 			OpenTheSendersPopUp();
 			Do("tap ChatPanel/_friendRequestBtn");
-			Assert.Contains("DialogBoxText: \"Request sent!\"", _host.Screen());
+			Assert.Contains("DialogBoxText: \"Request sent!\"", Host.Screen());
 			Assert.Equal("Friend", User.Friends.PendingOtherApproval.Single().Name);
-			Assert.Contains(User.MongoId, _server.accounts.Values.Single(a => a.User.Name == "Friend").RequestsIn);
+			Assert.Contains(User.MongoId, Server.accounts.Values.Single(a => a.User.Name == "Friend").RequestsIn);
 
 			Do("tap DialogPanel/OkBtn");
 			Do("tap ChatPanel/_friendRequestBtn");
-			Assert.Contains("DialogBoxText: \"You have already sent a request to this player previously.\"", _host.Screen());
+			Assert.Contains("DialogBoxText: \"You have already sent a request to this player previously.\"", Host.Screen());
 		}
 
 		// Job 46: in the Middle East release the chat is off: no chat on the main menu, nothing polled.
@@ -653,13 +618,13 @@ namespace Game.Tests
 			Environment.SetEnvironmentVariable("GAME_REGION", "MiddleEast");
 			try
 			{
-				Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(_dir, "Amira"));
+				Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(Dir, "Amira"));
 				StartupTests.MarkDemoPlayed();
-				_host = new Host().Start();
+				Host = new Host().Start();
 				foreach (string command in new[] { "tap LanguageBtnGrp/toggleBtns[0]", "tap LanguagePanel/ConfirmBtn", "wait 2", "tap InitialUnitSelectionPanel/_okBtn", "type LoginPanel/NameInput Amira", "tap LoginPanel/GuestLoginBtn", "wait 5" })
 					Do(command);
 
-				Assert.Contains("NameTextMesh: \"Amira\"", _host.Screen());
+				Assert.Contains("NameTextMesh: \"Amira\"", Host.Screen());
 				Assert.StartsWith("no shown button", Do("tap ChatPanel/_openChatBtn"));
 				Assert.Empty(ChatService.Instance.Messages);
 				Assert.Equal(ChatService.ConnectionStateEnum.Disconnected, ChatService.Instance.ConnectionState);

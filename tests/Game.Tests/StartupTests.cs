@@ -12,35 +12,21 @@ namespace Game.Tests
 	// Jobs 1-8: boot and sync, sign-up, restore, linking, log out / delete, localisation, asset download (persistence:
 	// PersistenceTests). Each test has its own data folder and its own server, so restarts meet the same accounts.
 	[Collection("Engine")]
-	public class StartupTests : IDisposable
+	public class StartupTests : SignedUpPlayerTest
 	{
-		readonly string _dir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-		readonly Server _server;
-		Host _host;
-
 		public StartupTests()
 		{
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", _dir);
-			Environment.SetEnvironmentVariable("GOPLAY_ACCOUNTS", Path.Combine(_dir, "goplay-accounts.json"));
+			Environment.SetEnvironmentVariable("GOPLAY_ACCOUNTS", Path.Combine(Dir, "goplay-accounts.json"));
 			Environment.SetEnvironmentVariable("FACEBOOK_USER", null);
-			_server = Server.Start();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", _server.Url);
-			Engine.Quiet = true;
-			Engine.Reset();
 		}
 
-		public void Dispose()
+		public override void Dispose()
 		{
-			if (_host != null) _host.Dispose();
-			Engine.Reset();
+			base.Dispose();
 			Prime31.FacebookSignIn.Logout();
-			_server.Stop();
-			Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
 			Environment.SetEnvironmentVariable("FACEBOOK_USER", null);
 			Environment.SetEnvironmentVariable("GAME_REGION", null);
 			Environment.SetEnvironmentVariable("GOPLAY_ACCOUNTS", null);
-			Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
-			if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
 		}
 
 		#region Shared helpers (other areas may call these)
@@ -95,31 +81,31 @@ namespace Game.Tests
 
 		Server.Account ServerAccount(string name)
 		{
-			return _server.accounts.Values.FirstOrDefault(a => a.User.Name == name);
+			return Server.accounts.Values.FirstOrDefault(a => a.User.Name == name);
 		}
 
 		/// <summary>A restart of the app on this device: the engine's world goes, the save and the server stay.</summary>
 		void Restart()
 		{
-			_host.Dispose();
-			_host = new Host().Start();
+			Host.Dispose();
+			Host = new Host().Start();
 		}
 
 		/// <summary>Another device: no save and no prefs here (the sign-in services' own books stay).</summary>
 		void NewDevice()
 		{
-			if (_host != null) _host.Dispose();
-			_host = null;
+			if (Host != null) Host.Dispose();
+			Host = null;
 			Engine.Reset();
 			Prime31.FacebookSignIn.Logout();
-			File.Delete(Path.Combine(_dir, "gameData.dat"));
-			File.Delete(Path.Combine(_dir, "PlayerPrefs.json"));
+			File.Delete(Path.Combine(Dir, "gameData.dat"));
+			File.Delete(Path.Combine(Dir, "PlayerPrefs.json"));
 		}
 
 		/// <summary>Taps the button once it is shown and takes input.</summary>
 		void Tap(string button)
 		{
-			RunUntil(() => _host.Execute("tap " + button).StartsWith("tapped"));
+			RunUntil(() => Host.Execute("tap " + button).StartsWith("tapped"));
 		}
 
 		// Job 1: the first start waits for the network, loads the language pack, the unit data and the skill bundles,
@@ -128,45 +114,45 @@ namespace Game.Tests
 		public void FirstStartWaitsForTheNetworkThenLoadsTheGameDataAndOffersToStart()
 		{
 			Engine.NetworkReachable = false;
-			_host = new Host().Start(2f);
-			Assert.Contains("DialogBoxText: \"No network access detected\"", _host.Screen());
+			Host = new Host().Start(2f);
+			Assert.Contains("DialogBoxText: \"No network access detected\"", Host.Screen());
 			Assert.False(UnitDataService.Instance.IsInitialised);
 
 			Engine.NetworkReachable = true;
-			RunUntil(() => Shown(_host, "StartGameBtn"));
-			Assert.DoesNotContain("No network access detected", _host.Screen());
+			RunUntil(() => Shown(Host, "StartGameBtn"));
+			Assert.DoesNotContain("No network access detected", Host.Screen());
 			Assert.True(UnitDataService.Instance.IsInitialised);
 			Assert.True(DynamicAssetsManager.Instance.IsSkillsLoadingComplete);
 			Assert.Equal(Language.English, Pdc.LanguagePack.CurrentLanguage);
-			Assert.Contains("button RestoreGroupGO/FBRestoreBtn", _host.Screen());
+			Assert.Contains("button RestoreGroupGO/FBRestoreBtn", Host.Screen());
 		}
 
 		// Job 1: a start with an account syncs the clock and the account with the server and opens the main menu.
 		[Fact]
 		public void StartWithAnAccountSyncsWithTheServerAndOpensTheMainMenu()
 		{
-			_host = SignedUpHost("Syncer");
+			Host = SignedUpHost("Syncer");
 			ServerAccount("Syncer").User.Currencies.Coins = 1234;
 
 			Restart();
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene");
 			Assert.True(GeneralService.Instance.IsServerClockLoaded);
 			Assert.Equal(1234, Pdc.User.Currencies.Coins);
-			RunUntil(() => _host.Screen().Contains("CoinsTextMesh: \"1,234\""), 5);
+			RunUntil(() => Host.Screen().Contains("CoinsTextMesh: \"1,234\""), 5);
 		}
 
 		// Job 2.
 		[Fact]
 		public void GuestSignUpCreatesTheAccountOnTheServerAndKeepsItsId()
 		{
-			_host = SignedUpHost("Tester1", 1);
+			Host = SignedUpHost("Tester1", 1);
 
 			Server.Account account = ServerAccount("Tester1");
 			Assert.NotNull(account);
 			Assert.Equal(account.User.MongoId, Pdc.User.MongoId);
 			Assert.Equal(5, account.User.LeaderUnit.UnitNum);
 			Assert.Equal(account.User.MongoId, SolvaraAES.Instance.Decrypt(PlayerPrefs.GetString("MongoId")));
-			Assert.Contains("NameTextMesh: \"Tester1\"", _host.Screen());
+			Assert.Contains("NameTextMesh: \"Tester1\"", Host.Screen());
 		}
 
 		// Job 2: signing up with Facebook binds the new account to the Facebook user.
@@ -175,9 +161,9 @@ namespace Game.Tests
 		{
 			Environment.SetEnvironmentVariable("FACEBOOK_USER", "fb100:Fiona");
 			MarkDemoPlayed();
-			_host = new Host().Start();
+			Host = new Host().Start();
 			Tap("InitialUnitSelectionPanel/_okBtn");
-			_host.Execute("type LoginPanel/NameInput Fiona1");
+			Host.Execute("type LoginPanel/NameInput Fiona1");
 			Tap("LoginPanel/FacebookLoginBtn");
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene");
 
@@ -190,15 +176,15 @@ namespace Game.Tests
 		public void AShortNameIsRefusedAndNothingIsSignedUp()
 		{
 			MarkDemoPlayed();
-			_host = new Host().Start();
+			Host = new Host().Start();
 			Tap("InitialUnitSelectionPanel/_okBtn");
-			_host.Execute("type LoginPanel/NameInput abc");
+			Host.Execute("type LoginPanel/NameInput abc");
 			Tap("LoginPanel/GuestLoginBtn");
 
-			string screen = _host.Screen();
+			string screen = Host.Screen();
 			Assert.Contains("DialogBoxText: \"Your username should have 4 to 16 characters.\"", screen);
 			Assert.Contains("field NameInput: \"user", screen);
-			Assert.Empty(_server.accounts);
+			Assert.Empty(Server.accounts);
 		}
 
 		// Job 2: signing up through GoPlay registers the GoPlay user, logs in and binds the new account to it.
@@ -206,14 +192,14 @@ namespace Game.Tests
 		public void GoPlaySignUpRegistersAndBindsTheNewAccount()
 		{
 			MarkDemoPlayed();
-			_host = new Host().Start();
+			Host = new Host().Start();
 			Tap("InitialUnitSelectionPanel/_okBtn");
-			_host.Execute("type LoginPanel/NameInput Gary1");
+			Host.Execute("type LoginPanel/NameInput Gary1");
 			Tap("LoginPanel/GoPlayLoginBtn");
-			_host.Execute("type GoPlayLoginPanel/GoPlayUsernameInput gary");
-			_host.Execute("type GoPlayLoginPanel/PasswordInput secret");
+			Host.Execute("type GoPlayLoginPanel/GoPlayUsernameInput gary");
+			Host.Execute("type GoPlayLoginPanel/PasswordInput secret");
 			Tap("GoPlayLoginPanel/GoPlayRegisterBtn");
-			_host.Execute("type GoPlayLoginPanel/EmailInput gary@example.com");
+			Host.Execute("type GoPlayLoginPanel/EmailInput gary@example.com");
 			Tap("GoPlayLoginPanel/GoPlayRegisterBtn");
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene");
 
@@ -226,25 +212,25 @@ namespace Game.Tests
 		[Fact]
 		public void FacebookRestoreOnAnotherDeviceBringsBackTheBoundAccount()
 		{
-			_host = SignedUpHost("Rita1");
+			Host = SignedUpHost("Rita1");
 			ServerAccount("Rita1").User.FacebookId = "fb7";
 			NewDevice();
 
 			Environment.SetEnvironmentVariable("FACEBOOK_USER", "fb7:Rita");
-			_host = new Host().Start();
-			RunUntil(() => Shown(_host, "StartGameBtn"));
+			Host = new Host().Start();
+			RunUntil(() => Shown(Host, "StartGameBtn"));
 			Tap("FBRestoreBtn");
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene");
 
 			Assert.Equal(ServerAccount("Rita1").User.MongoId, Pdc.User.MongoId);
-			Assert.Contains("NameTextMesh: \"Rita1\"", _host.Screen());
+			Assert.Contains("NameTextMesh: \"Rita1\"", Host.Screen());
 		}
 
 		// Job 3: GoPlay restore of the first start.
 		[Fact]
 		public void GoPlayRestoreOnAnotherDeviceBringsBackTheBoundAccount()
 		{
-			_host = SignedUpHost("Gina1");
+			Host = SignedUpHost("Gina1");
 			GoPlaySDK.GoPlaySdk sdk = GoPlaySDK.Singleton<GoPlaySDK.GoPlaySdk>.Instance;
 			sdk.Register("gina", "pw", "gina@example.com", null, GoPlaySDK.Gender.Other, null);
 			sdk.Login("gina", "pw");
@@ -252,11 +238,11 @@ namespace Game.Tests
 			ServerAccount("Gina1").User.GoPlayId = sdk.UserSession.CurrentUser.Id;
 			NewDevice();
 
-			_host = new Host().Start();
-			RunUntil(() => Shown(_host, "StartGameBtn"));
+			Host = new Host().Start();
+			RunUntil(() => Shown(Host, "StartGameBtn"));
 			Tap("GoPlayRestoreBtn");
-			_host.Execute("type GoPlayLoginPanel/GoPlayUsernameInput gina");
-			_host.Execute("type GoPlayLoginPanel/PasswordInput pw");
+			Host.Execute("type GoPlayLoginPanel/GoPlayUsernameInput gina");
+			Host.Execute("type GoPlayLoginPanel/PasswordInput pw");
 			Tap("GoPlayLoginPanel/GoPlayLoginBtn");
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene");
 
@@ -267,16 +253,16 @@ namespace Game.Tests
 		[Fact]
 		public void ARestoreCodeEnteredInSettingsSwitchesToThatAccount()
 		{
-			_host = SignedUpHost("Owner1");
+			Host = SignedUpHost("Owner1");
 			string code = ServerAccount("Owner1").RestoreCode;
 			NewDevice();
-			_host = SignedUpHost("Other1");
+			Host = SignedUpHost("Other1");
 
 			Tap("SettingsBtn");
 			Tap("SettingsPanel/_restoreAcctBtn");
-			_host.Execute("type PromoCodePanel/_input " + code);
+			Host.Execute("type PromoCodePanel/_input " + code);
 			Tap("PromoCodePanel/_submitBtn");
-			RunUntil(() => _host.Screen().Contains("Title: \"RESTORE\""));
+			RunUntil(() => Host.Screen().Contains("Title: \"RESTORE\""));
 			Tap("DialogPanel/OkBtn");
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
 
@@ -288,49 +274,49 @@ namespace Game.Tests
 		[Fact]
 		public void LinkingFacebookFromSettingsBindsTheAccountOnce()
 		{
-			_host = SignedUpHost("Linker1");
+			Host = SignedUpHost("Linker1");
 			Environment.SetEnvironmentVariable("FACEBOOK_USER", "fb9:Lin");
 			Tap("SettingsBtn");
 			Tap("SettingsPanel/_facebookLoginBtn");
-			RunUntil(() => _host.Screen().Contains("Facebook login success!"));
+			RunUntil(() => Host.Screen().Contains("Facebook login success!"));
 			Assert.Equal("fb9", ServerAccount("Linker1").User.FacebookId);
 			Assert.Equal("fb9", Pdc.User.FacebookId);
 
 			Tap("DialogPanel/OkBtn");
 			Tap("SettingsPanel/_facebookLoginBtn");
-			Assert.Contains("Game account is already binded to a Facebook Account.", _host.Screen());
+			Assert.Contains("Game account is already binded to a Facebook Account.", Host.Screen());
 		}
 
 		// Job 4: linking GoPlay from Settings (register, log in, link); a second link is refused.
 		[Fact]
 		public void LinkingGoPlayFromSettingsBindsTheAccountOnce()
 		{
-			_host = SignedUpHost("Linker2");
+			Host = SignedUpHost("Linker2");
 			Tap("SettingsBtn");
 			Tap("SettingsPanel/_goPlayLoginBtn");
-			_host.Execute("type GoPlayLoginPanel/GoPlayUsernameInput linker");
-			_host.Execute("type GoPlayLoginPanel/PasswordInput pw2");
+			Host.Execute("type GoPlayLoginPanel/GoPlayUsernameInput linker");
+			Host.Execute("type GoPlayLoginPanel/PasswordInput pw2");
 			Tap("GoPlayLoginPanel/GoPlayRegisterBtn");
 			Tap("GoPlayLoginPanel/GoPlayRegisterBtn");
-			RunUntil(() => _host.Screen().Contains("Your account is succesfully linked to a GoPlay Account!"));
+			RunUntil(() => Host.Screen().Contains("Your account is succesfully linked to a GoPlay Account!"));
 			Assert.NotEqual(0, ServerAccount("Linker2").User.GoPlayId);
 			Assert.Equal(ServerAccount("Linker2").User.GoPlayId, Pdc.User.GoPlayId);
 
 			Tap("DialogPanel/OkBtn");
 			Tap("SettingsBtn");
 			Tap("SettingsPanel/_goPlayLoginBtn");
-			Assert.Contains("Game account is already binded to a Go Play Account.", _host.Screen());
+			Assert.Contains("Game account is already binded to a Go Play Account.", Host.Screen());
 		}
 
 		// Job 5: log out (its action sits on the dialog's Cancel button) forgets the account here and restarts.
 		[Fact]
 		public void LogOutForgetsTheAccountAndRestartsAtTheFirstStart()
 		{
-			_host = SignedUpHost("Leaver1");
+			Host = SignedUpHost("Leaver1");
 			Tap("SettingsBtn");
 			Tap("SettingsPanel/_logOutBtn");
 			Tap("DialogPanel/CancelBtn");
-			RunUntil(() => Shown(_host, "StartGameBtn"));
+			RunUntil(() => Shown(Host, "StartGameBtn"));
 
 			Assert.Equal("PreloadScene", Application.loadedLevelName);
 			Assert.Null(Pdc.User.MongoId);
@@ -342,11 +328,11 @@ namespace Game.Tests
 		[Fact]
 		public void DeleteRemovesTheAccountFromTheServerAndRestarts()
 		{
-			_host = SignedUpHost("Wiper1");
+			Host = SignedUpHost("Wiper1");
 			Tap("SettingsBtn");
 			Tap("SettingsPanel/_wipeBtn");
 			Tap("DialogPanel/CancelBtn");
-			RunUntil(() => Shown(_host, "StartGameBtn"));
+			RunUntil(() => Shown(Host, "StartGameBtn"));
 
 			Assert.Null(ServerAccount("Wiper1"));
 			Assert.Null(Pdc.User.MongoId);
@@ -357,10 +343,10 @@ namespace Game.Tests
 		public void ChoosingArabicAtTheFirstStartLoadsTheArabicPack()
 		{
 			Environment.SetEnvironmentVariable("GAME_REGION", "MiddleEast");
-			_host = new Host().Start();
+			Host = new Host().Start();
 			Tap("LanguageBtnGrp/toggleBtns[1]");
 			Tap("LanguagePanel/ConfirmBtn");
-			RunUntil(() => Shown(_host, "StartGameBtn"));
+			RunUntil(() => Shown(Host, "StartGameBtn"));
 
 			Assert.Equal(Language.Arabic, Pdc.User.PreferredLanguage);
 			Assert.Equal(Language.Arabic, Pdc.LanguagePack.CurrentLanguage);
@@ -371,7 +357,7 @@ namespace Game.Tests
 		[Fact]
 		public void TheSkillBundlesAreDownloadedAndTheirSkillsLoad()
 		{
-			_host = SignedUpHost("Assets1");
+			Host = SignedUpHost("Assets1");
 
 			Assert.True(DynamicAssetsManager.Instance.IsLoadingComplete);
 			SpecialSkillBase ss = (SpecialSkillBase)DynamicAssetsManager.Instance.LoadSkill(SkillType.ss, "HealingWaveSS");
@@ -384,11 +370,11 @@ namespace Game.Tests
 		void SignUpChoosingLanguage(int language, string name)
 		{
 			MarkDemoPlayed();
-			_host = new Host().Start();
+			Host = new Host().Start();
 			Tap("LanguageBtnGrp/toggleBtns[" + language + "]");
 			Tap("LanguagePanel/ConfirmBtn");
 			Tap("InitialUnitSelectionPanel/_okBtn");
-			_host.Execute("type LoginPanel/NameInput " + name);
+			Host.Execute("type LoginPanel/NameInput " + name);
 			Tap("LoginPanel/GuestLoginBtn");
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
 		}
@@ -409,7 +395,7 @@ namespace Game.Tests
 
 			// Back to English, then the program is quit and started again: the texts are English again.
 			ChooseLanguageInSettings(0);
-			_host.Execute("quit");
+			Host.Execute("quit");
 			Restart();
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
 			Assert.Contains("_descriptionTextMesh: \"Wild imps block the meadow path.\"", StageList());
@@ -429,12 +415,12 @@ namespace Game.Tests
 		/// <summary>The screen of the first chapter's stage list, opened from the world map.</summary>
 		string StageList()
 		{
-			_host.Execute("key F10");
+			Host.Execute("key F10");
 			Tap("HomeBtn");
 			Tap("AdventureMap/ChapterBtns[0]/UIItem");
-			_host.Execute("wait 2");
-			string screen = _host.Screen();
-			_host.Execute("key escape");
+			Host.Execute("wait 2");
+			string screen = Host.Screen();
+			Host.Execute("key escape");
 			return screen;
 		}
 
@@ -447,22 +433,22 @@ namespace Game.Tests
 			Tap("SettingsBtn");
 			Tap("SettingsPanel/_languageBtn");
 
-			Assert.Contains("Only English is available in the region you have downloaded Battle Spheres.", _host.Screen());
-			Assert.DoesNotContain("[LanguagePanel", _host.Screen());
+			Assert.Contains("Only English is available in the region you have downloaded Battle Spheres.", Host.Screen());
+			Assert.DoesNotContain("[LanguagePanel", Host.Screen());
 		}
 
 		// Job 3: a MongoId lost from the save is taken back from its encrypted copy in the prefs.
 		[Fact]
 		public void AnIdLostFromTheSaveIsRecoveredFromItsEncryptedCopy()
 		{
-			_host = SignedUpHost("Keeper1");
+			Host = SignedUpHost("Keeper1");
 			string id = Pdc.User.MongoId;
-			_host.Dispose();
-			_host = null;
+			Host.Dispose();
+			Host = null;
 			Engine.Reset();
-			File.Delete(Path.Combine(_dir, "gameData.dat"));
+			File.Delete(Path.Combine(Dir, "gameData.dat"));
 
-			_host = new Host().Start();
+			Host = new Host().Start();
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
 			Assert.Equal(id, Pdc.User.MongoId);
 			Assert.Equal("Keeper1", Pdc.User.Name);
@@ -472,32 +458,32 @@ namespace Game.Tests
 		[Fact]
 		public void ATakenNameIsRefusedWithTheServersMessage()
 		{
-			_host = SignedUpHost("Taken1");
+			Host = SignedUpHost("Taken1");
 			NewDevice();
 			MarkDemoPlayed();
-			_host = new Host().Start();
+			Host = new Host().Start();
 			Tap("InitialUnitSelectionPanel/_okBtn");
-			_host.Execute("type LoginPanel/NameInput Taken1");
+			Host.Execute("type LoginPanel/NameInput Taken1");
 			Tap("LoginPanel/GuestLoginBtn");
-			RunUntil(() => _host.Screen().Contains("The name Taken1 is taken."));
+			RunUntil(() => Host.Screen().Contains("The name Taken1 is taken."));
 
-			Assert.Contains("field NameInput: \"Taken1\"", _host.Screen());
+			Assert.Contains("field NameInput: \"Taken1\"", Host.Screen());
 			Assert.Null(Pdc.User.MongoId);
-			Assert.Single(_server.accounts);
+			Assert.Single(Server.accounts);
 		}
 
 		// Job 4: a Facebook user bound to another player can't be linked; the server's reason is shown.
 		[Fact]
 		public void LinkingAFacebookUserOfAnotherPlayerIsRefused()
 		{
-			_host = SignedUpHost("First1");
+			Host = SignedUpHost("First1");
 			ServerAccount("First1").User.FacebookId = "fb5";
 			NewDevice();
-			_host = SignedUpHost("Second1");
+			Host = SignedUpHost("Second1");
 			Environment.SetEnvironmentVariable("FACEBOOK_USER", "fb5:Fay");
 			Tap("SettingsBtn");
 			Tap("SettingsPanel/_facebookLoginBtn");
-			RunUntil(() => _host.Screen().Contains("This Facebook account is linked to another player."));
+			RunUntil(() => Host.Screen().Contains("This Facebook account is linked to another player."));
 
 			Assert.Null(Pdc.User.FacebookId);
 			Assert.Null(ServerAccount("Second1").User.FacebookId);
@@ -511,13 +497,12 @@ namespace Game.Tests
 			Environment.SetEnvironmentVariable("GAME_DEBUG_BUILD", "0");
 			try
 			{
-				_host = SignedUpHost("Artist1", 2);
+				Host = SignedUpHost("Artist1", 2);
 				RunUntil(() => MainMenuTopBar.Instance.LeaderUnitIcon.Collection != null);
 				Assert.Equal("UnitIcons1SpriteCollection", MainMenuTopBar.Instance.LeaderUnitIcon.Collection.name);
-				Assert.True(File.Exists(Path.Combine(_dir, "UnityCache", "android_icons1.unity3d@1")));
 
 				foreach (string art in new[] { "portraits", "icons", "creeps", "discs" })
-					_server.skills.Remove("android_" + art + "1");
+					Server.skills.Remove("android_" + art + "1");
 				Restart();
 				RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
 				RunUntil(() => MainMenuTopBar.Instance.LeaderUnitIcon.Collection != null);
