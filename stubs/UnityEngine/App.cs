@@ -10,7 +10,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-	public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13 }
+	public enum RuntimePlatform { OSXEditor = 0, WindowsEditor = 7, IPhonePlayer = 8, Android = 11 }
 	public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
 	public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, A = 97, H = 104, F10 = 291 }
 
@@ -33,24 +33,17 @@ namespace UnityEngine
 		}
 		public static RuntimePlatform platform { get { return RuntimePlatform.Android; } }
 		public static bool isEditor { get { return false; } }
-		public static bool isMobilePlatform { get { return true; } }
-		public static bool isPlaying { get { return true; } }
 		public static string dataPath { get { return AppContext.BaseDirectory.TrimEnd('/', '\\'); } }
 		public static string persistentDataPath { get { return DataDir; } }
-		public static string temporaryCachePath { get { return Path.GetTempPath().TrimEnd('/', '\\'); } }
 		public static NetworkReachability internetReachability
 		{
 			get { return Engine.NetworkReachable ? NetworkReachability.ReachableViaLocalAreaNetwork : NetworkReachability.NotReachable; }
 		}
 		public static int targetFrameRate { get; set; } = -1;
-		public static bool runInBackground { get; set; }
-		public static string version { get { return "1.0"; } }
 		public static int loadedLevel { get { return Engine.LoadedLevel; } }
 		public static string loadedLevelName { get { return Engine.LoadedLevelName; } }
-		public static int levelCount { get { return Engine.SceneCount; } }
 		public static void LoadLevel(int index) { Engine.LoadScene(index); }
 		public static void LoadLevel(string name) { Engine.LoadScene(name); }
-		public static AsyncOperation LoadLevelAsync(int index) { return Engine.LoadSceneAsync(index); }
 		public static AsyncOperation LoadLevelAsync(string name) { return Engine.LoadSceneAsync(Engine.SceneIndex(name)); }
 		public static void OpenURL(string url)
 		{
@@ -70,35 +63,28 @@ namespace UnityEngine
 		public static float deltaTime { get { return _inFixed ? fixedDeltaTime : _dt; } }
 		public static float fixedDeltaTime { get; set; } = Step;
 		public static float fixedTime { get { return _fixedTime; } }
-		public static float unscaledTime { get { return _unscaled; } }
 		public static float unscaledDeltaTime { get { return _unscaledDt; } }
 		public static float realtimeSinceStartup { get { return _unscaled; } }
 		public static float timeSinceLevelLoad { get { return time - _levelLoad; } }
-		public static float smoothDeltaTime { get { return deltaTime; } }
 		public static int frameCount { get { return _frame; } }
 		public static float timeScale { get; set; } = 1f;
-		public static float maximumDeltaTime { get; set; } = 0.3333333f;
 	}
 
 	public static class Screen
 	{
 		public static int width { get { return 640; } }
 		public static int height { get { return 1136; } }
-		public static float dpi { get { return 326f; } }
-		public static int sleepTimeout { get; set; }
-		public static bool fullScreen { get; set; } = true;
 	}
 
 	public static class Input
 	{
 		internal static Vector3 _pointer;
-		internal static bool _down, _wasDown, _downEdge, _upEdge;
+		internal static bool _down, _wasDown, _downEdge;
 		internal static readonly HashSet<KeyCode> _keys = new HashSet<KeyCode>(), _nextKeys = new HashSet<KeyCode>();
 
 		internal static void BeginFrame()
 		{
 			_downEdge = _down && !_wasDown;
-			_upEdge = !_down && _wasDown;
 			_wasDown = _down;
 			_keys.Clear();
 			_keys.UnionWith(_nextKeys);
@@ -107,30 +93,18 @@ namespace UnityEngine
 		public static Vector3 mousePosition { get { return _pointer; } }
 		public static bool GetMouseButton(int button) { return button == 0 && _down; }
 		public static bool GetMouseButtonDown(int button) { return button == 0 && _downEdge; }
-		public static bool GetMouseButtonUp(int button) { return button == 0 && _upEdge; }
 		public static bool GetKeyDown(KeyCode key) { return _keys.Contains(key); }
-		public static bool GetKey(KeyCode key) { return _keys.Contains(key); }
-		public static bool GetKeyUp(KeyCode key) { return false; }
-		public static int touchCount { get { return _down ? 1 : 0; } }
-		public static bool multiTouchEnabled { get; set; }
-		public static string inputString { get { return ""; } }
 	}
 
 	public static class Debug
 	{
 		public static bool isDebugBuild { get { return Environment.GetEnvironmentVariable("GAME_DEBUG_BUILD") != "0"; } }
 		public static void Log(object message) { Write("", message); }
-		public static void Log(object message, Object context) { Write("", message); }
 		public static void LogWarning(object message) { Write("Warning: ", message); }
-		public static void LogWarning(object message, Object context) { Write("Warning: ", message); }
 		public static void LogError(object message) { Write("Error: ", message); }
-		public static void LogError(object message, Object context) { Write("Error: ", message); }
 		public static void LogException(Exception e) { Write("Exception: ", e); }
 		public static void DrawLine(Vector3 start, Vector3 end) { }
-		public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
 		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-		public static void DrawRay(Vector3 start, Vector3 dir) { }
-		public static void Break() { }
 		static void Write(string kind, object message)
 		{
 			if (Engine.Quiet) return;
@@ -156,17 +130,10 @@ namespace UnityEngine
 		static void Set(string key, object v) { Prefs[key] = v; Save(); }
 		static object Get(string key) { object v; return Prefs.TryGetValue(key, out v) ? v : null; }
 		public static void SetString(string key, string value) { Set(key, value); }
-		public static void SetInt(string key, int value) { Set(key, value); }
-		public static void SetFloat(string key, float value) { Set(key, value); }
 		public static string GetString(string key) { return GetString(key, ""); }
 		public static string GetString(string key, string defaultValue) { object v = Get(key); return v is string ? (string)v : defaultValue; }
-		public static int GetInt(string key) { return GetInt(key, 0); }
-		public static int GetInt(string key, int defaultValue) { object v = Get(key); return v is long || v is int ? Convert.ToInt32(v) : defaultValue; }
-		public static float GetFloat(string key) { return GetFloat(key, 0f); }
-		public static float GetFloat(string key, float defaultValue) { object v = Get(key); return v is double || v is float || v is long ? Convert.ToSingle(v) : defaultValue; }
 		public static bool HasKey(string key) { return Prefs.ContainsKey(key); }
 		public static void DeleteKey(string key) { if (Prefs.Remove(key)) Save(); }
-		public static void DeleteAll() { Prefs.Clear(); Save(); }
 		public static void Save() { File.WriteAllText(FilePath, JsonConvert.SerializeObject(Prefs)); }
 	}
 
@@ -174,7 +141,5 @@ namespace UnityEngine
 	{
 		public static bool isSupported { get { return false; } }
 		public string text { get; set; } = "";
-		public bool active { get; set; }
-		public bool done { get; set; }
 	}
 }

@@ -1,4 +1,4 @@
-// Stands in for Unity's art and media objects (Renderer, Material, Texture, Sprite, AudioClip, AudioSource,
+// Stands in for Unity's art and media objects (Renderer, Material, Texture, AudioClip,
 // ParticleSystem, Animation, TrailRenderer, Camera): blanks that keep the values set on them; nothing is drawn or
 // played. Particle systems play for duration + startLifetime of simulated time (1 s each unless set).
 using System;
@@ -12,31 +12,14 @@ namespace UnityEngine
 		Material _material;
 		public bool enabled { get; set; } = true;
 		public Material material { get { return _material ?? (_material = new Material { name = name }); } set { _material = value; } }
-		public Material sharedMaterial { get { return material; } set { material = value; } }
-		public int sortingOrder { get; set; }
-		public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
-	}
-	public class MeshRenderer : Renderer { }
-
-	public class TrailRenderer : Renderer
-	{
-		public float time { get; set; } = 5f;
-		public float startWidth { get; set; } = 1f;
-		public float endWidth { get; set; } = 1f;
 	}
 
-	public class Shader : Object
-	{
-		public static Shader Find(string name) { return new Shader { name = name }; }
-	}
+	public class TrailRenderer : Renderer { }
 
 	public class Material : Object
 	{
 		public Texture mainTexture { get; set; }
-		public Color color { get; set; } = Color.white;
-		public Shader shader { get; set; }
 		public Material() { }
-		public Material(Material source) { mainTexture = source.mainTexture; color = source.color; shader = source.shader; name = source.name; }
 	}
 
 	public class Texture : Object
@@ -48,7 +31,6 @@ namespace UnityEngine
 	public class Texture2D : Texture
 	{
 		public Texture2D() { }
-		public Texture2D(int width, int height) { this.width = width; this.height = height; }
 		/// <summary>Reads the size from PNG or JPEG bytes; the pixels themselves are not kept.</summary>
 		public bool LoadImage(byte[] data)
 		{
@@ -68,25 +50,11 @@ namespace UnityEngine
 				}
 			return false;
 		}
-		public void Apply() { }
 	}
-
-	public class Sprite : Object { }
 
 	public class AudioClip : Object
 	{
 		public float length { get; set; } = 1f;
-	}
-
-	public class AudioSource : Behaviour
-	{
-		public AudioClip clip { get; set; }
-		public float volume { get; set; } = 1f;
-		public bool loop { get; set; }
-		public bool isPlaying { get; private set; }
-		public void Play() { isPlaying = clip != null; }
-		public void Stop() { isPlaying = false; }
-		public void PlayOneShot(AudioClip c) { }
 	}
 
 	public class ParticleSystem : Component
@@ -96,16 +64,13 @@ namespace UnityEngine
 		public float duration { get; set; } = 1f;
 		public float startLifetime { get; set; } = 1f;
 		public float startSize { get; set; } = 1f;
-		public float startSpeed { get; set; } = 1f;
 		public Color startColor { get; set; } = Color.white;
 		public bool loop { get; set; }
-		public bool playOnAwake { get; set; }
 		public int particleCount { get; private set; }
 		public bool isPlaying
 		{
 			get { return !_stopped && gameObject.activeInHierarchy && (loop || Time.time - _playedAt < duration + startLifetime); }
 		}
-		public bool isStopped { get { return !isPlaying; } }
 		public void Play() { Play(true); }
 		public void Play(bool withChildren)
 		{
@@ -132,8 +97,6 @@ namespace UnityEngine
 		public string name { get; internal set; }
 		public float length { get; set; } = 1f;
 		public float time { get; set; }
-		public float speed { get; set; } = 1f;
-		public bool enabled { get; set; }
 	}
 
 	public class Animation : Behaviour
@@ -151,18 +114,13 @@ namespace UnityEngine
 			}
 		}
 		public AnimationClip clip { get; set; }
-		public bool isPlaying { get { return _playing != null && Time.time - _playedAt < this[_playing].length; } }
 		public bool Play() { return Play(clip != null ? clip.name : "Default"); }
 		public bool Play(string name) { _playing = name; _playedAt = Time.time - this[name].time; return true; }
-		public void Stop() { _playing = null; }
 	}
 
 	public class AnimationClip : Object
 	{
-		public float length { get; set; } = 1f;
 	}
-
-	public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 
 	/// <summary>The main camera maps screen (0,0) bottom-left to world (-320,-568), one pixel to one world unit.</summary>
 	public class Camera : Behaviour
@@ -180,15 +138,6 @@ namespace UnityEngine
 				return _main;
 			}
 		}
-		public float orthographicSize { get; set; } = Screen.height / 2f;
-		public bool orthographic { get; set; } = true;
-		public float depth { get; set; }
-		public int cullingMask { get; set; } = -1;
-		public Color backgroundColor { get; set; }
-		public CameraClearFlags clearFlags { get; set; }
-		public Rect pixelRect { get { return new Rect(0, 0, Screen.width, Screen.height); } }
-		public float pixelWidth { get { return Screen.width; } }
-		public float pixelHeight { get { return Screen.height; } }
 		public Vector3 ScreenToWorldPoint(Vector3 p)
 		{
 			return new Vector3(p.x - Screen.width / 2f, p.y - Screen.height / 2f, p.z);
@@ -197,6 +146,5 @@ namespace UnityEngine
 		{
 			return new Vector3(p.x + Screen.width / 2f, p.y + Screen.height / 2f, p.z);
 		}
-		public Vector3 ScreenToViewportPoint(Vector3 p) { return new Vector3(p.x / Screen.width, p.y / Screen.height, p.z); }
 	}
 }

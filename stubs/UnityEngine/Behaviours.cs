@@ -12,8 +12,6 @@ namespace UnityEngine
 		internal bool _awoken, _started, _onEnabled, _startQueued;
 		internal readonly List<Coroutine> _coroutines = new List<Coroutine>();
 
-		public bool useGUILayout { get; set; }
-
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
 			var co = new Coroutine(this, routine);
@@ -37,7 +35,6 @@ namespace UnityEngine
 		{
 			foreach (Coroutine c in _coroutines.ToArray()) c.Stop();
 		}
-		public static void print(object message) { Debug.Log(message); }
 	}
 
 	public class YieldInstruction { }
@@ -91,12 +88,9 @@ namespace UnityEngine
 		}
 		public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
 		public Vector3 lossyScale { get { return _parent == null ? _lscale : Vector3.Scale(_parent.lossyScale, _lscale); } }
-		public Vector3 right { get { return rotation * Vector3.right; } }
 		public Vector3 up { get { return rotation * Vector3.up; } }
-		public Vector3 forward { get { return rotation * Vector3.forward; } }
 
 		public Vector3 TransformPoint(Vector3 p) { return position + rotation * Vector3.Scale(lossyScale, p); }
-		public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
 		public Vector3 InverseTransformPoint(Vector3 p)
 		{
 			Vector3 s = lossyScale, v = Quaternion.Inverse(rotation) * (p - position);
@@ -105,7 +99,6 @@ namespace UnityEngine
 
 		/// <summary>Setting the parent keeps the world position, rotation and scale, as Unity does.</summary>
 		public Transform parent { get { return _parent; } set { SetParent(value, true); } }
-		public void SetParent(Transform p) { SetParent(p, true); }
 		public void SetParent(Transform p, bool worldPositionStays)
 		{
 			if (p == _parent) return;
@@ -124,17 +117,8 @@ namespace UnityEngine
 			if (wasActive != _go.activeInHierarchy) Engine.RefreshTree(_go);
 		}
 		public Transform root { get { return _parent == null ? this : _parent.root; } }
-		public int childCount { get { return _children.Count; } }
-		public Transform GetChild(int i) { return _children[i]; }
-		public Transform Find(string n)
-		{
-			foreach (Transform c in _children) if (c.name == n) return c;
-			return null;
-		}
-		public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
 		public IEnumerator GetEnumerator() { return _children.ToArray().GetEnumerator(); }
 
-		public void Translate(Vector3 v) { Translate(v, Space.Self); }
 		public void Translate(Vector3 v, Space space) { position += space == Space.Self ? rotation * v : v; }
 		public void Translate(float x, float y, float z) { Translate(new Vector3(x, y, z), Space.Self); }
 		public void Translate(float x, float y, float z, Space space) { Translate(new Vector3(x, y, z), space); }
@@ -144,15 +128,5 @@ namespace UnityEngine
 			Quaternion q = Quaternion.Euler(euler);
 			if (space == Space.Self) _lrot = _lrot * q; else rotation = q * rotation;
 		}
-		public void Rotate(float x, float y, float z) { Rotate(new Vector3(x, y, z), Space.Self); }
-		public void LookAt(Vector3 target)
-		{
-			Vector3 d = target - position;
-			if (d.sqrMagnitude < 1e-12f) return;
-			float yaw = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
-			float pitch = -Mathf.Atan2(d.y, new Vector2(d.x, d.z).magnitude) * Mathf.Rad2Deg;
-			rotation = Quaternion.Euler(pitch, yaw, 0);
-		}
-		public void LookAt(Transform target) { LookAt(target.position); }
 	}
 }

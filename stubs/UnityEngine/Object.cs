@@ -15,7 +15,6 @@ namespace UnityEngine
 		internal Object CloneRaw() { var o = (Object)MemberwiseClone(); o._id = ++_nextId; o._destroyed = false; return o; }
 
 		public virtual string name { get { return _name; } set { _name = value; } }
-		public int GetInstanceID() { return _id; }
 		public override string ToString() { return name + " (" + GetType().Name + ")"; }
 		public override bool Equals(object o) { Object other = o as Object; return (o == null || other != null) && this == other; }
 		public override int GetHashCode() { return _id; }
@@ -30,8 +29,6 @@ namespace UnityEngine
 		public static implicit operator bool(Object o) { return !Dead(o); }
 
 		public static void Destroy(Object obj) { Engine.Destroy(obj, 0f); }
-		public static void Destroy(Object obj, float t) { Engine.Destroy(obj, t); }
-		public static void DestroyImmediate(Object obj) { Engine.DestroyNow(obj); }
 		public static void DontDestroyOnLoad(Object obj) { Engine.Keep(obj); }
 		public static Object Instantiate(Object original) { return Engine.Clone(original, null, null); }
 		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) { return Engine.Clone(original, position, rotation); }
@@ -54,7 +51,6 @@ namespace UnityEngine
 		internal int _depth;
 		readonly Transform _transform;
 
-		public GameObject() : this("New Game Object") { }
 		public GameObject(string name) : this(name, false) { }
 		public GameObject(string name, params Type[] components) : this(name, false)
 		{
@@ -73,16 +69,13 @@ namespace UnityEngine
 		public Transform transform { get { return _transform; } }
 		public GameObject gameObject { get { return this; } }
 		public int layer { get; set; }
-		public string tag { get; set; } = "Untagged";
 		public bool activeSelf { get { return _active; } }
 		public bool activeInHierarchy
 		{
 			get { return !_asset && !_destroyed && _active && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy); }
 		}
-		public bool isStatic { get; set; }
 
 		public void SetActive(bool value) { Engine.SetActive(this, value); }
-		public bool CompareTag(string t) { return tag == t; }
 
 		public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
 		public Component AddComponent(Type type) { return Engine.AddComponent(this, type); }
@@ -101,7 +94,6 @@ namespace UnityEngine
 			return _components.FindAll(c => !c._destroyed && type.IsInstanceOfType(c)).ToArray();
 		}
 		public T[] GetComponents<T>() { return Array.ConvertAll(GetComponents(typeof(T)), c => (T)(object)c); }
-		public T GetComponentInChildren<T>() { T[] all = GetComponentsInChildren<T>(false); return all.Length > 0 ? all[0] : default(T); }
 		public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive)
 		{
@@ -124,22 +116,13 @@ namespace UnityEngine
 		public GameObject gameObject { get { return _go; } }
 		public Transform transform { get { return _go.transform; } }
 		public override string name { get { return _go.name; } set { _go.name = value; } }
-		public string tag { get { return _go.tag; } set { _go.tag = value; } }
 		public Collider collider { get { return _go.GetComponent<Collider>(); } }
 		public Rigidbody rigidbody { get { return _go.GetComponent<Rigidbody>(); } }
 		public Renderer renderer { get { return _go.GetComponent<Renderer>(); } }
 		public ParticleSystem particleSystem { get { return _go.GetComponent<ParticleSystem>(); } }
-		public Animation animation { get { return _go.GetComponent<Animation>(); } }
-		public AudioSource audio { get { return _go.GetComponent<AudioSource>(); } }
-		public Camera camera { get { return _go.GetComponent<Camera>(); } }
 
-		public Component GetComponent(Type type) { return _go.GetComponent(type); }
 		public T GetComponent<T>() { return _go.GetComponent<T>(); }
-		public T[] GetComponents<T>() { return _go.GetComponents<T>(); }
-		public T GetComponentInChildren<T>() { return _go.GetComponentInChildren<T>(); }
-		public T[] GetComponentsInChildren<T>() { return _go.GetComponentsInChildren<T>(false); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive) { return _go.GetComponentsInChildren<T>(includeInactive); }
-		public bool CompareTag(string t) { return _go.tag == t; }
 	}
 
 	public class Behaviour : Component
@@ -155,20 +138,8 @@ namespace UnityEngine
 
 	// Inspector and editor attributes: kept only so that the files compile; SerializeField also marks a field for placeholders.
 	[AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-	[AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
 	[AttributeUsage(AttributeTargets.Class)] public sealed class SelectionBase : Attribute { }
-	[AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteInEditMode : Attribute { }
-	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-	public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
-	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-	public sealed class AddComponentMenu : Attribute { public AddComponentMenu(string menu) { } }
 	[AttributeUsage(AttributeTargets.Field)] public abstract class PropertyAttribute : Attribute { }
 	[AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-	public class SpaceAttribute : PropertyAttribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
-	public class HeaderAttribute : PropertyAttribute { public HeaderAttribute(string header) { } }
-	public class TooltipAttribute : PropertyAttribute { public TooltipAttribute(string tooltip) { } }
-	public class RangeAttribute : PropertyAttribute { public RangeAttribute(float min, float max) { } }
-	public class MultilineAttribute : PropertyAttribute { public MultilineAttribute() { } public MultilineAttribute(int lines) { } }
-	public class TextAreaAttribute : PropertyAttribute { public TextAreaAttribute() { } public TextAreaAttribute(int min, int max) { } }
-	[AttributeUsage(AttributeTargets.Method)] public sealed class ContextMenu : Attribute { public ContextMenu(string item) { } }
+	public class SpaceAttribute : PropertyAttribute { public SpaceAttribute(float height) { } }
 }

@@ -18,13 +18,6 @@ namespace UnityEngine
 		public static implicit operator int(LayerMask m) { return m.value; }
 		public static implicit operator LayerMask(int v) { return new LayerMask { value = v }; }
 		public static int NameToLayer(string layerName) { return string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName); }
-		public static string LayerToName(int layer) { return layer >= 0 && layer < Names.Length ? Names[layer] : ""; }
-		public static int GetMask(params string[] names)
-		{
-			int m = 0;
-			foreach (string n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-			return m;
-		}
 	}
 
 	public struct RaycastHit
@@ -33,8 +26,6 @@ namespace UnityEngine
 		public float distance { get; internal set; }
 		public Vector3 point { get; internal set; }
 		public Vector3 normal { get; internal set; }
-		public Transform transform { get { return collider == null ? null : collider.transform; } }
-		public Rigidbody rigidbody { get { return collider == null ? null : collider.attachedRigidbody; } }
 	}
 
 	public abstract class Collider : Component
@@ -181,18 +172,10 @@ namespace UnityEngine
 	{
 		internal Vector3? _moveTo;
 		public Vector3 velocity { get; set; }
-		public Vector3 angularVelocity { get; set; }
 		public bool isKinematic { get; set; }
-		public bool useGravity { get; set; }
-		public float mass { get; set; } = 1f;
-		public float drag { get; set; }
-		public Vector3 position { get { return transform.position; } set { transform.position = value; } }
 		public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
 		public void MovePosition(Vector3 position) { _moveTo = position; }
-		public void MoveRotation(Quaternion rot) { transform.rotation = rot; }
 		public void WakeUp() { }
-		public void Sleep() { velocity = Vector3.zero; }
-		public bool IsSleeping() { return false; }
 	}
 
 	public static class Physics
@@ -226,10 +209,6 @@ namespace UnityEngine
 		public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float distance)
 		{
 			return SphereCastAll(origin, radius, direction, distance, -5);
-		}
-		public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float distance, int layerMask)
-		{
-			return SphereCastAll(origin, 0f, direction, distance, layerMask);
 		}
 		public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask)
 		{

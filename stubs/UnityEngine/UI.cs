@@ -7,24 +7,12 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine.Events
 {
-	public delegate void UnityAction();
 	public delegate void UnityAction<T0>(T0 arg0);
-
-	public class UnityEvent
-	{
-		readonly List<UnityAction> _calls = new List<UnityAction>();
-		public void AddListener(UnityAction call) { _calls.Add(call); }
-		public void RemoveListener(UnityAction call) { _calls.Remove(call); }
-		public void RemoveAllListeners() { _calls.Clear(); }
-		public void Invoke() { foreach (UnityAction c in _calls.ToArray()) c(); }
-	}
 
 	public class UnityEvent<T0>
 	{
 		readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
 		public void AddListener(UnityAction<T0> call) { _calls.Add(call); }
-		public void RemoveListener(UnityAction<T0> call) { _calls.Remove(call); }
-		public void RemoveAllListeners() { _calls.Clear(); }
 		public void Invoke(T0 arg0) { foreach (UnityAction<T0> c in _calls.ToArray()) c(arg0); }
 	}
 }
@@ -50,8 +38,6 @@ namespace UnityEngine.EventSystems
 		}
 		/// <summary>True only while the selection is being moved to another control; the host never moves it.</summary>
 		public bool alreadySelecting { get; internal set; }
-		public GameObject currentSelectedGameObject { get; private set; }
-		public void SetSelectedGameObject(GameObject selected) { currentSelectedGameObject = selected; }
 	}
 }
 
@@ -75,7 +61,6 @@ namespace UnityEngine.UI
 			return new TextGenerationSettings { fontSize = fontSize, generationExtents = extents, color = color };
 		}
 		public void CalculateLayoutInputHorizontal() { }
-		public float preferredWidth { get { return cachedTextGenerator.GetPreferredWidth(text, GetGenerationSettings(Vector2.zero)); } }
 	}
 
 	public class InputField : UnityEngine.MonoBehaviour
@@ -101,10 +86,7 @@ namespace UnityEngine.UI
 		public bool isFocused { get; private set; }
 		public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
 		public OnChangeEvent onValueChange { get; set; } = new OnChangeEvent();
-		public Text textComponent { get; set; }
-		public Graphic placeholder { get; set; }
 		public void ActivateInputField() { isFocused = true; }
-		public void DeactivateInputField() { isFocused = false; }
 		/// <summary>What the host does when the user has typed into the field and leaves it.</summary>
 		internal void EndEdit() { isFocused = false; onEndEdit.Invoke(_text); }
 	}
@@ -126,10 +108,6 @@ namespace UnityEngine
 		{
 			string plain = Tags.Replace(str ?? "", "");
 			return plain.Length * (settings.fontSize > 0 ? settings.fontSize : 14) * 0.5f;
-		}
-		public float GetPreferredHeight(string str, TextGenerationSettings settings)
-		{
-			return ((str ?? "").Split('\n').Length) * (settings.fontSize > 0 ? settings.fontSize : 14) * 1.2f;
 		}
 	}
 }
