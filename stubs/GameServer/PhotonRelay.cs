@@ -6,8 +6,8 @@
 //     if (photonRelay.TryHandle(ctx)) continue;   // answers POST <GAME_SERVER_URL>/photon/sync, else returns false
 // Protocol: POST body {"session": id, "ops": [...]} applied in order; the reply {"events": [...]} drains the
 // session's queue (its own results first, then what the others did since its last call). Values are opaque typed
-// JSON; only lobby properties are read, by the SQL lobby filter of joinRandom ("C0 > 100 AND C0 < 200": comparisons
-// = <> != < > <= >= of a property, a number or a 'string', with AND, OR, NOT and brackets).
+// JSON; only lobby properties are read, by the SQL lobby filter of joinRandom in the one form the game writes
+// ("C0 > 100 AND C0 < 200": comparisons < or > of a property with a number, joined by AND).
 // A session that makes no call for IdleTimeout is dropped (the others see it leave).
 using System;
 using System.Collections.Generic;
@@ -151,7 +151,7 @@ namespace GameServer
 					SqlFilter filter = null;
 					try
 					{
-						if (!string.IsNullOrWhiteSpace(sql)) (filter = new SqlFilter(sql)).Matches(new JToken[0]);
+						if (!string.IsNullOrWhiteSpace(sql)) filter = new SqlFilter(sql);
 					}
 					catch (FormatException e)
 					{
@@ -292,94 +292,35 @@ namespace GameServer
 			return r.Props.Where(p => p[0].Type == JTokenType.String && r.LobbyKeys.Contains((string)p[0]));
 		}
 
-		// Evaluates a SQL lobby filter against a room's lobby properties.
+		// Evaluates the game's SQL lobby filter against a room's lobby properties: comparisons of a property with a number
+		// by < or >, joined by AND ("C0 > 100 AND C0 < 200").
 		class SqlFilter
 		{
-			static readonly Regex token = new Regex(@"\s*(?:(\d+(?:\.\d+)?)|'((?:[^']|'')*)'|([A-Za-z_]\w*)|(<>|!=|<=|>=|=|<|>|\(|\)))");
-			readonly List<object> tokens = new List<object>();  // double, string literal (as char[]), identifier or operator string
-			IEnumerable<JToken> props;
-			int at;
-
-			public SqlFilter(string sql)
-			{
-				int i = 0;
-				while (i < sql.Length && sql.Substring(i).Trim().Length > 0)
-				{
-					var m = token.Match(sql, i);
-					if (!m.Success || m.Index != i) throw new FormatException("can't read '" + sql.Substring(i).Trim() + "'");
-					if (m.Groups[1].Success) tokens.Add(double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture));
-					else if (m.Groups[2].Success) tokens.Add(m.Groups[2].Value.Replace("''", "'").ToCharArray());
-					else tokens.Add(m.Groups[3].Success ? m.Groups[3].Value : m.Groups[4].Value);
-					i += m.Length;
-				}
-			}
+			static readonly Regex comparison = new Regex(@"^\s*([A-Za-z_]\w*)\s*([<>])\s*(\d+)\s*$");
+			readonly List<(string Name, bool Less, double Bound)> terms = new List<(string, bool, double)>();
 
 			// Throws FormatException where the filter doesn't parse.
+			public SqlFilter(string sql)
+			{
+				foreach (string part in Regex.Split(sql, @"\bAND\b", RegexOptions.IgnoreCase))
+				{
+					var m = comparison.Match(part);
+					if (!m.Success) throw new FormatException("can't read '" + part.Trim() + "'");
+					terms.Add((m.Groups[1].Value, m.Groups[2].Value == "<", double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture)));
+				}
+			}
+
 			public bool Matches(IEnumerable<JToken> lobbyProps)
 			{
-				props = lobbyProps;
-				at = 0;
-				bool result = Or();
-				if (at < tokens.Count) throw new FormatException("unexpected " + tokens[at]);
-				return result;
-			}
-
-			bool Is(string word)
-			{
-				if (at < tokens.Count && tokens[at] is string && string.Equals((string)tokens[at], word, StringComparison.OrdinalIgnoreCase)) { at++; return true; }
-				return false;
-			}
-
-			object Next()
-			{
-				if (at >= tokens.Count) throw new FormatException("the filter ends too soon");
-				return tokens[at++];
-			}
-
-			bool Or() { bool v = And(); while (Is("OR")) v = And() | v; return v; }
-			bool And() { bool v = Not(); while (Is("AND")) v = Not() & v; return v; }
-
-			bool Not()
-			{
-				if (Is("NOT")) return !Not();
-				if (Is("("))
+				foreach (var t in terms)
 				{
-					bool v = Or();
-					if (!Is(")")) throw new FormatException("a ')' is missing");
-					return v;
+					JToken v = lobbyProps.Where(p => (string)p[0] == t.Name).Select(p => p[1]).FirstOrDefault();
+					if (v != null && v.Type == JTokenType.Object) v = v["v"];  // a tagged number (float, long, byte ...)
+					if (v == null || v.Type != JTokenType.Integer && v.Type != JTokenType.Float) return false;  // a missing property, or not a number
+					int c = ((double)v).CompareTo(t.Bound);
+					if (t.Less ? c >= 0 : c <= 0) return false;
 				}
-				object a = Operand();
-				string op = Next() as string;
-				if (!new[] { "=", "<>", "!=", "<", ">", "<=", ">=" }.Contains(op)) throw new FormatException("a comparison is missing");
-				object b = Operand();
-				int c;
-				if (a is double && b is double) c = ((double)a).CompareTo((double)b);
-				else if (a is string && b is string) c = string.CompareOrdinal((string)a, (string)b);
-				else return false;  // a missing property, or a number against a string
-				switch (op)
-				{
-					case "=": return c == 0;
-					case "<": return c < 0;
-					case ">": return c > 0;
-					case "<=": return c <= 0;
-					case ">=": return c >= 0;
-					default: return c != 0;
-				}
-			}
-
-			// A literal, or the value of a lobby property (null when missing).
-			object Operand()
-			{
-				object t = Next();
-				if (t is double) return t;
-				if (t is char[]) return new string((char[])t);
-				var name = (string)t;
-				if (!char.IsLetter(name[0]) && name[0] != '_') throw new FormatException("unexpected " + name);
-				JToken v = props.Where(p => (string)p[0] == name).Select(p => p[1]).FirstOrDefault();
-				if (v == null) return null;
-				if (v.Type == JTokenType.Object) v = v["v"];  // a tagged number (float, long, byte ...)
-				if (v.Type == JTokenType.Integer || v.Type == JTokenType.Float) return (double)v;
-				return v.Type == JTokenType.String ? (string)v : null;
+				return true;
 			}
 		}
 	}
