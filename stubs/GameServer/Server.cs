@@ -64,7 +64,7 @@ namespace GameServer
 
 		public string Url { get; private set; }
 
-		HttpListener listener = new HttpListener();
+		readonly HttpListener listener = new HttpListener();
 		readonly PhotonRelay photonRelay = new PhotonRelay();
 		readonly object gate = new object();
 		readonly Random random = new Random();
@@ -82,7 +82,6 @@ namespace GameServer
 
 		public static Server Start()
 		{
-			var server = new Server();
 			while (true)
 			{
 				var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -90,21 +89,21 @@ namespace GameServer
 				int port = ((IPEndPoint)probe.LocalEndpoint).Port;
 				probe.Stop();
 
+				var server = new Server();
 				server.Url = "http://127.0.0.1:" + port;
 				server.listener.Prefixes.Add(server.Url + "/");
 				try
 				{
 					server.listener.Start();
-					break;
 				}
 				catch (HttpListenerException)
 				{
 					// Another program took the port between the probe and the start: try another one.
-					server.listener = new HttpListener();
+					continue;
 				}
+				new Thread(server.Loop) { IsBackground = true, Name = "GameServer" }.Start();
+				return server;
 			}
-			new Thread(server.Loop) { IsBackground = true, Name = "GameServer" }.Start();
-			return server;
 		}
 
 		public void Stop()

@@ -21,14 +21,16 @@ public class tk2dTextMesh : MonoBehaviour
 
 	public string text { get { return _text; } set { _text = value ?? ""; } }
 
+	// The game's classes, found by name once: the game is built after the plug-ins.
+	static readonly Type Assets = Type.GetType("DynamicAssetsManager, Game"), Data = Type.GetType("PersistentDataController, Game");
+
 	// What the mesh shows: the text through the game's loaded language pack unless doNotTranslate is set, in the font
-	// that the game's DynamicAssetsManager.GetFontData picks for the language. The game is built after the plug-ins,
-	// so its classes are reached by name.
+	// that the game's DynamicAssetsManager.GetFontData picks for the language.
 	public string shownText
 	{
 		get
 		{
-			object assets = Singleton("DynamicAssetsManager"), data = Singleton("PersistentDataController");
+			object assets = Singleton(Assets), data = Singleton(Data);
 			if (assets != null)
 				font = (tk2dFontData)assets.GetType().GetMethod("GetFontData").Invoke(assets, new object[] { _text.All(c => char.IsDigit(c) || char.IsPunctuation(c) || char.IsWhiteSpace(c)), font });
 			object pack = doNotTranslate || data == null ? null : data.GetType().GetProperty("LanguagePack").GetValue(data);
@@ -37,9 +39,8 @@ public class tk2dTextMesh : MonoBehaviour
 	}
 
 	// The game's singleton of that class, if there is one now (its Reference creates none).
-	static object Singleton(string name)
+	static object Singleton(Type type)
 	{
-		Type type = Type.GetType(name + ", Game");
 		return type == null ? null : type.GetProperty("Reference", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).GetValue(null);
 	}
 
