@@ -58,12 +58,24 @@ namespace Game.Tests
 				Engine.RunFor(1f);
 			}
 			if (serverBooks != null) serverBooks(Server.accounts[pdc.User.MongoId].User);
-			Engine.Reset();
-			Host = new Host().Start();
-			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == "Tester", 60f);
+			StartAtMainMenu();
 			Host.Execute("wait 1");
 			// F10 skips the main menu's guided tutorial.
 			if (skipGuide) Host.Execute("key F10");
+		}
+
+		/// <summary>Starts the Player on this device's save and waits for the main menu with the account's name shown.</summary>
+		protected void StartAtMainMenu()
+		{
+			Engine.Reset();
+			Host = new Host().Start();
+			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == "Tester", 60f);
+		}
+
+		/// <summary>Starts the open stage list's first stage with no helper, as a user does; the loading screen follows.</summary>
+		protected void StartFirstStage()
+		{
+			Do("tap AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn", "wait 2", "tap FriendListPanel/_noFriendBtn", "wait 1", "tap PreBattlePanel/_startBtn");
 		}
 
 		protected void Do(params string[] commands)
@@ -245,15 +257,13 @@ namespace Game.Tests
 		{
 			AtMainMenu(serverBooks: u => u.Currencies.Stamina = 10);
 			Do("tap MainMenuBtmBar/SettingsBtn", "tap SettingsPanel/_preferenceBtn", "tap PreferencePanel/_notificationToggleBtn");
-			Do("tap MainMenuBtmBar/HomeBtn", "tap AdventureMap/ChapterBtns[0]/UIItem", "wait 2", "tap AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn",
-				"wait 2", "tap FriendListPanel/_noFriendBtn", "wait 1", "tap PreBattlePanel/_startBtn");
+			Do("tap MainMenuBtmBar/HomeBtn", "tap AdventureMap/ChapterBtns[0]/UIItem", "wait 2");
+			StartFirstStage();
 			RunUntil(() => User.Currencies.Stamina == 7);
 			Do("wait 1");
 			Assert.False(SolvaraLocalNotification.Scheduled.ContainsKey("Your stamina is full. Time to battle!"));
 
-			Engine.Reset();
-			Host = new Host().Start();
-			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == "Tester", 60f);
+			StartAtMainMenu();
 			Assert.False(PersistentDataController.Instance.UserPref.NotificationOn);
 			Do("key F10", "tap MainMenuBtmBar/SettingsBtn", "tap SettingsPanel/_preferenceBtn", "tap PreferencePanel/_notificationToggleBtn");
 			Assert.True(PersistentDataController.Instance.UserPref.NotificationOn);

@@ -111,9 +111,9 @@ namespace Game.Tests
 				RunUntil(() => Host.Screen().Contains("button _continueBtn") && !Host.Screen().Contains("_indicatorText"));
 				Do("tap SceneTransitionTipsOverlay/_continueBtn");
 			}
-			void StartFirstStage()
+			void StartStage()
 			{
-				Do("tap AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn", "wait 2", "tap FriendListPanel/_noFriendBtn", "wait 1", "tap PreBattlePanel/_startBtn");
+				StartFirstStage();
 				ContinueOnceLoaded();
 				RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && CoreGameManager.Instance.CreepUnits.Any(c => c), 30f);
 			}
@@ -124,7 +124,7 @@ namespace Game.Tests
 
 			// The token goes to the events node; an event battle left there brings the home panel back.
 			Do("tap AdventurePanel/_backBtn", "wait 1", "tap AdventureMap/_eventBtn/UIItem", "wait 2", "tap AdventurePanel/_chapterQuickScroll/ScrollItemTemplate[0]/_btn", "wait 1");
-			StartFirstStage();
+			StartStage();
 			Do("tap CoreGameBtmPanel/MenuBtn", "tap CoreGameMenuPanel/_quitBtn", "tap DialogPanel/OkBtn");
 			ContinueOnceLoaded();
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && HomePanel.Reference && HomePanel.Instance.IsShowing, 60f);
@@ -132,7 +132,7 @@ namespace Game.Tests
 			Do("key F10", "tap HomePanel/_quickScrollArea/ScrollItemTemplate[50]/Btn", "wait 3");
 			Assert.Contains("_titleTextMesh: \"ADVENTURE\"", Host.Screen());
 			Assert.Contains("_title: \"Meadow Path\"", Host.Screen());
-			StartFirstStage();
+			StartStage();
 		}
 
 		// Job 32: a team slot takes a unit from the inventory within the cost limit; leaving sends the setup.
@@ -308,9 +308,7 @@ namespace Game.Tests
 			Do("tap SolvaraWebViewService/_closeBtn");
 			PersistentDataController.Instance.SaveLocalData();
 
-			Engine.Reset();
-			Host = new Host().Start();
-			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == "Tester", 60f);
+			StartAtMainMenu();
 			Do("wait 2");
 			Assert.False(SolvaraWebViewService.Instance.IsShowing);
 		}
@@ -356,7 +354,7 @@ namespace Game.Tests
 			Assert.Contains("Old Gate", Host.Screen());
 			Do("tap AdventurePanel/_modeBtn", "wait 1");
 
-			Do("tap AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn", "wait 2", "tap FriendListPanel/_noFriendBtn", "wait 1", "tap PreBattlePanel/_startBtn");
+			StartFirstStage();
 			RunUntil(() => Host.Screen().Contains("button _continueBtn"));
 			Do("wait 4", "tap SceneTransitionTipsOverlay/_continueBtn");
 			RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference && CoreGameManager.Instance.CreepUnits.Any(c => c), 30f);

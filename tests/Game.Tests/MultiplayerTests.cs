@@ -99,12 +99,7 @@ namespace Game.Tests
 		{
 			using (ChildPlayer friend = FriendInTheCoOpRoom())
 			{
-				Do("tap _startBattleBtn");
-				Do("wait 5");
-				friend.Execute("wait 5");
-				// The start comes through the relay, which may take a few more frames on a busy machine.
-				StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference, 30);
-				CoreGameManager battle = CoreGameManager.Instance;
+				CoreGameManager battle = StartTheRoomsBattle(friend);
 				for (float t = 0; !(StageEndPanel.Reference && StageEndPanel.Instance.IsShowing); t += 0.2f)
 				{
 					Assert.True(t < 600, "the stage did not end");
@@ -136,12 +131,7 @@ namespace Game.Tests
 		{
 			using (ChildPlayer rival = RivalInTheDuelRoom())
 			{
-				Do("tap _startBattleBtn");
-				Do("wait 5");
-				rival.Execute("wait 5");
-				// The start comes through the relay, which may take a few more frames on a busy machine.
-				StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference, 30);
-				CoreGameManager battle = CoreGameManager.Instance;
+				CoreGameManager battle = StartTheRoomsBattle(rival);
 				for (float t = 0; battle.Team1CurHP > 0 && battle.Team2CurHP > 0; t += 0.2f)
 				{
 					Assert.True(t < 600, "the duel did not end");
@@ -416,6 +406,17 @@ namespace Game.Tests
 				Host.Execute("tap SceneTransitionTipsOverlay/_continueBtn");
 				Engine.RunFor(0.5f);
 			}
+		}
+
+		// The host starts the room's battle and both Players load it; the start comes through the relay, which may take a
+		// few more frames on a busy machine.
+		CoreGameManager StartTheRoomsBattle(ChildPlayer other)
+		{
+			Do("tap _startBattleBtn");
+			Do("wait 5");
+			other.Execute("wait 5");
+			StartupTests.RunUntil(() => Application.loadedLevelName == "CoreGameScene" && CoreGameManager.Reference, 30);
+			return CoreGameManager.Instance;
 		}
 
 		// The drag that shoots unit at the nearest of the targets.

@@ -80,8 +80,7 @@ namespace Game.Tests
 			AtMainMenu(serverBooks: u => { foreach (string id in new[] { "1-1-1", "1-1-2", "1-1-3" }) u.Progression.StagesCleared[id] = now; });
 			Do("tap MainMenuBtmBar/HomeBtn", "tap AdventureMap/ChapterBtns[1]/UIItem", "wait 2");
 			Assert.Contains("_title: \"Sunny Shore\"", Host.Screen());
-			Do("tap AdventurePanel/_stageQuickScroll/ScrollItemTemplate[0]/_startSPBtn", "wait 2", "tap FriendListPanel/_noFriendBtn", "wait 1",
-				"tap PreBattlePanel/_startBtn");
+			StartFirstStage();
 			// The loading screen asks for a tap once the battle is loaded.
 			RunUntil(() => Host.Screen().Contains("button _continueBtn"));
 			Do("wait 4", "tap SceneTransitionTipsOverlay/_continueBtn");
