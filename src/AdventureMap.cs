@@ -129,6 +129,7 @@ public class AdventureMap: SolvaraMonoSingleton<AdventureMap> {
             // Only one travel job at a time; a new move cancels the old one mid-flight.
             if(_playerMovingNodeJob!=null && !_playerMovingNodeJob.Completed) {
                 _playerMovingNodeJob.Kill();
+                Go.killAllTweensWithTarget(_playerSpriteRootTransform);
             }
             _playerMovingNodeJob=Job.Make(AnimateMapAndUserPieceCoroutine(mapPos, nodePos, onComplete, animateCentering, true));
         } else {
@@ -170,10 +171,14 @@ public class AdventureMap: SolvaraMonoSingleton<AdventureMap> {
         }else if(_playerMarkerCurrentWorld==-4) {
             nodePos=_duelBtn.transform.localPosition;
         } else {
-            // Here chapter ids are taken as 1-based indexes into the buttons, unlike the id search
-            // used for world 1.
+            // Here chapter ids are looked up by id, as for world 1.
             AdventureMapChapterBtn[] chapterarr=_worldsChapterBtn[_playerMarkerCurrentWorld-1].ChapterBtns;
-            nodePos=chapterarr[_playerMarkerCurrentChapter-1].transform.localPosition;
+            for(int i=0; i<chapterarr.Length; ++i) {
+                if(chapterarr[i].ChapterId==_playerMarkerCurrentChapter) {
+                    nodePos=chapterarr[i].transform.localPosition;
+                    break;
+                }
+            }
         }
 
         if(_playerMovingNodeJob!=null && !_playerMovingNodeJob.Completed) {

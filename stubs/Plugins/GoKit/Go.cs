@@ -43,6 +43,11 @@ public class Go : MonoBehaviour
 		return found;
 	}
 
+	public static void killAllTweensWithTarget(object target)
+	{
+		foreach (Tween tween in tweensWithTarget(target, true)) tween.destroy();
+	}
+
 	static void collect(AbstractTween t, object target, bool deep, List<Tween> found)
 	{
 		var tween = t as Tween;
