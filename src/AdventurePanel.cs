@@ -255,9 +255,9 @@ public class AdventurePanel : NonStackablePanel<AdventurePanel>
         {
             this._modeBtn.gameObject.SetActive(true);
             // This counts the consecutive levels already cleared, starting at 0. The next level is
-            // unlocked, so the selection defaults to the hardest unlocked one. Nothing in this
-            // loop caps it by DifficultyLvls or by the size of the display tables.
-            while (StageDataUtility.IsChapterCleared(this.SelectedChapter, this._highestDifficulty))
+            // unlocked, so the selection defaults to the hardest unlocked one. IsChapterCleared stops
+            // it at DifficultyLvls, and the loop at the last entry of the display tables.
+            while (this._highestDifficulty < AdventurePanel._difficultyModeText.Length - 1 && StageDataUtility.IsChapterCleared(this.SelectedChapter, this._highestDifficulty))
             {
                 this._highestDifficulty++;
             }
