@@ -19,6 +19,8 @@ public class AdventurePanelChapterScrollItem : SolvaraMonoBehaviour
     [SerializeField]
     private Renderer _renderer;
 
+    private string _pendingImageUrl;
+
     public tk2dUIItem Btn
     {
         get
@@ -49,9 +51,9 @@ public class AdventurePanelChapterScrollItem : SolvaraMonoBehaviour
     {
         this.AssociatedChapterData = chapterData;
         this.SetOpeningTiming(worldData, chapterData);
-        // The bonus text only shows once PromotionEndTime is earlier than server time. Only the
+        // The bonus text only shows while PromotionEndTime is later than server time. Only the
         // first positive bonus shows, checked in the order coins, XP, stamina.
-        if (chapterData.PromotionEndTime < SolvaraMonoSingleton<GeneralService>.Instance.ServerTimestamp)
+        if (chapterData.PromotionEndTime > SolvaraMonoSingleton<GeneralService>.Instance.ServerTimestamp)
         {
             if (chapterData.CoinBonus > 0f)
             {
@@ -80,9 +82,11 @@ public class AdventurePanelChapterScrollItem : SolvaraMonoBehaviour
         // The row is hidden until its image arrives. Because rows are reused, this stops the
         // previous chapter's texture from showing. A null texture leaves it hidden.
         this._renderer.enabled = false;
+        string imageUrl = chapterData.DisplayImageUrl;
+        this._pendingImageUrl = imageUrl;
         SolvaraMonoSingleton<WorldDataService>.Instance.GetImageFromCacheOrDownload(chapterData.DisplayImageUrl, delegate (string arg1, Texture2D arg2)
         {
-            if (arg2 != null)
+            if (arg2 != null && imageUrl == this._pendingImageUrl)
             {
                 this._renderer.enabled = true;
                 this._renderer.material.mainTexture = arg2;
