@@ -127,9 +127,9 @@ public class AdventurePanelStageScrollItem : SolvaraMonoBehaviour
         int stamina = stageData.StaminaReq;
         if (chapterData.StaminaDiscount > 0)
         {
-            // StaminaDiscount is a multiplier here, and the result is rounded down. For example, a
-            // cost of 9 with a discount of 0.5 costs 4.
-            stamina = Mathf.FloorToInt(stamina * chapterData.StaminaDiscount);
+            // StaminaDiscount is the fraction taken off the cost, and the result is rounded down. For
+            // example, a cost of 9 with a discount of 0.5 costs 4.
+            stamina = Mathf.FloorToInt(stamina * (1f - chapterData.StaminaDiscount));
         }
         _staminaTextMesh.text = stamina.ToString();
 
@@ -160,10 +160,10 @@ public class AdventurePanelStageScrollItem : SolvaraMonoBehaviour
             }
         }
 
-        // Bonus text is only shown when PromotionEndTime is earlier than the server time, and at
+        // Bonus text is only shown when PromotionEndTime is later than the server time, and at
         // most one bonus is shown, in the order coins, XP, stamina. For example, CoinBonus 0.5
         // reads "150% COINS" and StaminaDiscount 0.5 reads "50% STAMINA".
-        if (chapterData.PromotionEndTime < SolvaraMonoSingleton<GeneralService>.Instance.ServerTimestamp)
+        if (chapterData.PromotionEndTime > SolvaraMonoSingleton<GeneralService>.Instance.ServerTimestamp)
         {
             if (chapterData.CoinBonus > 0)
             {

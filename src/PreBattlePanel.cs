@@ -122,12 +122,12 @@ public class PreBattlePanel : NonStackablePanel<PreBattlePanel>
 			return;
 		}
 
-		// The stage's stamina, less the chapter's discount (a multiplier, rounded down), as the
+		// The stage's stamina, less the chapter's discount (the fraction taken off, rounded down), as the
 		// stage list shows it.
 		int stamina = StageData.StaminaReq;
 		if (ChapterData.StaminaDiscount > 0)
 		{
-			stamina = Mathf.FloorToInt(stamina * ChapterData.StaminaDiscount);
+			stamina = Mathf.FloorToInt(stamina * (1f - ChapterData.StaminaDiscount));
 		}
 		if (user.Currencies.Stamina < stamina)
 		{

@@ -465,7 +465,7 @@ public class UserDataService : SolvaraMonoSingleton<UserDataService>
 	}
 
 	/// <summary>
-	/// The stamina cost (discounted chapters pay the floor of cost times discount), the regeneration
+	/// The stamina cost (discounted chapters pay the floor of cost less the discount), the regeneration
 	/// timer that starts when a full bar is spent, and a limited-time chapter's timer that starts
 	/// with the first game of its current opening.
 	/// </summary>
@@ -475,7 +475,7 @@ public class UserDataService : SolvaraMonoSingleton<UserDataService>
 		int cost = stage.StaminaReq;
 		if (chapter.StaminaDiscount > 0)
 		{
-			cost = Mathf.FloorToInt(cost * chapter.StaminaDiscount);
+			cost = Mathf.FloorToInt(cost * (1f - chapter.StaminaDiscount));
 		}
 		if (User.Currencies.Stamina >= UserCurrencies.GetMaxStaminaAtLvl(User.Progression.CalculateCurLvl()))
 		{

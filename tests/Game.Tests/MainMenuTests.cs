@@ -99,6 +99,14 @@ namespace Game.Tests
 			Assert.Contains("_title: \"Meadow Path\"", screen);
 			Assert.Contains("_staminaTextMesh: \"3\"", screen);
 			Assert.DoesNotContain("Reed Bank", screen);
+
+			// A stamina discount is the share taken off: the 3-stamina stage shows 2 and starting it costs 2.
+			AdventurePanel.Instance.SelectedChapter.StaminaDiscount = 0.2f;
+			Do("key escape", "tap AdventureMap/ChapterBtns[0]/UIItem", "wait 2");
+			Assert.Contains("_staminaTextMesh: \"2\"", Host.Screen());
+			int stamina = User.Currencies.Stamina;
+			StartFirstStage();
+			RunUntil(() => Books.Currencies.Stamina == stamina - 2);
 		}
 
 		// Job 12: the home panel's story icon opens the chapter where the map token stands (Green Fields on a new
