@@ -10,11 +10,11 @@ public class ArmouredPS : PassiveSkillBase
     public float BasePercentBonus;
     private bool _activatedOnTurn;
 
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
     
     public override string GetDescription(int skillLvl)
     {
-        // PercentGainPerLvl defaults to 10, which is displayed as 1000% per level when formatted
+        // PercentGainPerLvl defaults to 0.1, which is displayed as 10% per level when formatted
         // as a percent.
         return "This unit receives " + (BasePercentBonus + (PercentGainPerLvl * (skillLvl - 1))).ToString("#0.#%") + " less damage.";
     }
