@@ -58,11 +58,11 @@ public class BladesOfFurySS : SpecialSkillBase
 			{
 				target = nonNullTargets[_random.Range(0, nonNullTargets.Count)];
 			}
-			// If nobody is alive on the first pass, the coroutine exits without re-enabling user
-			// input. Later passes reuse the last target even if it died.
+			// If nobody is alive, no further slashes are dropped and the skill ends as usual.
+			// Later passes reuse the last target even if it died.
 			if (target == null)
 			{
-				yield break;
+				break;
 			}
 			UnityEngine.GameObject slashGO = ObjectPoolManager.InstantiateGO(SlashPrefab.gameObject, target.transform.position, UnityEngine.Quaternion.identity);
 			// Odd hits are angled 90-180 degrees and even hits 0-90, so consecutive slashes cross.
@@ -81,7 +81,7 @@ public class BladesOfFurySS : SpecialSkillBase
 				yield return null;
 			}
 		}
-		bool hasActiveEntities = true;
+		bool hasActiveEntities = curSlashes.Count > 0;
 		// Waits until every pooled slash has deactivated itself before ending the skill.
 		while (hasActiveEntities)
 		{
