@@ -6,8 +6,8 @@ using UnityEngine;
 /// on user units and creeps alike.
 /// </summary>
 public class BleedingStrikePS : PassiveSkillBase {
-	public float PercentChance = 10f;
-	public float PercentGainPerLvl = 1f;
+	public float PercentChance = 0.1f;
+	public float PercentGainPerLvl = 0.01f;
 	public int Duration = 2;
 
     private UnityRandom _random;
