@@ -45,11 +45,13 @@ public class CalendarPanel : NonStackablePanel<CalendarPanel> {
         {
             _isInitialised = true;
 
-            // With no calendar the panel animates out, but execution continues, and the label and
-            // grid code below still read _calendarData.
+            // With no calendar the panel animates out and stops here, so the label and grid code
+            // below never read a null _calendarData.
             if (_calendarData == null)
             {
                 AnimateOut(true);
+                _isInitialised = isAutoClaimCalendar;
+                return;
             }
 
             if (!isAutoClaimCalendar)
