@@ -39,6 +39,7 @@ public class CatapultEntity : FriendshipSkillEntity
         _sphereCollider.radius = splashRadius;
         _sphereCollider.enabled = false;
         _projectileRadius = projectileRadius;
+        PercentOfUnitAtk = percentOfUnitAtk;
         _splashRadius = splashRadius;
         _targetPos = targetPos;
         _intersectedColliders.Clear();
