@@ -96,8 +96,8 @@ public class CatapultFS : FriendshipSkillBase
         // zero caster radius and the defaults, a 200-unit target gives (40000 - 10000) / 122500 ≈
         // 0.24.
         float radius = Mathf.Lerp(MinRadius, MaxRadius, (lastNearestSqrMagnitude - minRangeSqr) / maxRangeSqr);
-        // This damage value has no level scaling, unlike the description text.
-        float damage = PercentageOfUnitAttack * (Mathf.Lerp(MinDamageMultiplier, MaxDamageMultiplier, ((lastNearestSqrMagnitude - minRangeSqr) / maxRangeSqr)));
+        // This damage value includes level scaling, matching the description text.
+        float damage = (PercentageOfUnitAttack + PercentGainPerLvl * (_skillLvl - 1)) * (Mathf.Lerp(MinDamageMultiplier, MaxDamageMultiplier, ((lastNearestSqrMagnitude - minRangeSqr) / maxRangeSqr)));
         for (int bulletNum = 0; bulletNum < NumberOfShots; ++bulletNum)
         {
             if (!_unitEntity)
@@ -131,7 +131,7 @@ public class CatapultFS : FriendshipSkillBase
                 minRangeSqr = MinRadiusRange * MinRadiusRange + _unitEntity.Radius * _unitEntity.Radius;
                 maxRangeSqr = MaxRadiusRange * MaxRadiusRange + _unitEntity.Radius * _unitEntity.Radius;
                 radius = Mathf.Lerp(MinRadius, MaxRadius, (lastNearestSqrMagnitude - minRangeSqr) / maxRangeSqr);
-                damage = PercentageOfUnitAttack * (Mathf.Lerp(MinDamageMultiplier, MaxDamageMultiplier, ((lastNearestSqrMagnitude - minRangeSqr) / maxRangeSqr)));
+                damage = (PercentageOfUnitAttack + PercentGainPerLvl * (_skillLvl - 1)) * (Mathf.Lerp(MinDamageMultiplier, MaxDamageMultiplier, ((lastNearestSqrMagnitude - minRangeSqr) / maxRangeSqr)));
             }
 
             if (nearest == null)
