@@ -4,8 +4,8 @@ using UnityEngine;
 /// Boosts damage dealt on this unit's own turn after the combo passes the threshold.
 /// </summary>
 public class ChainReactionPS : PassiveSkillBase {
-	public float BasePercentBonus = 30f;
-	public float PercentGainPerLvl = 1f;
+	public float BasePercentBonus = 0.3f;
+	public float PercentGainPerLvl = 0.01f;
 	public int HitCountNeededForActivation = 10;
 
     private bool _toastShown;
