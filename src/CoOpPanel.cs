@@ -122,6 +122,12 @@ public class CoOpPanel : NonStackablePanel<CoOpPanel>
 			while (!PhotonNetwork.connectedAndReady)
 			{
 				yield return null;
+
+				if (PhotonNetwork.connectionStateDetailed == PeerState.Disconnected)
+				{
+					SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("CO-OP", "Fail to join server!", "Ok", null, true, false);
+					yield break;
+				}
 			}
 		}
 		
@@ -333,11 +339,23 @@ public class CoOpPanel : NonStackablePanel<CoOpPanel>
 			while (!PhotonNetwork.connectedAndReady)
 			{
 				yield return null;
+
+				if (PhotonNetwork.connectionStateDetailed == PeerState.Disconnected)
+				{
+					SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("CO-OP", "Fail to join server!", "Ok", null, true, false);
+					yield break;
+				}
 			}
 		}
 		while (!PhotonNetwork.networkingPeer.insideLobby)
 		{
 			yield return null;
+
+			if (PhotonNetwork.connectionStateDetailed == PeerState.Disconnected)
+			{
+				SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("CO-OP", "Fail to join server!", "Ok", null, true, false);
+				yield break;
+			}
 		}
 
 		SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("CO-OP", "Connected! Looking for host...", null, null, true, false);
@@ -633,6 +651,10 @@ public class CoOpPanel : NonStackablePanel<CoOpPanel>
 
 		setup.CoopPlayerNames = new List<string>();
 		PhotonPlayer[] playerList = PhotonNetwork.playerList;
+		Array.Sort(playerList, delegate (PhotonPlayer x, PhotonPlayer y)
+		{
+			return x.ID.CompareTo(y.ID);
+		});
 		for (int i = 0; i < playerList.Length; i++)
 		{
 			var customProperties = playerList[i].customProperties;
@@ -664,6 +686,10 @@ public class CoOpPanel : NonStackablePanel<CoOpPanel>
 		CoreGameSetup setup = JsonConvert.DeserializeObject<CoreGameSetup>(coreGameSetupString);
 
 		PhotonPlayer[] playerList = PhotonNetwork.playerList;
+		Array.Sort(playerList, delegate (PhotonPlayer x, PhotonPlayer y)
+		{
+			return x.ID.CompareTo(y.ID);
+		});
 		for (int i = 0; i < playerList.Length; i++)
 		{
 			if (playerList[i] == PhotonNetwork.player)

@@ -687,6 +687,7 @@ public class LiveDuelPanel : NonStackablePanel<LiveDuelPanel>
             {
                 SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("LIVE DUEL", "Opponent found! Starting game!");
                 PhotonPlayer[] playerArr = PhotonNetwork.playerList;
+                Array.Sort(playerArr, (x, y) => { return x.ID.CompareTo(y.ID); });
 
                 Hashtable ht = playerArr[0].customProperties;
                 _hostTeamCache = JsonConvert.DeserializeObject<UserUnitData[]>(ht["team"] as string);
