@@ -267,7 +267,7 @@ public class CoreGameAIController : SolvaraMonoSingleton<CoreGameAIController> {
     private IEnumerator ProcessBestMoveCoroutine()
     {
         var userUnit = CoreGameManager.Instance.CurActivePlayerUnit;
-        _highestScoreMove = -1;
+        _highestScoreMove = int.MinValue;
         _highestScoreDirection = Vector2.zero;
         
         while (_searchBestMove)
