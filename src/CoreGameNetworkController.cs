@@ -229,10 +229,26 @@ public class CoreGameNetworkController : SolvaraMonoSingleton<CoreGameNetworkCon
 		
 		JsonSerializerSettings jsonSettings = new JsonSerializerSettings();
 		jsonSettings.TypeNameHandling = TypeNameHandling.Auto;
+		jsonSettings.Binder = new GameStateTypeBinder();
 		
 		
 		SaveGameState gameState = JsonConvert.DeserializeObject<SaveGameState>(gameStateJson, jsonSettings);
 		RPCGameStateRecvQueue.Add(gameState);
+	}
+	
+	// -- only resolves embedded type names to types of the game's own assembly
+	private class GameStateTypeBinder : System.Runtime.Serialization.SerializationBinder
+	{
+		public override System.Type BindToType(string assemblyName, string typeName)
+		{
+			System.Reflection.Assembly gameAssembly = typeof(SaveGameState).Assembly;
+			System.Type type = null;
+			if (string.IsNullOrEmpty(assemblyName) || assemblyName == gameAssembly.GetName().Name || assemblyName == gameAssembly.FullName)
+				type = gameAssembly.GetType(typeName);
+			if (type == null)
+				throw new JsonSerializationException("Type not allowed in game state: " + typeName);
+			return type;
+		}
 	}
 
 
@@ -388,6 +404,9 @@ public class CoreGameNetworkController : SolvaraMonoSingleton<CoreGameNetworkCon
 					SolvaraMonoSingleton<CoreGameBtmPanel>.Instance.UpdateSkillTurns();
 					RPCActivateSSRecvQueue.RemoveAt(0);
 				}
+				else if (receivedRPC.TurnIdx < SolvaraMonoSingleton<CoreGameManager>.Instance.TurnNumber) {
+					RPCActivateSSRecvQueue.RemoveAt(0);
+				}
 			}
 			
 			if (RPCShotRecvQueue.Count > 0)
@@ -400,6 +419,9 @@ public class CoreGameNetworkController : SolvaraMonoSingleton<CoreGameNetworkCon
 						SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit,
 						receivedRPC.DragAngleAndPower,
 						false);
+					RPCShotRecvQueue.RemoveAt(0);
+				}
+				else if (receivedRPC.TurnIdx < SolvaraMonoSingleton<CoreGameManager>.Instance.TurnNumber) {
 					RPCShotRecvQueue.RemoveAt(0);
 				}
 			}
