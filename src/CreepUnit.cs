@@ -774,8 +774,7 @@ public class CreepUnit : UnitEntity {
         if( IsBoss) {
             bool isKillLastBoss = false;
             // Killing a boss while any other living boss remains does nothing extra. The last boss
-            // removes every remaining creep with KillWithoutReward, this one included, which
-            // starts a second death animation and reports the death again.
+            // removes every other remaining creep with KillWithoutReward.
             List<CreepUnit> creeps = SolvaraMonoSingleton<CoreGameManager>.Instance.CreepUnits;
             for( int i = 0 ; i < creeps.Count ; ++i) {
                 if( !creeps[i]) {
@@ -787,7 +786,7 @@ public class CreepUnit : UnitEntity {
             }
             if( !isKillLastBoss) {
                 for( int i = 0 ; i < creeps.Count ; ++i) {
-                    if( creeps[i]) {
+                    if( creeps[i] && creeps[i] != this) {
                         creeps[i].KillWithoutReward();
                     }
                 }
@@ -835,12 +834,12 @@ public class CreepUnit : UnitEntity {
                 // nerfed capture probability for coop
                 outcome /= 1.5f;
             }
-            // This walks a cumulative table by subtracting each missed chance. The loop does not
-            // stop on a match, so a later entry can still replace an earlier pick once the outcome
-            // is reduced.
+            // This walks a cumulative table by subtracting each missed chance. The loop stops on
+            // the first match.
             for( int i = 0 ; i < AssignedCreepUnitData.CaptureData.Length ; ++i) {
                 if( outcome < AssignedCreepUnitData.CaptureData[i].Chance) {
                     captureUnitNum = AssignedCreepUnitData.CaptureData[i].UnitNum;
+                    break;
                 } else {
                     outcome -= AssignedCreepUnitData.CaptureData[i].Chance;
                 }

@@ -412,6 +412,12 @@ namespace Game.Tests
 			}
 			Assert.True(boss && Battle.Team1CurHP > 0, "the boss did not attack");
 			Assert.NotEqual(before, arrow.localRotation.eulerAngles.z, 1);
+
+			// The last boss's death clears the wave and is reported once.
+			int bossDeaths = 0;
+			Battle.OnCreepKilled += c => { if (c.IsBoss) bossDeaths++; };
+			ShootCreepsUntil(() => StageEndPanel.Instance.IsShowing);
+			Assert.Equal(1, bossDeaths);
 		}
 
 		[Fact]
