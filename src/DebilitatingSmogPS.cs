@@ -17,7 +17,7 @@ public class DebilitatingSmogPS : PassiveSkillBase {
     public override string GetDescription(int skillLvl) {
         // The "%" format already scales and prints a percent, so the literal "%" after it gives a
         // doubled sign.
-        return "Support skill hits have a " + (this.PercentChance + this.PercentGainPerLvl * (skillLvl - 1)).ToString("#0.#%") + " chance to reduce the damage of struck enemies' by " + this.DamageReduction.ToString("0.0#%") + "% for " + this.NumTurns + (this.NumTurns > 1 ? " turns." : " turn.");
+        return "Support skill hits have a " + ((this.PercentChance + this.PercentGainPerLvl * (skillLvl - 1)) / 100f).ToString("#0.#%") + " chance to reduce the damage of struck enemies' by " + this.DamageReduction.ToString("0.0#%") + "% for " + this.NumTurns + (this.NumTurns > 1 ? " turns." : " turn.");
     }
 
     /// <summary>
@@ -60,7 +60,7 @@ public class DebilitatingSmogPS : PassiveSkillBase {
 
     private void ChanceToWeakenAtk(FriendshipSkillEntity fsEntity, DamageObject dmgObj, bool lastHit) {
         // Triggers when the chance is at or above the roll.
-        if (dmgObj.Target != null && this.PercentChance + this.PercentGainPerLvl * (this._skillLvl - 1) >= this._random.Range(0f, 1f)) {
+        if (dmgObj.Target != null && this.PercentChance + this.PercentGainPerLvl * (this._skillLvl - 1) >= this._random.Range(0f, 100f)) {
             var atkBuffStatus = dmgObj.Target.StatusControl.Find<AttackBoostStatus>(this.name, this._unitEntity);
             if (atkBuffStatus == null) {
                 atkBuffStatus = new AttackBoostStatus {
