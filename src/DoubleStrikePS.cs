@@ -9,14 +9,14 @@ public class DoubleStrikePS : PassiveSkillBase {
 	private UnityRandom _random;
 
 	public override string GetDescription(int skillLvl) {
-		return (this.PercentChance + this.ChanceGain * (skillLvl - 1)).ToString("#0.#%") + " chance of landing a successive hit when striking an enemy.";
+		return ((this.PercentChance + this.ChanceGain * (skillLvl - 1)) / 100f).ToString("#0.#%") + " chance of landing a successive hit when striking an enemy.";
 	}
 
 	public override void Init(UnitEntity unitEntity, int skillLvl) {
 		base.Init(unitEntity, skillLvl);
 		this._random = new UnityRandom(unitEntity.UnitIdx + CoreGameManager.Setup.RandomSeed);
 		unitEntity.CollidedWithEnemyUnit += obj => {
-			if (this._random.Range(0f, 1f) < this.PercentChance + this.ChanceGain * (skillLvl - 1)) {
+			if (this._random.Range(0f, 1f) < (this.PercentChance + this.ChanceGain * (skillLvl - 1)) / 100f) {
                 var contactPt = unitEntity.collider.ClosestPointOnBounds(obj.transform.position);
                 // The 1f multiplier gives the second hit the same scale as a normal strike.
                 var dmgObj = unitEntity.CreateDamageObj(obj, contactPt, 1f, DamageType.Strike);
