@@ -1156,9 +1156,10 @@ public class DynamicAssetsManager : SolvaraMonoSingleton<DynamicAssetsManager>
 					}
 					return true;
 				}
-				catch(Exception)
+				catch(Exception e)
 				{
-					return true;
+					Debug.LogError("WWW call to [" + www.url + "] could not be applied [" + e.Message + "]!");
+					return false;
 				}
 			}
 		});
