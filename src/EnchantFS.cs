@@ -66,8 +66,8 @@ public class EnchantFS : FriendshipSkillBase
 			else
 			{
 				CreepUnit isCreep = this._unitEntity as CreepUnit;
-				// Creep casters choose by rule; the other branch fills userUnits but never assigns
-				// enchantTarget, so it casts nothing.
+				// Creep casters choose by rule; the other branch picks one of userUnits with the
+				// seeded generator.
 				if (isCreep)
 				{
 					List<UnitEntity> nonNullTargets = new List<UnitEntity>();
@@ -134,7 +134,7 @@ public class EnchantFS : FriendshipSkillBase
 					List<UnitEntity> userUnits = new List<UnitEntity>(5);
 					for (int j = 0; j < targets.Length; j++)
 					{
-						if (targets != null)
+						if (targets[j] != null)
 						{
 							if (targets[j] == this._unitEntity)
 							{
@@ -148,6 +148,10 @@ public class EnchantFS : FriendshipSkillBase
 								userUnits.Add(targets[j]);
 							}
 						}
+					}
+					if (userUnits.Count > 0)
+					{
+						enchantTarget = userUnits[this._random.Range(0, userUnits.Count)];
 					}
 				}
 			}
