@@ -185,7 +185,7 @@ public class EvolvePanel : NonStackablePanel<EvolvePanel> {
                     Mathf.FloorToInt(UserBaseUnit.HpBless * _gameUnitData.HPBlessMult),
                     Mathf.FloorToInt(UserBaseUnit.AtkBless * _gameUnitData.AtkBlessMult),
                     Mathf.FloorToInt(UserBaseUnit.SpdBless * _gameUnitData.SpdBlessMult),
-                    Mathf.FloorToInt((float)(UserBaseUnit.RecBless * _gameUnitData.RecBase)));
+                    Mathf.FloorToInt(UserBaseUnit.RecBless * _gameUnitData.RecBlessMult));
             }
             else
             {
@@ -259,7 +259,7 @@ public class EvolvePanel : NonStackablePanel<EvolvePanel> {
                 Mathf.FloorToInt(UserBaseUnit.HpBless * _gameUnitData.HPBlessMult),
                 Mathf.FloorToInt(UserBaseUnit.AtkBless * _gameUnitData.AtkBlessMult),
                 Mathf.FloorToInt(UserBaseUnit.SpdBless * _gameUnitData.SpdBlessMult),
-                Mathf.FloorToInt((float)(UserBaseUnit.RecBless * _gameUnitData.RecBase)));
+                Mathf.FloorToInt(UserBaseUnit.RecBless * _gameUnitData.RecBlessMult));
         }
         else
         {
