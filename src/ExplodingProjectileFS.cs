@@ -108,6 +108,7 @@ public class ExplodingProjectileFS : FriendshipSkillBase
 				this.OnInitialiseFSProjectile(projectile);
 			}
 			this._curEntities.Add(projectile);
+			SolvaraMonoSingleton<CoreGameFixedUpdateController>.Instance.AddFixedEnumerator(this.DelayedExplosionProjectile(projectile, this.DelayBetweenShots));
 			// With a delay of 0 or below, all shots spawn in the same fixed step.
 			if (this.DelayBetweenShots > 0f)
 			{
