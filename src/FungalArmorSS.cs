@@ -9,13 +9,13 @@ public class FungalArmorSS : SpecialSkillBase
     public int TurnsOfImmunity = 2;
     public int TurnsOfHealing = 2;
     public float BasePercentageHeal;
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
     public PooledAnimationEffect GrassHitEffectPrefab;
 
     public override string GetDescription(int skillLvl)
     {
         // The percentage is formatted with '%', so the values are fractions; the default gain of
-        // 10 per level would show as 1000%.
+        // 0.1 per level shows as 10%.
         return "Active unit gains Fungal Armor, becoming immune to all negative status effects for " + TurnsOfImmunity +
                " turns and healing for " + (BasePercentageHeal + PercentGainPerLvl * (skillLvl - 1)).ToString("#0.#%") + " of this unit's REC each turn, for " + TurnsOfHealing + " turns.";
     }
