@@ -16,6 +16,10 @@ public class GrowingProjectileEntity : ProjectileEntity
     {
         base.Init(originator, initialDirection, speed, percentOfUnitAtk, rotateToFacing, splashRadius, persist, radius);
         _initPos = transform.position;
+        if (SphereCol != null && _initColRadius < 0)
+        {
+            _initColRadius = SphereCol.radius;
+        }
     }
 
     protected override void FixedUpdate()
