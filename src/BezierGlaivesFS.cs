@@ -59,7 +59,7 @@ public class BezierGlaivesFS : FriendshipSkillBase
         }
 
         // Pick an enemy unit sufficently far away
-        for (int i = 0; i < 50 && (target == null || (target.transform.position - _unitEntity.transform.position).magnitude < 375); ++i)
+        for (int i = 0; i < 50 && targets.Length > 0 && (target == null || (target.transform.position - _unitEntity.transform.position).magnitude < 375); ++i)
         {
             if (target == null)
             {

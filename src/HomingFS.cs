@@ -99,9 +99,9 @@ public class HomingFS : FriendshipSkillBase
 				target = targets[this._random.Range(0, targets.Length)];
 			}
 			int i = 0;
-			// Up to 50 extra random draws to skip null slots; an empty array never enters because
-			// target is already null, but Range(0, 0) would not be reached.
-			while (i < 50 && target == null)
+			// Up to 50 extra random draws to skip null slots; an empty array never enters, so
+			// Range(0, 0) is not reached.
+			while (i < 50 && target == null && targets.Length > 0)
 			{
 				target = targets[this._random.Range(0, targets.Length)];
 				i++;
