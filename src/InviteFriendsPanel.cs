@@ -210,7 +210,7 @@ public class InviteFriendsPanel : NonStackablePanel<InviteFriendsPanel>
             {
                 // Pooled items get reused while the picture is still loading. So the texture is
                 // only applied if this item still shows the friend the URL was requested for.
-                if (scrollItem.AssociatedFriend.picture.data.url.Equals(url))
+                if (scrollItem.AssociatedFriend != null && scrollItem.AssociatedFriend.picture.data.url.Equals(url))
                 {
                     scrollItem.Renderer.enabled = true;
                     scrollItem.Renderer.material.mainTexture = fbTexture;
