@@ -11,6 +11,7 @@ public class IronWillPS : PassiveSkillBase
     public int TimesPerStage = 1;
 
     private bool _isIronWillOn;
+    private int _timesActivated;
 
     public override string GetDescription(int skillLvl)
     {
@@ -20,6 +21,7 @@ public class IronWillPS : PassiveSkillBase
     public override void Init(UnitEntity unitEntity, int skillLvl)
     {
         base.Init(unitEntity, skillLvl);
+        _timesActivated = 0;
 
         // Computed once at Init, so later level changes have no effect in this battle.
         float percentActivate = (PercentageToActivate - (PercentGain * (skillLvl - 1)));
@@ -45,11 +47,12 @@ public class IronWillPS : PassiveSkillBase
                     // triggers, but going from 200 to 150 does not.
                     if (((float)targets[idx].CurHp) / ((float)targets[idx].TotalHp) < percentActivate
                         && (((float)targets[idx].CurHp + obj.OriginalDmg + obj.AdditionalDmg) / ((float)targets[idx].TotalHp)) > percentActivate
-                        && targets[idx].CurHp > 0 && !_isIronWillOn)
+                        && targets[idx].CurHp > 0 && !_isIronWillOn && _timesActivated < TimesPerStage)
                     {
                         // One flag covers the whole team, so only one activation can be active at
                         // a time.
                         _isIronWillOn = true;
+                        _timesActivated++;
 
                         for (int j = 0; j < targets.Length; j++)
                         {
@@ -93,9 +96,10 @@ public class IronWillPS : PassiveSkillBase
             {
                 if (((float)unitEntity.CurHp) / ((float)unitEntity.TotalHp) < percentActivate
                         && (((float)unitEntity.CurHp + obj.OriginalDmg + obj.AdditionalDmg) / ((float)unitEntity.TotalHp)) > percentActivate
-                        && unitEntity.CurHp > 0 && !_isIronWillOn)
+                        && unitEntity.CurHp > 0 && !_isIronWillOn && _timesActivated < TimesPerStage)
                 {
                     _isIronWillOn = true;
+                    _timesActivated++;
                     unitEntity.StatusControl.Parameters.DmgImmuneStack++;
 
                     SolvaraMonoSingleton<UIToastController>.Instance.CreateTextToast(
