@@ -444,6 +444,11 @@ public class LiveDuelPanel : NonStackablePanel<LiveDuelPanel>
             while (!PhotonNetwork.connectedAndReady)
             {
                 yield return null;
+                if (PhotonNetwork.connectionStateDetailed == PeerState.Disconnected)
+                {
+                    SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("LIVE DUEL", "Fail to join server!", "Ok");
+                    yield break;
+                }
             }
         }
 
@@ -506,12 +511,22 @@ public class LiveDuelPanel : NonStackablePanel<LiveDuelPanel>
             while (!PhotonNetwork.connectedAndReady)
             {
                 yield return null;
+                if (PhotonNetwork.connectionStateDetailed == PeerState.Disconnected)
+                {
+                    SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("LIVE DUEL", "Fail to join server!", "Ok");
+                    yield break;
+                }
             }
         }
 
         while (!PhotonNetwork.networkingPeer.insideLobby)
         {
             yield return null;
+            if (PhotonNetwork.connectionStateDetailed == PeerState.Disconnected)
+            {
+                SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("LIVE DUEL", "Fail to join server!", "Ok");
+                yield break;
+            }
         }
 
         SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("LIVE DUEL", "Connected! Looking for host...");
@@ -571,12 +586,22 @@ public class LiveDuelPanel : NonStackablePanel<LiveDuelPanel>
             while (!PhotonNetwork.connectedAndReady)
             {
                 yield return null;
+                if (PhotonNetwork.connectionStateDetailed == PeerState.Disconnected)
+                {
+                    SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("LIVE DUEL", "Fail to join server!", "Ok");
+                    yield break;
+                }
             }
         }
 
         while (!PhotonNetwork.networkingPeer.insideLobby)
         {
             yield return null;
+            if (PhotonNetwork.connectionStateDetailed == PeerState.Disconnected)
+            {
+                SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("LIVE DUEL", "Fail to join server!", "Ok");
+                yield break;
+            }
         }
 
         // join random room if there is one
@@ -925,6 +950,8 @@ public class LiveDuelPanel : NonStackablePanel<LiveDuelPanel>
 
         CoreGameSetup setup = JsonConvert.DeserializeObject<CoreGameSetup>(coreGameSetupString);
         setup.TeamIdx = (setup.TeamIdx == 1) ?  2 : 1;
+        _hostName = msg.sender.customProperties["name"] as string;
+        _hostPlayerExp = Convert.ToInt32(msg.sender.customProperties["exp"]);
         setup.OpponentName = _hostName;
         int challengerLevel = 0;
         int exp = 0;
