@@ -161,8 +161,14 @@ public class LoadSpinnerDialogPanel : StackablePanel<LoadSpinnerDialogPanel>
         int currTime = (animInTime == _prevAnimateOutTime) ? _prevAnimateInTime : animInTime;
         _prevAnimateInTime = currTime;
         int nextUnitIndex = currTime % MaxUnitNumShown;
-        tk2dSpriteCollectionData spriteCollectionData = DynamicAssetsManager.Instance.GetDiscsSpriteCollectionByUnit(nextUnitIndex);
-        _diskSprite.SetSprite(spriteCollectionData, nextUnitIndex.ToString());
+        if (DynamicAssetsManager.Instance.IsLoadingComplete)
+        {
+            tk2dSpriteCollectionData spriteCollectionData = DynamicAssetsManager.Instance.GetDiscsSpriteCollectionByUnit(nextUnitIndex);
+            if (spriteCollectionData != null)
+            {
+                _diskSprite.SetSprite(spriteCollectionData, nextUnitIndex.ToString());
+            }
+        }
 
         if (_animateTween != null && _animateTween.state == AbstractTween.State.Running)
         {
