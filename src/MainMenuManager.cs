@@ -186,7 +186,7 @@ public class MainMenuManager : SolvaraMonoSingleton<MainMenuManager>
                                                                         true,
                                                                         false);
                 SolvaraMonoSingletonPanel<DialogPanel>.Instance.OkBtn.OnClick += HandleQuitGameDialogOkBtnClick;
-                SolvaraMonoSingletonPanel<DialogPanel>.Instance.OkBtn.OnClick += HandleQuitGameDialogCancelBtnClick;
+                SolvaraMonoSingletonPanel<DialogPanel>.Instance.CancelBtn.OnClick += HandleQuitGameDialogCancelBtnClick;
             }
         }
     }
@@ -199,6 +199,6 @@ public class MainMenuManager : SolvaraMonoSingleton<MainMenuManager>
     private void HandleQuitGameDialogCancelBtnClick()
     {
         SolvaraMonoSingletonPanel<DialogPanel>.Instance.OkBtn.OnClick -= HandleQuitGameDialogOkBtnClick;
-        SolvaraMonoSingletonPanel<DialogPanel>.Instance.OkBtn.OnClick -= HandleQuitGameDialogCancelBtnClick;
+        SolvaraMonoSingletonPanel<DialogPanel>.Instance.CancelBtn.OnClick -= HandleQuitGameDialogCancelBtnClick;
     }
 }
