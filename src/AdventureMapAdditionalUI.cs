@@ -194,7 +194,7 @@ public class AdventureMapAdditionalUI : SolvaraMonoBehaviour
 			}
 		}
 		
-		for ( int i = 0; i < PersistentDataController.Instance.User.EventMissions.Count; i++ )
+		for ( int i = 0; PersistentDataController.Instance.User.EventMissions != null && i < PersistentDataController.Instance.User.EventMissions.Count; i++ )
 		{
 			if ( PersistentDataController.Instance.User.EventMissions[i].IsComplete && !PersistentDataController.Instance.User.EventMissions[i].Claimed )
 			{
@@ -212,7 +212,7 @@ public class AdventureMapAdditionalUI : SolvaraMonoBehaviour
 		}
 		
 		// The event label shows whenever any event mission exists, whether or not it is complete.
-		if ( PersistentDataController.Instance.User.EventMissions.Count > 0 ) {
+		if ( PersistentDataController.Instance.User.EventMissions != null && PersistentDataController.Instance.User.EventMissions.Count > 0 ) {
 			this._missionEventTextMesh.gameObject.SetActive(true);
 			if ( this._eventMissionTextPunchTween == null ) {
 				this._eventMissionTextPunchTween = Go.to( this._missionEventTextMesh, 1, new TweenConfig().addTweenProperty (new SolvaraGoKitTk2dTextMeshScaleTweenProperty (new Vector3 (1f, 1f, 1f), false)).setEaseType (EaseType.Punch).setIterations (-1));

@@ -444,7 +444,7 @@ public class MissionPanel : NonStackablePanel<MissionPanel>
 		
 		var unCollectedEvent = 0;
 		var eventList = SolvaraMonoSingleton<PersistentDataController>.Instance.User.EventMissions;
-		for (int i = 0; i < SolvaraMonoSingleton<PersistentDataController>.Instance.User.EventMissions.Count; i++)
+		for (int i = 0; eventList != null && i < eventList.Count; i++)
 		{
 			if (eventList[i].IsComplete && !eventList[i].Claimed)
 			{

@@ -586,7 +586,7 @@ public class UserDataService : SolvaraMonoSingleton<UserDataService>
 		Hashtable missions = new Hashtable();
 		List<MissionData> all = new List<MissionData>(User.DailyMissions);
 		all.AddRange(User.LifetimeMissions);
-		all.AddRange(User.EventMissions.ConvertAll((m) => (MissionData)m));
+		if (User.EventMissions != null) all.AddRange(User.EventMissions.ConvertAll((m) => (MissionData)m));
 		for (int i = 0; i < all.Count; i++)
 		{
 			if (all[i].IsSelfRecordingMission)
