@@ -224,6 +224,7 @@ public class PersistentDataController : SolvaraMonoSingleton<PersistentDataContr
             return;
 
         Thread saveData = new Thread(SerialiseNSaveThread);
+        saveData.Start();
     }
 
     private void SerialiseNSaveThread()
