@@ -16,7 +16,7 @@ public class PoisonousGooPS : PassiveSkillBase {
 	public int Duration = 2;
 
 	public override string GetDescription(int skillLvl) {
-		return "Support skill hits have a " + (PercentChance + PercentGainPerLvl * (skillLvl - 1)).ToString("#0.#%") + " chance to inflict the 'Poison' status for " + Duration + (Duration > 1 ? " turns." : " turn.");
+		return "Support skill hits have a " + ((PercentChance + PercentGainPerLvl * (skillLvl - 1)) / 100f).ToString("#0.#%") + " chance to inflict the 'Poison' status for " + Duration + (Duration > 1 ? " turns." : " turn.");
 	}
 
 	/// <summary>
@@ -57,7 +57,7 @@ public class PoisonousGooPS : PassiveSkillBase {
 	private void ChanceToPoison(FriendshipSkillEntity fsEntity, DamageObject dmgObj, bool lastHit) {
 		// The roll happens before the null-target check, so the random sequence advances even when
 		// there is no target.
-		if (_random.Range(0f, 1f) < PercentChance + PercentGainPerLvl * (_skillLvl - 1) && dmgObj.Target != null) {
+		if (_random.Range(0f, 1f) < (PercentChance + PercentGainPerLvl * (_skillLvl - 1)) / 100f && dmgObj.Target != null) {
 			// Only poison from this skill and unit is found and refreshed.
 			PoisonStatus status = dmgObj.Target.StatusControl.Find<PoisonStatus>(name, _unitEntity);
 			if (status == null) {
