@@ -603,10 +603,12 @@ public class PreLoadSceneManager : SolvaraMonoBehaviour
     {
         if (Input.GetKeyDown(KeyCode.Escape))
         {
-            // With nothing on the first panel stack, Escape offers to quit; otherwise it presses
-            // the visible back button of the current panel, if any.
+            // With nothing on the first panel stack, Escape offers to quit unless a dialog is
+            // already open; otherwise it presses the visible back button of the current panel, if any.
             if (StackablePanelStacks.Stacks[0] == null)
             {
+                if (SolvaraMonoSingletonPanel<DialogPanel>.Instance.IsShowing)
+                    return;
                 SolvaraMonoSingletonPanel<DialogPanel>.Instance.AnimateIn();
                 SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel(
                     "Quit?",
