@@ -440,9 +440,9 @@ public class PvpEndPanel : StackablePanel<PvpEndPanel>
 					_player1LeagueIcon.SetSprite("iconLeague" + curLeagueIdx);
 					_player1LeagueTextmesh.text = SolvaraMonoSingleton<ArenaService>.Instance.LeagueToString(curLeagueIdx); 
 				}
-				// Demotion compares against nextLeague, the same threshold used for promotion.
+				// Demotion compares against curLeague, the floor of the current tier.
 				if(delta < 0 && 
-				   initialRating + intBuf < nextLeague.ReqRating && 
+				   initialRating + intBuf < curLeague.ReqRating && 
 				   curLeagueIdx > 0)
 				{
 					curLeagueIdx--;
