@@ -78,7 +78,8 @@ public class QuillSpraySS : SpecialSkillBase
             _timesActivated++;
         }
         // Waits for all spawned projectiles to finish before unhooking and restoring input.
-        while (IsActive)
+        // The support skill stays active until its delayed shots have spawned.
+        while (IsActive || unit.FSSkill.IsActive)
         {
             yield return null;
         }
