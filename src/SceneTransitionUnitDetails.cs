@@ -109,6 +109,7 @@ public class SceneTransitionUnitDetails : SceneTransitionTipsBase
 
             // Passive skills...
             int passiveIndex = UnityEngine.Random.Range(0, unitData.Passives.Length);
+            if (string.IsNullOrEmpty(unitData.Passives[passiveIndex])) { passiveIndex = 0; }
             SkillTypeTextmesh.text = "PASSIVE\nSKILL";
 
             //get skill level and skill
