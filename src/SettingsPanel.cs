@@ -231,8 +231,8 @@ public class SettingsPanel : NonStackablePanel<SettingsPanel>
 
     void HandleWipeOkOnClick()
     {
-        SolvaraMonoSingletonPanel<DialogPanel>.Instance.OkBtn.OnClick -= HandleWipeOkOnClick;
-        SolvaraMonoSingletonPanel<DialogPanel>.Instance.CancelBtn.OnClick -= HandleWipeNotOkOnClick;
+        SolvaraMonoSingletonPanel<DialogPanel>.Instance.OkBtn.OnClick -= HandleWipeNotOkOnClick;
+        SolvaraMonoSingletonPanel<DialogPanel>.Instance.CancelBtn.OnClick -= HandleWipeOkOnClick;
 
         // Local data is cleared and the game restarts only when the server confirms the deletion.
         // On failure the account stays and an error dialog is shown.
@@ -260,8 +260,8 @@ public class SettingsPanel : NonStackablePanel<SettingsPanel>
 
     void HandleWipeNotOkOnClick()
     {
-        SolvaraMonoSingletonPanel<DialogPanel>.Instance.OkBtn.OnClick -= HandleWipeOkOnClick;
-        SolvaraMonoSingletonPanel<DialogPanel>.Instance.CancelBtn.OnClick -= HandleWipeNotOkOnClick;
+        SolvaraMonoSingletonPanel<DialogPanel>.Instance.OkBtn.OnClick -= HandleWipeNotOkOnClick;
+        SolvaraMonoSingletonPanel<DialogPanel>.Instance.CancelBtn.OnClick -= HandleWipeOkOnClick;
     }
 
     /// <summary>
