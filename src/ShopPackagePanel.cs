@@ -132,7 +132,7 @@ public class ShopPackagePanel : NonStackablePanel<ShopPackagePanel>
 				}
 				else
 				{
-					if (i > 0)
+					if (i > activePackageUnitRewards.Count)
 					{
 						// Five items per row, 160 apart and 170 between rows. The slot index is
 						// Count + 1 because the template fills slot 0. For example, Count 4 gives
@@ -148,6 +148,8 @@ public class ShopPackagePanel : NonStackablePanel<ShopPackagePanel>
 				}
 			}
 
+			// The description is placed 200 units below the last reward item laid out.
+			_additionalDescriptionNode.transform.position = new Vector3(_additionalDescriptionNode.transform.position.x, packageItemClone.transform.position.y - 200.0f, _additionalDescriptionNode.transform.position.z);
 			if (string.IsNullOrEmpty(PackageData.AdditionalDescription))
 			{
 				_additionalDescriptionNode.SetActive(false);
@@ -155,15 +157,14 @@ public class ShopPackagePanel : NonStackablePanel<ShopPackagePanel>
 			else
 			{
 				_additionalDescriptionNode.SetActive(true);
-				// The description is placed 200 units below the last reward item laid out.
-				_additionalDescriptionNode.transform.position = new Vector3(_additionalDescriptionNode.transform.position.x, packageItemClone.transform.position.y - 200.0f, _additionalDescriptionNode.transform.position.z);
 				
 				_descriptionTextMesh.text = PackageData.AdditionalDescription;
+			}
 
 				packageItemClone = _packageUnitTemplate;
 				// The unit grid starts below the description's estimated height (extents.y * 2 is
 				// the full height) plus a 110-unit gap.
-				packageItemClone.transform.position = new Vector3(packageItemClone.transform.position.x, _descriptionTextMesh.transform.position.y - _descriptionTextMesh.GetEstimatedMeshBoundsForString(PackageData.AdditionalDescription).extents.y * 2 - 110.0f, packageItemClone.transform.position.z);
+				packageItemClone.transform.position = new Vector3(packageItemClone.transform.position.x, _descriptionTextMesh.transform.position.y - _descriptionTextMesh.GetEstimatedMeshBoundsForString(PackageData.AdditionalDescription ?? string.Empty).extents.y * 2 - 110.0f, packageItemClone.transform.position.z);
 				for (int i = 0; i < activePackageUnitRewards.Count; ++i)
 				{
 					if (i > 0)
@@ -181,7 +182,6 @@ public class ShopPackagePanel : NonStackablePanel<ShopPackagePanel>
 					packageItemClone.DescriptionTextMesh.text = activePackageUnitRewards[i].Qty > 1 ? activePackageUnitRewards[i].Qty.ToString() : string.Empty;
 				}
 
-			}
 				
 			// Content length is measured one frame later, after the new items and text have been
 			// laid out.
