@@ -85,7 +85,7 @@ public class SnipeShotFS : FriendshipSkillBase
 			}
 			UnitEntity enemyTarget = null;
 			// Starting at -1 picks any live enemy whose adjusted distance exceeds -1; if none
-			// qualifies, enemyTarget stays null and the facing line below would fail.
+			// qualifies, enemyTarget stays null and no further shots are fired.
 			float enemyTargetDistSqr = -1f;
 			UnitEntity[] enemyUnits = SolvaraMonoSingleton<CoreGameManager>.Instance.GetUnitsFromTeam(SolvaraMonoSingleton<CoreGameManager>.Instance.GetOpposingTeamIdx(this._unitEntity.TeamIndex));
 			for (int i = 0; i < enemyUnits.Length; i++)
@@ -99,6 +99,14 @@ public class SnipeShotFS : FriendshipSkillBase
 						enemyTargetDistSqr = distSqr;
 					}
 				}
+			}
+			if (enemyTarget == null)
+			{
+				if (this._curProjectiles.Count == 0)
+				{
+					yield break;
+				}
+				break;
 			}
 			if (this.ActivateSkillSfx != null)
 			{
