@@ -132,7 +132,8 @@ public class SocialPanel : NonStackablePanel<SocialPanel>
 
         MainMenuBtmBar.Instance.HighlightBtn(MainMenuBtmBar.Buttons.Social);
         
-        // This subscription is added on every show.
+        // Removed before adding, so repeated shows keep one subscription for OnDestroy to remove.
+        UserDataService.Instance.OnFriendDataChanged -= HandleOnFriendListRefresh;
         UserDataService.Instance.OnFriendDataChanged += HandleOnFriendListRefresh;
         
         _friendRequestOutstandingGO.SetActive(PersistentDataController.Instance.User.Friends.PendingSelfApproval.Count > 0);
@@ -143,9 +144,8 @@ public class SocialPanel : NonStackablePanel<SocialPanel>
     {
         if (UserDataService.Reference) 
         {
-            // This unsubscribes from OnFriendListRefresh, while AnimateIn subscribed to
-            // OnFriendDataChanged.
-            UserDataService.Instance.OnFriendListRefresh -= HandleOnFriendListRefresh;
+            // This unsubscribes from OnFriendDataChanged, the event AnimateIn subscribed to.
+            UserDataService.Instance.OnFriendDataChanged -= HandleOnFriendListRefresh;
         }
 
         base.OnDestroy();
