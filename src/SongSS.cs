@@ -11,7 +11,7 @@ public class SongSS : SpecialSkillBase
 	public ModifierTypeEnum Modifiers;
 	public bool CastOnAllies;
 	public float BasePercent;
-	public float PercentGainPerLvl = 10f;
+	public float PercentGainPerLvl = 0.1f;
 	public int Duration = 1;
 	public WaveProjectileEntity WaveProjectilePrefab;
 	private GameObject waveGO;
