@@ -4,8 +4,8 @@
 public class SoulStealPS : PassiveSkillBase
 {
 	// stores the values of the skill params
-	public float PercentToRecover = 5f;
-	public float PercentGainPerLvl = 0.5f;
+	public float PercentToRecover = 0.05f;
+	public float PercentGainPerLvl = 0.005f;
 	
 	public override string GetDescription (int skillLvl)
 	{
