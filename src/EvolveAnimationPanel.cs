@@ -80,7 +80,7 @@ public class EvolveAnimationPanel : StackablePanel<EvolveAnimationPanel>
 
 		EvolvedUnit = null;
 		// Frees the stack slot immediately, before the fade-out finishes.
-		StackablePanelStacks.Stacks[_stackId] = null;
+		if(_stackId >= 0) StackablePanelStacks.Stacks[_stackId] = null;
 		_stackId = -1;
 		transform.parent = null;
 

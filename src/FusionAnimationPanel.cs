@@ -105,7 +105,7 @@ public class FusionAnimationPanel : StackablePanel<FusionAnimationPanel>
       return;
     }
     _isShowing = false;
-    StackablePanelStacks.Stacks[_stackId] = null;
+    if (_stackId >= 0) StackablePanelStacks.Stacks[_stackId] = null;
     _stackId = -1;
     transform.parent = null;
     

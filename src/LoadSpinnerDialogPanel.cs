@@ -217,7 +217,7 @@ public class LoadSpinnerDialogPanel : StackablePanel<LoadSpinnerDialogPanel>
         _isShowing = false;
 
         // Frees the stack slot right away so the next panel can take it while the fade runs.
-        StackablePanelStacks.Stacks[_stackId] = null;
+        if (_stackId >= 0) StackablePanelStacks.Stacks[_stackId] = null;
         _stackId = -1;
         transform.parent = null;
 

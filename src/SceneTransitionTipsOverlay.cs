@@ -104,7 +104,7 @@ public class SceneTransitionTipsOverlay : StackablePanel<SceneTransitionTipsOver
 			_isShowing = false;
 		}
 		
-		StackablePanelStacks.Stacks[_stackId] = null;
+		if(_stackId >= 0) StackablePanelStacks.Stacks[_stackId] = null;
 		_stackId = -1;
 		
 		transform.parent = null;

@@ -84,7 +84,9 @@ public abstract class StackablePanel<T> : SolvaraMonoSingletonPanel<T> where T :
 
 		// Frees the slot first so the next AnimateIn can reuse it while this panel is still fading
 		// out.
-		StackablePanelStacks.Stacks[_stackId] = null;
+		if(_stackId >= 0) {
+			StackablePanelStacks.Stacks[_stackId] = null;
+		}
 		_stackId = -1;
 		transform.parent = null;
 

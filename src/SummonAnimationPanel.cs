@@ -115,7 +115,7 @@ public class SummonAnimationPanel : StackablePanel<SummonAnimationPanel> {
         if (!_isShowing) return;
 
         _isShowing = false;
-        StackablePanelStacks.Stacks[_stackId] = null;
+        if (_stackId >= 0) StackablePanelStacks.Stacks[_stackId] = null;
         _stackId = -1;
         transform.parent = null;
 

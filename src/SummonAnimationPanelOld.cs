@@ -59,7 +59,7 @@ public class SummonAnimationPanelOld : StackablePanel<SummonAnimationPanelOld> {
         if (!_isShowing) return;
 
         _isShowing = false;
-        StackablePanelStacks.Stacks[_stackId] = null;
+        if (_stackId >= 0) StackablePanelStacks.Stacks[_stackId] = null;
         _stackId = -1;
         transform.parent = null;
 
