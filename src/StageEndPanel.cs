@@ -176,7 +176,7 @@ public class StageEndPanel : StackablePanel<StageEndPanel>
 
     void HandleBgOnDown()
     {
-        if (SolvaraMonoSingleton<CoreGameManager>.Instance.Team1CurHP < 0) return;
+        if (SolvaraMonoSingleton<CoreGameManager>.Instance.Team1CurHP <= 0) return;
         // Once OK is visible the animation is over, so no speed-up is applied.
         if (_okBtn.gameObject.activeSelf) return;
         if (!_isShowing) return;
@@ -251,7 +251,9 @@ public class StageEndPanel : StackablePanel<StageEndPanel>
         {
             SolvaraMonoSingletonPanel<DialogPanel>.Instance.AnimateIn(0f);
             SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel(null, "You have insufficent gems. Do you wish to purchase some?", "Ok", "Cancel", true, true);
-            // This handler is added on each failed attempt; repeated taps add it again.
+            // Removing before adding keeps one subscription if the dialog is shown again before it
+            // closes; closing it drops every handler.
+            SolvaraMonoSingletonPanel<DialogPanel>.Instance.OkBtn.OnClick -= HandleOpenGemShopOkOnClick;
             SolvaraMonoSingletonPanel<DialogPanel>.Instance.OkBtn.OnClick += HandleOpenGemShopOkOnClick;
         }
     }
