@@ -6,8 +6,8 @@ using System.Collections.Generic;
 public class StingingSmogPS : PassiveSkillBase
 {
 	// stores the values of the skill params
-	public float PercentChance = 10f;
-	public float PercentGainPerLvl = 1f; // increase in percent chance per level
+	public float PercentChance = 0.1f;
+	public float PercentGainPerLvl = 0.01f; // increase in chance per level
 	public float DamageReductionPercent = 0.25f;
 	public int NumTurns = 2;
 
