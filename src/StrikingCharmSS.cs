@@ -7,8 +7,8 @@ public class StrikingCharmSS : SpecialSkillBase
 {
     public AttributeEnum AttributeType;
 	public int BaseCriticalHits = 1;
-	public float BaseDamageIncrease = 25f;
-	public float DamageGainPerLvl = 1f;
+	public float BaseDamageIncrease = 0.25f;
+	public float DamageGainPerLvl = 0.01f;
 	public int BlessingIncreaseHitCount = 3;
 	public int MaxHitCount = 3;
 	
