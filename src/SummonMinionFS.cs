@@ -100,14 +100,13 @@ public class SummonMinionFS : FriendshipSkillBase
             }
         }
 
-        if(activeCreepsInWave < MaxCreepPerWave)
+        if(activeCreepsInWave < MaxCreepPerWave && _summonableMinions.Count > 0)
         {
             // With no non-boss teammate left, two minions are summoned; otherwise only one.
             CreepUnitData[] creepUnits = new CreepUnitData[isThereExistingMinion ? 1 : 2];
             for(int i = 0; i < creepUnits.Length; i++)
             {
-                // Throws if the candidate list is empty, for example when the wave holds only
-                // bosses.
+                // The candidate list is non-empty here, so a random entry can always be picked.
                 CreepUnitData creepData = _summonableMinions[_random.Range(0, _summonableMinions.Count)];
 
                 // A new data object is filled field by field so that setting X and Y below leaves
