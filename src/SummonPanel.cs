@@ -363,7 +363,8 @@ public class SummonPanel : NonStackablePanel<SummonPanel>
             for (int i = 0; i < _summonTypesSpriteNames.Length; i++)
             {
                 _summonTypesIconSpriteIds[i] = iconSprite.GetSpriteIdByName(_summonTypesSpriteNames[i]);
-                _summonTypesIconTextSpriteIds[i] = iconTextSprite.GetSpriteIdByName(_summonTypesSpriteNames[i]);
+                _summonTypesIconTextSpriteIds[i] = iconTextSprite.GetSpriteIdByName(_summonTypesSpriteNames[i] +
+                    (SolvaraMonoSingleton<PersistentDataController>.Instance.User.PreferredLanguage == Language.Arabic ? "_Arabic" : ""));
             }
         }
         int spriteIdx = rowIdx % _summonTypesSpriteNames.Length;
