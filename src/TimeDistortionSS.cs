@@ -55,16 +55,16 @@ public class TimeDistortionSS : SpecialSkillBase
 			CreepUnit creep = enemy as CreepUnit;
 			if (creep != null)
 			{
-				// Creeps get one random attack delayed by 1, not by NumOfTurnsCdIncreasesBy.
-				creep.IncreaseAtkCd(1, _random.Range(0, creep.FSSkills.Length));
+				// Creeps get one random attack delayed by NumOfTurnsCdIncreasesBy.
+				creep.IncreaseAtkCd(NumOfTurnsCdIncreasesBy, _random.Range(0, creep.FSSkills.Length));
 			}
 			else
 			{
     			UserUnit user = enemy as UserUnit;
     			if (user)
     			{
-    			    // Player units instead wait one more turn for their special skill.
-    			    user.SpecialSkillTurnsBeforeUsable++;
+    			    // Player units instead wait NumOfTurnsCdIncreasesBy more turns for their special skill.
+    			    user.SpecialSkillTurnsBeforeUsable += NumOfTurnsCdIncreasesBy;
     			}
 			}
 		}
