@@ -1073,7 +1073,7 @@ public class TutorialPanel : StackablePanel<TutorialPanel> {
 		// missionData stay null if there is none.
 		for (int i = 0; i < MissionPanel.Instance.QuickScrollableArea.ScrollListDisplayCount; i++) {
 			missionItem = MissionPanel.Instance.QuickScrollableArea.ScrollListItemInstances [i] as MissionPanelScrollItem;
-			if (missionItem.AttachedMission.IsComplete && !missionItem.AttachedMission.Claimed) {
+			if (missionItem.gameObject.activeSelf && missionItem.AttachedMission.IsComplete && !missionItem.AttachedMission.Claimed) {
 				missionData = missionItem.AttachedMission;
 
 				Go.to(_foregroundTransform, 0.5f, new TweenConfig().scale(Vector3.one));
@@ -1095,13 +1095,14 @@ public class TutorialPanel : StackablePanel<TutorialPanel> {
 			yield return null;
 		}
 		
-		// Finishing depends on the player claiming that mission.
-		while(!missionData.Claimed) {
+		// When such a mission was found, finishing depends on the player claiming it.
+		while(missionData != null && !missionData.Claimed) {
 			yield return null;
 		}
 
 		_pointerSprite.gameObject.SetActive(false);
-		missionItem.CollectBtn.transform.position = oldBtnPos;
+		if (missionData != null)
+			missionItem.CollectBtn.transform.position = oldBtnPos;
 		_tutorialSprite.transform.localPosition = new Vector3(250,350, _tutorialSprite.transform.localPosition.z);
 		
 		_titleTextMesh.text = "GOOD LUCK";

@@ -208,5 +208,20 @@ namespace Game.Tests
 			Assert.True(User.Progression.TutorialClearedTimestamp > 0);
 			RunUntil(() => Server.accounts[User.MongoId].User.Progression.TutorialClearedTimestamp == User.Progression.TutorialClearedTimestamp);
 		}
+
+		// With no achievement ready to claim, the quest lesson still comes to its end.
+		[Fact]
+		public void QuestLessonWithNothingToClaimStillEnds()
+		{
+			AtGuide(3, 10, 50, 3);
+			foreach (MissionData m in User.LifetimeMissions) m.IsComplete = false;
+			Do("drag 320 100 320 100", "wait 1");
+			TapPointed("MainMenuBtmBar/HomeBtn");
+			Do("drag 320 100 320 100", "wait 1");
+			TapPointed("MainMenuBtmBar/_additionalUIBtnUI/_missionBtn");
+			TapPointed("MissionPanel/_btnLifetimeMission");
+			Do("wait 6", "drag 320 100 320 100", "wait 1");
+			Assert.True(User.Progression.TutorialClearedTimestamp > 0);
+		}
 	}
 }
