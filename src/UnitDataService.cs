@@ -58,9 +58,9 @@ public class UnitDataService : SolvaraMonoSingleton<UnitDataService>
 
     public UnitData GetLocalGameUnitData(int unitNum)
     {
-        // Unit numbers are 1-based, so unit 1 reads index 0. The upper bound excludes the last
-        // element, so for a 10-entry array only 1 to 9 pass.
-        if (unitNum > 0 && unitNum < SolvaraMonoSingleton<PersistentDataController>.Instance.Units.Length)
+        // Unit numbers are 1-based, so unit 1 reads index 0. The upper bound includes the last
+        // element, so for a 10-entry array 1 to 10 pass.
+        if (unitNum > 0 && unitNum <= SolvaraMonoSingleton<PersistentDataController>.Instance.Units.Length)
         {
             return SolvaraMonoSingleton<PersistentDataController>.Instance.Units[unitNum - 1];
         }
