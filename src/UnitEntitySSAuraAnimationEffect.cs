@@ -18,8 +18,11 @@ public class UnitEntitySSAuraAnimationEffect : BaseAnimationEffect
     /// </summary>
     private List<UnitEntitySSAuraAnimationEffect> _children = new List<UnitEntitySSAuraAnimationEffect>();
 
+    private bool _deactivating;
+
     public override void Activate()
     {
+        _deactivating = false;
         transform.parent = CasterUnit.transform;
 
         transform.localPosition = new Vector3(0f, 0f, 0.1f);
@@ -92,8 +95,9 @@ public class UnitEntitySSAuraAnimationEffect : BaseAnimationEffect
     {
         // Guards against running twice, because both the parent and each child can call
         // Deactivate.
-        if (!gameObject.activeSelf)
+        if (!gameObject.activeSelf || _deactivating)
             return;
+        _deactivating = true;
 
         if (_particleSys)
             _particleSys.Stop();
@@ -106,6 +110,7 @@ public class UnitEntitySSAuraAnimationEffect : BaseAnimationEffect
             }
                 
         }
+        _children.Clear();
 
         // Recycles after one particle lifetime, so live particles finish. If there is no particle
         // system, the object is not recycled here.
