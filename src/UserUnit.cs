@@ -687,9 +687,9 @@ public class UserUnit : UnitEntity
 		}
 		else
 		{
-			// Adds the clamped new magnitude along the current direction on top of the existing
-			// velocity. With zero current magnitude the division gives NaN components.
-			_mvtControl.velocity += _mvtControl.velocity / magnitude * Mathf.Min(magnitude + num2, (float)MAX_SPD * ATTACK_MOVE_SPD_TO_VEL_MULTIPLER);
+			// Sets the velocity to the clamped new magnitude along the current direction. With
+			// zero current magnitude the division gives NaN components.
+			_mvtControl.velocity = _mvtControl.velocity / magnitude * Mathf.Min(magnitude + num2, (float)MAX_SPD * ATTACK_MOVE_SPD_TO_VEL_MULTIPLER);
 			float num3 = ((float)TotalSpd / SPD_TO_MOVE_TIME_SEC + BASE_MOVE_TIME) * mult01;
 			// Positive boosts only lengthen move time and negative ones only shorten it, even when
 			// the formula's sign differs because TotalSpd is low.
