@@ -13,7 +13,7 @@ public class VenomousPS : PassiveSkillBase
 
 	public override string GetDescription (int skillLvl)
 	{
-		return ((skillLvl - 1) * ChanceGain + PercentChance).ToString ("#0.#%") + " chance to poison enemies upon striking.";
+		return (((skillLvl - 1) * ChanceGain + PercentChance) / 100f).ToString ("#0.#%") + " chance to poison enemies upon striking.";
 	}
 
 	public override void Init (UnitEntity unitEntity, int skillLvl)
@@ -23,7 +23,7 @@ public class VenomousPS : PassiveSkillBase
 		_random = new UnityRandom (unitEntity.UnitIdx + CoreGameManager.Setup.RandomSeed);
 
 		unitEntity.CollidedWithEnemyUnit += delegate(UnitEntity obj) {
-			if (_random.Range (0f, 1f) < PercentChance + ChanceGain * (skillLvl - 1)) {
+			if (_random.Range (0f, 1f) < (PercentChance + ChanceGain * (skillLvl - 1)) / 100f) {
 				var poisonStatus = obj.StatusControl.Find<PoisonStatus> (name, _unitEntity);
 				if (poisonStatus == null) {
 					poisonStatus = new PoisonStatus ();
