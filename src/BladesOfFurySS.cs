@@ -11,7 +11,7 @@ public class BladesOfFurySS : SpecialSkillBase
 	public SlashEntity SlashPrefab;
 	public int NumberOfTimesToHit = 7;
 	public float Radius;
-	public float PercentGainPerLvl = 10f;
+	public float PercentGainPerLvl = 0.1f;
 	private UnityRandom _random;
 
 	public override void Init(UnitEntity unitEntity, int skillLvl)

@@ -4,7 +4,7 @@
 public class ChainDamageSS : SpecialSkillBase
 {
 	public float BaseAtkPercentBonus;
-	public float PercentGainPerLvl = 10f;
+	public float PercentGainPerLvl = 0.1f;
 	private int _count;
 	private int _addedAttack;
 

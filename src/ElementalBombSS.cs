@@ -7,7 +7,7 @@ public class ElementalBombSS : SpecialSkillBase
 {
 	public float BasePercentage;
 	public ElementalBombEntity ElementalBombPrefab;
-	public float PercentGainPerLvl = 10f;
+	public float PercentGainPerLvl = 0.1f;
 	public float AnimationRadius = 200f;
 
 	public override string GetDescription(int skillLvl)

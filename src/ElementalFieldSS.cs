@@ -6,7 +6,7 @@ using UnityEngine;
 public class ElementalFieldSS : SpecialSkillBase
 {
 	public float BasePercentage;
-	public float PercentGainPerLvl = 10f;
+	public float PercentGainPerLvl = 0.1f;
 
 	public override string GetDescription(int skillLvl)
 	{

@@ -7,7 +7,7 @@ public class ElementalHealingSS : SpecialSkillBase
 {
 	public float BasePercentage;
 	public HealingWaveEntity HealingWavePrefab;
-	public float PercentGainPerLvl = 10f;
+	public float PercentGainPerLvl = 0.1f;
 
 	public override string GetDescription(int skillLvl)
 	{

@@ -8,7 +8,7 @@ public class EnragePS : PassiveSkillBase {
     public ModifierTypeEnum Modifiers;
     public float PercentHpToActivate;
     public float BasePercentBonus;
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
     public EnrageEffect EnrageEffectPrefab;
 
     private bool _activated;

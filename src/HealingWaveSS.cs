@@ -7,7 +7,7 @@ public class HealingWaveSS : SpecialSkillBase
 {
 	public HealingWaveEntity HealingWavePrefab;
     public float BasePercentage;
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
 
     public override string GetDescription(int skillLvl)
     {

@@ -7,7 +7,7 @@ public class LatentPotentialPS : PassiveSkillBase
 {
     [BitMaskAttribute(typeof(ModifierTypeEnum))]
     public ModifierTypeEnum Modifiers;
-    public float PercentGainPerLvl = 10;
+    public float PercentGainPerLvl = 0.1f;
     public int Duration;
     public float BasePercentBonus;
     public UnitEntitySSAuraAnimationEffect AuraPrefab;

@@ -8,7 +8,7 @@ public class LovingHeartsSS : SpecialSkillBase
 {
     public LovingHeartsEffect LovingHeartsPrefab;
     public float BasePercentBonus;
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
     public int MaxHeartsSpawnable = 5;
 
     UnityRandom _random;

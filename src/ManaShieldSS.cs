@@ -7,7 +7,7 @@ using UnityEngine;
 public class ManaShieldSS : SpecialSkillBase
 {
     public float BasePercent;
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
     public PowerBoostEffect PowerBoostPrefab;
     int _shieldAmt;
 

@@ -78,7 +78,7 @@ public class MassHealingFS : FriendshipSkillBase
 	public float BasePercentage;
 
 	// Token: 0x04005065 RID: 20581
-	public float PercentGainPerLvl = 10f;
+	public float PercentGainPerLvl = 0.1f;
 
 	// Token: 0x04005066 RID: 20582
 	public HealingWaveEntity HealingWavePrefab;

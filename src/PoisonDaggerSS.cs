@@ -7,7 +7,7 @@ public class PoisonDaggerSS : SpecialSkillBase
 {
     public int PoisonDuration = 1;
     public float BaseAtkPercentBonus;
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
     public int NumOfEnemyRicochets = 1;
 
     int _count;

@@ -8,7 +8,7 @@ public class PrecisionAssaultSS
     : SpecialSkillBase
 {
     public float BasePercentBonus;
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
     public PrecisionAssaultEffect PrecisionAssaultPrefab;
 
     int _addedAtk;

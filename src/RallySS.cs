@@ -10,7 +10,7 @@ public class RallySS : SpecialSkillBase
     [BitMask(typeof(ModifierTypeEnum))]
     public ModifierTypeEnum Modifiers;
     public float BasePercent;
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
     public int Duration = 1;
     public PowerBoostEffect PowerBoostPrefab;
 

@@ -8,7 +8,7 @@ public class RejuvenationSS
     : SpecialSkillBase
 {
     public float BasePercentBonus;
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
     public int Duration = 3;
     public RejuvenationEffect RejuvenationAuraPrefab;
 

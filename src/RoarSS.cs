@@ -8,7 +8,7 @@ public class RoarSS : SpecialSkillBase
     [BitMask(typeof(ModifierTypeEnum))]
     public ModifierTypeEnum Modifiers;
     public float BasePercent;
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
     public int Duration = 1;
     public WaveProjectileEntity WaveProjectilePrefab;
 

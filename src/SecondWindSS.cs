@@ -4,7 +4,7 @@
 public class SecondWindSS : SpecialSkillBase
 {
     public float BaseSpdPercentBonus;
-    public float PercentGainPerLvl = 10f;
+    public float PercentGainPerLvl = 0.1f;
     public int NumRebounds = 1;
 
     int _count;

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 public class TimeDistortionSS : SpecialSkillBase
 {
 	public float BasePercentBonus;
-	public float PercentGainPerLvl = 10f;
+	public float PercentGainPerLvl = 0.1f;
 	public int NumOfTurnsCdIncreasesBy = 2;
 	private List<UnitEntity> _slowedUnits = new List<UnitEntity>();
 	private UserUnit _skillActiveOnUnit;
