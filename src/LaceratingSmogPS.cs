@@ -6,8 +6,8 @@ using UnityEngine;
 /// </summary>
 public class LaceratingSmogPS : PassiveSkillBase
 {
-    public float PercentChance = 10f;
-    public float PercentGainPerLvl = 1f;
+    public float PercentChance = 0.1f;
+    public float PercentGainPerLvl = 0.01f;
     public int NumTurns = 3;
 
     private UnityRandom _random;
@@ -80,7 +80,7 @@ public class LaceratingSmogPS : PassiveSkillBase
         }
 
         // Here a hit rolls successfully when the chance is greater than or equal to the roll.
-        // Defaults of 10 and 1 make this always true, so scene values are expected as fractions.
+        // Defaults of 0.1 and 0.01 are fractions, as scene values are expected to be.
         if(PercentChance + PercentGainPerLvl * (_skillLvl - 1) >= _random.Range(0f, 1f))
         {
             // Looked up by skill name and source unit, so each caster keeps at most one Bleed from

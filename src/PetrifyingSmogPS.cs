@@ -12,8 +12,8 @@ public class PetrifyingSmogPS : PassiveSkillBase {
 	private UnityRandom _random;
 	private Job _removeDelegates;
 	private List<FriendshipSkillEntity> _curEntities = new List<FriendshipSkillEntity>();
-	public float PercentChance = 10f;
-	public float PercentGainPerLvl = 1f;
+	public float PercentChance = 0.1f;
+	public float PercentGainPerLvl = 0.01f;
 	public int NumTurns = 1;
 
 	public override string GetDescription(int skillLvl) {

@@ -9,8 +9,8 @@ public class PickpocketPS : PassiveSkillBase {
 	/// Total coins dropped by this skill so far, never allowed past MaxAmt.
 	/// </summary>
 	private int _amtSoFar;
-	public float PercentageChance = 2f;
-	public float ChanceGain = 0.2f;
+	public float PercentageChance = 0.02f;
+	public float ChanceGain = 0.002f;
 	public int MaxAmt = 1000;
 
 	public override string GetDescription(int skillLvl) {

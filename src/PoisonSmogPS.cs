@@ -11,8 +11,8 @@ public class PoisonSmogPS : PassiveSkillBase {
 	private UnityRandom _random;
 	private Job _removeDelegates;
 	private List<FriendshipSkillEntity> _curEntities = new List<FriendshipSkillEntity>();
-	public float PercentChance = 10f;
-	public float PercentGainPerLvl = 1f;
+	public float PercentChance = 0.1f;
+	public float PercentGainPerLvl = 0.01f;
 	public int NumTurns = 3;
 
 	public override string GetDescription(int skillLvl) {

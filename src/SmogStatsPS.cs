@@ -9,11 +9,11 @@ public class SmogStatsPS : PassiveSkillBase
     [BitMask(typeof(ModifierTypeEnum))]
     public ModifierTypeEnum Modifiers;
     /// <summary>
-    /// The chance is compared against a roll in [0,1). With the default of 10, every hit procs, and
-    /// the description shows "1000%".
+    /// The chance is compared against a roll in [0,1). With the default of 0.1, 10% of hits proc, and
+    /// the description shows "10%".
     /// </summary>
-    public float PercentChance = 10f;
-    public float PercentGainPerLvl = 1f; // increase in percent chance per level
+    public float PercentChance = 0.1f;
+    public float PercentGainPerLvl = 0.01f; // increase in chance per level
     public float ModifierPercent = 0.1f;
     public int NumTurns = 2;
 
