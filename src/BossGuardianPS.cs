@@ -3,8 +3,8 @@
 /// Adds a damage-reduction status to itself once at Init, with a duration of -1.
 /// </summary>
 public class BossGuardianPS : PassiveSkillBase {
-    public float BasePercentBonus = 10f;
-    public float PercentGainPerLvl = 1f;
+    public float BasePercentBonus = 0.1f;
+    public float PercentGainPerLvl = 0.01f;
 
     public override string GetDescription(int skillLvl) {
         return "Creates a status on self that reduces " + (this.BasePercentBonus + this.PercentGainPerLvl * (skillLvl - 1)).ToString("#0.#%") + " of damage taken.";

@@ -7,11 +7,11 @@ using UnityEngine;
 public class EnergyManipulationSS : SpecialSkillBase
 {
 	/// <summary>
-	/// 10f formats as 1000% under the percent format, so the fields are expected to be set as
+	/// 0.1f formats as 10% under the percent format, so the fields are expected to be set as
 	/// fractions.
 	/// </summary>
-	public float BasePercentage = 10f;
-	public float PercentGainPerLvl = 1f;
+	public float BasePercentage = 0.1f;
+	public float PercentGainPerLvl = 0.01f;
 	public int IncreasedDuration = 1;
 
 	public override string GetDescription(int skillLvl)

@@ -9,8 +9,8 @@ public class MendingPollenPS : PassiveSkillBase
 {
     [BitMaskAttribute(typeof(PollenAffectedSkill))]
     public PollenAffectedSkill AffectedFS;
-    public float PercentToHeal = 50f;
-    public float PercentGainPerLvl = 1f;
+    public float PercentToHeal = 0.5f;
+    public float PercentGainPerLvl = 0.01f;
 
     /// <summary>
     /// Holds the unit indices already healed this turn; it is cleared whenever the turn changes.

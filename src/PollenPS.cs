@@ -10,8 +10,8 @@ public class PollenPS : PassiveSkillBase {
 	/// Only SporeBurst is checked against this mask.
 	/// </summary>
 	[BitMask(typeof(PollenAffectedSkill))] public PollenAffectedSkill AffectedFS;
-	public float PercentGain = 10;
-	public float PercentGainPerLvl = 1f;
+	public float PercentGain = 0.1f;
+	public float PercentGainPerLvl = 0.01f;
 	public int Duration = 2;
 	private bool _hasActivatedToast;
 

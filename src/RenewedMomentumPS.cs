@@ -7,8 +7,8 @@ public class RenewedMomentumPS : PassiveSkillBase {
 	private float _initialPower;
 	private int _collidedWithWall;
 	private bool _collidedWithEnemyUnit;
-	public float BasePercentBonus = 10f;
-	public float PercentGainPerLvl = 1f;
+	public float BasePercentBonus = 0.1f;
+	public float PercentGainPerLvl = 0.01f;
 	public int ReboundTimes = 2;
 
 	public override string GetDescription(int skillLvl) {

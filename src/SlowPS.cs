@@ -5,8 +5,8 @@
 public class SlowPS : PassiveSkillBase
 {
 	// stores the values of the skill params
-	public float BasePercent = 1f; // initial value of added SPD value calculated from unit's SPD
-	public float PercentGainPerLvl = 1f; // increase in percent of added SPD
+	public float BasePercent = 0.1f; // initial value of added SPD value calculated from unit's SPD
+	public float PercentGainPerLvl = 0.05f; // increase in percent of added SPD
 
 	private UnityRandom _random;
 
