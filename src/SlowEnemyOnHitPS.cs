@@ -18,14 +18,14 @@ public class SlowEnemyOnHitPS : PassiveSkillBase {
 	}
 
 	public override string GetDescription(int skillLvl) {
-		return ((skillLvl - 1) * ChanceGain + PercentChance).ToString("#0.#%") + " chance to slow down 1 enemy attack by 1 turn upon striking.";
+		return (((skillLvl - 1) * ChanceGain + PercentChance) / 100f).ToString("#0.#%") + " chance to slow down 1 enemy attack by 1 turn upon striking.";
 	}
 
 	public override void Init(UnitEntity unitEntity, int skillLvl) {
 		base.Init(unitEntity, skillLvl);
 		_random = new UnityRandom(unitEntity.UnitIdx + CoreGameManager.Setup.RandomSeed);
 		unitEntity.CollidedWithEnemyUnit += (obj) => {
-			if (_random.Range(0f, 1f) < PercentChance + ((skillLvl - 1) * ChanceGain)) {
+			if (_random.Range(0f, 1f) < (PercentChance + ((skillLvl - 1) * ChanceGain)) / 100f) {
 				if (_slowedUnits == null || !_slowedUnits.Contains(obj)) {
 					// The unit is recorded before the cooldown check, so a skipped slow still uses
 					// up its once-per-turn chance.
