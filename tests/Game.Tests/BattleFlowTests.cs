@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	// Jobs 19-24: creep turns, the arena AI's turn, waves, the stage's end and its rewards, the in-battle menu, and
+	// Creep turns, the arena AI's turn, waves, the stage's end and its rewards, the in-battle menu, and
 	// saving and resuming a battle. The battle is entered the way PreBattlePanel enters it (the server starts the
 	// game, the setup is filled, CoreGameScene loads); from there the Player's taps and drags drive it.
 	[Collection("Engine")]

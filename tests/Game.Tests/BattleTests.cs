@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	// Jobs 13-18: start a story stage, aim and shoot, special skills, support (friendship) skills, passive skills and
+	// Start a story stage, aim and shoot, special skills, support (friendship) skills, passive skills and
 	// statuses, driven as a user does through the Player; then rules of the battle, through the game's own classes.
 	[Collection("Engine")]
 	public class BattleTests : SignedUpPlayerTest

@@ -91,7 +91,7 @@ namespace Game.Tests
 	[Collection("Engine")]
 	public class EconomyTests : SignedUpPlayerTest
 	{
-		// Job 38: a premium summon pays the gems, and the unit the server rolled joins the box and is shown (and told of
+		// A premium summon pays the gems, and the unit the server rolled joins the box and is shown (and told of
 		// in the chat when it is flagged so).
 		[Fact]
 		public void PremiumSummonPaysGemsAndAddsTheRolledUnit()
@@ -111,7 +111,7 @@ namespace Game.Tests
 			Assert.Equal(rolled.IsToastWhenSummon > 0, Host.Screen().Contains("_headerText/UnitNameText: \"" + rolled.Name + "\""));
 		}
 
-		// Job 39: the shop sells inventory space for gems behind a confirmation.
+		// The shop sells inventory space for gems behind a confirmation.
 		[Fact]
 		public void ShopExpandsTheInventoryForGems()
 		{
@@ -145,7 +145,7 @@ namespace Game.Tests
 			Assert.Equal(90, Server.accounts[User.MongoId].User.Currencies.Gems);
 		}
 
-		// Job 40: a gem pack is booked only once the store has been paid; the billing stand-in answers unpaid
+		// A gem pack is booked only once the store has been paid; the billing stand-in answers unpaid
 		// unless the test approves the purchase.
 		[Fact]
 		public void GemPackIsBookedOnlyWhenTheStoreIsPaid()
@@ -231,7 +231,7 @@ namespace Game.Tests
 			Assert.Equal(1, Server.accounts[User.MongoId].PackagesBought["pkgstarter"]);
 		}
 
-		// Job 41: the top bar counts stamina back with the server clock and queues the "stamina full" notification.
+		// The top bar counts stamina back with the server clock and queues the "stamina full" notification.
 		[Fact]
 		public void StaminaComesBackWithTimeAndTheFullNotificationIsQueued()
 		{
@@ -250,7 +250,7 @@ namespace Game.Tests
 			Assert.Equal(19, User.Currencies.Stamina);
 		}
 
-		// Job 41: notifications turned off in the preferences stay off in the save, and spending stamina then queues no
+		// Notifications turned off in the preferences stay off in the save, and spending stamina then queues no
 		// "stamina full" notification; tapped again, they are back on.
 		[Fact]
 		public void NotificationsTurnedOffQueueNoStaminaFullNotification()
@@ -269,7 +269,7 @@ namespace Game.Tests
 			Assert.True(PersistentDataController.Instance.UserPref.NotificationOn);
 		}
 
-		// Job 38: the orb summon (the carousel's next type) summons one, then as many as the orbs pay for, each paid
+		// The orb summon (the carousel's next type) summons one, then as many as the orbs pay for, each paid
 		// in orbs; several summoned units are listed together. The summon panel shows the server's advert image.
 		[Fact]
 		public void OrbSummonsOneAndSeveralForOrbs()
@@ -308,7 +308,7 @@ namespace Game.Tests
 			Assert.Equal(10, Server.accounts[User.MongoId].User.Currencies.Gems);
 		}
 
-		// Job 41: the arena counts its tickets back with the server clock, showing the time to the next one.
+		// The arena counts its tickets back with the server clock, showing the time to the next one.
 		[Fact]
 		public void ArenaTicketsComeBackWithTimeAndTheCountdownIsShown()
 		{

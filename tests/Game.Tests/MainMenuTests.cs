@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	// Jobs 9-12 (main menu, calendar, news, adventure map) and 32-37 (units), driven as a user does through the Player.
+	// The main menu, calendar, news, adventure map and units, driven as a user does through the Player.
 	[Collection("Engine")]
 	public class MainMenuTests : SignedUpPlayerTest
 	{
@@ -36,7 +36,7 @@ namespace Game.Tests
 		/// <summary>The player's account in the server's books.</summary>
 		UserData Books { get { return Server.accounts[User.MongoId].User; } }
 
-		// Job 9: the home screen shows the active team and the mail badge; leaving it lets the queued pop-ups show
+		// The home screen shows the active team and the mail badge; leaving it lets the queued pop-ups show
 		// (the daily calendar); the back key closes the open panel, then asks to quit.
 		[Fact]
 		public void MainMenuHomeScreenQueuesPopUpsAndBackKeyClosesPanels()
@@ -56,7 +56,7 @@ namespace Game.Tests
 			Assert.Contains("Do you wish to quit the game?", Host.Screen());
 		}
 
-		// Job 10: the calendar pops up once a server day and claims today's reward.
+		// The calendar pops up once a server day and claims today's reward.
 		[Fact]
 		public void DailyCalendarClaimsTodaysReward()
 		{
@@ -73,7 +73,7 @@ namespace Game.Tests
 			Assert.Equal(1, User.CalendarRecords.NumOfCalendarCollectionThisMonth);
 		}
 
-		// Job 11: the news button opens the server's news page in the web view; closing it records the view.
+		// The news button opens the server's news page in the web view; closing it records the view.
 		[Fact]
 		public void NewsButtonShowsTheServersNewsPage()
 		{
@@ -88,7 +88,7 @@ namespace Game.Tests
 			Assert.True(PersistentDataController.Instance.UserPref.NewsPanelLastViewTimestamp > 0);
 		}
 
-		// Job 12: a chapter on the map opens its stage list, which shows only the stages whose requirements are met.
+		// A chapter on the map opens its stage list, which shows only the stages whose requirements are met.
 		[Fact]
 		public void MapChapterListsItsOpenStages()
 		{
@@ -109,7 +109,7 @@ namespace Game.Tests
 			RunUntil(() => Books.Currencies.Stamina == stamina - 2);
 		}
 
-		// Job 12: the home panel's story icon opens the chapter where the map token stands (Green Fields on a new
+		// The home panel's story icon opens the chapter where the map token stands (Green Fields on a new
 		// account, and the map's first chapter while the token stands on the events node); a stage starts from it.
 		[Fact]
 		public void HomeStoryIconOpensTheChapterOfTheMapToken()
@@ -143,7 +143,7 @@ namespace Game.Tests
 			StartStage();
 		}
 
-		// Job 32: a team slot takes a unit from the inventory within the cost limit; leaving sends the setup.
+		// A team slot takes a unit from the inventory within the cost limit; leaving sends the setup.
 		[Fact]
 		public void TeamSetupPutsAUnitInASlot()
 		{
@@ -156,7 +156,7 @@ namespace Game.Tests
 			Assert.Equal(User.GetTeamSlot(0, 1).MongoId, Books.TeamData[0][1]);
 		}
 
-		// Job 33: fusing a material into a unit costs coins, removes the material and gives its exp.
+		// Fusing a material into a unit costs coins, removes the material and gives its exp.
 		[Fact]
 		public void FusionFeedsAMaterialToAUnit()
 		{
@@ -174,7 +174,7 @@ namespace Game.Tests
 			Assert.DoesNotContain(User.Units, u => u.UnitNum == 170);
 		}
 
-		// Job 34: a unit at its max level evolves with materials of its rarity into its evolved form.
+		// A unit at its max level evolves with materials of its rarity into its evolved form.
 		[Fact]
 		public void EvolveTurnsAMaxLevelUnitIntoItsEvolvedForm()
 		{
@@ -191,7 +191,7 @@ namespace Game.Tests
 			Assert.Contains("SUCCESS!", Host.Screen());
 		}
 
-		// Job 35: a unit picked in the sell grid is sold for its sell value.
+		// A unit picked in the sell grid is sold for its sell value.
 		[Fact]
 		public void SellingAUnitGivesItsSellValue()
 		{
@@ -206,7 +206,7 @@ namespace Game.Tests
 			Assert.Equal(5050, Books.Currencies.Coins);
 		}
 
-		// Job 36: the inventory opens a unit's details (stats, skills); its lock is kept and sent on leaving; the
+		// The inventory opens a unit's details (stats, skills); its lock is kept and sent on leaving; the
 		// gallery opens the details of a unit owned before.
 		[Fact]
 		public void UnitDetailsShowStatsAndLockTheUnit()
@@ -229,7 +229,7 @@ namespace Game.Tests
 			Assert.Contains("_nameTextMesh: \"Emberpup\"", Host.Screen());
 		}
 
-		// Job 37: the leader button's dialog opens the leader picker; the unit picked becomes the leader.
+		// The leader button's dialog opens the leader picker; the unit picked becomes the leader.
 		[Fact]
 		public void LeaderUnitIsChosenFromTheInventory()
 		{
@@ -242,7 +242,7 @@ namespace Game.Tests
 			Assert.Null(NonStackablePanelCurrentDisplay.CurrentDisplayedPanel);
 		}
 
-		// Job 9: back in the game after more than five minutes away, the services are reset and the game reloads
+		// Back in the game after more than five minutes away, the services are reset and the game reloads
 		// through the preload scene; a short break changes nothing.
 		[Fact]
 		public void ResumingAfterFiveMinutesAwayReloadsThroughThePreloadScene()
@@ -263,7 +263,7 @@ namespace Game.Tests
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && MainMenuTopBar.Reference && MainMenuTopBar.Reference.NameTextMesh.text == "Tester", 60f);
 		}
 
-		// Job 35: units in a team or locked cannot be picked for sale.
+		// Units in a team or locked cannot be picked for sale.
 		[Fact]
 		public void TeamAndLockedUnitsCannotBeSold()
 		{
@@ -277,7 +277,7 @@ namespace Game.Tests
 			Assert.Contains("_sellUnitsSelectedCountTextMesh: \"1/10\"", Host.Screen());
 		}
 
-		// Job 34: a unit below its max level is refused with a message, and nothing is sent.
+		// A unit below its max level is refused with a message, and nothing is sent.
 		[Fact]
 		public void EvolveRefusesAUnitBelowItsMaxLevel()
 		{
@@ -290,7 +290,7 @@ namespace Game.Tests
 		}
 
 
-		// Job 12: an event chapter whose limited time ran out is reopened for gems from the events list.
+		// An event chapter whose limited time ran out is reopened for gems from the events list.
 		[Fact]
 		public void EndedLimitedTimeEventIsReopenedForGems()
 		{
@@ -306,7 +306,7 @@ namespace Game.Tests
 			Assert.Equal(50, User.Currencies.Gems);
 		}
 
-		// Job 11: above level 4 the news opens by itself at the start of the day's first visit, not again that day.
+		// Above level 4 the news opens by itself at the start of the day's first visit, not again that day.
 		[Fact]
 		public void NewsOpensByItselfOnceADayAboveLevel4()
 		{
@@ -321,7 +321,7 @@ namespace Game.Tests
 			Assert.False(SolvaraWebViewService.Instance.IsShowing);
 		}
 
-		// Job 36: the details of a newly summoned unit offer a share, which posts to Facebook.
+		// The details of a newly summoned unit offer a share, which posts to Facebook.
 		[Fact]
 		public void NewUnitDetailsShareToFacebook()
 		{
@@ -343,7 +343,7 @@ namespace Game.Tests
 			}
 		}
 
-		// Job 12: hard mode is locked until every stage of the area is cleared in normal; then the mode button switches
+		// Hard mode is locked until every stage of the area is cleared in normal; then the mode button switches
 		// between the lists, and a hard stage starts from the hard list, booked under its hard clear key.
 		[Fact]
 		public void HardModeOpensOnceTheAreaIsClearedInNormal()
@@ -376,7 +376,7 @@ namespace Game.Tests
 			Assert.True(Books.Progression.StagesCleared.ContainsKey("1-1-1_D2"));
 		}
 
-		// Job 12: without the gems, reopening an ended event is refused and the gem shop is offered instead.
+		// Without the gems, reopening an ended event is refused and the gem shop is offered instead.
 		[Fact]
 		public void ReopeningAnEventWithoutTheGemsOffersTheGemShop()
 		{
@@ -391,7 +391,7 @@ namespace Game.Tests
 			Assert.Equal(5, User.Currencies.Gems);
 		}
 
-		// Job 32: a unit whose cost would take the team over the cost limit is refused (its icon reads COST).
+		// A unit whose cost would take the team over the cost limit is refused (its icon reads COST).
 		[Fact]
 		public void TeamSetupRefusesAUnitOverTheCostLimit()
 		{
@@ -411,7 +411,7 @@ namespace Game.Tests
 			Assert.Null(User.GetTeamSlot(0, 2));
 		}
 
-		// Job 33: a fusion the player's coins cannot pay for is refused, and nothing is fused.
+		// A fusion the player's coins cannot pay for is refused, and nothing is fused.
 		[Fact]
 		public void FusionWithoutTheCoinsIsRefused()
 		{

@@ -23,7 +23,7 @@ namespace Game.Tests
 			_out = output;
 		}
 
-		// Job 28: the host picks a stage's co-op and a team, which opens the private room "<name>coop"; a friend on another
+		// The host picks a stage's co-op and a team, which opens the private room "<name>coop"; a friend on another
 		// Player joins by the host's name with a team; the host starts; the server starts the game and both Players load
 		// the battle of the shared team, where each unit's owner plays its turn and the others resync from its snapshot.
 		[Fact]
@@ -60,7 +60,7 @@ namespace Game.Tests
 			}
 		}
 
-		// Job 29: a host opens the room "<name>duel"; a rival on another Player joins it by the host's name; the host starts,
+		// A host opens the room "<name>duel"; a rival on another Player joins it by the host's name; the host starts,
 		// both load the duel (the host as team 1), and they play alternate turns, each game following the other's moves.
 		[Fact]
 		public void LiveDuelHostOpensARoomARivalJoinsByNameAndBothStartTheDuel()
@@ -92,7 +92,7 @@ namespace Game.Tests
 				rival.WaitFor(s => s.Contains("[CoreGameBtmPanel]\n" + damaged));
 			}
 		}
-		// Job 28, to its end: the host and the friend each play their own unit's turns until the stage is won; both games
+		// A co-op stage to its end: the host and the friend each play their own unit's turns until the stage is won; both games
 		// show the stage's end, and the server books the won stage for both players.
 		[Fact]
 		public void CoOpBattlePlayedToItsEndIsBookedForBothPlayers()
@@ -124,7 +124,7 @@ namespace Game.Tests
 			}
 		}
 
-		// Job 29, to its end: host and rival take turns shooting at the other's unit until one team has no HP left; both
+		// A live duel to its end: host and rival take turns shooting at the other's unit until one team has no HP left; both
 		// games leave the duel, and the winner's report books the duel on the server as its win and the opponent's loss.
 		[Fact]
 		public void LiveDuelPlayedToItsEndBooksTheWinnerAndTheLoser()
@@ -160,7 +160,7 @@ namespace Game.Tests
 			}
 		}
 
-		// Job 30: the arena shows rating, tickets and opponents; a match against an opponent's defence team (played by the
+		// The arena shows rating, tickets and opponents; a match against an opponent's defence team (played by the
 		// AI) costs a ticket, and its end books the result: the rating moves, a win pays valor.
 		[Fact]
 		public void ArenaMatchAgainstAnAIPlayedDefenceTeamBooksTheResultAndATicket()
@@ -183,7 +183,7 @@ namespace Game.Tests
 			bool won = CoreGameManager.Instance.Team1CurHP > 0;
 			string rating = won ? "1020" : "990";
 			// The end panel counts up the winnings, then offers OK; after a win a player of this level is asked for a
-			// store review (job 48), answered "no".
+			// store review, answered "no".
 			TapWhenShown("PvpEndPanel/_okBtn");
 			string end = Host.Screen();
 			Assert.Contains("_player1RatingChangeTextMesh: \"" + (won ? "+20" : "-10") + "\"", end);
@@ -203,7 +203,7 @@ namespace Game.Tests
 			Assert.Equal(4, account.User.Currencies.ArenaTickets);
 		}
 
-		// Job 31: the rankings list the players by rating with the player's own rank, a ranked player's defence team can be
+		// The rankings list the players by rating with the player's own rank, a ranked player's defence team can be
 		// inspected, the weekly rewards list the leagues, and the hall of fame shows a past champion's winning team.
 		[Fact]
 		public void ArenaRankingsWeeklyRewardsAndHallOfFameShowTheRankedPlayersAndTheirTeams()
@@ -244,7 +244,7 @@ namespace Game.Tests
 			Assert.Contains("_teamDetail/UnitIcons[1]/LevelTextMesh: \"Lv 10\"", champion);
 		}
 
-		// Job 29, random matchmaking: a player finding no open game of a like team "meta score" (four searches, each with a
+		// Live duel random matchmaking: a player finding no open game of a like team "meta score" (four searches, each with a
 		// wider band) opens one in the SQL lobby; the next player's first search finds it, and the duel starts.
 		[Fact]
 		public void RandomMatchmakingPairsTwoPlayersOfLikeTeamsIntoADuel()

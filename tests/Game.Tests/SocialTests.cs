@@ -10,7 +10,7 @@ using Xunit.Abstractions;
 
 namespace Game.Tests
 {
-	// Jobs 42-49: missions, mail, friends, invite/refer/share, chat, settings, review prompt, quit; driven through the Player.
+	// Missions, mail, friends, invite/refer/share, chat, settings, review prompt, quit; driven through the Player.
 	[Collection("Engine")]
 	public class SocialTests : SignedUpPlayerTest
 	{
@@ -75,7 +75,7 @@ namespace Game.Tests
 			RunUntil(() => booked);
 		}
 
-		// Job 42: a daily mission done by a won stage is claimed from the mission panel.
+		// A daily mission done by a won stage is claimed from the mission panel.
 		[Fact]
 		public void ClaimingACompletedDailyMissionPaysItsReward()
 		{
@@ -94,7 +94,7 @@ namespace Game.Tests
 			Assert.True(User.DailyMissions.Single().Claimed);
 		}
 
-		// Job 43: accepting a mail books its reward and takes it out of the mailbox.
+		// Accepting a mail books its reward and takes it out of the mailbox.
 		[Fact]
 		public void AcceptingAMailPaysItsRewardAndEmptiesTheMailbox()
 		{
@@ -112,7 +112,7 @@ namespace Game.Tests
 			Assert.Empty(User.Mail);
 		}
 
-		// Job 44: a friend request sent by name badges the other player's Friends tab until it is accepted on that
+		// A friend request sent by name badges the other player's Friends tab until it is accepted on that
 		// player's device; both then list each other, and a friend's row opens the friend's details.
 		[Fact]
 		public void AFriendRequestSentByNameIsAcceptedByTheOtherPlayer()
@@ -150,7 +150,7 @@ namespace Game.Tests
 			Assert.DoesNotContain("button _addFriendBtn", screen);
 		}
 
-		// Job 45: another player's referral code entered on the social panel gives the referral reward.
+		// Another player's referral code entered on the social panel gives the referral reward.
 		[Fact]
 		public void EnteringAnotherPlayersReferralCodeGivesTheReferralReward()
 		{
@@ -168,7 +168,7 @@ namespace Game.Tests
 			Assert.True(User.UsedPromoCode);
 		}
 
-		// Job 46: a message typed into the chat goes to the chat server and comes back listed under the sender's name.
+		// A message typed into the chat goes to the chat server and comes back listed under the sender's name.
 		[Fact]
 		public void AChatMessageSentIsListedUnderTheSendersName()
 		{
@@ -182,7 +182,7 @@ namespace Game.Tests
 			Assert.Equal("Tester", ChatService.Instance.Messages.Last().Sender);
 		}
 
-		// Job 47: settings open the preferences (music off is kept), the player's records and the guide.
+		// Settings open the preferences (music off is kept), the player's records and the guide.
 		[Fact]
 		public void SettingsTurnMusicOffShowThePlayersRecordsAndOpenTheGuide()
 		{
@@ -201,7 +201,7 @@ namespace Game.Tests
 			Assert.Contains("http://battlespheres.wikia.com/", Engine.OpenedUrls);
 		}
 
-		// Job 49: the back key asks "Quit?"; Cancel keeps the game, OK quits it.
+		// The back key asks "Quit?"; Cancel keeps the game, OK quits it.
 		[Fact]
 		public void TheBackKeyAsksBeforeQuitting()
 		{
@@ -219,7 +219,7 @@ namespace Game.Tests
 			Assert.True(Engine.QuitRequested);
 		}
 
-		// Job 45, invite: Facebook friends picked on the invite panel get the app request and the inviter the invite reward.
+		// Invite: Facebook friends picked on the invite panel get the app request and the inviter the invite reward.
 		[Fact]
 		public void InvitingAFacebookFriendSendsTheRequestAndPaysTheInviteReward()
 		{
@@ -250,7 +250,7 @@ namespace Game.Tests
 			}
 		}
 
-		// Job 45, share: with no Twitter app taking over within a second, the tweet with the player's code opens in the browser.
+		// Share: with no Twitter app taking over within a second, the tweet with the player's code opens in the browser.
 		[Fact]
 		public void SharingOnTwitterFallsBackToTheWebIntentWithThePlayersCode()
 		{
@@ -266,7 +266,7 @@ namespace Game.Tests
 			Assert.Contains(Uri.EscapeDataString("Enter my ID (" + code + ")"), Engine.OpenedUrls[1]);
 		}
 
-		// Job 45: a referral code whose check digits don't match is refused on the device, before any server call.
+		// A referral code whose check digits don't match is refused on the device, before any server call.
 		[Fact]
 		public void AMistypedReferralCodeIsRefusedOnTheDevice()
 		{
@@ -282,7 +282,7 @@ namespace Game.Tests
 			Assert.Equal(0, Server.accounts.Values.Single(a => a.User.Name == "Friend").User.ReferralCount);
 		}
 
-		// Job 44: a request to a name no player has is refused by the server, and the refusal is shown.
+		// A request to a name no player has is refused by the server, and the refusal is shown.
 		[Fact]
 		public void AFriendRequestToAnUnknownNameShowsTheServersRefusal()
 		{
@@ -298,7 +298,7 @@ namespace Game.Tests
 			Assert.Empty(User.Friends.PendingOtherApproval);
 		}
 
-		// Job 46: only channels 1 to MaxChatChannel can be joined; a joined channel is remembered.
+		// Only channels 1 to MaxChatChannel can be joined; a joined channel is remembered.
 		[Fact]
 		public void OnlyChannelsUpToTheMaximumCanBeJoined()
 		{
@@ -317,7 +317,7 @@ namespace Game.Tests
 			Assert.Contains("_channelFieldPlaceholderText: \"Channel " + next + "\"", Host.Screen());
 		}
 
-		// Job 46: a sixth channel message within five seconds is not sent; the chat shows a notice instead.
+		// A sixth channel message within five seconds is not sent; the chat shows a notice instead.
 		[Fact]
 		public void ASixthMessageWithinFiveSecondsIsHeldBackAsSpam()
 		{
@@ -361,7 +361,7 @@ namespace Game.Tests
 			}, 120);
 		}
 
-		// Job 48: a player above level 8 who won a stage is asked for a review; OK opens the store page and ends the prompts.
+		// A player above level 8 who won a stage is asked for a review; OK opens the store page and ends the prompts.
 		[Fact]
 		public void AfterAWonStageAPlayerAboveLevel8IsAskedForAReview()
 		{
@@ -395,7 +395,7 @@ namespace Game.Tests
 			return AtMainMenu(name);
 		}
 
-		// Job 42: a mission not done yet shows "Ongoing", and its button claims nothing.
+		// A mission not done yet shows "Ongoing", and its button claims nothing.
 		[Fact]
 		public void AMissionNotDoneYetCannotBeClaimed()
 		{
@@ -411,7 +411,7 @@ namespace Game.Tests
 			Assert.False(User.DailyMissions.Single().Claimed);
 		}
 
-		// Job 42: the creeps defeated in a won stage count towards a self-recorded mission, which the server then finds done.
+		// The creeps defeated in a won stage count towards a self-recorded mission, which the server then finds done.
 		[Fact]
 		public void CreepsDefeatedInAWonStageCountTowardsASelfRecordedMission()
 		{
@@ -434,7 +434,7 @@ namespace Game.Tests
 			Assert.Contains("ScrollItemTemplate[0]/CollectBtnTextmesh: \"Claim\"", screen);
 		}
 
-		// Job 43: "accept all" takes every mail but those holding units (taken one by one); expired mail is not listed.
+		// "Accept all" takes every mail but those holding units (taken one by one); expired mail is not listed.
 		[Fact]
 		public void AcceptAllLeavesUnitMailAndExpiredMailIsNotListed()
 		{
@@ -462,7 +462,7 @@ namespace Game.Tests
 			Assert.Equal("Unit gift", User.Mail.Single().Title);
 		}
 
-		// Job 48: "Remind" puts the review prompt off for 6 hours: the next won stage does not ask.
+		// "Remind" puts the review prompt off for 6 hours: the next won stage does not ask.
 		[Fact]
 		public void RemindPutsTheReviewPromptOffForSixHours()
 		{
@@ -484,7 +484,7 @@ namespace Game.Tests
 			Assert.False(AskForReviewPanel.Reference && AskForReviewPanel.Instance.IsShowing);
 		}
 
-		// Job 49: on the main menu (past the guided tutorial) the back key with no panel open asks "Quit?", and OK quits.
+		// On the main menu (past the guided tutorial) the back key with no panel open asks "Quit?", and OK quits.
 		[Fact]
 		public void TheBackKeyOnTheMainMenuAsksAndOkQuits()
 		{
@@ -513,7 +513,7 @@ namespace Game.Tests
 			Assert.True(Engine.QuitRequested);
 		}
 
-		// Job 46, chat between players: what another player's chat sends to the chat server, as ChatService sends it (the
+		// Chat between players: what another player's chat sends to the chat server, as ChatService sends it (the
 		// AES-encrypted sender name, channel, message, type and whisper list); a message of null only reads the channel.
 		ChatService.ReturnData ChatAs(string name, int channel, string msg, ChatService.ChatMessageTypeEnum type = ChatService.ChatMessageTypeEnum.Channel, string[] to = null)
 		{
@@ -540,7 +540,7 @@ namespace Game.Tests
 			Assert.Contains("_userDetailNameText: \"Friend\"", Host.Screen());
 		}
 
-		// Job 46: two Players on one server, in one channel, see each other's messages.
+		// Two Players on one server, in one channel, see each other's messages.
 		[Fact]
 		public void TwoPlayersSeeEachOthersMessagesInTheChat()
 		{
@@ -564,7 +564,7 @@ namespace Game.Tests
 			}
 		}
 
-		// Job 46: "whisper" on a sender's pop-up addresses the next message to that player.
+		// "Whisper" on a sender's pop-up addresses the next message to that player.
 		[Fact]
 		public void AWhisperFromASendersPopUpGoesToThatPlayer()
 		{
@@ -580,7 +580,7 @@ namespace Game.Tests
 			Assert.Equal(("Tester", "psst", ChatService.ChatMessageTypeEnum.Whisper), (got.Sender, got.Msg, got.Type));
 		}
 
-		// Job 46: a sender blocked from its pop-up (the server keeps the block too) whispers unseen; its channel messages still show.
+		// A sender blocked from its pop-up (the server keeps the block too) whispers unseen; its channel messages still show.
 		[Fact]
 		public void ABlockedSendersWhispersAreNoLongerShown()
 		{
@@ -596,7 +596,7 @@ namespace Game.Tests
 			Assert.DoesNotContain(ChatService.Instance.Messages, m => m.Msg == "secret");
 		}
 
-		// Job 46: a friend request from a sender's pop-up reaches that player; a second one is refused on the device.
+		// A friend request from a sender's pop-up reaches that player; a second one is refused on the device.
 		[Fact]
 		public void AFriendRequestFromASendersPopUpIsSentOnce()
 		{
@@ -611,7 +611,7 @@ namespace Game.Tests
 			Assert.Contains("DialogBoxText: \"You have already sent a request to this player previously.\"", Host.Screen());
 		}
 
-		// Job 46: in the Middle East release the chat is off: no chat on the main menu, nothing polled.
+		// In the Middle East release the chat is off: no chat on the main menu, nothing polled.
 		[Fact]
 		public void TheChatIsOffInTheMiddleEastRelease()
 		{

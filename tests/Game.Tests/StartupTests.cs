@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-	// Jobs 1-8: boot and sync, sign-up, restore, linking, log out / delete, localisation, asset download (persistence:
+	// Boot and sync, sign-up, restore, linking, log out / delete, localisation, asset download (persistence:
 	// PersistenceTests). Each test has its own data folder and its own server, so restarts meet the same accounts.
 	[Collection("Engine")]
 	public class StartupTests : SignedUpPlayerTest
@@ -108,7 +108,7 @@ namespace Game.Tests
 			RunUntil(() => Host.Execute("tap " + button).StartsWith("tapped"));
 		}
 
-		// Job 1: the first start waits for the network, loads the language pack, the unit data and the skill bundles,
+		// The first start waits for the network, loads the language pack, the unit data and the skill bundles,
 		// then offers to start (or restore).
 		[Fact]
 		public void FirstStartWaitsForTheNetworkThenLoadsTheGameDataAndOffersToStart()
@@ -127,7 +127,7 @@ namespace Game.Tests
 			Assert.Contains("button RestoreGroupGO/FBRestoreBtn", Host.Screen());
 		}
 
-		// Job 1: a start with an account syncs the clock and the account with the server and opens the main menu.
+		// A start with an account syncs the clock and the account with the server and opens the main menu.
 		[Fact]
 		public void StartWithAnAccountSyncsWithTheServerAndOpensTheMainMenu()
 		{
@@ -141,7 +141,6 @@ namespace Game.Tests
 			RunUntil(() => Host.Screen().Contains("CoinsTextMesh: \"1,234\""), 5);
 		}
 
-		// Job 2.
 		[Fact]
 		public void GuestSignUpCreatesTheAccountOnTheServerAndKeepsItsId()
 		{
@@ -155,7 +154,7 @@ namespace Game.Tests
 			Assert.Contains("NameTextMesh: \"Tester1\"", Host.Screen());
 		}
 
-		// Job 2: signing up with Facebook binds the new account to the Facebook user.
+		// Signing up with Facebook binds the new account to the Facebook user.
 		[Fact]
 		public void FacebookSignUpBindsTheNewAccountToTheFacebookUser()
 		{
@@ -171,7 +170,7 @@ namespace Game.Tests
 			Assert.Equal("fb100", Pdc.User.FacebookId);
 		}
 
-		// Job 2: a name that breaks the rules is refused before any sign-up, and the default name comes back.
+		// A name that breaks the rules is refused before any sign-up, and the default name comes back.
 		[Fact]
 		public void AShortNameIsRefusedAndNothingIsSignedUp()
 		{
@@ -187,7 +186,7 @@ namespace Game.Tests
 			Assert.Empty(Server.accounts);
 		}
 
-		// Job 2: signing up through GoPlay registers the GoPlay user, logs in and binds the new account to it.
+		// Signing up through GoPlay registers the GoPlay user, logs in and binds the new account to it.
 		[Fact]
 		public void GoPlaySignUpRegistersAndBindsTheNewAccount()
 		{
@@ -208,7 +207,7 @@ namespace Game.Tests
 			Assert.Equal(goPlayId, ServerAccount("Gary1").User.GoPlayId);
 		}
 
-		// Job 3: on another device, the Facebook restore of the first start brings back the account bound to it.
+		// On another device, the Facebook restore of the first start brings back the account bound to it.
 		[Fact]
 		public void FacebookRestoreOnAnotherDeviceBringsBackTheBoundAccount()
 		{
@@ -226,7 +225,7 @@ namespace Game.Tests
 			Assert.Contains("NameTextMesh: \"Rita1\"", Host.Screen());
 		}
 
-		// Job 3: GoPlay restore of the first start.
+		// GoPlay restore of the first start.
 		[Fact]
 		public void GoPlayRestoreOnAnotherDeviceBringsBackTheBoundAccount()
 		{
@@ -249,7 +248,7 @@ namespace Game.Tests
 			Assert.Equal(ServerAccount("Gina1").User.MongoId, Pdc.User.MongoId);
 		}
 
-		// Job 3: a restore code entered in Settings switches to that account once the game restarts.
+		// A restore code entered in Settings switches to that account once the game restarts.
 		[Fact]
 		public void ARestoreCodeEnteredInSettingsSwitchesToThatAccount()
 		{
@@ -270,7 +269,7 @@ namespace Game.Tests
 			Assert.Equal("Owner1", Pdc.User.Name);
 		}
 
-		// Job 4: linking Facebook from Settings binds the account; a second link is refused by the game itself.
+		// Linking Facebook from Settings binds the account; a second link is refused by the game itself.
 		[Fact]
 		public void LinkingFacebookFromSettingsBindsTheAccountOnce()
 		{
@@ -287,7 +286,7 @@ namespace Game.Tests
 			Assert.Contains("Game account is already binded to a Facebook Account.", Host.Screen());
 		}
 
-		// Job 4: linking GoPlay from Settings (register, log in, link); a second link is refused.
+		// Linking GoPlay from Settings (register, log in, link); a second link is refused.
 		[Fact]
 		public void LinkingGoPlayFromSettingsBindsTheAccountOnce()
 		{
@@ -308,7 +307,7 @@ namespace Game.Tests
 			Assert.Contains("Game account is already binded to a Go Play Account.", Host.Screen());
 		}
 
-		// Job 5: log out (its action sits on the dialog's Cancel button) forgets the account here and restarts.
+		// Log out (its action sits on the dialog's Cancel button) forgets the account here and restarts.
 		[Fact]
 		public void LogOutForgetsTheAccountAndRestartsAtTheFirstStart()
 		{
@@ -324,7 +323,7 @@ namespace Game.Tests
 			Assert.NotNull(ServerAccount("Leaver1"));
 		}
 
-		// Job 5: delete asks the server to remove the account, then forgets it here and restarts.
+		// Delete asks the server to remove the account, then forgets it here and restarts.
 		[Fact]
 		public void DeleteRemovesTheAccountFromTheServerAndRestarts()
 		{
@@ -338,7 +337,7 @@ namespace Game.Tests
 			Assert.Null(Pdc.User.MongoId);
 		}
 
-		// Job 7: in the Middle East release the first start asks for the language; Arabic downloads its pack.
+		// In the Middle East release the first start asks for the language; Arabic downloads its pack.
 		[Fact]
 		public void ChoosingArabicAtTheFirstStartLoadsTheArabicPack()
 		{
@@ -353,7 +352,7 @@ namespace Game.Tests
 			Assert.Equal("\u062d\u0627\u0631\u0633 \u0627\u0644\u0628\u0648\u0627\u0628\u0629 \u064a\u0646\u062a\u0638\u0631.", Pdc.LanguagePack.Translate("The warden of the gate awaits."));
 		}
 
-		// Job 8: the skill bundles are downloaded at start and their skills load from them.
+		// The skill bundles are downloaded at start and their skills load from them.
 		[Fact]
 		public void TheSkillBundlesAreDownloadedAndTheirSkillsLoad()
 		{
@@ -379,7 +378,7 @@ namespace Game.Tests
 			RunUntil(() => Application.loadedLevelName == "MainMenuScene" && UserDataService.Instance.IsUserDataPulled);
 		}
 
-		// Job 7: switching to Arabic in Settings downloads the Arabic pack and restarts the game in Arabic.
+		// Switching to Arabic in Settings downloads the Arabic pack and restarts the game in Arabic.
 		[Fact]
 		public void ChoosingArabicInSettingsRestartsTheGameInArabic()
 		{
@@ -424,7 +423,7 @@ namespace Game.Tests
 			return screen;
 		}
 
-		// Job 7: the F2P release has English only.
+		// The F2P release has English only.
 		[Fact]
 		public void TheLanguageCannotBeChangedInTheF2PRelease()
 		{
@@ -437,7 +436,7 @@ namespace Game.Tests
 			Assert.DoesNotContain("[LanguagePanel", Host.Screen());
 		}
 
-		// Job 3: a MongoId lost from the save is taken back from its encrypted copy in the prefs.
+		// A MongoId lost from the save is taken back from its encrypted copy in the prefs.
 		[Fact]
 		public void AnIdLostFromTheSaveIsRecoveredFromItsEncryptedCopy()
 		{
@@ -454,7 +453,7 @@ namespace Game.Tests
 			Assert.Equal("Keeper1", Pdc.User.Name);
 		}
 
-		// Job 2: a name the server refuses is shown in a dialog; the typed name stays and no account is made.
+		// A name the server refuses is shown in a dialog; the typed name stays and no account is made.
 		[Fact]
 		public void ATakenNameIsRefusedWithTheServersMessage()
 		{
@@ -472,7 +471,7 @@ namespace Game.Tests
 			Assert.Single(Server.accounts);
 		}
 
-		// Job 4: a Facebook user bound to another player can't be linked; the server's reason is shown.
+		// A Facebook user bound to another player can't be linked; the server's reason is shown.
 		[Fact]
 		public void LinkingAFacebookUserOfAnotherPlayerIsRefused()
 		{
@@ -489,7 +488,7 @@ namespace Game.Tests
 			Assert.Null(ServerAccount("Second1").User.FacebookId);
 		}
 
-		// Job 8: art of a unit in bundle 1 (Sproutle, the third starter) is downloaded, cached in the data folder and
+		// Art of a unit in bundle 1 (Sproutle, the third starter) is downloaded, cached in the data folder and
 		// shown (the leader icon); a release build keeps the cache, so the next start loads it with the server's copy gone.
 		[Fact]
 		public void UnitArtBundlesAreDownloadedCachedAndLoadedFromTheCacheAtTheNextStart()

@@ -45,7 +45,7 @@ namespace Game.Tests
 			Host.Execute("wait 1");
 		}
 
-		// Job 25: on the first run Start plays the scripted demo battle (nothing goes to the server); its end
+		// On the first run Start plays the scripted demo battle (nothing goes to the server); its end
 		// records the demo and brings the player back to choose a starter unit.
 		[Fact]
 		public void FirstRunDemoBattleLeadsToTheStarterUnitChoice()
@@ -71,7 +71,7 @@ namespace Game.Tests
 			Assert.Empty(Server.accounts);
 		}
 
-		// Job 26: a story stage opens with its cutscene (1-2-1: Ross and Bob on the Veldt Prairie).
+		// A story stage opens with its cutscene (1-2-1: Ross and Bob on the Veldt Prairie).
 		[Fact]
 		public void StoryStageOpensWithItsCutscene()
 		{
@@ -97,7 +97,7 @@ namespace Game.Tests
 			RunUntil(() => !CutscenesPanel.Instance.IsShowing);
 		}
 
-		// Job 27: a new player's main menu walks them step by step to their first stage.
+		// A new player's main menu walks them step by step to their first stage.
 		[Fact]
 		public void MainMenuGuideWalksANewPlayerToTheFirstStage()
 		{
