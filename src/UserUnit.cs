@@ -155,22 +155,22 @@ public class UserUnit : UnitEntity
 	{
 		get
 		{
-			int num = 0;
+			int hp = 0;
 			// Base HP from level before bonuses; the team and arena bonuses below use this
 			// unbuffed value, so status multipliers don't compound them.
-			int val = _unitData.HPBase + Mathf.FloorToInt((float)_unitData.HPGain * (float)(_unitLvl - 1));
-			num += val;
-			num += Mathf.FloorToInt((float)_userUnitData.HpBless * AssignedUnitData.HPBlessMult);
+			int baseHp = _unitData.HPBase + Mathf.FloorToInt(_unitData.HPGain * (_unitLvl - 1));
+			hp += baseHp;
+			hp += Mathf.FloorToInt(_userUnitData.HpBless * AssignedUnitData.HPBlessMult);
 			// Order matters: bless is added before the attribute multiplier, then the flat status
 			// bonus, then the status multiplier applies to the whole running total. Each step
 			// floors.
-			num = Mathf.FloorToInt((float)num * UserUnitData.GetAttrTypeMultiplier(AttributeEnum.HP, _userUnitData.AttrType));
-			num += (int)StatusControl.Parameters.HpBonus;
+			hp = Mathf.FloorToInt(hp * UserUnitData.GetAttrTypeMultiplier(AttributeEnum.HP, _userUnitData.AttrType));
+			hp += (int)StatusControl.Parameters.HpBonus;
 			// HpMult is a factor, so 1.2 adds 20% of the running total.
-			num += Mathf.FloorToInt((float)num * (StatusControl.Parameters.HpMult - 1f));
+			hp += Mathf.FloorToInt(hp * (StatusControl.Parameters.HpMult - 1f));
 			if (CoreGameManager.Setup.TeamIdx == _teamIdx)
 			{
-				num += Mathf.FloorToInt((float)val * CoreGameManager.Setup.HpBonusMultiplier);
+				hp += Mathf.FloorToInt(baseHp * CoreGameManager.Setup.HpBonusMultiplier);
 			}
 			if (CoreGameManager.Setup.GameMode == GameModeEnum.Arena || CoreGameManager.Setup.GameMode == GameModeEnum.Duel)
 			{
@@ -178,14 +178,14 @@ public class UserUnit : UnitEntity
 				{
 					// The local team uses the player's own level and the remote team the
 					// opponent's level to scale the arena HP bonus.
-					num += Mathf.FloorToInt((float)val * SolvaraMonoSingleton<ArenaService>.Instance.CalBonusHpMultiplier(SolvaraMonoSingleton<PersistentDataController>.Instance.User.Progression.CalculateCurLvl()));
+					hp += Mathf.FloorToInt(baseHp * SolvaraMonoSingleton<ArenaService>.Instance.CalBonusHpMultiplier(SolvaraMonoSingleton<PersistentDataController>.Instance.User.Progression.CalculateCurLvl()));
 				}
 				else
 				{
-					num += Mathf.FloorToInt((float)val * SolvaraMonoSingleton<ArenaService>.Instance.CalBonusHpMultiplier(CoreGameManager.Setup.OpponentLevel));
+					hp += Mathf.FloorToInt(baseHp * SolvaraMonoSingleton<ArenaService>.Instance.CalBonusHpMultiplier(CoreGameManager.Setup.OpponentLevel));
 				}
 			}
-			return num;
+			return hp;
 		}
 	}
 
@@ -201,19 +201,19 @@ public class UserUnit : UnitEntity
 	{
 		get
 		{
-			int num = 0;
+			int atk = 0;
 			// Same ordering as TotalHp; the setup bonus scales only the level-based base.
-			int num2 = _unitData.AtkBase + Mathf.FloorToInt((float)_unitData.AtkGain * (float)(_unitLvl - 1));
-			num += num2;
-			num += Mathf.FloorToInt((float)_userUnitData.AtkBless * AssignedUnitData.AtkBlessMult);
-			num = Mathf.FloorToInt((float)num * UserUnitData.GetAttrTypeMultiplier(AttributeEnum.ATK, _userUnitData.AttrType));
-			num += (int)StatusControl.Parameters.AtkBonus;
-			num += Mathf.FloorToInt((float)num * (StatusControl.Parameters.AtkMult - 1f));
+			int baseAtk = _unitData.AtkBase + Mathf.FloorToInt(_unitData.AtkGain * (_unitLvl - 1));
+			atk += baseAtk;
+			atk += Mathf.FloorToInt(_userUnitData.AtkBless * AssignedUnitData.AtkBlessMult);
+			atk = Mathf.FloorToInt(atk * UserUnitData.GetAttrTypeMultiplier(AttributeEnum.ATK, _userUnitData.AttrType));
+			atk += (int)StatusControl.Parameters.AtkBonus;
+			atk += Mathf.FloorToInt(atk * (StatusControl.Parameters.AtkMult - 1f));
 			if (CoreGameManager.Setup.TeamIdx == _teamIdx)
 			{
-				num += Mathf.FloorToInt((float)num2 * CoreGameManager.Setup.AtkBonusMultiplier);
+				atk += Mathf.FloorToInt(baseAtk * CoreGameManager.Setup.AtkBonusMultiplier);
 			}
-			return num;
+			return atk;
 		}
 	}
 
@@ -422,12 +422,12 @@ public class UserUnit : UnitEntity
 		int spriteIdByName = discsSpriteCollectionByUnit.GetSpriteIdByName(playerUnitData.UnitNum.ToString());
 		_sprite.SetSprite(discsSpriteCollectionByUnit, spriteIdByName);
 		_shadow.SetSprite(discsSpriteCollectionByUnit, spriteIdByName);
-		Vector2 vector = _sprite.CurrentSprite.GetBounds().size;
+		Vector2 spriteSize = _sprite.CurrentSprite.GetBounds().size;
 		// Scale maps the sprite's mean half-extent to the unit radius; the shadow is squashed to
 		// 35% height and moved below.
-		float num = unitData.Radius / ((vector.x + vector.y) / 4f);
-		_sprite.scale = new Vector2(num, num);
-		_shadow.scale = new Vector2(num, num * 0.35f);
+		float scale = unitData.Radius / ((spriteSize.x + spriteSize.y) / 4f);
+		_sprite.scale = new Vector2(scale, scale);
+		_shadow.scale = new Vector2(scale, scale * 0.35f);
 		_shadow.transform.localPosition = new Vector3(0f, (0f - unitData.Radius) * 0.85f, _shadow.transform.localPosition.z);
 		if ((CoreGameManager.Setup.GameMode == GameModeEnum.Arena || CoreGameManager.Setup.GameMode == GameModeEnum.Duel) && teamIdx != CoreGameManager.Setup.TeamIdx)
 		{
@@ -435,16 +435,16 @@ public class UserUnit : UnitEntity
 			Color color = SolvaraColor.Red;
 			color.a = _glowSprite.color.a;
 			_glowSprite.color = color;
-			vector = _glowSprite.CurrentSprite.boundsData[1];
-			num = unitData.Radius / vector.x * 3f;
-			_glowSprite.scale = new Vector2(num, num);
+			spriteSize = _glowSprite.CurrentSprite.boundsData[1];
+			scale = unitData.Radius / spriteSize.x * 3f;
+			_glowSprite.scale = new Vector2(scale, scale);
 			Go.to(_glowSprite.transform, 10f, new TweenConfig().localRotation(new Vector3(0f, 0f, -360f)).setIterations(-1));
 		}
 		else
 		{
-			vector = _glowSprite.CurrentSprite.boundsData[1];
-			num = unitData.Radius / vector.x * 2.75f;
-			_glowSprite.scale = new Vector2(num, num);
+			spriteSize = _glowSprite.CurrentSprite.boundsData[1];
+			scale = unitData.Radius / spriteSize.x * 2.75f;
+			_glowSprite.scale = new Vector2(scale, scale);
 		}
 		localPosition = _statusDisplayRootNode.transform.localPosition;
 		localPosition.y = unitData.Radius;
@@ -665,22 +665,22 @@ public class UserUnit : UnitEntity
 	{
 		// Sets speed to a fraction of the capped maximum while keeping direction, and restarts the
 		// move clock. A zero velocity has no direction, so the unit stays still.
-		int val = Mathf.Max(0, TotalSpd + BASE_SPD_TO_VEL);
-		int num = Mathf.Min(Mathf.FloorToInt((float)val * mult01), MAX_SPD);
-		_mvtControl.velocity = _mvtControl.velocity.normalized * num * ATTACK_MOVE_SPD_TO_VEL_MULTIPLER;
+		int speed = Mathf.Max(0, TotalSpd + BASE_SPD_TO_VEL);
+		int cappedSpeed = Mathf.Min(Mathf.FloorToInt(speed * mult01), MAX_SPD);
+		_mvtControl.velocity = _mvtControl.velocity.normalized * cappedSpeed * ATTACK_MOVE_SPD_TO_VEL_MULTIPLER;
 		_moveTime = ((float)TotalSpd / SPD_TO_MOVE_TIME_SEC + BASE_MOVE_TIME) * mult01;
 		_moveTimeElapsed = 0f;
 	}
 
 	public void AddVelocityMultBasedOnMax(float mult01)
 	{
-		int val = Mathf.Max(0, TotalSpd + BASE_SPD_TO_VEL);
-		int num = Mathf.Min(val, MAX_SPD);
-		float num2 = (float)num * mult01 * ATTACK_MOVE_SPD_TO_VEL_MULTIPLER;
+		int speed = Mathf.Max(0, TotalSpd + BASE_SPD_TO_VEL);
+		int cappedSpeed = Mathf.Min(speed, MAX_SPD);
+		float addedSpeed = cappedSpeed * mult01 * ATTACK_MOVE_SPD_TO_VEL_MULTIPLER;
 		float magnitude = _mvtControl.velocity.magnitude;
 		// A negative fraction larger than the current speed stops the unit outright instead of
 		// reversing it.
-		if (magnitude + num2 < 0f)
+		if (magnitude + addedSpeed < 0f)
 		{
 			_mvtControl.velocity = Vector3.zero;
 			_moveTime = 0f;
@@ -689,20 +689,20 @@ public class UserUnit : UnitEntity
 		{
 			// Sets the velocity to the clamped new magnitude along the current direction. With
 			// zero current magnitude the division gives NaN components.
-			_mvtControl.velocity = _mvtControl.velocity / magnitude * Mathf.Min(magnitude + num2, (float)MAX_SPD * ATTACK_MOVE_SPD_TO_VEL_MULTIPLER);
-			float num3 = ((float)TotalSpd / SPD_TO_MOVE_TIME_SEC + BASE_MOVE_TIME) * mult01;
+			_mvtControl.velocity = _mvtControl.velocity / magnitude * Mathf.Min(magnitude + addedSpeed, MAX_SPD * ATTACK_MOVE_SPD_TO_VEL_MULTIPLER);
+			float moveTimeChange = (TotalSpd / SPD_TO_MOVE_TIME_SEC + BASE_MOVE_TIME) * mult01;
 			// Positive boosts only lengthen move time and negative ones only shorten it, even when
 			// the formula's sign differs because TotalSpd is low.
 			if (mult01 > 0f)
 			{
-				_moveTime += Mathf.Max(num3, 0f);
+				_moveTime += Mathf.Max(moveTimeChange, 0f);
 			}
 			else
 			{
-				_moveTime += Mathf.Min(num3, 0f);
+				_moveTime += Mathf.Min(moveTimeChange, 0f);
 			}
 			// Elapsed time is wound back by the same amount, floored at 0.
-			_moveTimeElapsed = Mathf.Max(_moveTimeElapsed - num3, 0f);
+			_moveTimeElapsed = Mathf.Max(_moveTimeElapsed - moveTimeChange, 0f);
 		}
 	}
 
@@ -726,16 +726,16 @@ public class UserUnit : UnitEntity
 				this.OnUnitAttackMove(power01);
 			}
 			tk2dUIAudioManager.Instance.Play(_strikeInitSfx);
-			int val = Mathf.Max(0, UnitSpd + BASE_SPD_TO_VEL);
-			int num = Mathf.Min(val, MAX_SPD);
+			int speed = Mathf.Max(0, UnitSpd + BASE_SPD_TO_VEL);
+			int cappedSpeed = Mathf.Min(speed, MAX_SPD);
 			// Speed above MAX_SPD is not lost: each point over the cap lowers moving drag by
-			// 0.001, floored at 0.1. Example: UnitSpd 600 gives val 700, num 550, excess 150, drag
+			// 0.001, floored at 0.1. Example: UnitSpd 600 gives speed 700, cappedSpeed 550, excessSpeed 150, drag
 			// 0.5 - 0.15 = 0.35.
-			int num2 = val - num;
-			float num3 = Math.Max(DRAG_MOVING - DRAG_REDUCTION_OVER_MAX_SPD * (float)num2, 0.1f);
-			// Launch speed scales the capped value by power and 11.5. Example: num 550 at full
+			int excessSpeed = speed - cappedSpeed;
+			float movingDrag = Math.Max(DRAG_MOVING - DRAG_REDUCTION_OVER_MAX_SPD * excessSpeed, 0.1f);
+			// Launch speed scales the capped value by power and 11.5. Example: cappedSpeed 550 at full
 			// power gives 6325 units per second.
-			_mvtControl.velocity = directionNormalised * num * power01 * ATTACK_MOVE_SPD_TO_VEL_MULTIPLER;
+			_mvtControl.velocity = directionNormalised * cappedSpeed * power01 * ATTACK_MOVE_SPD_TO_VEL_MULTIPLER;
 			// Move time is TotalSpd/275 - 0.75 seconds scaled by power; TotalSpd 275 at full power
 			// gives 0.25 s, and TotalSpd below about 206 gives a negative time, so braking starts
 			// at once.
@@ -746,7 +746,7 @@ public class UserUnit : UnitEntity
 			{
 				SolvaraMonoSingleton<CoreGameFixedUpdateController>.Instance.RemoveFixedEnumerator(_fixedUpdateEnumerator);
 			}
-			_fixedUpdateEnumerator = AttackMoveDragCoroutine(num3);
+			_fixedUpdateEnumerator = AttackMoveDragCoroutine(movingDrag);
 			SolvaraMonoSingleton<CoreGameFixedUpdateController>.Instance.AddFixedEnumerator(_fixedUpdateEnumerator);
 		}
 	}
@@ -860,9 +860,9 @@ public class UserUnit : UnitEntity
 			{
 				// Contact direction is taken from last step's position, before the overlap, so it
 				// points from where this unit came from.
-				Vector3 vector = base.transform.position - _mvtControl.velocity * Time.fixedDeltaTime;
-				Vector2 vector2 = (colliderPlayerUnit.transform.position - vector);
-				colliderPlayerUnit.Push(vector2 * _mvtControl.velocity.magnitude / vector2.magnitude, SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit == this);
+				Vector3 pushOrigin = base.transform.position - _mvtControl.velocity * Time.fixedDeltaTime;
+				Vector2 pushDirection = (colliderPlayerUnit.transform.position - pushOrigin);
+				colliderPlayerUnit.Push(pushDirection * _mvtControl.velocity.magnitude / pushDirection.magnitude, SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit == this);
 			}
 			return;
 		}
@@ -879,9 +879,9 @@ public class UserUnit : UnitEntity
 		if (unitEntity != null)
 		{
 			Vector3 velocity = _mvtControl.velocity;
-			Vector3 vector3 = base.transform.position - _mvtControl.velocity * Time.fixedDeltaTime;
-			Vector2 vector4 = unitEntity.collider.bounds.extents;
-			Vector3 vector5 = vector3 - unitEntity.transform.position;
+			Vector3 prevPosition = base.transform.position - _mvtControl.velocity * Time.fixedDeltaTime;
+			Vector2 targetExtents = unitEntity.collider.bounds.extents;
+			Vector3 offsetFromTarget = prevPosition - unitEntity.transform.position;
 			if (Debug.isDebugBuild)
 			{
 				Debug.DrawLine(base.transform.position, unitEntity.transform.position, Color.white, 1f);
@@ -893,14 +893,14 @@ public class UserUnit : UnitEntity
 				// Bounce axis is whichever side of the target's box this unit is further out on;
 				// the velocity component flips only if still heading inward, so repeated contacts
 				// cannot flip it back.
-				if (Mathf.Abs(vector5.x) - vector4.x > Math.Abs(vector5.y) - vector4.y)
+				if (Mathf.Abs(offsetFromTarget.x) - targetExtents.x > Math.Abs(offsetFromTarget.y) - targetExtents.y)
 				{
-					if ((vector5.x > 0f && velocity.x < 0f) || (vector5.x < 0f && velocity.x > 0f))
+					if ((offsetFromTarget.x > 0f && velocity.x < 0f) || (offsetFromTarget.x < 0f && velocity.x > 0f))
 					{
 						velocity.x *= -1f;
 					}
 				}
-				else if ((vector5.y > 0f && velocity.y < 0f) || (vector5.y < 0f && velocity.y > 0f))
+				else if ((offsetFromTarget.y > 0f && velocity.y < 0f) || (offsetFromTarget.y < 0f && velocity.y > 0f))
 				{
 					velocity.y *= -1f;
 				}
@@ -909,9 +909,9 @@ public class UserUnit : UnitEntity
 			if (SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit == this)
 			{
 				SetVelocityMultBasedOnCur(StatusControl.Parameters.SpeedMultPerEnemyHit);
-				Vector2 vector6 = other.ClosestPointOnBounds(vector3);
+				Vector2 hitPoint = other.ClosestPointOnBounds(prevPosition);
 				tk2dUIAudioManager.Instance.Play(_strikeHitSfx);
-				DamageObject damageObject = CreateDamageObj(unitEntity, vector6, 1f, DamageType.Strike);
+				DamageObject damageObject = CreateDamageObj(unitEntity, hitPoint, 1f, DamageType.Strike);
 				if (this.BeforeStrikeHit != null)
 				{
 					this.BeforeStrikeHit(damageObject);
@@ -930,9 +930,9 @@ public class UserUnit : UnitEntity
 				}
 				if (_hitPrefab != null)
 				{
-					GameObject gameObject = ObjectPoolManager.InstantiateGO(_hitPrefab, new Vector3(vector6.x, vector6.y, HIT_EFFECT_Z_LAYER), Quaternion.identity);
+					GameObject gameObject = ObjectPoolManager.InstantiateGO(_hitPrefab, new Vector3(hitPoint.x, hitPoint.y, HIT_EFFECT_Z_LAYER), Quaternion.identity);
 					PooledAnimationEffect component = gameObject.GetComponent<PooledAnimationEffect>();
-					component.transform.position = new Vector3(vector6.x, vector6.y, HIT_EFFECT_Z_LAYER);
+					component.transform.position = new Vector3(hitPoint.x, hitPoint.y, HIT_EFFECT_Z_LAYER);
 					component.Activate();
 				}
 				UpdateRiccochetCount();
@@ -943,11 +943,11 @@ public class UserUnit : UnitEntity
 				// once per 5 frames of continued contact.
 				if (Time.frameCount - _lastOverlapCheckFrame > 5)
 				{
-					vector5.z = 0f;
-					float num = colliderCreepUnit.AssignedCreepUnitData.Radius + _unitData.Radius;
-					Vector3 a = colliderCreepUnit.transform.localPosition + vector5.normalized * num;
-					a.z = base.transform.localPosition.z;
-					base.transform.localPosition = a;
+					offsetFromTarget.z = 0f;
+					float touchDistance = colliderCreepUnit.AssignedCreepUnitData.Radius + _unitData.Radius;
+					Vector3 touchPosition = colliderCreepUnit.transform.localPosition + offsetFromTarget.normalized * touchDistance;
+					touchPosition.z = base.transform.localPosition.z;
+					base.transform.localPosition = touchPosition;
 				}
 				_lastOverlapCheckFrame = Time.frameCount;
 			}
@@ -1046,9 +1046,9 @@ public class UserUnit : UnitEntity
 			{
 				colliderPlayerUnit.ActivateFriendSkill();
 			}
-			Vector3 vector = base.transform.position - _mvtControl.velocity * Time.fixedDeltaTime;
-			Vector2 vector2 = (colliderPlayerUnit.transform.position - vector);
-			colliderPlayerUnit.Push(vector2 * _mvtControl.velocity.magnitude / vector2.magnitude, SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit == this);
+			Vector3 pushOrigin = base.transform.position - _mvtControl.velocity * Time.fixedDeltaTime;
+			Vector2 pushDirection = (colliderPlayerUnit.transform.position - pushOrigin);
+			colliderPlayerUnit.Push(pushDirection * _mvtControl.velocity.magnitude / pushDirection.magnitude, SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit == this);
 			return;
 		}
 		CreepUnit colliderCreepUnit = SolvaraMonoSingleton<CoreGameManager>.Instance.GetColliderCreepUnit(other);
@@ -1065,55 +1065,55 @@ public class UserUnit : UnitEntity
 		{
 			return;
 		}
-		Vector3 velocity2 = _mvtControl.velocity;
-		float num = velocity2.sqrMagnitude;
+		Vector3 contactVelocity = _mvtControl.velocity;
+		float sqrSpeed = contactVelocity.sqrMagnitude;
 		// Stay-contact strikes only count on the first step of a launch while moving, for units
 		// that start already touching an enemy.
-		if (!(_moveTimeElapsed == 0f) || !(num > 1f))
+		if (!(_moveTimeElapsed == 0f) || !(sqrSpeed > 1f))
 		{
 			return;
 		}
-		Vector3 vector3 = base.transform.position - _mvtControl.velocity * Time.fixedDeltaTime;
+		Vector3 prevPosition = base.transform.position - _mvtControl.velocity * Time.fixedDeltaTime;
 		if (SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit == this)
 		{
-			Vector2 vector4 = other.ClosestPointOnBounds(vector3);
+			Vector2 hitPoint = other.ClosestPointOnBounds(prevPosition);
 			tk2dUIAudioManager.Instance.Play(_strikeHitSfx);
-			DamageObject damageObject = CreateDamageObj(unitEntity, vector4, 1f, DamageType.Strike);
+			DamageObject damageObject = CreateDamageObj(unitEntity, hitPoint, 1f, DamageType.Strike);
 			DealDamageToTargetInDmgObj(damageObject);
 			if (this.AfterStrikeHit != null)
 			{
 				this.AfterStrikeHit(damageObject);
 			}
-			if (velocity2.sqrMagnitude > 2E+06f)
+			if (contactVelocity.sqrMagnitude > 2E+06f)
 			{
 				SolvaraMonoSingleton<UIToastController>.Instance.StrikeSlowMotion();
 				SolvaraMonoSingleton<GameField>.Instance.ShakeField(15f);
 			}
 			if (_hitPrefab != null)
 			{
-				GameObject gameObject = ObjectPoolManager.InstantiateGO(_hitPrefab, new Vector3(vector4.x, vector4.y, HIT_EFFECT_Z_LAYER), Quaternion.identity);
+				GameObject gameObject = ObjectPoolManager.InstantiateGO(_hitPrefab, new Vector3(hitPoint.x, hitPoint.y, HIT_EFFECT_Z_LAYER), Quaternion.identity);
 				PooledAnimationEffect component = gameObject.GetComponent<PooledAnimationEffect>();
-				component.transform.position = new Vector3(vector4.x, vector4.y, HIT_EFFECT_Z_LAYER);
+				component.transform.position = new Vector3(hitPoint.x, hitPoint.y, HIT_EFFECT_Z_LAYER);
 				component.Activate();
 			}
 			UpdateRiccochetCount();
 		}
-		Vector2 vector5 = unitEntity.collider.bounds.extents;
-		Vector3 vector6 = vector3 - unitEntity.transform.position;
+		Vector2 targetExtents = unitEntity.collider.bounds.extents;
+		Vector3 offsetFromTarget = prevPosition - unitEntity.transform.position;
 		if ((SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit == this && StatusControl.Parameters.FlyingStack <= 0) || SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit != this)
 		{
-			if (Mathf.Abs(vector6.x) - vector5.x > Math.Abs(vector6.y) - vector5.y)
+			if (Mathf.Abs(offsetFromTarget.x) - targetExtents.x > Math.Abs(offsetFromTarget.y) - targetExtents.y)
 			{
-				if ((vector6.x > 0f && velocity2.x < 0f) || (vector6.x < 0f && velocity2.x > 0f))
+				if ((offsetFromTarget.x > 0f && contactVelocity.x < 0f) || (offsetFromTarget.x < 0f && contactVelocity.x > 0f))
 				{
-					velocity2.x *= -1f;
+					contactVelocity.x *= -1f;
 				}
 			}
-			else if ((vector6.y > 0f && velocity2.y < 0f) || (vector6.y < 0f && velocity2.y > 0f))
+			else if ((offsetFromTarget.y > 0f && contactVelocity.y < 0f) || (offsetFromTarget.y < 0f && contactVelocity.y > 0f))
 			{
-				velocity2.y *= -1f;
+				contactVelocity.y *= -1f;
 			}
-			_mvtControl.velocity = velocity2;
+			_mvtControl.velocity = contactVelocity;
 		}
 	}
 
