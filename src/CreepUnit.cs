@@ -402,7 +402,7 @@ public class CreepUnit : UnitEntity {
 		return false;
 	}
 	
-	public bool ExecuteCreepAtksIfAny( bool bruteforce = false, int num = 0) {
+	public bool ExecuteCreepAtksIfAny( bool bruteforce = false, int skillIdx = 0) {
         if( _statusController.Parameters.StunStack > 0) {
             return false;
         }
@@ -412,8 +412,8 @@ public class CreepUnit : UnitEntity {
 		if( bruteforce) {
 			// A forced cast fires the skill right away, even if its cooldown is not zero, and
 			// resets it. The normal pass below still runs afterwards.
-			_friendshipSkills[num].Activate();
-			_FSAtkCd[num] = _creepUnitData.FS[num].Cd;
+			_friendshipSkills[skillIdx].Activate();
+			_FSAtkCd[skillIdx] = _creepUnitData.FS[skillIdx].Cd;
 			UpdateAtkCdDisplay();
 		}
 
@@ -772,7 +772,7 @@ public class CreepUnit : UnitEntity {
     private bool _processedDeath = false;
 	private void ProcessCreepDeath( DamageObject killHit) {
         if( IsBoss) {
-            bool isKillLastBoss = false;
+            bool isOtherBossAlive = false;
             // Killing a boss while any other living boss remains does nothing extra. The last boss
             // removes every other remaining creep with KillWithoutReward.
             List<CreepUnit> creeps = SolvaraMonoSingleton<CoreGameManager>.Instance.CreepUnits;
@@ -781,10 +781,10 @@ public class CreepUnit : UnitEntity {
                     continue;
                 }
                 if( creeps[i].IsBoss && creeps[i] != this) {
-                    isKillLastBoss = true;
+                    isOtherBossAlive = true;
                 }
             }
-            if( !isKillLastBoss) {
+            if( !isOtherBossAlive) {
                 for( int i = 0 ; i < creeps.Count ; ++i) {
                     if( creeps[i] && creeps[i] != this) {
                         creeps[i].KillWithoutReward();
