@@ -75,13 +75,13 @@ public class AdventureMapEventBtn : SolvaraMonoBehaviour
 				{
 					if ( chapter.IsLimitedTime )
 					{
-						bool flag2;
-						bool pastChapterSoNoPing;
-						int pingToLetPlayerKnowHoursLeft;
-						StageDataUtility.ProcessTimeLimitedEvent( this._world, chapter, out flag2, out pastChapterSoNoPing, out pingToLetPlayerKnowHoursLeft );
-						// A limited-time chapter counts as open unless its flag is set with no
-						// hours-left ping.
-						if ( !flag2 || (flag2 && pingToLetPlayerKnowHoursLeft > 0) )
+						bool hasTimerStarted;
+						bool isTimerUp;
+						int remainingSeconds;
+						StageDataUtility.ProcessTimeLimitedEvent( this._world, chapter, out hasTimerStarted, out isTimerUp, out remainingSeconds );
+						// A limited-time chapter counts as open unless its timer has started with no
+						// time left.
+						if ( !hasTimerStarted || (hasTimerStarted && remainingSeconds > 0) )
 						{
 							return true;
 						}

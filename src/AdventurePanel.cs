@@ -157,8 +157,8 @@ public class AdventurePanel : NonStackablePanel<AdventurePanel>
             this._chapterQuickScroll.Initialise();
             this._stageQuickScroll.Initialise();
             int i = 0;
-            int num = this._chapterQuickScroll.ScrollListItemInstances.Length;
-            while (i < num)
+            int chapterItemCount = this._chapterQuickScroll.ScrollListItemInstances.Length;
+            while (i < chapterItemCount)
             {
                 // Each loop iteration declares its own scrollItem, so every closure captures the
                 // row it was made for and not the last one.
@@ -170,8 +170,8 @@ public class AdventurePanel : NonStackablePanel<AdventurePanel>
                 i++;
             }
             int j = 0;
-            int num2 = this._stageQuickScroll.ScrollListItemInstances.Length;
-            while (j < num2)
+            int stageItemCount = this._stageQuickScroll.ScrollListItemInstances.Length;
+            while (j < stageItemCount)
             {
                 AdventurePanelStageScrollItem scrollItem = this._stageQuickScroll.ScrollListItemInstances[j] as AdventurePanelStageScrollItem;
                 scrollItem.StartSPBtn.OnClick += delegate

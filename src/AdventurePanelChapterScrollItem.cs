@@ -82,14 +82,13 @@ public class AdventurePanelChapterScrollItem : SolvaraMonoBehaviour
         // The row is hidden until its image arrives. Because rows are reused, this stops the
         // previous chapter's texture from showing. A null texture leaves it hidden.
         this._renderer.enabled = false;
-        string imageUrl = chapterData.DisplayImageUrl;
-        this._pendingImageUrl = imageUrl;
-        SolvaraMonoSingleton<WorldDataService>.Instance.GetImageFromCacheOrDownload(chapterData.DisplayImageUrl, delegate (string arg1, Texture2D arg2)
+        this._pendingImageUrl = chapterData.DisplayImageUrl;
+        SolvaraMonoSingleton<WorldDataService>.Instance.GetImageFromCacheOrDownload(chapterData.DisplayImageUrl, delegate (string url, Texture2D texture)
         {
-            if (arg2 != null && imageUrl == this._pendingImageUrl)
+            if (texture != null && url == this._pendingImageUrl)
             {
                 this._renderer.enabled = true;
-                this._renderer.material.mainTexture = arg2;
+                this._renderer.material.mainTexture = texture;
             }
         });
     }

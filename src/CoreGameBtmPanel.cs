@@ -123,9 +123,9 @@ public class CoreGameBtmPanel : SolvaraMonoSingleton<CoreGameBtmPanel>
 	{
 		if (CoreGameManager.Setup.GameMode == GameModeEnum.Arena || CoreGameManager.Setup.GameMode == GameModeEnum.Duel)
 		{
-			Vector2 temp = CameraAnchor.AnchorOffsetPixels;
-			temp.y -= 55f;
-			CameraAnchor.AnchorOffsetPixels = temp;
+			Vector2 offset = CameraAnchor.AnchorOffsetPixels;
+			offset.y -= 55f;
+			CameraAnchor.AnchorOffsetPixels = offset;
 
 			MenuBtn.transform.Translate(0f, 24f, 0f);
 		}

@@ -145,9 +145,9 @@ public class GoPlayLoginPanel : NonStackablePanel<GoPlayLoginPanel> {
                 // The restore callback closes the panel on success; on failure it only logs out
                 // and the panel stays open.
                 SolvaraMonoSingleton<UserDataService>.Instance.RestoreUsingGoPlay(GoPlaySDK.Singleton<GoPlaySdk>.Instance.UserSession.CurrentUser.Id,
-                    delegate (bool arg1, string arg2)
+                    delegate (bool success, string message)
                     {
-                        if (arg1)
+                        if (success)
                         {
                             AnimateOut(true);
                         }
@@ -171,9 +171,9 @@ public class GoPlayLoginPanel : NonStackablePanel<GoPlayLoginPanel> {
         }
     }
 
-	private void OnGoPlayLinkOnComplete(bool arg1, string arg2) {
+	private void OnGoPlayLinkOnComplete(bool success, string message) {
 
-		if (arg1)
+		if (success)
 		{
 			SolvaraMonoSingletonPanel<DialogPanel>.Instance.AnimateIn ();
 			SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel ("Success", "Your account is succesfully linked to a GoPlay Account!", "Ok", null, true, false);
@@ -183,7 +183,7 @@ public class GoPlayLoginPanel : NonStackablePanel<GoPlayLoginPanel> {
 		else
 		{
 			SolvaraMonoSingletonPanel<DialogPanel>.Instance.AnimateIn ();
-			SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel (null, arg2, "Ok", null, true, false);
+			SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel (null, message, "Ok", null, true, false);
 			GoPlaySDK.Singleton<GoPlaySdk>.Instance.LogOut();
 		}
 	}

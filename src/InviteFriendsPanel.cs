@@ -97,13 +97,13 @@ public class InviteFriendsPanel : NonStackablePanel<InviteFriendsPanel>
 
         SolvaraMonoSingletonPanel<LoadSpinnerDialogPanel>.Instance.AnimateIn();
         
-        SolvaraFacebook.Instance.GetInvitableFriends((arg1,arg2) =>
+        SolvaraFacebook.Instance.GetInvitableFriends((error,friends) =>
         {
             // The reply can arrive after the panel has been closed. Storing data then would fill a
             // hidden panel, and the spinner it would hide was already handled.
             if (!_isShowing) return;
             
-            _nonAppFriends = arg2;
+            _nonAppFriends = friends;
 
             SolvaraMonoSingletonPanel<LoadSpinnerDialogPanel>.Instance.AnimateOut(true);
             

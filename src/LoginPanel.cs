@@ -123,8 +123,8 @@ public class LoginPanel : NonStackablePanel<LoginPanel> {
 			if(!obj)
 				return;
 
-			SolvaraMonoSingleton<SolvaraFacebook>.Instance.GetMe (delegate(string arg1, FacebookMeResult arg2) {
-				if(arg1 != null) {
+			SolvaraMonoSingleton<SolvaraFacebook>.Instance.GetMe (delegate(string error, FacebookMeResult me) {
+				if(error != null) {
 					SolvaraMonoSingletonPanel<DialogPanel>.Instance.AnimateIn ();
 					SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel ("Error", "Failed to connect to Facebook!", "Ok", null, true, false);
 					return;
@@ -135,7 +135,7 @@ public class LoginPanel : NonStackablePanel<LoginPanel> {
 
 				SolvaraMonoSingleton<UserDataService>.Instance.Signup (NameInput.Text, 
 					SolvaraMonoSingletonPanel<InitialUnitSelectionPanel>.Instance.SelectedUnitNum,
-																	arg2.id);
+																	me.id);
 
 			}, false);
 		});

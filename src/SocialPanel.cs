@@ -219,10 +219,10 @@ public class SocialPanel : NonStackablePanel<SocialPanel>
                 {
                     SolvaraMonoSingletonPanel<LoadSpinnerDialogPanel>.Instance.AnimateIn();
 
-                    SolvaraFacebook.Instance.GetMe((arg1, arg2) =>
+                    SolvaraFacebook.Instance.GetMe((error, me) =>
                     {
-                        // arg1 is checked as the error. When it is set, linking is skipped.
-                        if (arg1 != null)
+                        // When an error is set, linking is skipped.
+                        if (error != null)
                         {
                             SolvaraMonoSingletonPanel<LoadSpinnerDialogPanel>.Instance.AnimateOut(true);
 
@@ -231,13 +231,13 @@ public class SocialPanel : NonStackablePanel<SocialPanel>
                         }
                         else
                         {
-                            UserDataService.Instance.LinkFacebookAccount(arg2.id, arg2.name, (arg3, arg4) =>
+                            UserDataService.Instance.LinkFacebookAccount(me.id, me.name, (linked, message) =>
                             {
-                                if (!arg3)
+                                if (!linked)
                                 {
                                     SolvaraMonoSingletonPanel<LoadSpinnerDialogPanel>.Instance.AnimateOut(true);
                                     SolvaraMonoSingletonPanel<DialogPanel>.Instance.AnimateIn();
-                                    SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("Not Linked", arg4, "Ok", null, closePanelAfterClick:true);
+                                    SolvaraMonoSingletonPanel<DialogPanel>.Instance.UpdatePanel("Not Linked", message, "Ok", null, closePanelAfterClick:true);
                                 }
                                 else
                                 {
@@ -268,9 +268,9 @@ public class SocialPanel : NonStackablePanel<SocialPanel>
 
         if (string.IsNullOrEmpty(PersistentDataController.Instance.User.FacebookId))
         {
-            SolvaraFacebook.Instance.GetMe((arg1,arg2)=>
+            SolvaraFacebook.Instance.GetMe((error,me)=>
             {
-                UserDataService.Instance.LinkFacebookAccount(arg2.id, arg2.name, null);
+                UserDataService.Instance.LinkFacebookAccount(me.id, me.name, null);
             });
         }
     }

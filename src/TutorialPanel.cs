@@ -229,11 +229,11 @@ public class TutorialPanel : StackablePanel<TutorialPanel> {
 	}
 	
 	/// <summary>
-	/// Guided adventure walk-through. num (1 to 3) selects the dialog lines and the stage row in
+	/// Guided adventure walk-through. stageNum (1 to 3) selects the dialog lines and the stage row in
 	/// the adventure list. Every stage of this walk-through waits on a panel becoming visible or
 	/// hidden rather than on a timer.
 	/// </summary>
-	private IEnumerator StartAdventureTutorial(int num) {
+	private IEnumerator StartAdventureTutorial(int stageNum) {
 		InitialiseGraphics();
 
 		// Holds off until the fusion result and unit detail panels are closed, so the overlay does
@@ -328,7 +328,7 @@ public class TutorialPanel : StackablePanel<TutorialPanel> {
 		AdventureMap.Instance._eventBtn.enabled = false;
 		AdventureMap.Instance._coOpBtn.enabled = false;
 		
-		switch (num) {
+		switch (stageNum) {
 		case 1:
 			_textAppearSlowlyJob = Job.Make (TextAppearSlowlyCoroutine("Hi, I'm Bob! Oh don't worry, we're just here to give you a few tips!"));
 			break;
@@ -349,7 +349,7 @@ public class TutorialPanel : StackablePanel<TutorialPanel> {
 		_tutorialChapterBtn.transform.position = chapterBtnPos;
 		_pointerSprite.gameObject.SetActive(false);
 
-		// Scrolls the stage list to 1 so the row at index num-1 is in view before it is
+		// Scrolls the stage list to 1 so the row at index stageNum-1 is in view before it is
 		// highlighted.
 		AdventurePanel.Instance.StageQuickScroll.ScrollableArea.Value = 1;
 		Go.to(_foregroundTransform, 0.1f, new TweenConfig().scale(Vector3.zero));
@@ -358,8 +358,8 @@ public class TutorialPanel : StackablePanel<TutorialPanel> {
 		_tutorialSprite.SetSprite(_tutorialSpriteIds[1]);
 		_tutorialSprite.transform.localPosition = new Vector3(250,350, _tutorialSprite.transform.localPosition.z);
 
-		// The row for stage num. The index is num-1 because num starts at 1.
-		AdventurePanelStageScrollItem scrollItem = AdventurePanel.Instance.StageQuickScroll.ScrollListItemInstances[num-1] as AdventurePanelStageScrollItem;
+		// The stage's row. The index is stageNum-1 because stageNum starts at 1.
+		AdventurePanelStageScrollItem scrollItem = AdventurePanel.Instance.StageQuickScroll.ScrollListItemInstances[stageNum-1] as AdventurePanelStageScrollItem;
 
 		scrollItem.transform.position = new Vector3(scrollItem.transform.position.x, scrollItem.transform.position.y, _foregroundTransform.position.z);
 
@@ -377,10 +377,10 @@ public class TutorialPanel : StackablePanel<TutorialPanel> {
 
 		Go.to(_foregroundTransform, 0.3f, new TweenConfig().scale(Vector3.one));
 		// Puts the row back at its normal depth of -1 after the detour to the dialog's z.
-		AdventurePanel.Instance.StageQuickScroll.ScrollListItemInstances[num-1].transform.localPosition = new Vector3(AdventurePanel.Instance.StageQuickScroll.ScrollListItemInstances[num-1].transform.localPosition.x, AdventurePanel.Instance.StageQuickScroll.ScrollListItemInstances[num-1].transform.localPosition.y, -1f);
+		AdventurePanel.Instance.StageQuickScroll.ScrollListItemInstances[stageNum-1].transform.localPosition = new Vector3(AdventurePanel.Instance.StageQuickScroll.ScrollListItemInstances[stageNum-1].transform.localPosition.x, AdventurePanel.Instance.StageQuickScroll.ScrollListItemInstances[stageNum-1].transform.localPosition.y, -1f);
 		_pointerSprite.gameObject.SetActive(false);
 
-		switch (num) {
+		switch (stageNum) {
 		case 1:
 			_textAppearSlowlyJob = Job.Make (TextAppearSlowlyCoroutine("Ross helped us pick an ^cff4fally^cffff for our adventure! C'mon!"));
 			break;

@@ -159,8 +159,8 @@ public class UIPvpStartTitleAnimation : BaseTitleAnimation
 			UnitData localGameUnitData = SolvaraMonoSingleton<UnitDataService>.Instance.GetLocalGameUnitData(unitDatas[i].UnitNum);
 			// Level comes from the unit's experience on the locally stored curve, capped by that
 			// unit's max level.
-			int num = unitDatas[i].CalculateCurLvl(localGameUnitData.ExpCurve, localGameUnitData.MaxLvl);
-			icons[i].LevelTextMesh.text = "Lv " + num;
+			int lvl = unitDatas[i].CalculateCurLvl(localGameUnitData.ExpCurve, localGameUnitData.MaxLvl);
+			icons[i].LevelTextMesh.text = "Lv " + lvl;
 		}
 	}
 }
