@@ -537,7 +537,7 @@ public class CoreGameManager : SolvaraMonoSingleton<CoreGameManager>
                 unit.transform.parent = GameField.Instance.transform;
                 // Units are spread evenly across a 1080-wide field. Example: 3 units sit at x =
                 // 270, 540 and 810.
-                unit.transform.localPosition = new Vector3(1080f / (playerUnitsStarted + 1) * (playerUnitsCreated + 1), rand.Range(50, 500), LayerGuide.PLAYER_UNITS_Z_POS);
+                unit.transform.localPosition = new Vector3(GameField.FIELD_WIDTH / (playerUnitsStarted + 1) * (playerUnitsCreated + 1), rand.Range(50, 500), LayerGuide.PLAYER_UNITS_Z_POS);
                 unit.name = "PlayerUnit " + i;
                 playerUnitsCreated++;
             }
@@ -585,7 +585,7 @@ public class CoreGameManager : SolvaraMonoSingleton<CoreGameManager>
                 {
                     unit = Instantiate(_playerUnitTemplatePrefab) as UserUnit;
                     unit.transform.parent = GameField.Instance.transform;
-                    unit.transform.localPosition = new Vector3(1080f / (playerUnitsStarted + 1) * (playerUnitsCreated + 1), rand.Range(600, 1100), LayerGuide.PLAYER_UNITS_Z_POS);
+                    unit.transform.localPosition = new Vector3(GameField.FIELD_WIDTH / (playerUnitsStarted + 1) * (playerUnitsCreated + 1), rand.Range(600, 1100), LayerGuide.PLAYER_UNITS_Z_POS);
                     unit.name = "OpponentPlayerUnit " + i;
                     playerUnitsCreated++;
                 }
