@@ -1368,11 +1368,12 @@ public class CoreGameManager : SolvaraMonoSingleton<CoreGameManager>
     /// <summary>
     /// Matches each saved slot to the live creep slot: destroys creeps that should be dead,
     /// respawns missing ones from wave data, then applies saved cooldowns, position, statuses and
-    /// HP.
+    /// HP. Saved slots past the live list, creeps spawned mid-battle that the wave data cannot
+    /// rebuild, are left out.
     /// </summary>
     private void LoadCreepUnitsState(CreepUnitSaveState[] savedCreepUnits)
     {
-        for (int i = 0; savedCreepUnits != null && i < savedCreepUnits.Length; i++)
+        for (int i = 0; savedCreepUnits != null && i < savedCreepUnits.Length && i < _creepUnits.Count; i++)
         {
             if (savedCreepUnits[i] == null && _creepUnits[i] != null) // destroy if alive but should be dead
             {

@@ -374,6 +374,9 @@ namespace Game.Tests
 		public void ABattleResumedOnceIsNotOfferedAgain()
 		{
 			StartStory(false);
+			// A creep summoned mid-battle, as SummonMinionFS summons one, is saved beyond the wave's own creeps.
+			CreepUnitData wavesCreep = CoreGameManager.Setup.StageData.CreepWaves[0].Creeps[0];
+			Battle.InstantiateCreepUnits(new[] { new CreepUnitData { UnitNum = wavesCreep.UnitNum, Lvl = wavesCreep.Lvl, Radius = wavesCreep.Radius, HP = wavesCreep.HP, X = 540, Y = 900 } }, false, true);
 			Shoot(Creeps[0].transform.position);
 			for (int start = 0; start < 2; start++)
 			{
