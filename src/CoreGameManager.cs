@@ -1285,14 +1285,14 @@ public class CoreGameManager : SolvaraMonoSingleton<CoreGameManager>
             InitialiseCreepUnits(savedGame.WaveNum, false);
         // _waveNumber below zero means nothing was built yet, so adventure builds team 1 here.
         if (Setup.GameMode == GameModeEnum.Adventure && _waveNumber < 0) InitialisePlayerUnits();
-        // Current HP is set before max, so it is clamped to the old max first; max then caps it
-        // again.
-        Team1CurHP = savedGame.Team1CurHp;
+        // Max HP is set before current HP, so current HP is clamped to the saved max and not to
+        // the live one.
         Team1MaxHP = savedGame.Team1MaxHp;
+        Team1CurHP = savedGame.Team1CurHp;
         if (Setup.GameMode == GameModeEnum.Duel)
         {
-            Team2CurHP = savedGame.Team2CurHp;
             Team2MaxHP = savedGame.Team2MaxHp;
+            Team2CurHP = savedGame.Team2CurHp;
         }
         // Set after InitialiseCreepUnits because the check above compares against the old wave.
         _waveNumber = savedGame.WaveNum;
