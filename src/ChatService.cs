@@ -175,7 +175,7 @@ public class ChatService : SolvaraMonoSingleton<ChatService> {
 		WWWUtility.RepeatIfUnsucessfulJob(chatServerNGetUrl, wwwForm, (www) => {
 			if (www.error != null) {
 				Debug.LogError("WWW call to [" + www.url + "] resulted in error [" + www.error + "]!");
-				return true;
+				return false;
 			}
 
 			if (www.text.StartsWith("error")) {

@@ -180,6 +180,13 @@ namespace Game.Tests
 
 			Assert.Contains("ScrollItemTemplate[1]/BodyText: \"<color=#eeeeeeff>[Tester] Hello all</color>\"", Host.Screen());
 			Assert.Equal("Tester", ChatService.Instance.Messages.Last().Sender);
+
+			// A poll that fails on the network is sent again, so the chat goes on updating once the network is back.
+			Engine.NetworkReachable = false;
+			Do("wait 3");
+			Engine.NetworkReachable = true;
+			ChatAs("Friend", ChatService.Instance.Channel, "Back");
+			RunUntil(() => ChatService.Instance.Messages.Last().Msg == "Back");
 		}
 
 		// Settings open the preferences (music off is kept), the player's records and the guide.
