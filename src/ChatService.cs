@@ -291,7 +291,8 @@ public class ChatService : SolvaraMonoSingleton<ChatService> {
 
 			if (whisperIds != null) {
                 // The sender's own whisper is shown at the top of this batch, labelled with the
-                // first recipient only.
+                // first recipient only, also when the reply holds no message list.
+                if (returnData.Msgs == null) { returnData.Msgs = new List<ChatMessage>(); }
                 returnData.Msgs.Insert(0, new ChatMessage() { Msg = msg, Sender = "To: "+whisperIds[0], Type = ChatMessageTypeEnum.Whisper } );
 			}
 
