@@ -36,8 +36,6 @@ public class PrecisionAssaultSS
         }
 
         _affectedUnit = SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit;
-        // Saved before it is zeroed below so Deactivate can restore it.
-        _speedMultPerEnemyHit = SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit.StatusControl.Parameters.SpeedMultPerEnemyHit;
 
         // Looked up by this skill's name and owner, so a second activation on the same target adds
         // to the existing boost instead of stacking a new status.
@@ -45,6 +43,9 @@ public class PrecisionAssaultSS
 
         if (atkBoost == null)
         {
+            // Saved before it is zeroed below so Deactivate can restore it; a second activation
+            // on the same target finds it zeroed already and keeps the first saved value.
+            _speedMultPerEnemyHit = SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit.StatusControl.Parameters.SpeedMultPerEnemyHit;
             atkBoost = new AttackBoostStatus();
             atkBoost.Name = name;
             // Worked example: UnitAtk 200, BasePercentBonus 0.2, PercentGainPerLvl 0.1, level 3
