@@ -34,9 +34,9 @@ public class AfterlifePS : PassiveSkillBase
                 {
                     int index = _random.Range(0, SpawnableCreeps.Length);
 
-                    // Writes into the template's CreepUnit data itself, so UnitNum, Lvl and the
-                    // position stay set on that template entry.
-                    CreepUnitData data = SpawnableCreeps[index].CreepUnit;
+                    // Writes into a copy of the template's CreepUnit data, so each spawn has its
+                    // own UnitNum, Lvl and position and the template stays as it was.
+                    CreepUnitData data = SpawnableCreeps[index].CreepUnit.Clone();
                     data.UnitNum = SpawnableCreeps[index].UnitNums[(int)creep.AssignedUnitData.Elem];
                     // Level scales down and rounds down, e.g. RelativeLevel 0.5 on a level 15
                     // creep gives level 7.

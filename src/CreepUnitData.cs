@@ -35,4 +35,10 @@ public class CreepUnitData
     public int KillBonusCoin;
     public float BonusCoinChance;
     public CreepUnitCaptureData[] CaptureData;
+
+    public CreepUnitData Clone()
+    {
+        // Shallow copy; the skill and capture arrays stay shared with the original.
+        return MemberwiseClone() as CreepUnitData;
+    }
 }
