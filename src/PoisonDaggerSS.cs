@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// Special skill that boosts and poisons the owner's first strikes this turn.
+/// Special skill that boosts and poisons the active unit's first strikes this turn.
 /// </summary>
 public class PoisonDaggerSS : SpecialSkillBase
 {
@@ -11,6 +11,7 @@ public class PoisonDaggerSS : SpecialSkillBase
     public int NumOfEnemyRicochets = 1;
 
     int _count;
+    UserUnit _skillActiveOnUnit;
 
     public override string GetDescription(int skillLvl)
     {
@@ -34,14 +35,15 @@ public class PoisonDaggerSS : SpecialSkillBase
         }
 
         _count = 0;
-        _unitEntity.BeforeDamageTarget += HandleBeforeDamageTarget;
+        _skillActiveOnUnit = CoreGameManager.Instance.CurActivePlayerUnit;
+        _skillActiveOnUnit.BeforeDamageTarget += HandleBeforeDamageTarget;
         // The skill ends on turn change even if no strike happened.
         CoreGameManager.Instance.OnTurnChanged += this.Deactivate;
     }
 
     public override void Deactivate()
     {
-        _unitEntity.BeforeDamageTarget -= HandleBeforeDamageTarget;
+        _skillActiveOnUnit.BeforeDamageTarget -= HandleBeforeDamageTarget;
         CoreGameManager.Instance.OnTurnChanged -= this.Deactivate;
         base.Deactivate();
     }
