@@ -13,6 +13,7 @@ public class StrikingCharmSS : SpecialSkillBase
 	public int MaxHitCount = 3;
 	
 	private int _totalCriticalHits;
+	private UserUnit _skillActiveOnUnit;
 	
 	public override string GetDescription(int skillLvl)
 	{
@@ -27,15 +28,16 @@ public class StrikingCharmSS : SpecialSkillBase
 		{
     	    this._auraEffect.TransferToUnitTween(SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit);
         }
-		// The division here is always 1 while BlessingIncreaseHitCount is non-zero, so the strike
-		// count is BaseCriticalHits + 1, capped by MaxHitCount; a zero count throws.
-		_totalCriticalHits = BaseCriticalHits + Mathf.Min(BlessingIncreaseHitCount / BlessingIncreaseHitCount, MaxHitCount);
-		this._unitEntity.BeforeDamageTarget += HandleBeforeDamageTarget;
+		// One more strike for every BlessingIncreaseHitCount blessings of AttributeType, the extra
+		// strikes capped by MaxHitCount; e.g. 7 blessings with a count of 3 give 2 more.
+		_totalCriticalHits = BaseCriticalHits + Mathf.Min(CalculateNumOfBlessing() / BlessingIncreaseHitCount, MaxHitCount);
+		_skillActiveOnUnit = SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit;
+		_skillActiveOnUnit.BeforeDamageTarget += HandleBeforeDamageTarget;
 	}
 	
 	public override void Deactivate()
 	{
-		this._unitEntity.BeforeDamageTarget -= HandleBeforeDamageTarget;
+		_skillActiveOnUnit.BeforeDamageTarget -= HandleBeforeDamageTarget;
 		base.Deactivate();
 	}
 
@@ -56,5 +58,21 @@ public class StrikingCharmSS : SpecialSkillBase
 		    // event.
 		    this.Deactivate();
 		}
+	}
+
+	int CalculateNumOfBlessing()
+	{
+		switch (AttributeType)
+		{
+			case AttributeEnum.ATK:
+				return (_unitEntity as UserUnit).AssignedUserUnitData.AtkBless;
+			case AttributeEnum.HP:
+				return (_unitEntity as UserUnit).AssignedUserUnitData.HpBless;
+			case AttributeEnum.REC:
+				return (_unitEntity as UserUnit).AssignedUserUnitData.RecBless;
+			case AttributeEnum.SPD:
+				return (_unitEntity as UserUnit).AssignedUserUnitData.SpdBless;
+		}
+		return 0;
 	}
 }
