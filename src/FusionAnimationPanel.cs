@@ -368,8 +368,11 @@ public class FusionAnimationPanel : StackablePanel<FusionAnimationPanel>
     
     yield return StartCoroutine(WaitForSecondsCoroutine(0.7f));
     
-    // Bless values are copied before the skill strings are built, but those strings compare
-    // MainUnitInitialClone with MainUnitFused, so after this copy no blessing gain is detected.
+    // With displayInitial false, every string shows the fused unit's level; the initial unit is
+    // used only to decide which skills changed. They are built before the bless values are
+    // copied below, so a blessing gain is still detected.
+    string[] skillsThatLeveled = ConstructSkillStringsThatLeveled(false, fusedGameUnitData, MainUnitInitialClone, MainUnitFused);
+    
     MainUnitInitialClone.AtkBless = MainUnitFused.AtkBless;
     MainUnitInitialClone.HpBless = MainUnitFused.HpBless;
     MainUnitInitialClone.SpdBless = MainUnitFused.SpdBless;
@@ -410,10 +413,6 @@ public class FusionAnimationPanel : StackablePanel<FusionAnimationPanel>
         yield return null;
       }
     }
-    
-    // With displayInitial false, every string shows the fused unit's level; the initial unit is
-    // used only to decide which skills changed.
-    string[] skillsThatLeveled = ConstructSkillStringsThatLeveled(false, fusedGameUnitData, MainUnitInitialClone, MainUnitFused);
     
     if (skillsThatLeveled.Length > 0)
     {
