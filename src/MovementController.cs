@@ -40,6 +40,8 @@ public class MovementController : SolvaraMonoBehaviour
 
             if(hits != null && hits.Length > 0)
             {
+                // The cast returns its hits in no set order, so they are sorted nearest first.
+                System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
                 for(int i = 0; i < hits.Length; ++i)
                 {
                     if(hits[i].collider == _parent.ColliderCast) continue;
