@@ -100,19 +100,7 @@ public class OrbBarrageSS : SpecialSkillBase
 
     private int CalculateNumOfBlessing()
     {
-        switch (AttributeType)
-        {
-            case AttributeEnum.ATK:
-                // Assumes the owner is a UserUnit; a creep owner gives null here.
-                return (_unitEntity as UserUnit).AssignedUserUnitData.AtkBless;
-            case AttributeEnum.HP:
-                return (_unitEntity as UserUnit).AssignedUserUnitData.HpBless;
-            case AttributeEnum.REC:
-                return (_unitEntity as UserUnit).AssignedUserUnitData.RecBless;
-            case AttributeEnum.SPD:
-                return (_unitEntity as UserUnit).AssignedUserUnitData.SpdBless;
-            default:
-                return 0;
-        }
+        // Assumes the owner is a UserUnit; a creep owner gives null here.
+        return (_unitEntity as UserUnit).AssignedUserUnitData.GetBless(AttributeType);
     }
 }

@@ -110,18 +110,6 @@ public class QuillSpraySS : SpecialSkillBase
 
     int CalculateNumOfBlessing()
     {
-        switch (AttributeType)
-        {
-            case AttributeEnum.ATK:
-                return (_unitEntity as UserUnit).AssignedUserUnitData.AtkBless;
-            case AttributeEnum.HP:
-                return (_unitEntity as UserUnit).AssignedUserUnitData.HpBless;
-            case AttributeEnum.REC:
-                return (_unitEntity as UserUnit).AssignedUserUnitData.RecBless;
-            case AttributeEnum.SPD:
-                return (_unitEntity as UserUnit).AssignedUserUnitData.SpdBless;
-        }
-        // Any other attribute adds no bonus.
-        return 0;
+        return (_unitEntity as UserUnit).AssignedUserUnitData.GetBless(AttributeType);
     }
 }

@@ -30,7 +30,7 @@ public class StrikingCharmSS : SpecialSkillBase
         }
 		// One more strike for every BlessingIncreaseHitCount blessings of AttributeType, the extra
 		// strikes capped by MaxHitCount; e.g. 7 blessings with a count of 3 give 2 more.
-		_totalCriticalHits = BaseCriticalHits + Mathf.Min(CalculateNumOfBlessing() / BlessingIncreaseHitCount, MaxHitCount);
+		_totalCriticalHits = BaseCriticalHits + Mathf.Min((_unitEntity as UserUnit).AssignedUserUnitData.GetBless(AttributeType) / BlessingIncreaseHitCount, MaxHitCount);
 		_skillActiveOnUnit = SolvaraMonoSingleton<CoreGameManager>.Instance.CurActivePlayerUnit;
 		_skillActiveOnUnit.BeforeDamageTarget += HandleBeforeDamageTarget;
 	}
@@ -58,21 +58,5 @@ public class StrikingCharmSS : SpecialSkillBase
 		    // event.
 		    this.Deactivate();
 		}
-	}
-
-	int CalculateNumOfBlessing()
-	{
-		switch (AttributeType)
-		{
-			case AttributeEnum.ATK:
-				return (_unitEntity as UserUnit).AssignedUserUnitData.AtkBless;
-			case AttributeEnum.HP:
-				return (_unitEntity as UserUnit).AssignedUserUnitData.HpBless;
-			case AttributeEnum.REC:
-				return (_unitEntity as UserUnit).AssignedUserUnitData.RecBless;
-			case AttributeEnum.SPD:
-				return (_unitEntity as UserUnit).AssignedUserUnitData.SpdBless;
-		}
-		return 0;
 	}
 }

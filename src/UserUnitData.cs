@@ -177,6 +177,25 @@ public class UserUnitData
         return Mathf.Clamp(totalExp + 1, 1, maxLvl);
     }
 
+    /// <summary>
+    /// The blessings of the given stat; any other attribute has none.
+    /// </summary>
+    public int GetBless(AttributeEnum attribute)
+    {
+        switch (attribute)
+        {
+            case AttributeEnum.ATK:
+                return AtkBless;
+            case AttributeEnum.HP:
+                return HpBless;
+            case AttributeEnum.REC:
+                return RecBless;
+            case AttributeEnum.SPD:
+                return SpdBless;
+        }
+        return 0;
+    }
+
     public static float GetAttrTypeMultiplier(AttributeEnum attribute, AttributeTypeEnum unitType)
     {
         int unitTypeInt = (int)unitType;
